@@ -1,0 +1,28 @@
+namespace Jalnolor.Colonies
+{
+    /// <summary>
+    /// Decides whether work whose colony is gone may be cleared; a clear needs two misses in a row,
+    /// so a colony briefly not found keeps its work.
+    /// </summary>
+    internal static class OrphanRules
+    {
+        internal const int MissesRequired = 2;
+
+        internal static OrphanVerdict Assess(bool hasToken, bool hasRawPointer, bool colonyExists, int priorMisses, bool inParty)
+        {
+            if (colonyExists) return OrphanVerdict.Skip;
+
+            bool markedWork = hasToken || hasRawPointer;
+            if (!markedWork) return OrphanVerdict.Skip;
+
+            // Work with only a raw pointer and no token is left alone.
+            if (!hasToken)
+            {
+                return OrphanVerdict.Skip;
+            }
+
+            // With MissesRequired 2: no prior miss gives Hold, one prior miss gives Clear.
+            return priorMisses + 1 >= MissesRequired ? OrphanVerdict.Clear : OrphanVerdict.Hold;
+        }
+    }
+}

@@ -1,0 +1,21 @@
+using Jalnolor.Colonies;
+using Jalnolor.Villagers;
+using Jalnolor.Villagers.Navigation;
+
+namespace Jalnolor.Jobs.Farm
+{
+    /// <summary>
+    /// State for one Farm job tick; Bag is what the villager carries.
+    /// </summary>
+    internal sealed class FarmContext
+    {
+        internal Villager Villager;
+        internal Colony Colony;
+        internal Container Bag;
+        internal VillagerWalk Walk;
+        internal VillagerAnimation Animation;
+        internal JobDefinition Job;
+        internal VillagerState State;
+        internal float DeltaTime;
+    }
+}
