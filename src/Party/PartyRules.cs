@@ -1,8 +1,6 @@
 using System;
 using Jalnolor.Villagers.Navigation;
-using Jalnolor.Colonies;
 using Jalnolor.Core;
-using Jalnolor.Net;
 using UnityEngine;
 using Action = System.Action;
 

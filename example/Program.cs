@@ -1,0 +1,61 @@
+// The host's part: starts the stand-in game as a server with a local player, loads the plug-in
+// the way BepInEx does, then runs the actions read from standard input (see README.md).
+using System;
+using System.Globalization;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using UnityEngine;
+
+internal static class Program
+{
+    private static int Main()
+    {
+        GameHost.Start();
+        LoadPlugins(typeof(Jalnolor.JalnolorPlugin).Assembly);
+        PlayerLoop.Frame();
+
+        string line;
+        while ((line = System.Console.ReadLine()) != null)
+        {
+            line = line.Trim();
+            if (line.Length == 0 || line.StartsWith("#")) continue;
+            if (!line.StartsWith(":"))
+            {
+                global::Console.instance.TryRunCommand(line);
+                PlayerLoop.Frame();
+                continue;
+            }
+            var words = line.Substring(1).Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            switch (words[0])
+            {
+                case "frames":
+                    for (int i = int.Parse(words[1]); i > 0; i--) PlayerLoop.Frame();
+                    break;
+                case "seconds":
+                    PlayerLoop.Seconds(float.Parse(words[1], CultureInfo.InvariantCulture));
+                    break;
+                case "quit":
+                    GameHost.Quit();
+                    return 0;
+                default:
+                    System.Console.WriteLine("Unknown action: " + line);
+                    break;
+            }
+        }
+        GameHost.Quit();
+        return 0;
+    }
+
+    // As BepInEx does: every [BepInPlugin] class goes on its own GameObject, which wakes it.
+    private static void LoadPlugins(Assembly assembly)
+    {
+        foreach (var type in assembly.GetTypes().Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t)
+            && t.GetCustomAttribute<BepInPlugin>() != null))
+        {
+            var host = new GameObject(type.Name);
+            UnityEngine.Object.DontDestroyOnLoad(host);
+            host.AddComponent(type);
+        }
+    }
+}
