@@ -1,5 +1,5 @@
-// The host's part: starts the stand-in game as a server with a local player, loads the plug-in
-// the way BepInEx does, then runs the actions read from standard input (see README.md).
+// The host's part: loads the plug-in the way BepInEx does, starts the stand-in game as a server
+// with a local player, then runs the actions read from standard input (see README.md).
 using System;
 using System.Globalization;
 using System.Linq;
@@ -11,9 +11,8 @@ internal static class Program
 {
     private static int Main()
     {
-        GameHost.Start();
         LoadPlugins(typeof(Jalnolor.JalnolorPlugin).Assembly);
-        PlayerLoop.Frame();
+        GameHost.Start();
 
         string line;
         while ((line = System.Console.ReadLine()) != null)

@@ -19,6 +19,7 @@ public class Player : Character
 {
     public static Player m_localPlayer;
     private static readonly List<Player> s_players = new List<Player>();
+    private readonly Inventory _inventory = new Inventory("Inventory", null, 8, 4);
     private string _playerName = "Player";
     private long _playerId;
     private GameObject _hover;
@@ -44,6 +45,7 @@ public class Player : Character
     }
 
     public static List<Player> GetAllPlayers() => s_players;
+    public Inventory GetInventory() => _inventory;
     public string GetPlayerName() => _playerName;
     public long GetPlayerID() => _playerId;
 
@@ -72,5 +74,6 @@ public class ItemDrop : MonoBehaviour
     {
         public string m_name = string.Empty;
         public int m_maxStackSize = 1;
+        public Sprite[] m_icons = new Sprite[0];
     }
 }

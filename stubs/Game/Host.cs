@@ -9,16 +9,18 @@ public static class GameHost
     /// <summary>The object that carries the world's managers.</summary>
     public static GameObject Root { get; private set; }
 
-    /// <summary>Starts a world: the network, the scene, the zones, the console and a local player.</summary>
+    /// <summary>Starts a world: the network, the scene, the zones, the console and a local player;
+    /// then the GUI is up.</summary>
     public static Player Start(string playerName = "Player")
     {
         if (ZDOMan.instance == null) new ZDOMan(SessionId);
         Root = new GameObject("_GameMain", typeof(ZNet), typeof(ZNetScene), typeof(ZoneSystem),
-            typeof(MessageHud), typeof(Console));
+            typeof(MessageHud), typeof(Console), typeof(Chat), typeof(TextInput), typeof(ObjectDB));
         var body = new GameObject("Player", typeof(ZNetView), typeof(Player));
         var player = body.GetComponent<Player>();
         player.SetPlayerID(SessionId, playerName);
         Player.m_localPlayer = player;
+        Jotunn.Managers.GUIManager.GuiAvailable();
         PlayerLoop.Frame();
         return player;
     }

@@ -81,6 +81,9 @@ public class Terminal : MonoBehaviour
 public class Console : Terminal
 {
     public static Console instance;
+    public bool m_visible;
+
+    public static bool IsVisible() => instance != null && instance.m_visible;
 
     private void Awake() => instance = this;
 

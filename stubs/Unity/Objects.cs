@@ -513,8 +513,3 @@ namespace UnityEngine
         public override bool keepWaiting => _predicate();
     }
 }
-
-namespace UnityEngine
-{
-    public class Sprite : Object { }
-}
