@@ -34,6 +34,28 @@ internal static class Program
                 case "seconds":
                     PlayerLoop.Seconds(float.Parse(words[1], CultureInfo.InvariantCulture));
                     break;
+                case "screen":
+                    foreach (var text in GameHost.Screen()) System.Console.WriteLine("| " + text);
+                    break;
+                case "key":
+                    var keys = words.Skip(1).Select(w => w switch
+                    {
+                        "shift" => KeyCode.LeftShift,
+                        "ctrl" => KeyCode.LeftControl,
+                        "alt" => KeyCode.LeftAlt,
+                        _ => (KeyCode)Enum.Parse(typeof(KeyCode), w, true),
+                    }).ToArray();
+                    Input.Press(keys);
+                    PlayerLoop.Frame();
+                    break;
+                case "type":
+                    if (!GameHost.Type(line.Substring(line.IndexOf(' ') + 1))) System.Console.WriteLine("No field has the keyboard.");
+                    PlayerLoop.Frame();
+                    break;
+                case "click":
+                    if (!GameHost.Click(line.Substring(line.IndexOf(' ') + 1))) System.Console.WriteLine("No such button.");
+                    PlayerLoop.Frame();
+                    break;
                 case "quit":
                     GameHost.Quit();
                     return 0;

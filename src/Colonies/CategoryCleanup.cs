@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using Jalnolor.Buildings;
-using Jalnolor.Citizens;
 using Jalnolor.Core;
 using Jalnolor.Jobs;
 using UnityEngine;

@@ -1,5 +1,4 @@
 using Jalnolor.Core;
-using Jalnolor.Items;
 using Jalnolor.Jobs;
 using UnityEngine;
 

@@ -284,7 +284,7 @@ namespace Jalnolor.Debug
             // Measure it now, while the state is live: an audit of a closed surface proves nothing.
             LayoutMode mode = s.App.Mode == LayoutMode.Single ? LayoutMode.Single
                             : s.Ui.Nav.DetailTop?.View.Layout == LayoutMode.Wide ? LayoutMode.Wide
-                            : LayoutMode.Pane;
+                            : LayoutMode.Split;
             List<Finding> findings = UiAudit.Inspect(s, mode);
             // Churn is read right after rendering an unchanged state. Any node created, destroyed
             // or pooled fails the shot.

@@ -232,7 +232,7 @@ namespace Jalnolor.Gui
                 List<Need> needs = Needs();
                 if (needs.Count == 0)
                 {
-                    if (pane.TryRow(out Row row, maxLines: 1))
+                    if (pane.TryRow(out Row row, size: 1))
                         row.Label("All is well - nothing needs you.", UiRules.W.Fill, Tone.Good);
                     return;
                 }
@@ -283,17 +283,17 @@ namespace Jalnolor.Gui
                 // the draw.
                 if (need == null) { pane.Empty("Sorted - nothing needs you here now."); return; }
 
-                if (pane.TryRow(out Row heading, maxLines: 1))
+                if (pane.TryRow(out Row heading, size: 1))
                     heading.Label(need.Item.Label, UiRules.W.Fill, AttentionFeed.ToneOf(need.Item.Kind), size: 18);
                 if (!String.IsNullOrEmpty(need.Detail)) pane.Paragraph(need.Detail);
 
-                if (need.Who.Count > 0 && pane.TryRow(out Row people, maxLines: 1))
+                if (need.Who.Count > 0 && pane.TryRow(out Row people, size: 1))
                 {
                     people.Caption("Who");
                     foreach (string name in need.Who) people.Chip(name, Tone.Body, key: "who:" + name);
                     people.Spacer(UiRules.W.Fill);
                 }
-                if (pane.TryRow(out Row go, maxLines: 1))
+                if (pane.TryRow(out Row go, size: 1))
                 {
                     go.Spacer(UiRules.W.Fill);
                     // A filter jumps straight to the matching villagers or items; with none the

@@ -1,15 +1,11 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using static Jalnolor.Core.Text;
 using Jalnolor.Colonies;
 using Jalnolor.Core;
 using Jalnolor.Jobs;
 using Jalnolor.Jobs.Build;
 using Jalnolor.Party;
-using Jalnolor.Placing;
-using Jalnolor.Rooms;
-using static Jalnolor.Core.Ground;
 
 namespace Jalnolor.Resources
 {

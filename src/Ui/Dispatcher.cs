@@ -67,7 +67,7 @@ namespace Jalnolor.Ui
                 _ui.Messages.Say(done.Say, DispatchRules.ToneOf(done.Outcome));
 
             // Remembered until the mutation shows up in our copy, only where the edit can tell when it has.
-            if (DispatchRules.TracksPending(done.Outcome, hasLanded: edit.Landed != null))
+            if (DispatchRules.TracksPending(done.Outcome, canTellLanded: edit.Landed != null))
             {
                 _pending.Add(new Pending { Edit = edit, SentAt = Time.unscaledTimeAsDouble });
             }

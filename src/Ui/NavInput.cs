@@ -24,12 +24,12 @@ namespace Jalnolor.Ui
         internal static NavKey Read()
         {
             // Ctrl switches pages and Shift reverses, giving four meanings for Tab.
-            if (Pressed(KeyCode.Tab)) return Ctrl ? (Shift ? NavKey.PagePrev : NavKey.PageNext) : (Shift ? NavKey.TabPrev : NavKey.TabNext);
+            if (Pressed(KeyCode.Tab)) return Ctrl ? (Shift ? NavKey.PrevSection : NavKey.NextSection) : (Shift ? NavKey.Prev : NavKey.Next);
             if (Pressed(KeyCode.Escape)) return NavKey.Back;
             if (Pressed(KeyCode.Return) || Pressed(KeyCode.KeypadEnter)) return NavKey.Accept;
             // Ctrl turns paging by rows into paging by pages.
-            if (Pressed(KeyCode.PageUp)) return Ctrl ? NavKey.PagePrev : NavKey.RowPrev;
-            if (Pressed(KeyCode.PageDown)) return Ctrl ? NavKey.PageNext : NavKey.RowNext;
+            if (Pressed(KeyCode.PageUp)) return Ctrl ? NavKey.PrevSection : NavKey.PageUp;
+            if (Pressed(KeyCode.PageDown)) return Ctrl ? NavKey.NextSection : NavKey.PageDown;
             if (Pressed(KeyCode.Home)) return NavKey.First;
             if (Pressed(KeyCode.End)) return NavKey.Last;
             if (Repeating(KeyCode.UpArrow)) return NavKey.Up;

@@ -84,9 +84,10 @@ namespace Jalnolor.Ui
             return true;
         }
 
-        internal bool TryRow(out Row row, string key = null, int slots = 1)
+        internal bool TryRow(out Row row, string key = null, int size = 1)
         {
             Close();
+            int slots = size;
             int start = Rules.PageRules.NextSlotStart(_cursor, slots, PerPage);
             // The cursor always advances by at least one slot and at most one page, so slots of
             // zero or below still take a slot and an oversized row is clamped to a full page.
@@ -180,7 +181,7 @@ namespace Jalnolor.Ui
             var box = Rules.Geometry.Pager(Box);
             var row = new Row(this, new Rules.Box(box.X, box.Y, box.W, 30f), _scope + "/pager", 99)
             {
-                FocusPane = Id == Rules.PaneId.List ? Rules.PaneId.PagePrev : Rules.PaneId.PageInspect
+                FocusPane = Id == Rules.PaneId.List ? Rules.PaneId.ListPager : Rules.PaneId.DetailPager
             };
             if (pages > 1)
             {

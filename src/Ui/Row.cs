@@ -222,7 +222,7 @@ namespace Jalnolor.Ui
         internal Row Choice(string[] options, int index, Action<int> chosen, W width,
             bool enabled = true, string tip = null, string key = null)
         {
-            return PickRules.Shape(options?.Length ?? 0, false) == PickShape.Segmented
+            return PickRules.Shape(options?.Length ?? 0, false) == ChoiceShape.Segmented
                 ? Segmented(options, index, chosen, width, enabled, tip, key)
                 : Dropdown(options, index, chosen, width, enabled, tip, key);
         }

@@ -677,10 +677,10 @@ namespace Jalnolor.Ui {
             Frame focus = top ?? place?.Overview;
             View bodyView = focus?.View;
             // A Single surface always lays out as Single; otherwise the body view picks Wide, and
-            // anything else, including no body, is Narrow.
+            // anything else, including no body, is Split.
             LayoutMode mode = _mode == LayoutMode.Single
                 ? LayoutMode.Single
-                : bodyView == null || bodyView.Layout != LayoutMode.Wide ? LayoutMode.Narrow : LayoutMode.Wide;
+                : bodyView == null || bodyView.Layout != LayoutMode.Wide ? LayoutMode.Split : LayoutMode.Wide;
             // Only these signals mark data pending in Update; a signal that no drawn view watches
             // does not bring on a render.
             _watching = (place?.List?.Watches ?? Signal.None) | (bodyView?.Watches ?? Signal.None);
@@ -690,7 +690,7 @@ namespace Jalnolor.Ui {
             if (_mode != LayoutMode.Single) DrawTabs(mode, section);
             LastList = null;
             LastDetail = null;
-            if (mode == LayoutMode.Narrow && place?.List != null) {
+            if (mode == LayoutMode.Split && place?.List != null) {
                 ListView view = place.List;
                 Pane list = new Pane(_d, PaneId.List, Geometry.List(mode), "L/" + section.Id + "/" + view.Key, place.ListState, view.PinnedRows);
                 _d.State = place.ListState;
@@ -755,7 +755,7 @@ namespace Jalnolor.Ui {
                 string text = string.IsNullOrEmpty(badge) ? section.Label : section.Label + " · " + badge;
                 string target = section.Id;
                 string keys = section.Digit >= 0 ? section.Digit.ToString() : null;
-                row.Button(text, W.Fill, () => SwitchTo(target), tip: keys != null ? section.Label + " (" + keys + ")" : section.Label, key: "tab:" + target, chosen: current != null && current.Id == target);
+                row.Button(text, W.Fill, () => SwitchTo(target), tip: keys != null ? section.Label + " (" + keys + ")" : section.Label, key: "tab:" + target, selected: current != null && current.Id == target);
             }
             tabs.Close();
         }

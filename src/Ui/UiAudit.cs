@@ -39,7 +39,7 @@ internal static class UiAudit
 
             // Only text set to overflow can run past its box; wrapped text never reports as
             // clipped.
-            if (n.Kind == NodeKind.Text && n.Text != null
+            if (n.Kind == NodeKind.Label && n.Text != null
                 && !string.IsNullOrEmpty(n.Text.text)
                 && n.Text.horizontalOverflow == HorizontalWrapMode.Overflow
                 && n.Text.preferredWidth > n.Box.W + Tolerance)
@@ -64,8 +64,8 @@ internal static class UiAudit
             {
                 if (!all[i].Box.Overlaps(all[j].Box, Tolerance)) continue;
                 // An empty label in the same place as something else shows nothing on screen.
-                if ((all[i].Kind == NodeKind.Text && string.IsNullOrEmpty(all[i].Text?.text))
-                    || (all[j].Kind == NodeKind.Text && string.IsNullOrEmpty(all[j].Text?.text))) continue;
+                if ((all[i].Kind == NodeKind.Label && string.IsNullOrEmpty(all[i].Text?.text))
+                    || (all[j].Kind == NodeKind.Label && string.IsNullOrEmpty(all[j].Text?.text))) continue;
                 found.Add(new Finding("overlap", all[i].Key + " × " + all[j].Key));
             }
 

@@ -10,7 +10,6 @@ using Jotunn.Managers;
 using UnityEngine.UI;
 using Jotunn.Configs;
 using Jotunn.Utils;
-using Jalnolor.ProjectColony;
 
 namespace Jalnolor.Villagers
 {

@@ -13,11 +13,6 @@ namespace Jalnolor.Villagers
     internal enum GearCategory { None, Head, Chest, Legs, Cape, Belt, Weapon, Shield, Torch, Tool, Ranged }
 
     /// <summary>
-    /// Leave is 0, the default pick.
-    /// </summary>
-    internal enum GearPick { Leave, Best, Item }
-
-    /// <summary>
     /// Every flag is false in a default LeisureFacts.
     /// </summary>
     internal struct LeisureFacts

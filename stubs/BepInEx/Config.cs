@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace BepInEx.Configuration
 {
-    public sealed class ConfigDefinition : IEquatable<ConfigDefinition>
+    public sealed partial class ConfigDefinition : IEquatable<ConfigDefinition>
     {
         public ConfigDefinition(string section, string key)
         {
@@ -24,7 +24,7 @@ namespace BepInEx.Configuration
         public override string ToString() => Section + "." + Key;
     }
 
-    public abstract class AcceptableValueBase
+    public abstract partial class AcceptableValueBase
     {
         protected AcceptableValueBase(Type valueType) => ValueType = valueType;
         public Type ValueType { get; }
@@ -32,7 +32,7 @@ namespace BepInEx.Configuration
         public abstract bool IsValid(object value);
     }
 
-    public sealed class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
+    public sealed partial class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
         public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
         {
@@ -55,7 +55,7 @@ namespace BepInEx.Configuration
         public override bool IsValid(object value) => Equals(Clamp(value), value);
     }
 
-    public sealed class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
+    public sealed partial class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
     {
         public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
         {
@@ -67,7 +67,7 @@ namespace BepInEx.Configuration
         public override bool IsValid(object value) => value is T v && AcceptableValues.Any(a => a.Equals(v));
     }
 
-    public sealed class ConfigDescription
+    public sealed partial class ConfigDescription
     {
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
         {
@@ -81,7 +81,7 @@ namespace BepInEx.Configuration
         public object[] Tags { get; }
     }
 
-    public abstract class ConfigEntryBase
+    public abstract partial class ConfigEntryBase
     {
         protected ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType,
             object defaultValue, ConfigDescription description)
@@ -104,7 +104,7 @@ namespace BepInEx.Configuration
             Description.AcceptableValues != null ? Description.AcceptableValues.Clamp(value) : value;
     }
 
-    public sealed class ConfigEntry<T> : ConfigEntryBase
+    public sealed partial class ConfigEntry<T> : ConfigEntryBase
     {
         private T _value;
 
@@ -136,13 +136,13 @@ namespace BepInEx.Configuration
         }
     }
 
-    public sealed class SettingChangedEventArgs : EventArgs
+    public sealed partial class SettingChangedEventArgs : EventArgs
     {
         public SettingChangedEventArgs(ConfigEntryBase changedSetting) => ChangedSetting = changedSetting;
         public ConfigEntryBase ChangedSetting { get; }
     }
 
-    public class ConfigFile
+    public partial class ConfigFile
     {
         private readonly Dictionary<ConfigDefinition, ConfigEntryBase> _entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
 
@@ -175,7 +175,7 @@ namespace BepInEx.Configuration
             SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
     }
 
-    public static class TomlTypeConverter
+    public static partial class TomlTypeConverter
     {
         public static object ConvertToValue(string value, Type valueType)
         {

@@ -8,7 +8,7 @@ using UnityEngine;
 namespace BepInEx
 {
     [AttributeUsage(AttributeTargets.Class)]
-    public sealed class BepInPlugin : Attribute
+    public sealed partial class BepInPlugin : Attribute
     {
         public BepInPlugin(string GUID, string Name, string Version)
         {
@@ -22,13 +22,13 @@ namespace BepInEx
         public Version Version { get; }
     }
 
-    public class PluginInfo
+    public partial class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
     }
 
-    public abstract class BaseUnityPlugin : MonoBehaviour
+    public abstract partial class BaseUnityPlugin : MonoBehaviour
     {
         private ConfigFile _config;
 
@@ -46,7 +46,7 @@ namespace BepInEx
             System.IO.Path.Combine(Paths.ConfigPath, (Info.Metadata?.GUID ?? GetType().Name) + ".cfg"), true);
     }
 
-    public static class Paths
+    public static partial class Paths
     {
         /// <summary>The game folder's BepInEx tree; the host sets it before loading plug-ins.</summary>
         public static string BepInExRootPath { get; set; } =
@@ -59,7 +59,7 @@ namespace BepInEx
 
 namespace BepInEx.Bootstrap
 {
-    public static class Chainloader
+    public static partial class Chainloader
     {
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
     }

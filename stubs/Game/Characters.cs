@@ -3,7 +3,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public class Character : MonoBehaviour
+public partial class Character : MonoBehaviour
 {
     protected static readonly List<Character> s_characters = new List<Character>();
 
@@ -15,7 +15,7 @@ public class Character : MonoBehaviour
     public static List<Character> GetAllCharacters() => s_characters;
 }
 
-public class Player : Character
+public partial class Player : Character
 {
     public static Player m_localPlayer;
     private static readonly List<Player> s_players = new List<Player>();
@@ -55,7 +55,7 @@ public class Player : Character
     public GameObject GetHoverObject() => _hover;
 }
 
-public class ItemDrop : MonoBehaviour
+public partial class ItemDrop : MonoBehaviour
 {
     public static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
     public ItemData m_itemData = new ItemData();
@@ -63,17 +63,17 @@ public class ItemDrop : MonoBehaviour
     private void Awake() => s_instances.Add(this);
     private void OnDestroy() => s_instances.Remove(this);
 
-    public class ItemData
+    public partial class ItemData
     {
         public int m_stack = 1;
         public GameObject m_dropPrefab;
         public SharedData m_shared = new SharedData();
-    }
 
-    public class SharedData
-    {
-        public string m_name = string.Empty;
-        public int m_maxStackSize = 1;
-        public Sprite[] m_icons = new Sprite[0];
+        public partial class SharedData
+        {
+            public string m_name = string.Empty;
+            public int m_maxStackSize = 1;
+            public Sprite[] m_icons = new Sprite[0];
+        }
     }
 }

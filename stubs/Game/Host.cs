@@ -1,8 +1,12 @@
 // Plain stand-in for the game starting and leaving a world, written for the host (the example
 // and the tests): one process is the server and the local player's client at once.
+using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
 
-public static class GameHost
+public static partial class GameHost
 {
     public const long SessionId = 1;
 
@@ -32,5 +36,43 @@ public static class GameHost
         if (Root != null) Object.Destroy(Root);
         PlayerLoop.Frame();
         Root = null;
+    }
+
+    /// <summary>What the screen shows: the text of every active uGUI element on the GUI canvas, in tree order.</summary>
+    public static List<string> Screen()
+    {
+        var lines = new List<string>();
+        var root = Jotunn.Managers.GUIManager.CustomGUIFront;
+        if (root != null) Collect(root.transform, lines);
+        return lines;
+    }
+
+    private static void Collect(Transform at, List<string> lines)
+    {
+        if (!at.gameObject.activeSelf) return;
+        var text = at.GetComponent<Text>();
+        if (text != null && text.enabled && !string.IsNullOrEmpty(text.text)) lines.Add(text.text);
+        foreach (Transform child in at) Collect(child, lines);
+    }
+
+    /// <summary>Presses the visible button whose words are these; false when there is none.</summary>
+    public static bool Click(string words)
+    {
+        var root = Jotunn.Managers.GUIManager.CustomGUIFront;
+        var button = root == null ? null : root.GetComponentsInChildren<Button>()
+            .FirstOrDefault(b => b.interactable && b.GetComponentsInChildren<Text>().Any(t => t.enabled && t.text.Trim() == words.Trim()));
+        if (button == null) return false;
+        button.OnPointerClick(new PointerEventData(EventSystem.current));
+        return true;
+    }
+
+    /// <summary>Types into the focused input field; false when none has the keyboard.</summary>
+    public static bool Type(string text)
+    {
+        var selected = EventSystem.current != null ? EventSystem.current.currentSelectedGameObject : null;
+        var field = selected != null ? selected.GetComponent<InputField>() : null;
+        if (field == null || !field.isFocused) return false;
+        field.text = text;
+        return true;
     }
 }

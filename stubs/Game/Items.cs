@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
-public class Inventory
+public partial class Inventory
 {
     private readonly List<ItemDrop.ItemData> _items = new List<ItemDrop.ItemData>();
     private readonly string _name;
@@ -64,7 +64,7 @@ public class Inventory
     public void Changed() => m_onChanged?.Invoke();
 }
 
-public class ObjectDB : MonoBehaviour
+public partial class ObjectDB : MonoBehaviour
 {
     public static ObjectDB instance;
     public List<GameObject> m_items = new List<GameObject>();
@@ -79,7 +79,7 @@ public class ObjectDB : MonoBehaviour
     public GameObject GetItemPrefab(string name) => m_items.FirstOrDefault(i => i != null && i.name == name);
 }
 
-public class Localization
+public partial class Localization
 {
     public static Localization instance { get; } = new Localization();
     private readonly Dictionary<string, string> _words = new Dictionary<string, string>();
@@ -96,7 +96,7 @@ public class Localization
     }
 }
 
-public class Chat : MonoBehaviour
+public partial class Chat : MonoBehaviour
 {
     public static Chat instance;
     public bool m_focused;
@@ -105,7 +105,7 @@ public class Chat : MonoBehaviour
     public bool HasFocus() => m_focused;
 }
 
-public class TextInput : MonoBehaviour
+public partial class TextInput : MonoBehaviour
 {
     public static TextInput instance;
     public bool m_visible;

@@ -4,7 +4,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public class ZNetPeer
+public partial class ZNetPeer
 {
     public long m_uid;
     public ZDOID m_characterID;
@@ -16,7 +16,7 @@ public class ZNetPeer
     public Vector3 GetRefPos() => m_refPos;
 }
 
-public class ZNet : MonoBehaviour
+public partial class ZNet : MonoBehaviour
 {
     public static ZNet instance;
     private readonly List<ZNetPeer> _peers = new List<ZNetPeer>();
@@ -45,7 +45,7 @@ public class ZNet : MonoBehaviour
     public Vector3 GetReferencePosition() => Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero;
 }
 
-public class ZNetView : MonoBehaviour
+public partial class ZNetView : MonoBehaviour
 {
     internal ZDO m_zdo;
 
@@ -75,7 +75,7 @@ public class ZNetView : MonoBehaviour
     public string GetPrefabName() => Utils.GetPrefabName(gameObject);
 }
 
-public class ZNetScene : MonoBehaviour
+public partial class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
     public List<GameObject> m_prefabs = new List<GameObject>();
@@ -116,7 +116,7 @@ public class ZNetScene : MonoBehaviour
     public bool HaveInstance(ZDO zdo) => FindInstance(zdo) != null;
 }
 
-public static class Utils
+public static partial class Utils
 {
     public static float DistanceXZ(Vector3 a, Vector3 b)
     {

@@ -5,7 +5,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class Terminal : MonoBehaviour
+public partial class Terminal : MonoBehaviour
 {
     public static readonly Dictionary<string, ConsoleCommand> commands =
         new Dictionary<string, ConsoleCommand>(StringComparer.OrdinalIgnoreCase);
@@ -14,7 +14,7 @@ public class Terminal : MonoBehaviour
 
     public delegate void ConsoleEvent(ConsoleEventArgs args);
 
-    public class ConsoleEventArgs
+    public partial class ConsoleEventArgs
     {
         public ConsoleEventArgs(string line, Terminal context)
         {
@@ -30,7 +30,7 @@ public class Terminal : MonoBehaviour
         public string this[int i] => Args[i];
     }
 
-    public class ConsoleCommand
+    public partial class ConsoleCommand
     {
         public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false,
             bool isNetwork = false, bool onlyServer = false)
@@ -78,7 +78,7 @@ public class Terminal : MonoBehaviour
     }
 }
 
-public class Console : Terminal
+public partial class Console : Terminal
 {
     public static Console instance;
     public bool m_visible;

@@ -3,7 +3,7 @@
 using System;
 using UnityEngine;
 
-public class ZoneSystem : MonoBehaviour
+public partial class ZoneSystem : MonoBehaviour
 {
     public const float c_ZoneSize = 64f;
     public static ZoneSystem instance;
@@ -23,7 +23,7 @@ public class ZoneSystem : MonoBehaviour
     public static Vector3 GetZonePos(Vector2s zone) => new Vector3(zone.x * c_ZoneSize, 0f, zone.y * c_ZoneSize);
 }
 
-public class MessageHud : MonoBehaviour
+public partial class MessageHud : MonoBehaviour
 {
     public enum MessageType { TopLeft = 1, Center }
 

@@ -8,7 +8,7 @@ using System.Linq;
 using System.Text;
 using UnityEngine;
 
-public struct ZDOID : IEquatable<ZDOID>
+public partial struct ZDOID : IEquatable<ZDOID>
 {
     public static readonly ZDOID None = new ZDOID(0L, 0U);
 
@@ -30,7 +30,7 @@ public struct ZDOID : IEquatable<ZDOID>
     public override string ToString() => UserID + ":" + ID;
 }
 
-public struct Vector2s : IEquatable<Vector2s>
+public partial struct Vector2s : IEquatable<Vector2s>
 {
     public int x;
     public int y;
@@ -49,7 +49,7 @@ public struct Vector2s : IEquatable<Vector2s>
     public override string ToString() => "(" + x + ", " + y + ")";
 }
 
-public static class StringExtensionMethods
+public static partial class StringExtensionMethods
 {
     /// <summary>A hash that stays the same from run to run, as saved keys need.</summary>
     public static int GetStableHashCode(this string str)
@@ -69,7 +69,7 @@ public static class StringExtensionMethods
     }
 }
 
-public static class ZDOExtraData
+public static partial class ZDOExtraData
 {
     public enum ConnectionType : byte { None, Portal, SyncTransform, Spawned }
     public enum Type { Float, Vec3, Quat, Int, Long, String, ByteArray }
@@ -99,7 +99,7 @@ public static class ZDOExtraData
     };
 }
 
-public class ZDO
+public partial class ZDO
 {
     private readonly Dictionary<int, object> _values = new Dictionary<int, object>();
     private readonly Dictionary<ZDOExtraData.ConnectionType, ZDOID> _connections = new Dictionary<ZDOExtraData.ConnectionType, ZDOID>();
@@ -203,7 +203,7 @@ public class ZDO
     public IEnumerable<KeyValuePair<int, object>> Values => _values;
 }
 
-public class ZDOMan
+public partial class ZDOMan
 {
     public static ZDOMan instance;
     private static long _sessionId;
@@ -256,7 +256,7 @@ public class ZDOMan
     public IEnumerable<ZDO> All => _objects.Values;
 }
 
-public class ZPackage
+public partial class ZPackage
 {
     private MemoryStream _stream = new MemoryStream();
     private BinaryWriter _writer;

@@ -9,7 +9,7 @@ using UnityEngine.UI;
 
 namespace Jotunn.Managers
 {
-    public class GUIManager
+    public partial class GUIManager
     {
         private static GUIManager _instance;
         private readonly Dictionary<string, Sprite> _sprites = new Dictionary<string, Sprite>();

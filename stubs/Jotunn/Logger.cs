@@ -3,7 +3,7 @@ using System;
 
 namespace Jotunn
 {
-    public static class Logger
+    public static partial class Logger
     {
         public static void LogDebug(object data) => System.Console.WriteLine("[Debug  :Jotunn] " + data);
         public static void LogInfo(object data) => System.Console.WriteLine("[Info   :Jotunn] " + data);

@@ -11,7 +11,7 @@ namespace UnityEngine
 {
     public enum FindObjectsSortMode { None, InstanceID }
 
-    public class Object
+    public partial class Object
     {
         private static int _nextId;
         private readonly int _id = ++_nextId;
@@ -88,7 +88,7 @@ namespace UnityEngine
         public static T FindObjectOfType<T>() where T : Object => PlayerLoop.Live<T>(false).FirstOrDefault();
     }
 
-    public sealed class GameObject : Object
+    public sealed partial class GameObject : Object
     {
         internal readonly List<Component> Components = new List<Component>();
         private bool _active = true;
@@ -264,7 +264,7 @@ namespace UnityEngine
         }
     }
 
-    public class Component : Object
+    public partial class Component : Object
     {
         internal GameObject Owner;
 
@@ -298,7 +298,7 @@ namespace UnityEngine
         internal Component Shallow() => (Component)MemberwiseClone();
     }
 
-    public class Transform : Component, IEnumerable
+    public partial class Transform : Component, IEnumerable
     {
         internal readonly List<Transform> Children = new List<Transform>();
         private Transform _parent;
@@ -445,7 +445,7 @@ namespace UnityEngine
         }
     }
 
-    public class Behaviour : Component
+    public partial class Behaviour : Component
     {
         private bool _enabled = true;
 
@@ -463,7 +463,7 @@ namespace UnityEngine
         public bool isActiveAndEnabled => _enabled && !Destroyed && gameObject != null && gameObject.activeInHierarchy;
     }
 
-    public class MonoBehaviour : Behaviour
+    public partial class MonoBehaviour : Behaviour
     {
         public Coroutine StartCoroutine(IEnumerator routine) => PlayerLoop.Start(this, routine);
         public void StopCoroutine(Coroutine routine) => PlayerLoop.Stop(routine);
@@ -475,9 +475,9 @@ namespace UnityEngine
         public bool IsInvoking(string methodName) => PlayerLoop.IsInvoking(this, methodName);
     }
 
-    public class YieldInstruction { }
+    public partial class YieldInstruction { }
 
-    public sealed class Coroutine : YieldInstruction
+    public sealed partial class Coroutine : YieldInstruction
     {
         internal MonoBehaviour Owner;
         internal readonly Stack<IEnumerator> Stack = new Stack<IEnumerator>();
@@ -485,13 +485,13 @@ namespace UnityEngine
         internal bool Done;
     }
 
-    public sealed class WaitForSeconds : YieldInstruction
+    public sealed partial class WaitForSeconds : YieldInstruction
     {
         internal readonly float Seconds;
         public WaitForSeconds(float seconds) => Seconds = seconds;
     }
 
-    public abstract class CustomYieldInstruction : IEnumerator
+    public abstract partial class CustomYieldInstruction : IEnumerator
     {
         public abstract bool keepWaiting { get; }
         public object Current => null;
@@ -499,14 +499,14 @@ namespace UnityEngine
         public void Reset() { }
     }
 
-    public sealed class WaitUntil : CustomYieldInstruction
+    public sealed partial class WaitUntil : CustomYieldInstruction
     {
         private readonly Func<bool> _predicate;
         public WaitUntil(Func<bool> predicate) => _predicate = predicate;
         public override bool keepWaiting => !_predicate();
     }
 
-    public sealed class WaitWhile : CustomYieldInstruction
+    public sealed partial class WaitWhile : CustomYieldInstruction
     {
         private readonly Func<bool> _predicate;
         public WaitWhile(Func<bool> predicate) => _predicate = predicate;

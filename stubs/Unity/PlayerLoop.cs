@@ -10,7 +10,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public static class PlayerLoop
+    public static partial class PlayerLoop
     {
         /// <summary>The length of one frame, in game seconds.</summary>
         public const float FrameSeconds = 0.02f;

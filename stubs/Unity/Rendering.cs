@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 
 namespace UnityEngine
 {
-    public struct Rect
+    public partial struct Rect
     {
         public float x, y, width, height;
 
@@ -29,7 +29,7 @@ namespace UnityEngine
         public override string ToString() => $"(x:{x:F2}, y:{y:F2}, width:{width:F2}, height:{height:F2})";
     }
 
-    public sealed class RectTransform : Transform
+    public sealed partial class RectTransform : Transform
     {
         public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
@@ -85,7 +85,7 @@ namespace UnityEngine
 
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
 
-    public sealed class Canvas : Behaviour
+    public sealed partial class Canvas : Behaviour
     {
         public RenderMode renderMode { get; set; }
         public int sortingOrder { get; set; }
@@ -98,13 +98,13 @@ namespace UnityEngine
 
     /// <summary>A face with a name. It carries the Latin, Greek and Cyrillic letters and the general
     /// punctuation, and none of the arrows, shapes and signs past them.</summary>
-    public sealed class Font : Object
+    public sealed partial class Font : Object
     {
         public Font(string name) => this.name = name;
         public bool HasCharacter(char c) => c < '\u2190';
     }
 
-    public struct TextGenerationSettings
+    public partial struct TextGenerationSettings
     {
         public Font font;
         public int fontSize;
@@ -122,7 +122,7 @@ namespace UnityEngine
 
     /// <summary>Measures text plainly: each character half the font size wide, a tenth more in bold;
     /// rich-text tags take no room.</summary>
-    public sealed class TextGenerator
+    public sealed partial class TextGenerator
     {
         private static readonly Regex Tags = new Regex("<[^>]*>");
 
@@ -137,7 +137,7 @@ namespace UnityEngine
         }
     }
 
-    public struct Color32
+    public partial struct Color32
     {
         public byte r, g, b, a;
 
@@ -154,7 +154,7 @@ namespace UnityEngine
     public enum FilterMode { Point, Bilinear, Trilinear }
     public enum TextureWrapMode { Repeat, Clamp }
 
-    public class Texture : Object
+    public partial class Texture : Object
     {
         public int width { get; protected set; }
         public int height { get; protected set; }
@@ -162,7 +162,7 @@ namespace UnityEngine
         public TextureWrapMode wrapMode { get; set; }
     }
 
-    public sealed class Texture2D : Texture
+    public sealed partial class Texture2D : Texture
     {
         private Color32[] _pixels;
 
@@ -179,7 +179,7 @@ namespace UnityEngine
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 
-    public class Sprite : Object
+    public partial class Sprite : Object
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
@@ -188,18 +188,18 @@ namespace UnityEngine
             new Sprite { texture = texture, rect = rect };
     }
 
-    public static class Screen
+    public static partial class Screen
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
     }
 
-    public static class Cursor
+    public static partial class Cursor
     {
         public static bool visible { get; set; }
     }
 
-    public static class GUIUtility
+    public static partial class GUIUtility
     {
         public static string systemCopyBuffer { get; set; } = string.Empty;
     }

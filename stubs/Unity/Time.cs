@@ -6,7 +6,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public static class Time
+    public static partial class Time
     {
         private static double _time;
 
@@ -29,7 +29,7 @@ namespace UnityEngine
         }
     }
 
-    public static class Input
+    public static partial class Input
     {
         private static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> Down = new HashSet<KeyCode>();
@@ -60,7 +60,7 @@ namespace UnityEngine
         public static Vector3 mousePosition => Vector3.zero;
     }
 
-    public static class Debug
+    public static partial class Debug
     {
         public static void Log(object message) => System.Console.WriteLine(message);
         public static void LogWarning(object message) => System.Console.WriteLine("[Warning] " + message);

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Events
 {
-    public class UnityEvent
+    public partial class UnityEvent
     {
         private readonly List<Action> _listeners = new List<Action>();
         public void AddListener(Action call) => _listeners.Add(call);
@@ -18,7 +18,7 @@ namespace UnityEngine.Events
         }
     }
 
-    public class UnityEvent<T0>
+    public partial class UnityEvent<T0>
     {
         private readonly List<Action<T0>> _listeners = new List<Action<T0>>();
         public void AddListener(Action<T0> call) => _listeners.Add(call);
@@ -33,15 +33,15 @@ namespace UnityEngine.Events
 
 namespace UnityEngine.EventSystems
 {
-    public class UIBehaviour : MonoBehaviour { }
+    public partial class UIBehaviour : MonoBehaviour { }
 
-    public class BaseEventData
+    public partial class BaseEventData
     {
         public BaseEventData(EventSystem eventSystem) => currentInputModule = eventSystem;
         public EventSystem currentInputModule { get; }
     }
 
-    public class PointerEventData : BaseEventData
+    public partial class PointerEventData : BaseEventData
     {
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
         public GameObject pointerEnter { get; set; }
@@ -52,7 +52,7 @@ namespace UnityEngine.EventSystems
     public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
     public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
 
-    public class EventSystem : UIBehaviour
+    public partial class EventSystem : UIBehaviour
     {
         public static EventSystem current { get; set; }
 
@@ -83,16 +83,16 @@ namespace UnityEngine.UI
     using UnityEngine.EventSystems;
     using UnityEngine.Events;
 
-    public abstract class Graphic : UIBehaviour
+    public abstract partial class Graphic : UIBehaviour
     {
         public Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
         public RectTransform rectTransform => transform as RectTransform ?? gameObject.AddComponent<RectTransform>();
     }
 
-    public abstract class MaskableGraphic : Graphic { }
+    public abstract partial class MaskableGraphic : Graphic { }
 
-    public class Text : MaskableGraphic
+    public partial class Text : MaskableGraphic
     {
         public string text { get; set; } = string.Empty;
         public Font font { get; set; }
@@ -106,7 +106,7 @@ namespace UnityEngine.UI
         public float preferredWidth => TextGenerator.Width(text, fontSize, fontStyle, supportRichText);
     }
 
-    public class Image : MaskableGraphic
+    public partial class Image : MaskableGraphic
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
 
@@ -115,7 +115,7 @@ namespace UnityEngine.UI
         public float fillAmount { get; set; } = 1f;
     }
 
-    public struct ColorBlock
+    public partial struct ColorBlock
     {
         public Color normalColor { get; set; }
         public Color highlightedColor { get; set; }
@@ -126,13 +126,13 @@ namespace UnityEngine.UI
         public float fadeDuration { get; set; }
     }
 
-    public struct Navigation
+    public partial struct Navigation
     {
         public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
         public Mode mode { get; set; }
     }
 
-    public class Selectable : UIBehaviour
+    public partial class Selectable : UIBehaviour
     {
         public bool interactable { get; set; } = true;
         public ColorBlock colors { get; set; }
@@ -147,9 +147,9 @@ namespace UnityEngine.UI
         public virtual void Select() => EventSystem.current?.SetSelectedGameObject(gameObject);
     }
 
-    public class Button : Selectable, IPointerClickHandler
+    public partial class Button : Selectable, IPointerClickHandler
     {
-        public class ButtonClickedEvent : UnityEvent { }
+        public partial class ButtonClickedEvent : UnityEvent { }
 
         public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
 
@@ -159,13 +159,13 @@ namespace UnityEngine.UI
         }
     }
 
-    public class InputField : Selectable
+    public partial class InputField : Selectable
     {
         public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
         public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
 
-        public class OnChangeEvent : UnityEvent<string> { }
-        public class SubmitEvent : UnityEvent<string> { }
+        public partial class OnChangeEvent : UnityEvent<string> { }
+        public partial class SubmitEvent : UnityEvent<string> { }
 
         private string _text = string.Empty;
 
@@ -178,6 +178,7 @@ namespace UnityEngine.UI
                 if (_text == value) return;
                 _text = value;
                 if (textComponent != null) textComponent.text = value;
+                if (placeholder != null) placeholder.enabled = value.Length == 0;
                 onValueChanged.Invoke(value);
             }
         }
@@ -204,17 +205,24 @@ namespace UnityEngine.UI
             isFocused = false;
             onEndEdit.Invoke(_text);
         }
+
+        // Enter or Escape ends the typing, as the real field does.
+        private void Update()
+        {
+            if (isFocused && (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter) || Input.GetKeyDown(KeyCode.Escape)))
+                DeactivateInputField();
+        }
     }
 
-    public class Dropdown : Selectable
+    public partial class Dropdown : Selectable
     {
-        public class OptionData
+        public partial class OptionData
         {
             public OptionData(string text) => this.text = text;
             public string text { get; set; }
         }
 
-        public class DropdownEvent : UnityEvent<int> { }
+        public partial class DropdownEvent : UnityEvent<int> { }
 
         private int _value;
 
@@ -266,9 +274,9 @@ namespace UnityEngine.UI
         }
     }
 
-    public class Slider : Selectable
+    public partial class Slider : Selectable
     {
-        public class SliderEvent : UnityEvent<float> { }
+        public partial class SliderEvent : UnityEvent<float> { }
 
         private float _value;
 

@@ -1,7 +1,6 @@
 using Jalnolor.Colonies;
 using Jalnolor.Core;
 using Jalnolor.Gui;
-using Jalnolor.Items;
 using Jalnolor.Villagers;
 using Jalnolor.Villagers.Navigation;
 using System;

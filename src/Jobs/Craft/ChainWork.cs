@@ -28,9 +28,6 @@ namespace Jalnolor.Jobs.Craft
         internal int Amount { get; }
     }
 
-    /// <summary>What a chained craft needs to do next.</summary>
-    internal enum ChainStep { Ready, Start, Blocked }
-
     /// <summary>
     /// Walks a recipe's ingredients down through the recipes that make them, up to a few levels deep.
     /// The first ingredient that is missing and must be made first, or cannot be had, is the answer.

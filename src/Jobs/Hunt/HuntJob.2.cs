@@ -1,6 +1,5 @@
 using Jalnolor.Colonies;
 using Jalnolor.Core;
-using Jalnolor.Geography;
 using Jalnolor.Villagers;
 using UnityEngine;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Jalnolor.Buildings;
 using Jalnolor.Colonies;
 using Jalnolor.Core;
 using Jalnolor.KeepAlive;

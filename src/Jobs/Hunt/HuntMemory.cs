@@ -1,8 +1,6 @@
 using System.Collections.Generic;
-using Jalnolor.Buildings;
 using Jalnolor.Colonies;
 using Jalnolor.Core;
-using Jalnolor.Geography;
 using Jalnolor.Villagers;
 using UnityEngine;
 

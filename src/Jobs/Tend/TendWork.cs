@@ -7,7 +7,6 @@ using Jalnolor.Core;
 using Jalnolor.Gui;
 using Jalnolor.Jobs.Lines;
 using Jalnolor.Villagers;
-using Jalnolor.Workshops;
 using UnityEngine;
 
 namespace Jalnolor.Jobs.Tend

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Jalnolor.Commands;
 using Jalnolor.Core;
 using Jalnolor.Ui.Rules;
 using UnityEngine;
@@ -349,9 +348,7 @@ namespace Jalnolor.Ui.Kit
                 foreach (string prefab in new[] { "Wood", "Stone", "Copper", "Bronze", "DeerHide", "Coal" })
                 {
                     if (!pane.TryRow(out Row r, prefab)) continue;
-                    // knownMissing marks a null icon as expected, since ItemIcons.For returns null
-                    // for names it cannot resolve.
-                    r.Icon(ItemIcons.For(prefab), prefab, knownMissing: true);
+                    r.Icon(ItemIcons.For(prefab), prefab);
                     r.Label(prefab, W.Fill, Tone.Body);
                 }
             }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Jalnolor.Commands;
 using Jalnolor.Core;
 using UnityEngine;
 

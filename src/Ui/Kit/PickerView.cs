@@ -172,7 +172,7 @@ internal sealed class PickerView : View
                     chosen.Danger("Clear all", W.Of(Size.M), new Edit
                     {
                         Label = "Clear all",
-                        Confirm = Kit.Confirm.TwoPress,
+                        Confirm = Confirm.TwoPress,
                         ArmedLabel = "Clear?",
                         Run = () =>
                         {
@@ -180,7 +180,7 @@ internal sealed class PickerView : View
                             // A fixed sentence.
                             return Result.Done("Cleared.");
                         },
-                    }, fill: true);
+                    });
                     // The Clear all button's width plus an 8-pixel gap.
                     width -= Metrics.Width(Size.M) + 8f;
                 }
@@ -208,7 +208,7 @@ internal sealed class PickerView : View
                     if (needed > width + (last ? stay : 0f)) break;
                     width -= needed;
                     shown++;
-                    chosen.Chip(text, Tone.Normal,
+                    chosen.Chip(text, Tone.Body,
                         () => Change(PickRules.Toggle(_chosen, id, true)),
                         "Remove " + (option?.Label ?? id), "chip:" + id);
                 }
@@ -250,7 +250,7 @@ internal sealed class PickerView : View
                     d.State.Set("source", offered[i].Name);
                     LastSource[_key] = offered[i].Name;
                     d.State.Page = 0;
-                }, W.Fill, label: "Where to choose from", key: "sources");
+                }, W.Fill, tip: "Where to choose from", key: "sources");
         }
 
         // Sets _facetRow, which PinnedRows reads.
@@ -453,7 +453,7 @@ internal sealed class PickerView : View
                     ? () => Pick(d, choice)
                     : (Action)null;
                 // A row the pane does not draw, such as one on another page, is skipped.
-                if (!pane.TryListRow(choice, false, out Row row, run: pick, marked: isOn)) continue;
+                if (!pane.TryListRow(choice, false, out Row row, activate: pick, picked: isOn)) continue;
 
                 if (_multiple)
                     row.Check(isOn, _ => Pick(d, choice), enabled: option.Enabled,
@@ -463,7 +463,7 @@ internal sealed class PickerView : View
                 // A marked row shows which place in the pick it holds.
                 if (_multiple && isOn)
                     row.Badge((_chosen.IndexOf(choice) + 1).ToString(), Tone.Accent);
-                row.Label(option.Label, W.Fill, option.Enabled ? Tone.Normal : Tone.Muted);
+                row.Label(option.Label, W.Fill, option.Enabled ? Tone.Body : Tone.Muted);
                 if (!string.IsNullOrEmpty(option.Detail))
                     row.Label(option.Detail, W.Fr(0.35f), Tone.Muted, null,
                         UnityEngine.TextAnchor.MiddleRight);

@@ -25,7 +25,7 @@ internal static class DispatchRules
     /// <summary>
     /// Both applied and asked count as going ahead; refused, failed and unchanged do not.
     /// </summary>
-    internal static bool RunsAfter(Outcome outcome) => outcome == Outcome.Applied || outcome == Outcome.Asked;
+    internal static bool RunsAfter(Outcome outcome) => outcome == Outcome.Done || outcome == Outcome.Asked;
 
     internal static bool OffersUndo(Outcome outcome, bool hasUndo) => hasUndo && RunsAfter(outcome);
 }

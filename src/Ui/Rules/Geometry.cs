@@ -101,16 +101,16 @@ namespace Jalnolor.Ui.Rules
 
         internal static Box List(LayoutMode mode)
         {
-            // Outside Three mode the list pane is a zero-size box at the body's origin, and Detail
+            // Outside Split mode the list pane is a zero-size box at the body's origin, and Detail
             // takes the whole body.
-            if (mode != LayoutMode.Three) return new Box(Body(mode).X, Body(mode).Y, 0f, 0f);
+            if (mode != LayoutMode.Split) return new Box(Body(mode).X, Body(mode).Y, 0f, 0f);
             Box rest;
             return Body(mode).LeftStrip(ListWidth, PaneGap, out rest);
         }
 
         internal static Box Detail(LayoutMode mode)
         {
-            if (mode == LayoutMode.Three)
+            if (mode == LayoutMode.Split)
             {
                 Box list;
                 // The out value is what remains after the list strip and pane gap, so it is the

@@ -53,9 +53,4 @@ namespace Jalnolor.Ui.Rules
     /// XS is 0. Sizes number upward in listed order.
     /// </summary>
     internal enum Size { XS, S, M, L, XL }
-
-    /// <summary>
-    /// Px is 0, so an unset WKind is Px.
-    /// </summary>
-    internal enum WKind { Px, Fraction, Fill, Content }
 }

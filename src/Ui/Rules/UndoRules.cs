@@ -11,6 +11,6 @@ internal static class UndoRules
     /// A negative offer time means there is no undo; the offer closes after exactly 10 s, or
     /// earlier if it is superseded.
     /// </summary>
-    internal static bool Open(double offeredAt, double now, bool supersededSince)
+    internal static bool Open(double offeredAt, double now, bool supersededSince = false)
         => offeredAt >= 0 && !supersededSince && now - offeredAt <= Seconds;
 }
