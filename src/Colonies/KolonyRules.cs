@@ -32,7 +32,7 @@ namespace Jalnolor.Colonies
             // Only a fresh placement is held to the limit.
             if (placedNow && AtLimit(kolonies, most)) return SortVerdict.Refuse;
             // At the limit, a placement that is not fresh still creates.
-            return placerKnown ? SortVerdict.CreateFirst : SortVerdict.CreateBlind;
+            return placerKnown ? SortVerdict.Found : SortVerdict.FoundUnclaimed;
         }
 
         // At or past the limit; a limit of zero or less means none.

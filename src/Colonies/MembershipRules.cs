@@ -25,7 +25,7 @@ namespace Jalnolor.Colonies
             if (!targetHere)       return InviteVerdict.NotHere;
             if (targetInAKolony)   return InviteVerdict.InAKolony;
             if (members >= most)   return InviteVerdict.Full;
-            return InviteVerdict.Extended;
+            return InviteVerdict.Ok;
         }
 
         /// <summary>

@@ -19,9 +19,9 @@ namespace Jalnolor.Colonies
             foreach (var o in orders)
             {
                 // Null entries and completed orders are skipped, so they never count as unmet.
-                if (o == null || !o.Wants) continue; // uncompleted wants only
+                if (o == null || o.Done) continue; // uncompleted wants only
                 // Returns on the first unmet want; held is called once per live order at most.
-                if (!o.SatisfiedBy(held(o.Item))) return true;
+                if (held(o.Item) < o.Count) return true;
             }
             return false;
         }
@@ -35,8 +35,8 @@ namespace Jalnolor.Colonies
             if (orders == null) return result;
             foreach (var o in orders)
             {
-                if (o == null || !o.Wants) continue;
-                if (!o.SatisfiedBy(held(o.Item))) result.Add(o);
+                if (o == null || o.Done) continue;
+                if (held(o.Item) < o.Count) result.Add(o);
             }
             return result;
         }

@@ -21,8 +21,8 @@ namespace Jalnolor.Colonies
                 return OrphanVerdict.Skip;
             }
 
-            // With MissesRequired 2: no prior miss gives Hold, one prior miss gives Clear.
-            return priorMisses + 1 >= MissesRequired ? OrphanVerdict.Clear : OrphanVerdict.Hold;
+            // With MissesRequired 2: no prior miss gives Wait, one prior miss gives Reap.
+            return priorMisses + 1 >= MissesRequired ? OrphanVerdict.Reap : OrphanVerdict.Wait;
         }
     }
 }

@@ -15,7 +15,7 @@ namespace Jalnolor.Jobs
         {
             // Gone only when the record itself is gone; a missing body alone is unseen.
             if (!recordExists) return Presence.Gone;
-            return bodyExists ? Presence.Seen : Presence.Unseen;
+            return bodyExists ? Presence.Standing : Presence.Pending;
         }
 
         /// <summary>True when the wait that began at <paramref name="waitingSince"/> has run out.</summary>

@@ -26,7 +26,7 @@ internal static class ChoppingGround
                 if (!Choppable.IsReady) Choppable.Rebuild();
             },
             ready: () => Choppable.IsReady,
-            wanted: hash => Choppable.Of(hash) != ChoppableKind.None);
+            wanted: hash => Choppable.Of(hash) != ChopKind.None);
 
         // What was found in one world does not outlive it.
         WorldScoped.OnReset(Clear);

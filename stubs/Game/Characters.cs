@@ -15,11 +15,10 @@ public partial class Character : MonoBehaviour
     public static List<Character> GetAllCharacters() => s_characters;
 }
 
-public partial class Player : Character
+public partial class Player : Humanoid
 {
     public static Player m_localPlayer;
-    private static readonly List<Player> s_players = new List<Player>();
-    private readonly Inventory _inventory = new Inventory("Inventory", null, 8, 4);
+    public static readonly List<Player> s_players = new List<Player>();
     private string _playerName = "Player";
     private long _playerId;
     private GameObject _hover;
@@ -45,7 +44,6 @@ public partial class Player : Character
     }
 
     public static List<Player> GetAllPlayers() => s_players;
-    public Inventory GetInventory() => _inventory;
     public string GetPlayerName() => _playerName;
     public long GetPlayerID() => _playerId;
 

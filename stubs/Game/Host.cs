@@ -13,25 +13,37 @@ public static partial class GameHost
     /// <summary>The object that carries the world's managers.</summary>
     public static GameObject Root { get; private set; }
 
-    /// <summary>Starts a world: the network, the scene, the zones, the console and a local player;
-    /// then the GUI is up.</summary>
-    public static Player Start(string playerName = "Player")
+    /// <summary>
+    /// Starts a world: the network, the scene, the zones, the console; then the host's content
+    /// (the game's prefabs, items and locations) is added, the plug-ins are told the game's
+    /// prefabs and locations are there, the GUI is up and a local player stands in the world.
+    /// </summary>
+    public static Player Start(string playerName = "Player", System.Action content = null)
     {
         if (ZDOMan.instance == null) new ZDOMan(SessionId);
-        Root = new GameObject("_GameMain", typeof(ZNet), typeof(ZNetScene), typeof(ZoneSystem),
-            typeof(MessageHud), typeof(Console), typeof(Chat), typeof(TextInput), typeof(ObjectDB));
+        Root = new GameObject("_GameMain", typeof(ZNet), typeof(ZNetScene), typeof(ZoneSystem), typeof(MessageHud),
+            typeof(Console), typeof(Chat), typeof(TextInput), typeof(ObjectDB), typeof(EnvMan), typeof(Minimap), typeof(Game),
+            typeof(Pathfinding), typeof(EnemyHud), typeof(RandEventSystem), typeof(GameCamera));
+        new ZRoutedRpc(true);
+        ZNet.World = new World { m_uid = SessionId, m_seed = 1 };
+        new WorldGenerator(ZNet.World);
+        content?.Invoke();
+        Jotunn.Managers.PrefabManager.VanillaReady();
+        Jotunn.Managers.ZoneManager.VanillaLocationsReady();
+        Jotunn.Managers.GUIManager.GuiAvailable();
         var body = new GameObject("Player", typeof(ZNetView), typeof(Player));
         var player = body.GetComponent<Player>();
         player.SetPlayerID(SessionId, playerName);
         Player.m_localPlayer = player;
-        Jotunn.Managers.GUIManager.GuiAvailable();
         PlayerLoop.Frame();
         return player;
     }
 
-    /// <summary>Leaves the world the way the game does: the player and the managers go.</summary>
+    /// <summary>Leaves the world the way the game does: the world saved, the game shut down, the player and the managers gone.</summary>
     public static void Quit()
     {
+        ZNet.instance?.SaveWorld(true);
+        Game.instance?.Shutdown();
         if (Player.m_localPlayer != null) Object.Destroy(Player.m_localPlayer.gameObject);
         if (Root != null) Object.Destroy(Root);
         PlayerLoop.Frame();

@@ -51,9 +51,13 @@ public partial class ZNetView : MonoBehaviour
 
     private void Awake()
     {
+        // A copy of a live object brings its original's ZDO along: it gets one of its own.
+        if (m_zdo != null && ZNetScene.instance != null && ZNetScene.instance.FindInstance(m_zdo) is ZNetView other && other != this)
+            m_zdo = null;
         if (m_zdo == null && ZDOMan.instance != null && ZNetScene.instance != null)
         {
             m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
+            m_zdo.SetRotation(transform.rotation);
             ZNetScene.instance.AddInstance(m_zdo, this);
         }
     }
@@ -80,7 +84,6 @@ public partial class ZNetScene : MonoBehaviour
     public static ZNetScene instance;
     public List<GameObject> m_prefabs = new List<GameObject>();
     private readonly Dictionary<int, GameObject> _named = new Dictionary<int, GameObject>();
-    private readonly Dictionary<ZDOID, ZNetView> _instances = new Dictionary<ZDOID, ZNetView>();
 
     private void Awake() => instance = this;
 
@@ -108,11 +111,11 @@ public partial class ZNetScene : MonoBehaviour
         return null;
     }
 
-    internal void AddInstance(ZDO zdo, ZNetView view) => _instances[zdo.m_uid] = view;
-    internal void RemoveInstance(ZDO zdo) => _instances.Remove(zdo.m_uid);
+    internal void AddInstance(ZDO zdo, ZNetView view) => m_instances[zdo] = view;
+    internal void RemoveInstance(ZDO zdo) => m_instances.Remove(zdo);
 
-    public ZNetView FindInstance(ZDO zdo) => zdo != null && _instances.TryGetValue(zdo.m_uid, out var v) && v != null ? v : null;
-    public GameObject FindInstance(ZDOID id) => _instances.TryGetValue(id, out var v) && v != null ? v.gameObject : null;
+    public ZNetView FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out var v) && v != null ? v : null;
+    public GameObject FindInstance(ZDOID id) => FindInstance(ZDOMan.instance?.GetZDO(id))?.gameObject;
     public bool HaveInstance(ZDO zdo) => FindInstance(zdo) != null;
 }
 

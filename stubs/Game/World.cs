@@ -1,5 +1,6 @@
 // Plain stand-in for the game's world and its messages (ZoneSystem, MessageHud), written from
-// the plug-in's calls. The world is cut into square zones of 64 m; the ground is flat at 0.
+// the plug-in's calls. The world is cut into square zones of 64 m; the ground is flat at 0, well
+// above the water.
 using System;
 using UnityEngine;
 
@@ -7,7 +8,7 @@ public partial class ZoneSystem : MonoBehaviour
 {
     public const float c_ZoneSize = 64f;
     public static ZoneSystem instance;
-    public float m_waterLevel = 30f;
+    public float m_waterLevel = -30f;
 
     private void Awake() => instance = this;
 

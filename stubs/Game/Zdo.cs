@@ -111,7 +111,7 @@ public partial class ZDO
     public ZDOID m_uid;
     public float m_tempSortValue;
 
-    public uint DataRevision { get; private set; }
+    public uint DataRevision { get; set; }
     public bool Persistent { get; set; } = true;
     public bool Created { get; set; }
 
@@ -124,7 +124,7 @@ public partial class ZDO
 
     public Vector3 GetPosition() => _position;
     public void SetPosition(Vector3 position) => _position = position;
-    public Vector3 GetRotation() => _rotation.eulerAngles;
+    public Quaternion GetRotation() => _rotation;
     public void SetRotation(Quaternion rotation) => _rotation = rotation;
 
     public long GetOwner() => _owner;
@@ -142,6 +142,7 @@ public partial class ZDO
         if (_values.TryGetValue(hash, out var old) && Same(old, value)) return;
         _values[hash] = value;
         DataRevision++;
+        ZDOMan.instance?.ClientChanged(m_uid);
     }
 
     private static bool Same(object a, object b) =>

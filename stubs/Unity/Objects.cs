@@ -49,34 +49,23 @@ namespace UnityEngine
 
         public static void DontDestroyOnLoad(Object target) { }
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null);
+        public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, null);
 
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, null);
 
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
+            (T)Clone(original, null, (position, rotation));
+
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
+            (T)Clone(original, parent, (position, rotation));
+
+        // The copy is placed before it wakes, as in Unity.
+        private static Object Clone(Object original, Transform parent, (Vector3, Quaternion)? at)
         {
-            var copy = Clone(original, null);
-            var t = copy is GameObject go ? go.transform : ((Component)copy).transform;
-            t.position = position;
-            t.rotation = rotation;
-            return (T)copy;
-        }
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        {
-            var copy = Clone(original, parent);
-            var t = copy is GameObject go ? go.transform : ((Component)copy).transform;
-            t.position = position;
-            t.rotation = rotation;
-            return (T)copy;
-        }
-
-        private static Object Clone(Object original, Transform parent)
-        {
-            if (original is GameObject go) return GameObject.Copy(go, parent);
+            if (original is GameObject go) return GameObject.Copy(go, parent, at);
             if (original is Component c)
             {
-                var copy = GameObject.Copy(c.gameObject, parent);
+                var copy = GameObject.Copy(c.gameObject, parent, at);
                 return copy.GetComponent(c.GetType());
             }
             throw new ArgumentException("cannot instantiate " + original?.GetType().Name);
@@ -212,7 +201,7 @@ namespace UnityEngine
         /// A copy of a GameObject with its children and components. Fields that point into the
         /// copied tree are pointed at the copies, as Unity does.
         /// </summary>
-        internal static GameObject Copy(GameObject original, Transform parent)
+        internal static GameObject Copy(GameObject original, Transform parent, (Vector3 position, Quaternion rotation)? at)
         {
             var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
             var copy = CopyTree(original, map);
@@ -220,6 +209,7 @@ namespace UnityEngine
             foreach (var pair in map)
                 if (pair.Value is Component c && !(c is Transform)) Remap(c, map);
             if (parent != null) copy.transform.SetParent(parent, false);
+            if (at.HasValue) copy.transform.SetPositionAndRotation(at.Value.position, at.Value.rotation);
             foreach (var pair in map)
                 if (pair.Value is Component c && !(c is Transform)) PlayerLoop.Added(c);
             return copy;

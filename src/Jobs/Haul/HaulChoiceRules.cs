@@ -89,5 +89,5 @@ static class HaulChoiceRules
 
     internal static bool PicksUp(HaulMode mode) => mode != HaulMode.Tidy;
 
-    internal static bool Tidies(HaulMode mode) => mode != HaulMode.Aimless;
+    internal static bool Tidies(HaulMode mode) => mode != HaulMode.Ground;
 }

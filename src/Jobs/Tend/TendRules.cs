@@ -61,10 +61,10 @@ namespace Jalnolor.Jobs.Tend
         {
             if (fuelled <= 0)
             {
-                return FireMode.Never;
+                return FireMode.Off;
             }
             // Night-only wins on a tie or better: 1 of 2 fuelled fires gives AfterDark, 1 of 3
-            // gives Always, 0 fuelled gives Never.
+            // gives Always, 0 fuelled gives Off.
             return onlyAtNight * 2 >= fuelled ? FireMode.AfterDark : FireMode.Always;
         }
     }

@@ -58,7 +58,7 @@ namespace Jalnolor.Jobs.Tend
         /// <summary>What the job says when there is nothing to do.</summary>
         public string Empty(JobDefinition job) =>
             (job.GatherFrom & Carried) != 0 ? "taking up what the stations were fed before"
-            : job.KeepFires != FireMode.Never ? "no fire wants wood now, and nothing listed to make"
+            : job.KeepFires != FireMode.Off ? "no fire wants wood now, and nothing listed to make"
             : "nothing listed to make";
 
         public JobResult? Before(JobContext context, out string activity)
@@ -126,7 +126,7 @@ namespace Jalnolor.Jobs.Tend
 
             if (!memory.OnFires && context.State.Target.IsNone()
                 && string.IsNullOrEmpty(context.State.Cargo)
-                && job.KeepFires != FireMode.Never && Time.time >= memory.NextLook)
+                && job.KeepFires != FireMode.Off && Time.time >= memory.NextLook)
             {
                 memory.NextLook = Time.time + FireLookSeconds;
                 if (!TendRules.FiresWanted(job.KeepFires,

@@ -245,7 +245,7 @@ namespace Jalnolor.Villagers.Life
             foreach (Villager villager in came)
             {
                 VillagerLife.Remember(Records.ZdoOf(villager),
-                    g.Kind == Kind.Feast ? MemoryKind.FeastHeld : MemoryKind.Remembrance, g.About);
+                    g.Kind == Kind.Feast ? MemoryKind.Feast : MemoryKind.Remembrance, g.About);
             }
             if (VillagerLife.Relations)
             {

@@ -53,18 +53,18 @@ namespace Jalnolor.Villagers.Life
             LifeTuning t = Of(preset);
             // Each knob only applies when not Preset, so a preset's choice survives an untouched
             // setting.
-            if (schedule != LifeSwitch.Preset) t.Schedule = schedule == LifeSwitch.On;
-            if (recreation != RecreationLength.Preset)
+            if (schedule != LifeSwitch.Auto) t.Schedule = schedule == LifeSwitch.On;
+            if (recreation != RecreationLength.Auto)
                 t.RecreationHours = (float)recreation - 1;
-            if (sleepWithoutBed != LifeSwitch.Preset)
+            if (sleepWithoutBed != LifeSwitch.Auto)
                 t.SleepWithoutBed = sleepWithoutBed == LifeSwitch.On;
-            if (feasts != FeastCadence.Preset) t.FeastEveryDays = Days(feasts);
-            if (mourning != LifeSwitch.Preset) t.Mourning = mourning == LifeSwitch.On;
+            if (feasts != FeastCadence.Auto) t.FeastEveryDays = Days(feasts);
+            if (mourning != LifeSwitch.Auto) t.Mourning = mourning == LifeSwitch.On;
             // A non-positive seconds value means keep the preset's mourning length.
             if (mourningSeconds > 0f) t.MourningSeconds = mourningSeconds;
-            if (talk != LifeLevel.Preset) t.Talk = talk;
-            if (emotes != LifeLevel.Preset) t.Emotes = emotes;
-            if (moodSpeed != LifeSwitch.Preset) t.MoodAffectsSpeed = moodSpeed == LifeSwitch.On;
+            if (talk != LifeLevel.Auto) t.Talk = talk;
+            if (emotes != LifeLevel.Auto) t.Emotes = emotes;
+            if (moodSpeed != LifeSwitch.Auto) t.MoodAffectsSpeed = moodSpeed == LifeSwitch.On;
             return t;
         }
 

@@ -34,7 +34,7 @@ namespace Jalnolor.Villagers.Life
             // 1.02 sleeps from 0.02 until wake.
             bool isSleep = sleep < 1f ? t >= sleep || t < wake : t >= sleep - 1f && t < wake;
             if (isSleep) return DayPhase.Sleep;
-            return t >= evening ? DayPhase.Evening : DayPhase.Work;
+            return t >= evening ? DayPhase.Recreation : DayPhase.Work;
         }
 
         /// <summary>Whether this routine applies to a villager <em>right now</em> at all — off in the

@@ -293,13 +293,13 @@ namespace Jalnolor.Villagers.Life
         internal static float SkillAffinity(IList<Trait> traits, int skill)
         {
             float mul = 1f;
-            int cultivation = (int)global::Jalnolor.Villagers.Training.Skill.Cultivation;
-            int mining = (int)global::Jalnolor.Villagers.Training.Skill.Mining;
-            int hauling = (int)global::Jalnolor.Villagers.Training.Skill.Hauling;
-            int building = (int)global::Jalnolor.Villagers.Training.Skill.Building;
-            int fighting = (int)global::Jalnolor.Villagers.Training.Skill.Fighting;
+            int cultivation = (int)global::Jalnolor.Villagers.Skill.Farming;
+            int mining = (int)global::Jalnolor.Villagers.Skill.Mining;
+            int hauling = (int)global::Jalnolor.Villagers.Skill.Hauling;
+            int building = (int)global::Jalnolor.Villagers.Skill.Building;
+            int fighting = (int)global::Jalnolor.Villagers.Skill.Fighting;
 
-            if (Has(traits, Trait.GreenThumb) && (skill == cultivation || skill == (int)global::Jalnolor.Villagers.Training.Skill.Foraging)) mul *= 1.25f;
+            if (Has(traits, Trait.GreenThumb) && (skill == cultivation || skill == (int)global::Jalnolor.Villagers.Skill.Foraging)) mul *= 1.25f;
             if (Has(traits, Trait.StrongBack) && (skill == mining || skill == hauling)) mul *= 1.15f;
             if (Has(traits, Trait.Tidy) && skill == hauling) mul *= 1.15f;
             if (Has(traits, Trait.Brave) && skill == fighting) mul *= 1.15f;

@@ -75,7 +75,7 @@ namespace Jalnolor.Villagers.Life
             // affinity and build pace alone.
             float mood = LifeSettings.Current.MoodAffectsSpeed ? MoodRules.Pace(Band(zdo), TraitRules.MoodSwing(core)) : 1f;
             // Only the build skill is scaled by build pace; every other skill gets 1 here.
-            float yield = skill == (int)Skill.Build ? TraitRules.BuildPace(core) : 1f;
+            float yield = skill == (int)Skill.Building ? TraitRules.BuildPace(core) : 1f;
             return TraitRules.Pace(core) * TraitRules.SkillAffinity(core, skill) * mood * yield;
         }
         internal static float Learning(Villager villager, int skill) => TraitRules.SkillAffinity(Traits(villager), skill);
@@ -144,7 +144,7 @@ namespace Jalnolor.Villagers.Life
                 // token makes it grief for a friend.
                 bool grieve = Relations && !string.IsNullOrEmpty(token)
                     && life.Relations.TryGetValue(token, out float how) && how >= 50f;
-                Remember(zdo, grieve ? MemoryKind.FriendFell : MemoryKind.KinFell, name);
+                Remember(zdo, grieve ? MemoryKind.FriendFell : MemoryKind.NeighbourFell, name);
             }
             if (Relations) Feast.Remembrance(colony, name);
         }

@@ -61,7 +61,7 @@ namespace Jalnolor.Villagers.Navigation
                 // A rescue goes on by teleport only where the body can stand, and only with its
                 // burst spent or a polite rescue left while watched; otherwise it ends on foot.
                 bool betweenRescues = facts.BurstSpent || (facts.Observed && facts.PoliteRescuesLeft);
-                return betweenRescues && facts.CanStand ? Locomotion.Teleport : Locomotion.BackOnFoot;
+                return betweenRescues && facts.CanStand ? Locomotion.PutBackOnNavmesh : Locomotion.BackOnFoot;
             }
 
             // Water ahead with no route and nobody watching: a rescue carries it over.
