@@ -1,6 +1,9 @@
 using BepInEx;
 using HarmonyLib;
 using Jalnolor.Core;
+using Jalnolor.Gui;
+using Jalnolor.Net;
+using Jalnolor.Npc;
 
 namespace Jalnolor
 {
@@ -18,6 +21,15 @@ namespace Jalnolor
 
             _harmony = new Harmony(ModInfo.Guid);
             _harmony.PatchAll(typeof(JalnolorPlugin).Assembly);
+
+            // The RPCs and console commands, then the drivers on this persistent object.
+            JotunnSendLimits.Apply();
+            HerdCommands.Register();
+            PlaceEffects.Register();
+            Speech.Register();
+            Debug.NpcProbeCommands.Register();
+            NpcColonySeeder.Register(gameObject);
+            MapOverlay.Register(gameObject);
         }
 
         // What has to be forgotten is forgotten when the world is left, as the game tears down

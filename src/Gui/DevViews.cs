@@ -11,7 +11,7 @@ namespace Jalnolor.Gui
             internal override void Draw(Draw d, Pane pane)
             {
                 if (pane.TryRow(out Row row, null, 1))
-                    row.Button("Open the widget gallery", Rules.W.Of(Rules.Size.XL), () => Kit.GalleryApp.Open(), Look.Primary, true, null, null, false);
+                    row.Button("Open the widget gallery", Ui.Rules.W.Of(Ui.Rules.Size.XL), () => Ui.Kit.GalleryApp.Open(), Look.Primary, true, null, null, false);
             }
 
             /// <summary>

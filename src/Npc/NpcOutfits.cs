@@ -4,16 +4,6 @@ namespace Jalnolor.Npc
     /// What an NPC village owns, by the land it stands on. Pure: a wrong prefab name is nothing
     /// but a log line, since NpcOutfitter checks each name against the live game.
     /// </summary>
-    internal enum LandTier
-    {
-        Meadows,
-        BlackForest,
-        Swamp,
-        Mountain,
-        Plains,
-        Mistlands,
-    }
-
     internal static class NpcOutfits
     {
         // One row per LandTier, in its order.

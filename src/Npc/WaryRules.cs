@@ -28,8 +28,8 @@ namespace Jalnolor.Npc
             // Two thresholds give a band between 8 and 16 by default, where a visitor keeps doing
             // what it was already doing.
             return alreadyBacking
-                ? (distanceToPlayer < give ? Wariness.Back : Wariness.Path)
-                : (distanceToPlayer < triggerWithin ? Wariness.Back : Wariness.Path);
+                ? (distanceToPlayer < give ? Wariness.Backing : Wariness.AtEase)
+                : (distanceToPlayer < triggerWithin ? Wariness.Backing : Wariness.AtEase);
         }
     }
 }

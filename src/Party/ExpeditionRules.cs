@@ -67,7 +67,7 @@ internal static class ExpeditionGoalTable
         return Rows[0];
     }
 
-    internal static PartyKind KindOf(ExpeditionGoal goal) => Of(goal).CarriesGoods ? PartyKind.Caravan : PartyKind.Errand;
+    internal static PartyKind KindOf(ExpeditionGoal goal) => Of(goal).CarriesGoods ? PartyKind.Route : PartyKind.Expedition;
 }
 
 /// <summary>The rules of sending a band out - what the captain may order, and what the road and the day say of it.</summary>
@@ -214,7 +214,7 @@ internal static class ExpeditionRules
         if (moreToLoad) return RouteCall.Wait;
 
         // An empty car on a repeating route turns back for more, while a one-off waits.
-        return carrying ? RouteCall.SetOut : (repeat ? RouteCall.Turn : RouteCall.Wait);
+        return carrying ? RouteCall.SetOut : (repeat ? RouteCall.Wait : RouteCall.Wait);
     }
 
     /// <summary>What a party on its way does about making camp.</summary>
@@ -223,16 +223,16 @@ internal static class ExpeditionRules
     {
         if (!camping)
         {
-            return !mustGo && mayPitch && lowest < tiredBelow ? CampCall.Begin : CampCall.None;
+            return !mustGo && mayPitch && lowest < tiredBelow ? CampCall.Pitch : CampCall.None;
         }
 
         // A party that must go breaks a camp without a fire at once. With the fire up, it counts
         // as rested.
-        if (mustGo) return fireStands ? CampCall.Rested : CampCall.Move;
-        if (fireStands) return lowest >= restedAbove ? CampCall.Rested : CampCall.Hold;
+        if (mustGo) return fireStands ? CampCall.Strike : CampCall.MoveOn;
+        if (fireStands) return lowest >= restedAbove ? CampCall.Strike : CampCall.Rest;
 
         // No fire: move on when rested enough or not allowed to pitch, else pitch again.
-        return !mayPitch || lowest >= restedEnough ? CampCall.Move : CampCall.Begin;
+        return !mayPitch || lowest >= restedEnough ? CampCall.MoveOn : CampCall.Pitch;
     }
 
     /// <summary>

@@ -43,14 +43,14 @@ namespace Jalnolor.Party
             if (gathering) target = Math.Max(target, leash - Margin);
             // Once closing, the villager keeps closing until inside the target rather than the
             // wider allowance, which keeps them from stopping and starting at one edge.
-            if (alreadyClosing) return distance > target ? Keeping.Close : Keeping.Settled;
+            if (alreadyClosing) return distance > target ? Keeping.Closing : Keeping.Holding;
             if (gathering) busy = true;
             // An idle villager gets IdleSlack past the target; a busy one may range out to the
             // leash.
             float allowed = busy ? leash : target + IdleSlack;
             // IdleSlack can push the allowance past the leash; the leash always wins.
             if (allowed > leash) allowed = leash;
-            return distance > allowed ? Keeping.Close : Keeping.Settled;
+            return distance > allowed ? Keeping.Closing : Keeping.Holding;
         }
     }
 }

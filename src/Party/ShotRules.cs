@@ -5,7 +5,6 @@ using Jalnolor.Colonies;
 using Jalnolor.Core;
 using Jalnolor.Jobs;
 using Jalnolor.Villagers;
-using Jalnolor.Villagers.Combat;
 using Jalnolor.Villagers.Navigation;
 using HarmonyLib;
 using Jotunn.Configs;
@@ -43,7 +42,7 @@ namespace Jalnolor.Party
             if (clearLine) return ShotPlan.Shoot;
             if (blockedSeconds >= BlockedGiveUpSeconds) return ShotPlan.GiveUp;
             if (distance > stand) return ShotPlan.Close;
-            return blockedSeconds >= NearGraceSeconds ? ShotPlan.Folded : ShotPlan.Hold;
+            return blockedSeconds >= NearGraceSeconds ? ShotPlan.GiveUp : ShotPlan.Close;
         }
     }
 }

@@ -5,7 +5,6 @@ using Jalnolor.Colonies;
 using Jalnolor.Core;
 using Jalnolor.Jobs;
 using Jalnolor.Villagers;
-using Jalnolor.Villagers.Combat;
 using Jalnolor.Villagers.Navigation;
 using HarmonyLib;
 using Jotunn.Configs;
@@ -47,7 +46,7 @@ namespace Jalnolor.Party
         {
             // A passive villager only hits back at what struck it, and hostility and distance are
             // never checked.
-            if (stance == Stance.Passive) return attackedMe ? TargetCall.Reprisal : TargetCall.Ignore;
+            if (stance == Stance.Passive) return attackedMe ? TargetCall.Engage : TargetCall.Ignore;
             if (!hostile || tamed) return TargetCall.Ignore;
             float closest = Mathf.Min(distToVillager, distToLeader);
             bool wasHurt = attackedMe || attackedLeader || leaderAttackedIt;
@@ -67,10 +66,10 @@ namespace Jalnolor.Party
                 case Stance.Aggressive:
                     // Seeking counts only for aggressive villagers and never while runs is true.
                     // Defensive villagers need a hurt reason.
-                    if (hurt || (seeks && !runs)) return TargetCall.Hunt;
+                    if (hurt || (seeks && !runs)) return TargetCall.Engage;
                     return TargetCall.Ignore;
             }
-            return hurt ? TargetCall.Hunt : TargetCall.Ignore;
+            return hurt ? TargetCall.Engage : TargetCall.Ignore;
         }
     }
 }

@@ -4,7 +4,6 @@ using Jalnolor.Colonies;
 using Jalnolor.Core;
 using Jalnolor.Jobs;
 using Jalnolor.Villagers;
-using Jalnolor.Villagers.Combat;
 using Jalnolor.Villagers.Navigation;
 using HarmonyLib;
 using Jotunn.Configs;

@@ -525,3 +525,8 @@ public partial class FejdStartup : MonoBehaviour
         if (m_connectionFailedError != null) m_connectionFailedError.text = status.ToString();
     }
 }
+
+public static partial class FileSourceHelper
+{
+    public static bool IsNotCloud(FileHelpers.FileSource source) => source != FileHelpers.FileSource.Cloud;
+}

@@ -7,7 +7,7 @@ namespace Jalnolor.Gui.Rules
     {
         /// <summary>
         /// Being on its own wins over whom the villager follows, and 0 means it follows nobody. A
-        /// zero local id never matches, so it reads as WithOther.
+        /// zero local id never matches, so it reads as WithSomeone.
         /// </summary>
         internal static PartyWhere Of(long follows, long me, bool onItsOwn)
         {
@@ -15,7 +15,7 @@ namespace Jalnolor.Gui.Rules
                 return PartyWhere.OnItsOwn;
             if (follows == 0L)
                 return PartyWhere.Home;
-            return me != 0L && follows == me ? PartyWhere.WithYou : PartyWhere.WithOther;
+            return me != 0L && follows == me ? PartyWhere.WithYou : PartyWhere.WithSomeone;
         }
 
         /// <summary>

@@ -60,7 +60,7 @@ namespace Jalnolor.Party.Voyages
     }
 
     internal static HelmState StateOf(ZDO ship)
-      => ship == null ? HelmState.None : (HelmState)ship.GetInt(StateKey, (int)HelmState.None);
+      => ship == null ? HelmState.Idle : (HelmState)ship.GetInt(StateKey, (int)HelmState.Idle);
 
     internal static int IndexOf(ZDO ship) => ship?.GetInt(IndexKey, 0) ?? 0;
 
@@ -128,7 +128,7 @@ namespace Jalnolor.Party.Voyages
       if (course == null)
       {
         zdo.Set(OrdersKey, new byte[0]);
-        zdo.Set(StateKey, (int)HelmState.None, false);
+        zdo.Set(StateKey, (int)HelmState.Idle, false);
         zdo.Set(SpeedKey, 0f);
       }
       else

@@ -13,7 +13,7 @@ namespace Jalnolor.Party.Voyages
         // A command applies only in a known format and with a newer revision than the ship carries.
         internal static ShipApply Accept(int format, int incoming, int carried)
             => format != Format ? ShipApply.UnknownFormat
-                : incoming > carried ? ShipApply.Applies : ShipApply.Stale;
+                : incoming > carried ? ShipApply.Apply : ShipApply.Stale;
 
         // The course has its own number; an unchanged one is not applied again.
         internal static bool NewCourse(int incoming, int carried) => incoming != carried;
@@ -34,7 +34,7 @@ namespace Jalnolor.Party.Voyages
         internal static ShipHand Hand(bool holding, bool server, bool mineAboard, bool anyAboard, bool holderLive, bool voyage)
         {
             // A holder gives the ship up only when others are aboard and none of its own are.
-            if (holding) return !mineAboard && anyAboard ? ShipHand.GiveUp : ShipHand.Keep;
+            if (holding) return !mineAboard && anyAboard ? ShipHand.ToRider : ShipHand.Keep;
             if (server && !holderLive && (voyage || anyAboard)) return ShipHand.ToServer;
             return ShipHand.Keep;
         }

@@ -10,7 +10,7 @@ namespace Jalnolor.Party.Voyages
         internal VoyageKind Kind;
 
         /// <summary>The player a <see cref="VoyageKind.Party"/> voyage is for - <c>0</c>
-        /// for a <see cref="VoyageKind.Settlement"/> one.</summary>
+        /// for a <see cref="VoyageKind.Kolony"/> one.</summary>
         internal long Leader;
 
         /// <summary>The voyage's current step - see <see cref="VoyagePhase"/>.</summary>

@@ -2,74 +2,6 @@ using System;
 
 namespace Jalnolor.Party.Voyages
 {
-    /// <summary>Whose voyage a boat is on: a settlement's, or a player's party's.</summary>
-    internal enum VoyageKind
-    {
-        Settlement,
-        Party
-    }
-
-    /// <summary>The steps of one voyage.</summary>
-    internal enum VoyagePhase
-    {
-        /// <summary>No voyage; the boat is at her mooring.</summary>
-        Idle,
-        /// <summary>Charting the way.</summary>
-        Charting,
-        /// <summary>The crew are going aboard.</summary>
-        Boarding,
-        /// <summary>Under way.</summary>
-        Sailing,
-        /// <summary>Stopped, waiting for orders.</summary>
-        Moored,
-        /// <summary>Back home; the crew step ashore.</summary>
-        Ashore
-    }
-
-    /// <summary>Which leg a voyage is on: out, or home.</summary>
-    internal enum VoyageLeg
-    {
-        Sail,
-        Home
-    }
-
-    /// <summary>What a player may do about being asked to take a tiller.</summary>
-    internal enum TillerOffer
-    {
-        /// <summary>Nothing to do.</summary>
-        None,
-        /// <summary>A player's own party boat under way: offer him the tiller.</summary>
-        YourTiller,
-        /// <summary>A player's own party boat, whose wheel he has taken.</summary>
-        AutoTiller,
-        /// <summary>A boat at rest: offer to have her steered.</summary>
-        LetSteer
-    }
-
-    /// <summary>How a boat answers the player's stop key.</summary>
-    internal enum HaltKey
-    {
-        /// <summary>The key does nothing.</summary>
-        Refused,
-        /// <summary>Halt the voyage.</summary>
-        Halt,
-        /// <summary>Send the halted boat home.</summary>
-        Home
-    }
-
-    /// <summary>What to do about a boat that has stopped making way.</summary>
-    internal enum StallAction
-    {
-        /// <summary>Leave it be.</summary>
-        None,
-        /// <summary>Stopped on the last leg.</summary>
-        DriftHome,
-        /// <summary>Stopped short of the last leg.</summary>
-        HeaveTo,
-        /// <summary>Out of courses to try.</summary>
-        GiveUp
-    }
-
     /// <summary>The pure rules of the voyage runner.</summary>
     /// <remarks>Nothing here touches ZDO or transform, so the arithmetic can be
     /// tested without a world.</remarks>
@@ -183,7 +115,9 @@ namespace Jalnolor.Party.Voyages
             if (!aboard) return TillerOffer.None;
             if (phase == VoyagePhase.Idle) return TillerOffer.LetSteer;
             if (!partyVoyage || !mine) return TillerOffer.None;
-            return tookWheel ? TillerOffer.AutoTiller : TillerOffer.YourTiller;
+            // His own party boat under way is steered by her helmsman; once he has taken the
+            // wheel, she may be steered on.
+            return tookWheel ? TillerOffer.SteerOn : TillerOffer.None;
         }
 
         /// <summary>Whether a player's order may stop a boat under way.</summary>
@@ -194,13 +128,13 @@ namespace Jalnolor.Party.Voyages
             return kind == VoyageKind.Party && samePlayer && (phase == VoyagePhase.Charting || phase == VoyagePhase.Boarding || phase == VoyagePhase.Sailing);
         }
 
-        /// <summary>What a player's stop key means for his boat - a halt under way, home once halted, or nothing at all.</summary>
+        /// <summary>What a player's stop key means for his boat - a halt under way, on again once halted, or nothing at all.</summary>
         internal static HaltKey OnHaltKey(VoyageKind kind, VoyagePhase phase, bool halted, bool samePlayer)
         {
             if (Halts(kind, phase, samePlayer)) return HaltKey.Halt;
-            // A second press only sends her home when she is moored and marked halted. A boat
+            // A second press only sends her on when she is moored and marked halted. A boat
             // moored with no halt flag refuses the key.
-            return kind == VoyageKind.Party && samePlayer && phase == VoyagePhase.Moored && halted ? HaltKey.Home : HaltKey.Refused;
+            return kind == VoyageKind.Party && samePlayer && phase == VoyagePhase.Moored && halted ? HaltKey.Resume : HaltKey.Nothing;
         }
 
         /// <summary>Whether a player's order is allowed to change a boat's course - any boat at rest, or his own party boat.</summary>
@@ -226,7 +160,7 @@ namespace Jalnolor.Party.Voyages
             // gives up at once, even before StallSeconds has passed.
             if (fruitlessCharts >= MostFruitlessCharts) return StallAction.GiveUp;
             if (noProgressFor < StallSeconds) return StallAction.None;
-            return onLastLeg ? StallAction.DriftHome : StallAction.HeaveTo;
+            return onLastLeg ? StallAction.Arrive : StallAction.Rechart;
         }
 
         /// <summary>How a time to go reads, in words.</summary>
