@@ -11,7 +11,7 @@ using UnityEngine;
 
 namespace Jalnolor.Colonies
 {
-    internal readonly struct ColonyState
+    internal readonly partial struct ColonyState
     {
         internal sealed class Reflection
         {
@@ -1273,7 +1273,7 @@ namespace Jalnolor.Colonies
         /// copy, which the caller may change.
         /// </summary>
         internal List<ZDOID> GetMembers(ColonyMemberKind kind)
-            => kind == ColonyMemberKind.Villagers
+            => kind == ColonyMemberKind.Villager
                 ? DecodeMemo.Copy(MemberLists.Get(Text(VillagersKey, string.Empty))) : new List<ZDOID>();
 
         // Read-only and allocation-free: the same parsed list is handed out by reference, so a

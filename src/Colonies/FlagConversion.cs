@@ -104,7 +104,7 @@ namespace Jalnolor.Colonies
                 string id, why;
                 id = WorkAreas.Add(state, zdo.GetPosition(), Field.RadiusOf(zdo), record.Name, out why,
                     inService: record.Settings == null || record.Settings.InService,
-                    kind: WorkAreaKind.Field, wantedPlants: wanted);
+                    kind: WorkAreaKind.Field, crops: wanted);
                 if (id.Length == 0) continue; // the area could not be added - the stake keeps its place
                 // the stake goes, as the flags do
                 colony.RemoveStructure(record.Id);

@@ -169,7 +169,7 @@ namespace Jalnolor.Colonies
                     continue;
                 }
                 ChopKind chop = Choppable.Classify(prefab);
-                if (chop is ChopKind.Tree or ChopKind.Sapling)
+                if (chop is ChopKind.Tree or ChopKind.Log)
                 {
                     DropNames.Add(_woodScratch, TreeTable(prefab));
                     foreach (string drop in _woodScratch)

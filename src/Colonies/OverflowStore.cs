@@ -242,7 +242,7 @@ internal static class OverflowStore
                     if (obj == null || !obj.TryGetComponent(out Container container)) continue;
                     var result = Jobs.Carrying.Deposit(Scratch, stack, container, -1);
                     if (result == Jobs.TakeResult.Waiting) tally.Busy = true;
-                    if (result == Jobs.TakeResult.Done && Jobs.Carrying.LastMoved > 0)
+                    if (result == Jobs.TakeResult.Took && Jobs.Carrying.LastMoved > 0)
                     {
                         left -= Jobs.Carrying.LastMoved;
                         Touched.Add(container);

@@ -34,7 +34,7 @@ namespace Jalnolor.Colonies
                         string.IsNullOrEmpty(PersistentId) ? Id.ToString() : PersistentId,
                         out var status)
                         ? status
-                        : StructureStatus.Missing;
+                        : StructureStatus.NotFound;
             }
             // Only boats skip the reach check here. A work area is still held to reach, although
             // IgnoresReach includes it.

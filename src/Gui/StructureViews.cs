@@ -261,7 +261,7 @@ namespace Jalnolor.Gui
                         "Pick several of one kind to change them together (Space; Ctrl+A all shown)", "pick");
                     row.Label(record.Name, W.Fill);
                     row.Label(used, W.Fr(0.34f), Tone.Muted);
-                    if (status != StructureStatus.Ok)
+                    if (status != StructureStatus.Ready)
                         row.Label(StatusText(status), W.Of(Size.M), StatusTone(status));
                     else if (!record.Settings.InService)
                         row.Label("paused", W.Of(Size.M), Tone.Muted, "Villagers leave it alone until it is resumed");
@@ -756,7 +756,7 @@ namespace Jalnolor.Gui
                     used.Caption("Used as", "What the Kolony uses it for - storage, a work station, a bed, a boat - read from what it is.");
                     used.Label(StructureViews.RolesText(record.Capabilities), W.Fill);
                 }
-                if ((status) != StructureStatus.Ok && pane.TryRow(out var found, null, 1))
+                if ((status) != StructureStatus.Ready && pane.TryRow(out var found, null, 1))
                 {
                     found.Caption("Status", null);
                     found.Label(StatusText(status), W.Fill, StatusTone(status));
@@ -1502,7 +1502,7 @@ namespace Jalnolor.Gui
                 case FilterFields: return (record.Capabilities & StructureCapability.Field) != 0;
                 case FilterFlags: return (record.Capabilities & StructureCapability.WorkArea) != 0;
                 // Problems means any status but Ok, that is not found or out of reach.
-                case FilterProblems: return status != StructureStatus.Ok;
+                case FilterProblems: return status != StructureStatus.Ready;
                 case FilterPaused: return !record.Settings.InService;
                 // Unknown filters, and filters that draw their own lists, show everything.
                 default: return true;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Jalnolor.Colonies;
 using Jalnolor.Core;
 using UnityEngine;
 

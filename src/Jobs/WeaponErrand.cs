@@ -20,7 +20,7 @@ internal static class WeaponErrand
             () => GearStore.Persist(locker, locatorNet),
             walk, state, deltaTime,
             chest => Spare(colony, chest, ranged), ranged ? "a bow" : "a weapon",
-            out activity);
+            out activity, 1);
     }
 
     /// <summary>

@@ -187,7 +187,7 @@ namespace Jalnolor.KeepAlive
         /// </summary>
         private static string WorkedBy(GameObject prefab, Wants wants)
         {
-            if (wants.Forage && Forageable.Classify(prefab) != Forageable.Kind.NotForage)
+            if (wants.Forage && Forageable.Classify(prefab) != ForageKind.None)
             {
                 return "Forage";
             }
@@ -382,7 +382,7 @@ namespace Jalnolor.KeepAlive
                         case JobKind.Gather:
                             // Gathering wants forage when it gathers from open ground, or when any
                             // of its lines is an item that the forage order gives.
-                            if ((job.GatherFrom & GatherSources.OpenGround) != 0
+                            if ((job.GatherFrom & GatherSource.OpenGround) != 0
                                 || job.Lines.Exists(delegate(JobLine line) { return OrderPlan.Gives(line.Item, OrderJob.Forage); }))
                             {
                                 wants.Forage = true;
@@ -441,7 +441,7 @@ namespace Jalnolor.KeepAlive
                 return true;
             }
 
-            if (wants.Forage && Forageable.Classify(prefab) != Forageable.Kind.NotForage)
+            if (wants.Forage && Forageable.Classify(prefab) != ForageKind.None)
             {
                 return true;
             }

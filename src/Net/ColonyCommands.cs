@@ -221,6 +221,11 @@ namespace Jalnolor.Net
                 case Command.ReleaseParty:
                     if (args.Count >= 2) ReleaseParty(sender, args[0], args[1]);
                     break;
+                case Command.ToggleFollow:
+                    // [villager] - sent home by the player it follows
+                    if (args.Count >= 1 && ZDOMan.instance?.GetZDO(ColonyMirror.Parse(args[0])) is ZDO follower
+                        && new VillagerState(follower).PartyOwner == PlayerOf(sender)) PartyMembership.SendHome(follower);
+                    break;
                 case Command.RegisterStructure:
                     if (args.Count >= 2) RegisterStructure(sender, args[0], args[1]);
                     break;

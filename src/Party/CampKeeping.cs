@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Jalnolor.Colonies;
 using Jalnolor.Colonies.Stations;
 using Jalnolor.Core;
 using Jalnolor.Jobs;
@@ -52,7 +53,7 @@ namespace Jalnolor.Party
             // reports no work done.
             if (!state.InAParty || !PartyRoles.Has(state.PartyRoles, PartyRole.CampKeeper)) return false;
 
-            Player leader = PartyMembership.LeaderOf(state);
+            Player leader = PartyMembership.Find(state.PartyOwner);
             if (leader == null) return false;
 
             // Memory is a struct, so it is worked on as a local and stored back at the end of the
@@ -98,7 +99,7 @@ namespace Jalnolor.Party
             GameObject fire = ZNetScene.instance?.FindInstance(claimed);
             // A fire the leader has moved beyond PartyRadius from no longer counts as the camp, so
             // a new one gets pitched near them.
-            if (fire == null || Utils.DistanceXZ(fire.transform.position, leader.transform.position) > WorkArea.PartyRadius)
+            if (fire == null || Utils.DistanceXZ(fire.transform.position, leader.transform.position) > WorkArea.PartyRadius(state))
             {
                 state.SetCampFire(ZDOID.None);
                 return null;
@@ -137,9 +138,7 @@ namespace Jalnolor.Party
             float settled = Time.time - mind.StillSince;
 
             // The wait falls back to 20 seconds when the setting is not bound.
-            if (!CampRules.ShouldPitch(false, settled,
-                                       ModConfig.CampSettleSeconds != null ? ModConfig.CampSettleSeconds.Value : 20f,
-                                       ready))
+            if (!(ready && settled >= (ModConfig.CampSettleSeconds != null ? ModConfig.CampSettleSeconds.Value : 20f)))
             {
                 if (!ready)
                 {
@@ -153,7 +152,7 @@ namespace Jalnolor.Party
 
             if (!mind.Site.HasValue)
             {
-                mind.Site = CampPlacement.TrySite(leader);
+                mind.Site = PartyMembership.TryLocate(state, out PartyAnchor anchor) ? CampPlacement.TrySite(anchor, state) : null;
                 // With no usable site near the leader this pass, the member does nothing and tries
                 // again next tick.
                 if (!mind.Site.HasValue) return false;
@@ -164,7 +163,7 @@ namespace Jalnolor.Party
             }
 
             // Arrival is anything other than PathFailed or Moving; only then does the fire go up.
-            switch (walk.MoveTowards(mind.Site.Value, 5f, avoidDanger: false, deltaTime))
+            switch (walk.MoveTowards(mind.Site.Value, 5f, run: false, deltaTime))
             {
                 case MoveResult.PathFailed:
                     // Drop the spot and try another on the next pass.
@@ -242,13 +241,13 @@ namespace Jalnolor.Party
 
                     // Input is tried before the other kind of feed, so an item either would take
                     // goes in as input.
-                    if (protocol.WouldTake(item, asInput: true) == FeedResult.Fed)
+                    if (protocol.WouldTake(item, asFuel: false) == FeedResult.Fed)
                     {
                         thrown = loose;
                         asInput = true;
                         break;
                     }
-                    if (protocol.WouldTake(item, asInput: false) == FeedResult.Fed)
+                    if (protocol.WouldTake(item, asFuel: true) == FeedResult.Fed)
                     {
                         thrown = loose;
                         break;
@@ -282,7 +281,7 @@ namespace Jalnolor.Party
                 return false;
             }
 
-            switch (protocol.Give(bag.GetInventory(), thrown, asInput))
+            switch (protocol.Give(bag.GetInventory(), thrown, !asInput))
             {
                 case FeedResult.Fed:
                     state.MarkWorked();

@@ -374,7 +374,7 @@ namespace Jalnolor.Party
                            && ReferenceEquals(current, mind.Hunted);
             // Hunted prey, fights aboard and villagers outside a party get no formation, so Drive
             // walks straight at the target.
-            Fighting.Line line = hunting || aboard || !state.InAParty || state.Formation == FormationLine.None
+            Fighting.Line line = hunting || aboard || !state.InAParty || state.Formation == Formation.Loose
                 ? Fighting.Line.None
                 : new Fighting.Line(state.FormationLine, anchor);
 
@@ -499,7 +499,7 @@ namespace Jalnolor.Party
                 if (ox * ox + oz * oz > reach && ax * ax + az * az > reach) continue;
                 // In a formation, distance is taken from the anchor rather than from where the
                 // member stands.
-                float distance = state.InAParty && state.Formation != FormationLine.None
+                float distance = state.InAParty && state.Formation != Formation.Loose
                     ? Vector3.Distance(anchor, at)
                     : Vector3.Distance(own, at);
                 // The cheap distance test comes before the costlier checks. Ties keep the creature

@@ -73,7 +73,7 @@ namespace Jalnolor.Patches
             if (KolonyRules.AtLimit(have, limit))
                 return Refuse(__instance, ref __result,
                     limit == 1
-                        ? (FeatureGates.Locked(Rules.Locked.ManyKolonies)
+                        ? (FeatureGates.Locked(Gui.Rules.Locked.ManyKolonies)
                             ? "This edition keeps one Kolony per world. Ask one of its members to invite you.\nMany Kolonies: Work in progress - Patreon supporters are testing it now."
                             : "This world keeps one Kolony. Ask one of its members to invite you.")
                         : string.Format("This world keeps {0} Kolonies, and has them. Ask a member of one to invite you.", limit));

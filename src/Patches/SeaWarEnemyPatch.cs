@@ -17,7 +17,7 @@ namespace Jalnolor.Patches
             // Only ever turns false into true; the game's own enemies are left as they are.
             if (__result || a == null || b == null || a.m_faction != Character.Faction.Players || b.m_faction != Character.Faction.Players) return;
             // If the decision fails, false leaves the pair as non-enemies.
-            if (Core.Guarded.Decide("BaseAI.IsEnemy", Deciding, a, b, false)) __result = true;
+            if (Guarded.Decide("BaseAI.IsEnemy", Deciding, a, b, false)) __result = true;
         }
     }
 }

@@ -38,7 +38,7 @@ namespace Jalnolor.Patches
                 if (alt)
                 {
                     // Nothing offered and not aboard: alt falls through to the game.
-                    if (HelmCall.Offer(from, __instance.m_ship, out _) == SteadyOffer.None
+                    if (HelmCall.Offer(from, __instance.m_ship, out _) == TillerOffer.None
                         && !HelmCall.Aboard(from, __instance.m_ship)) return true;
                     // Returns false, so the game does not also take the controls.
                     HelmCall.Begin(__instance.m_ship);

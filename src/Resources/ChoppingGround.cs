@@ -20,13 +20,14 @@ internal static class ChoppingGround
     static ChoppingGround()
     {
         Sweep = new GroundSweep(
-            rebuild: () =>
+            fill: () =>
             {
                 // Rebuilt only when not ready, so a sweep never rebuilds a table already built.
                 if (!Choppable.IsReady) Choppable.Rebuild();
             },
             ready: () => Choppable.IsReady,
-            wanted: hash => Choppable.Of(hash) != ChopKind.None);
+            kind: hash => Choppable.Of(hash) != ChopKind.None,
+            alive: null);
 
         // What was found in one world does not outlive it.
         WorldScoped.OnReset(Clear);

@@ -38,7 +38,7 @@ namespace Jalnolor.Villagers
             /// Where this villager means to sit — nothing if they are not. Set while walking there or sitting;
             /// cleared on standing up, or when the seat is gone or cannot be reached.
             /// </summary>
-            internal ZDOID Seat;
+            internal SeatPlace Seat;
             internal bool Sat;
             internal float UpAt;         // UnityEngine.Time.time from which to get up, if sitting
         }
@@ -100,7 +100,7 @@ namespace Jalnolor.Villagers
 
                 Sitting.Stand(villager, animation);
                 plan.Sat = false;
-                plan.Seat = ZDOID.None;
+                plan.Seat = SeatPlace.None;
                 // After standing up, a random pause of 6 to 20 seconds comes before the next
                 // choice.
                 plan.NextAt = UnityEngine.Time.time + UnityEngine.Random.Range(PauseMinSeconds, PauseMaxSeconds);
@@ -114,7 +114,7 @@ namespace Jalnolor.Villagers
                 UnityEngine.Quaternion rotation;
                 if (!Sitting.SpotOf(plan.Seat, out position, out rotation))
                 {
-                    plan.Seat = ZDOID.None;
+                    plan.Seat = SeatPlace.None;
                     memory.Plan = plan;
                     return false;
                 }
@@ -132,7 +132,7 @@ namespace Jalnolor.Villagers
                 // Only a failed path drops the seat; any other result keeps walking toward it.
                 if (walk.MoveTowards(position, 1f, false, deltaTime) == MoveResult.PathFailed)
                 {
-                    plan.Seat = ZDOID.None;
+                    plan.Seat = SeatPlace.None;
                     walk.Forget();
                     memory.Plan = plan;
                     return false;
@@ -167,7 +167,7 @@ namespace Jalnolor.Villagers
             // Sometimes somewhere to sit is what they want: roll for it, and take only a free seat close by.
             if (animation != null && UnityEngine.Random.value < SittingChance)
             {
-                ZDOID candidate = Sitting.Free(villager, colony);
+                SeatPlace candidate = Sitting.Free(villager, colony);
                 UnityEngine.Vector3 spot;
                 UnityEngine.Quaternion pose;
                 if (!candidate.IsNone() && Sitting.SpotOf(candidate, out spot, out pose)

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using HarmonyLib;
 using Jalnolor.Colonies;
 using Jalnolor.Core;
+using Jalnolor.Villagers.Life;
 using UnityEngine;
 
 namespace Jalnolor.Villagers

@@ -283,7 +283,7 @@ public partial class Pickable : MonoBehaviour, Hoverable, Interactable
         if (picked != m_picked) Show(picked);
         if (!m_picked || m_respawnTimeMinutes <= 0f || !m_nview.IsOwner()) return;
         double pickedAt = m_nview.GetZDO().GetFloat(s_pickedTime, 0f);
-        if (StationWork.Now() - pickedAt >= m_respawnTimeMinutes * 60f) m_nview.InvokeRPC(ZNetView.Everybody, "RPC_SetPicked", false);
+        if (StationClock.Now() - pickedAt >= m_respawnTimeMinutes * 60f) m_nview.InvokeRPC(ZNetView.Everybody, "RPC_SetPicked", false);
     }
 
     private void Show(bool picked) => m_picked = picked;
@@ -335,7 +335,7 @@ public partial class Pickable : MonoBehaviour, Hoverable, Interactable
         if (drop == null || amount <= 0) return;
         if (inventory != null && inventory.CanAddItem(prefab, amount) && inventory.AddItem(prefab.name, amount, 1, 0, 0L, string.Empty) != null)
             return;
-        StationWork.Drop(drop, amount, spawn);
+        StationClock.Drop(drop, amount, spawn);
     }
 
     private void RPC_SetPicked(long sender, bool picked)
@@ -343,7 +343,7 @@ public partial class Pickable : MonoBehaviour, Hoverable, Interactable
         Show(picked);
         if (!m_nview.IsOwner()) return;
         m_nview.GetZDO().Set(s_picked, picked);
-        if (picked) m_nview.GetZDO().Set(s_pickedTime, (float)StationWork.Now());
+        if (picked) m_nview.GetZDO().Set(s_pickedTime, (float)StationClock.Now());
     }
 
     public string GetHoverName()
@@ -373,7 +373,7 @@ public partial class Plant : MonoBehaviour
     }
 
     /// <summary>ZNet time in the game's 100 ns ticks.</summary>
-    private static long Ticks() => (long)(StationWork.Now() * TimeSpan.TicksPerSecond);
+    private static long Ticks() => (long)(StationClock.Now() * TimeSpan.TicksPerSecond);
 
     /// <summary>How long this plant takes: between the least and the most, fixed for the plant by its ZDO.</summary>
     private float GrowTime()
@@ -385,7 +385,7 @@ public partial class Plant : MonoBehaviour
     /// <summary>Once grown the owner puts the grown prefab in its place.</summary>
     private void UpdateGrowth()
     {
-        if (!StationWork.Mine(m_nview) || m_grownPrefabs.Length == 0) return;
+        if (!StationClock.Mine(m_nview) || m_grownPrefabs.Length == 0) return;
         long planted = m_nview.GetZDO().GetLong(ZDOVars.s_plantTime, 0L);
         if (planted == 0L || (Ticks() - planted) / (double)TimeSpan.TicksPerSecond < GrowTime()) return;
         var grown = m_grownPrefabs[UnityEngine.Random.Range(0, m_grownPrefabs.Length)];

@@ -9,7 +9,7 @@ using System.Runtime.CompilerServices;
 using UnityEngine;
 
 /// <summary>What the stations share: their view, the time and handing out what they made.</summary>
-internal static class StationWork
+internal static class StationClock
 {
     internal static bool Mine(ZNetView view) => view != null && view.IsValid() && view.IsOwner();
 
@@ -92,7 +92,7 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
     /// <summary>The owner writes the items into the ZDO whenever they change.</summary>
     private void Save()
     {
-        if (m_loading || !StationWork.Mine(m_nview)) return;
+        if (m_loading || !StationClock.Mine(m_nview)) return;
         var pkg = new ZPackage();
         m_inventory.Save(pkg);
         m_nview.GetZDO().Set(ZDOVars.s_items, pkg.GetArray());
@@ -110,7 +110,7 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_RequestOpen(long uid, long playerID)
     {
-        if (!StationWork.Mine(m_nview) || !CheckAccess(playerID)) return;
+        if (!StationClock.Mine(m_nview) || !CheckAccess(playerID)) return;
         m_nview.GetZDO().SetOwner(uid);
     }
 
@@ -179,7 +179,7 @@ public partial class Fireplace : MonoBehaviour, Hoverable, Interactable
 
     private void RPC_AddFuel(long sender)
     {
-        if (!StationWork.Mine(m_nview)) return;
+        if (!StationClock.Mine(m_nview)) return;
         float fuel = m_nview.GetZDO().GetFloat(ZDOVars.s_fuel, 0f);
         if (Mathf.CeilToInt(fuel) >= m_maxFuel) return;
         m_nview.GetZDO().Set(ZDOVars.s_fuel, Mathf.Min(fuel + 1f, m_maxFuel));
@@ -187,7 +187,7 @@ public partial class Fireplace : MonoBehaviour, Hoverable, Interactable
 
     private void RPC_ToggleOn(long sender)
     {
-        if (!StationWork.Mine(m_nview)) return;
+        if (!StationClock.Mine(m_nview)) return;
         m_nview.GetZDO().Set(ZDOVars.s_state, IsOn() ? 0 : 1);
     }
 
@@ -199,7 +199,7 @@ public partial class Fireplace : MonoBehaviour, Hoverable, Interactable
             m_nview.InvokeRPC("RPC_ToggleOn");
             return true;
         }
-        if (m_infiniteFuel || !m_canRefill || !StationWork.TakeOne(user, m_fuelItem)) return false;
+        if (m_infiniteFuel || !m_canRefill || !StationClock.TakeOne(user, m_fuelItem)) return false;
         m_nview.InvokeRPC("RPC_AddFuel");
         return true;
     }
@@ -253,7 +253,7 @@ public partial class CookingStation : MonoBehaviour, Hoverable, Interactable
     /// <summary>The owner cooks what lies on the slots while the station has its fire and fuel.</summary>
     private void Update()
     {
-        if (!StationWork.Mine(m_nview) || !CanCook()) return;
+        if (!StationClock.Mine(m_nview) || !CanCook()) return;
         bool cooking = false;
         for (int i = 0; i < m_slots.Length; i++)
         {
@@ -314,7 +314,7 @@ public partial class CookingStation : MonoBehaviour, Hoverable, Interactable
 
     private void RPC_AddItem(long sender, string itemName)
     {
-        if (!StationWork.Mine(m_nview) || !m_conversion.Any(c => c?.m_from != null && c.m_from.gameObject.name == itemName)) return;
+        if (!StationClock.Mine(m_nview) || !m_conversion.Any(c => c?.m_from != null && c.m_from.gameObject.name == itemName)) return;
         for (int i = 0; i < m_slots.Length; i++)
         {
             GetSlot(i, out string held, out _, out _, out _);
@@ -327,7 +327,7 @@ public partial class CookingStation : MonoBehaviour, Hoverable, Interactable
 
     private void RPC_AddFuel(long sender)
     {
-        if (!StationWork.Mine(m_nview) || GetFuel() + 1f > m_maxFuel) return;
+        if (!StationClock.Mine(m_nview) || GetFuel() + 1f > m_maxFuel) return;
         m_nview.GetZDO().Set(ZDOVars.s_fuel, GetFuel() + 1f);
     }
 
@@ -340,7 +340,7 @@ public partial class CookingStation : MonoBehaviour, Hoverable, Interactable
     /// <summary>Taking the first done item into the user's inventory.</summary>
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
-        if (hold || !StationWork.Mine(m_nview) || user == null) return false;
+        if (hold || !StationClock.Mine(m_nview) || user == null) return false;
         for (int i = 0; i < m_slots.Length; i++)
         {
             GetSlot(i, out string held, out _, out Status status, out _);
@@ -356,7 +356,7 @@ public partial class CookingStation : MonoBehaviour, Hoverable, Interactable
     public bool UseItem(Humanoid user, ItemDrop.ItemData item)
     {
         if (m_nview == null || !m_nview.IsValid() || item == null) return false;
-        string prefab = StationWork.PrefabOf(item);
+        string prefab = StationClock.PrefabOf(item);
         if (m_useFuel && m_fuelItem != null && prefab == m_fuelItem.gameObject.name)
         {
             if (GetFuel() + 1f > m_maxFuel || !user.GetInventory().RemoveOneItem(item)) return false;
@@ -418,25 +418,25 @@ public partial class Fermenter : MonoBehaviour, Hoverable, Interactable
     {
         if (string.IsNullOrEmpty(GetContent())) return Status.Empty;
         double started = m_nview.GetZDO().GetFloat(s_startTime, 0f);
-        return StationWork.Now() - started >= m_fermentationDuration ? Status.Ready : Status.Fermenting;
+        return StationClock.Now() - started >= m_fermentationDuration ? Status.Ready : Status.Fermenting;
     }
 
     private void RPC_AddItem(long sender, string name)
     {
-        if (!StationWork.Mine(m_nview) || GetStatus() != Status.Empty) return;
+        if (!StationClock.Mine(m_nview) || GetStatus() != Status.Empty) return;
         if (!m_conversion.Any(c => c?.m_from != null && c.m_from.gameObject.name == name)) return;
         m_nview.GetZDO().Set(s_content, name);
-        m_nview.GetZDO().Set(s_startTime, (float)StationWork.Now());
+        m_nview.GetZDO().Set(s_startTime, (float)StationClock.Now());
     }
 
     /// <summary>The owner pours what is ready out at the tap.</summary>
     private void RPC_Tap(long sender)
     {
-        if (!StationWork.Mine(m_nview) || GetStatus() != Status.Ready) return;
+        if (!StationClock.Mine(m_nview) || GetStatus() != Status.Ready) return;
         var conversion = m_conversion.FirstOrDefault(c => c?.m_from != null && c.m_from.gameObject.name == GetContent());
         m_nview.GetZDO().Set(s_content, string.Empty);
         if (conversion == null) return;
-        StationWork.Drop(conversion.m_to, conversion.m_producedItems, transform.position + Vector3.up * 0.5f);
+        StationClock.Drop(conversion.m_to, conversion.m_producedItems, transform.position + Vector3.up * 0.5f);
     }
 
     public bool Interact(Humanoid user, bool hold, bool alt)
@@ -448,7 +448,7 @@ public partial class Fermenter : MonoBehaviour, Hoverable, Interactable
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item)
     {
-        string prefab = StationWork.PrefabOf(item);
+        string prefab = StationClock.PrefabOf(item);
         if (m_nview == null || !m_nview.IsValid() || GetStatus() != Status.Empty) return false;
         if (!m_conversion.Any(c => c?.m_from != null && c.m_from.gameObject.name == prefab)) return false;
         if (!user.GetInventory().RemoveOneItem(item)) return false;
@@ -498,7 +498,7 @@ public partial class Smelter : MonoBehaviour
     /// <summary>The owner bakes the first ore of the queue while there is fuel for it.</summary>
     private void Update()
     {
-        if (!StationWork.Mine(m_nview) || GetQueueSize() == 0) return;
+        if (!StationClock.Mine(m_nview) || GetQueueSize() == 0) return;
         if (m_fuelItem != null && GetFuel() < m_fuelPerProduct) return;
         var zdo = m_nview.GetZDO();
         float timer = zdo.GetFloat(s_bakeTimer, 0f) + Time.deltaTime;
@@ -535,7 +535,7 @@ public partial class Smelter : MonoBehaviour
 
     private void RPC_AddOre(long sender, string name)
     {
-        if (!StationWork.Mine(m_nview) || GetQueueSize() >= m_maxOre) return;
+        if (!StationClock.Mine(m_nview) || GetQueueSize() >= m_maxOre) return;
         if (!m_conversion.Any(c => c?.m_from != null && c.m_from.gameObject.name == name)) return;
         int queued = GetQueueSize();
         m_nview.GetZDO().Set("item" + queued, name);
@@ -544,18 +544,18 @@ public partial class Smelter : MonoBehaviour
 
     private void RPC_AddFuel(long sender)
     {
-        if (!StationWork.Mine(m_nview) || m_fuelItem == null || GetFuel() + 1f > m_maxFuel) return;
+        if (!StationClock.Mine(m_nview) || m_fuelItem == null || GetFuel() + 1f > m_maxFuel) return;
         m_nview.GetZDO().Set(ZDOVars.s_fuel, GetFuel() + 1f);
     }
 
     /// <summary>The owner puts what was made out at the output.</summary>
     private void RPC_EmptyProcessed(long sender)
     {
-        if (!StationWork.Mine(m_nview) || GetProcessedQueueSize() == 0) return;
+        if (!StationClock.Mine(m_nview) || GetProcessedQueueSize() == 0) return;
         var zdo = m_nview.GetZDO();
         string made = zdo.GetString(s_spawnOre, string.Empty);
         var prefab = m_conversion.Select(c => c?.m_to).FirstOrDefault(to => to != null && to.gameObject.name == made);
-        StationWork.Drop(prefab, GetProcessedQueueSize(), transform.position + Vector3.up * 0.5f);
+        StationClock.Drop(prefab, GetProcessedQueueSize(), transform.position + Vector3.up * 0.5f);
         zdo.Set(s_spawnAmount, 0);
         zdo.Set(s_spawnOre, string.Empty);
     }
@@ -589,7 +589,7 @@ internal static class Gathering
 
     internal static void Grow(ZNetView view, float secPerUnit, int most)
     {
-        if (!StationWork.Mine(view)) return;
+        if (!StationClock.Mine(view)) return;
         var zdo = view.GetZDO();
         int level = zdo.GetInt(s_level, 0);
         if (level >= most) return;
@@ -604,11 +604,11 @@ internal static class Gathering
 
     internal static void Extract(ZNetView view, ItemDrop item, Vector3 at)
     {
-        if (!StationWork.Mine(view)) return;
+        if (!StationClock.Mine(view)) return;
         int level = Level(view);
         if (level <= 0) return;
         view.GetZDO().Set(s_level, 0);
-        StationWork.Drop(item, level, at);
+        StationClock.Drop(item, level, at);
     }
 }
 

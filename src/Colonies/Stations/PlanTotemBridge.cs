@@ -330,7 +330,7 @@ namespace Jalnolor.Colonies.Stations
             }
             // Full means the plan still wants the item but the box has no room for one more, which
             // is a different result from a refusal.
-            return inventory.CanAddItem(prefabObject, 1) ? FeedResult.Taken : FeedResult.Full;
+            return inventory.CanAddItem(prefabObject, 1) ? FeedResult.Fed : FeedResult.Full;
         }
 
         protected override double Progress(bool asFuel)

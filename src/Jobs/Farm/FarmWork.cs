@@ -5,7 +5,7 @@ using Jalnolor.Gui;
 using Jalnolor.Jobs.Gather;
 using Jalnolor.Jobs.Lines;
 using Jalnolor.Jobs.Yield;
-using Jalnolor.Jobs.Yield.IntoBag;
+using static Jalnolor.Jobs.Yield.IntoBag;
 using Jalnolor.Resources;
 using Jalnolor.Resources.Farming;
 using Jalnolor.Resources.Foraging;
@@ -514,10 +514,10 @@ namespace Jalnolor.Jobs.Farm
                 return true;
             }
             // The reason reports the first check that failed across all fields. No field taking
-            // the plant gives NoField. None whose climate grows it gives Climate. Otherwise, if
-            // the job cannot break ground, it is Untilled, and if it can, FieldsFull.
+            // the plant gives NoField. None whose climate grows it gives WrongBiome. Otherwise, if
+            // the job cannot break ground, it is GroundUnbroken, and if it can, FieldsFull.
             why = !offered ? LineWhy.NoField
-                : !payable ? LineWhy.Climate : plant.NeedsCultivated && !context.Job.BreakGround ? LineWhy.Untilled : LineWhy.FieldsFull;
+                : !payable ? LineWhy.WrongBiome : plant.NeedsCultivated && !context.Job.BreakGround ? LineWhy.GroundUnbroken : LineWhy.FieldsFull;
             return false;
         }
 

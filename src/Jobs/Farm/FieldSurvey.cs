@@ -174,7 +174,7 @@ namespace Jalnolor.Jobs.Farm
                 // A grown form still occupies ground whether ripe or not, so it always counts as a
                 // stand.
                 Stand(at, grown.Spacing);                               // it stands where it grew
-                if (Foraging.Harvest.RecordSaysRipe(record))
+                if (Resources.Foraging.Harvest.RecordSaysRipe(record))
                 {
                     Ripe.Add((record.m_uid, at));                       // not counted among the plants
                     foreach (var item in grown.Yields) Add(item);

@@ -210,7 +210,7 @@ internal sealed class HerdWork : ILineWork
         Tameable tameable = body.GetComponent<Tameable>();
         MonsterAI ai = body.GetComponent<MonsterAI>();
         return HerdRules.Cullable(
-            culls: true,
+            grown: true,
             named: tameable != null && !string.IsNullOrEmpty(tameable.GetText()),
             saddled: tameable != null && tameable.HaveSaddle(),
             following: ai != null && ai.GetFollowTarget() != null);

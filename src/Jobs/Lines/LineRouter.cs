@@ -154,7 +154,7 @@ namespace Jalnolor.Jobs.Lines
             // A first-ever start is spread by a stable hash of name and job, so villagers on one
             // job start on different lines.
             int start = PointerRules.Next(items, when, at,
-                first: PointerRules.Start((context.State.Name + job.Id).GetStableHashCode(), items.Count));
+                start: PointerRules.Start((context.State.Name + job.Id).GetStableHashCode(), items.Count));
 
             // Who is on which line of this job now.
             IReadOnlyDictionary<string, int> crew = LineCrew.Of(context.Colony, job);
@@ -285,7 +285,7 @@ namespace Jalnolor.Jobs.Lines
                 }
 
                 // The live verdict first, then what the last block said.
-                string says = LineWords.Says(colony, job.Lines[i], verdicts[i], refuse: true)
+                string says = LineWords.Says(colony, job.Lines[i], verdicts[i], counted: true)
                     ?? mem.WhyBlocked(job.Id, job.Lines[i].Item);
                 if (says != null)
                 {

@@ -85,7 +85,7 @@ namespace Jalnolor.Jobs.Lines
 
         /// <summary>Can this villager be on this line at all?</summary>
         internal static bool Candidate(LineChoice line)
-            => line.State == LineState.Active && line.CanWork;
+            => line.State == LineState.Wanted && line.CanWork;
 
         /// <summary>Thinnest crew first (not counting this villager), then a line waited on past the
         ///  starve threshold, then — under Rotate or with no current line — the longest wait, then

@@ -260,7 +260,7 @@ namespace Jalnolor.Jobs.Make
                 step = mem.Doing == MakeActivity.Mend || CraftJob.Mending(context) ? LineStep.Mend : LineStep.Make;
                 one = CraftJob.Tick(context, out doing);
                 if (one == JobResult.Skipped)
-                    why = mem.Doing == MakeActivity.Mend ? LineWhy.None : LineWhy.ChestsNotTracked;
+                    why = mem.Doing == MakeActivity.Mend ? LineWhy.None : LineWhy.NoMaterials;
             }
             // Any result other than Running ends the piece, so the next call chooses again.
             if (one != JobResult.Running) mem.InPiece = false;

@@ -59,7 +59,7 @@ namespace Jalnolor.Jobs.Make
                 context.Walk.Forget();
                 return false;
             }
-            JobResult one = Upgrading.Tick(context, mem.Item, mem.Target, tryTheRest: true, out activity, out LineWhy ignored);
+            JobResult one = Upgrading.Tick(context, mem.Item, mem.Target, own: true, out activity, out LineWhy ignored);
             if (one != JobResult.Running)
             {
                 mem.Active = false;

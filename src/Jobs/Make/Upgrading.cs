@@ -148,7 +148,7 @@ namespace Jalnolor.Jobs.Make
                 JobResult? fetched = Errand.Fetch(context.Villager, context.Colony, context.Bag, context.Walk, context.State, context.DeltaTime,
                     inside => StructureInventory.Find(inside, missing),
                     ItemCatalogue.Label(missing), out activity,
-                    Math.Max(1, needed - Spending.Held(bag, missing)), topUp: true);
+                    Math.Max(1, needed - Spending.Held(bag, missing)));
                 if (fetched.HasValue)
                 {
                     return fetched.Value;
@@ -181,7 +181,7 @@ namespace Jalnolor.Jobs.Make
 
                 // The bench is not loaded, so the villager walks towards its ZDO place. The bench
                 // itself is only looked at again once it loads near him.
-                if (context.Walk.MoveTowards(zdo.GetPosition(), SecondsPerUpgrade, needY: false, context.DeltaTime) == MoveResult.PathFailed)
+                if (context.Walk.MoveTowards(zdo.GetPosition(), SecondsPerUpgrade, run: false, context.DeltaTime) == MoveResult.PathFailed)
                 {
                     return Skip(context, "cannot get to the bench", Jalnolor.Jobs.Lines.LineWhy.StationBusy, out activity, out why);
                 }

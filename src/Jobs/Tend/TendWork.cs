@@ -339,7 +339,7 @@ namespace Jalnolor.Jobs.Tend
                 {
                     // A skipped tick names what it lacked: nothing recoverable for a collected
                     // item, otherwise no raw.
-                    why = CollectedOnly(line.Item) ? LineWhy.NoRecoverable : LineWhy.NoRaw;
+                    why = CollectedOnly(line.Item) ? LineWhy.NoSource : LineWhy.NoRaw;
                 }
                 return result;
             }

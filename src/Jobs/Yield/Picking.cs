@@ -7,21 +7,6 @@ using UnityEngine;
 
 namespace Jalnolor.Jobs.Yield;
 
-/// <summary>What trying to pick a Pickable resolved to.</summary>
-internal enum Picked
-{
-    Gone,
-    Bare,
-    /// <summary>The pickable may not be acted on here yet.</summary>
-    Claiming,
-    /// <summary>The pick was handed on through Harvest rather than taken here.</summary>
-    Asked,
-    /// <summary>Something has been taken and the Pickable is marked picked for everyone.</summary>
-    Took,
-    /// <summary>The whole yield did not fit the bag, so nothing was taken.</summary>
-    BagFull,
-}
-
 /// <summary>
 /// Picking a Pickable on the spot. The pick goes straight into the bag where that is allowed here; otherwise it goes through
 /// Harvest.
@@ -30,12 +15,12 @@ internal static class Picking
 {
     /// <summary>
     /// Picks the pickable. The result is Gone when the pickable no longer exists, Bare when there is nothing to pick, Claiming
-    /// while it may not be acted on, and Asked when the pick was handed on. Otherwise it is Took or BagFull, depending on
+    /// while it may not be acted on, and Asked when the pick was handed on. Otherwise it is IntoBag or BagFull, depending on
     /// whether the whole yield fit.
     /// </summary>
     internal static Picked Take(Pickable pickable, int bonus, Inventory bag, VillagerState state, Villager who, out List<IntoBag.Taken> taken)
     {
-        // Stays null for every result but Took and BagFull.
+        // Stays null for every result but IntoBag and BagFull.
         taken = null;
         ZNetView view = Harvest.ViewOf(pickable);
         if (view == null || !view.IsValid()) return Picked.Gone;
@@ -44,7 +29,7 @@ internal static class Picking
 
         // Nothing is done until the pickable may be acted on. When Ownership says so, the pick is asked for through Harvest
         // instead of being taken here.
-        if (!Ownership.MayAct(view, out bool elsewhere, writer: true)) return Picked.Claiming;
+        if (!Ownership.MayAct(view, out bool elsewhere, mayAsk: true)) return Picked.Claiming;
         // When elsewhere is set, the pick goes through Harvest with the same bonus. taken stays
         // null, and nothing enters this bag here.
         if (elsewhere)
@@ -55,6 +40,6 @@ internal static class Picking
 
         // On BagFull, taken still holds the yield that did not fit.
         if (!IntoBag.Pick(pickable, view, bonus, bag, state, who, out taken)) return Picked.BagFull;
-        return Picked.Took;
+        return Picked.IntoBag;
     }
 }

@@ -56,7 +56,7 @@ internal static class FarSail
     {
         // Removing her entry means the next time she goes far she counts as newly arrived and her
         // crew offsets are taken again.
-        if (voyage.Kind != VoyageKind.Sail || !IsFar(boat)) { Ships.Remove(boat.m_uid); return false; }
+        if (voyage.Phase != VoyagePhase.Sailing || !IsFar(boat)) { Ships.Remove(boat.m_uid); return false; }
 
         double now = WorldClock.Now;
         // A ship with no entry has just gone far; her height and heading are captured once and
@@ -103,9 +103,9 @@ internal static class FarSail
         boat.SetPosition(new Vector3(x, far.Y, z));
         boat.SetRotation(Quaternion.Euler(0f, heading, 0f));
         // The speed noted is for the point she is heading to, clamped to the last point; a
-        // finished course notes zero and Holding.
+        // finished course notes zero and Arrived.
         HelmOrders.Note(boat, at, done ? 0f : SpeedFor(order, Mathf.Min(at, course.Count - 1)),
-            done ? HelmState.Holding : HelmState.Sailing);
+            done ? HelmState.Arrived : HelmState.Sailing);
         MoveCrew(far, boat, voyage, x, z, heading);
 
         if (done) Log.Info($"[voyage] {Names(voyage)} reached the end of her course by the clock at ({x:0},{z:0})");

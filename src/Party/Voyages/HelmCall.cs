@@ -204,7 +204,7 @@ namespace Jalnolor.Party.Voyages
         return true;
       }
       // A voyage already under way keeps her helmsman and only asks for a new course.
-      if (voyage.Phase != VoyagePhase.None && !voyage.Helmsman.IsNone())
+      if (voyage.Phase != VoyagePhase.Idle && !voyage.Helmsman.IsNone())
       {
         Chart(kolony, ship, voyage.Helmsman, VillagerRoster.Name(voyage.Helmsman));
         return true;
@@ -311,7 +311,7 @@ namespace Jalnolor.Party.Voyages
       _wheel = null;
       // The stored Use is replayed only now that the helm has let go, giving the player the wheel.
       controls.Interact(player, false, false);
-      if (!voyage.Helmsman.IsNone() && voyage.Phase != VoyagePhase.None)
+      if (!voyage.Helmsman.IsNone() && voyage.Phase != VoyagePhase.Idle)
         Report.Say("You have the wheel. [" + Localization.instance.Localize("$KEY_AltPlace") + " + "
             + Localization.instance.Localize("$KEY_Use") + "] lets " + VillagerRoster.Name(voyage.Helmsman) + " steer on.");
     }
@@ -369,7 +369,7 @@ namespace Jalnolor.Party.Voyages
         Mooring mooring = home.IsValid ? Moorings.Find(home.State, voyage.Mooring) : null;
         if (mooring != null) return " for " + mooring.Name;
       }
-      return voyage.Phase == VoyagePhase.None ? string.Empty : " for the shore";
+      return voyage.Phase == VoyagePhase.Idle ? string.Empty : " for the shore";
     }
 
     private static ZDOID _steered = ZDOID.None;

@@ -145,7 +145,7 @@ namespace Jalnolor.Party.Voyages
                 SeaPlan plan = Issued[i];
                 // Plans that finished or failed drop out of the issued list without being
                 // cancelled.
-                if (plan.State != ChartState.Pending) { Issued.RemoveAt(i); continue; }
+                if (plan.State != ChartState.Running) { Issued.RemoveAt(i); continue; }
                 // A null wanted set keeps every pending plan.
                 if (wanted != null && wanted.Contains(plan)) continue;
                 plan.Cancel();                          // no longer wanted

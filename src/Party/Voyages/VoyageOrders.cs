@@ -264,7 +264,7 @@ namespace Jalnolor.Party.Voyages
                 said = sent ? "Asking for a helmsman..." : NoServer;
                 return sent;
             }
-            var live = colony.Live as Settlement;
+            var live = colony.Live;
             var player = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L;
             if (live == null || player == 0L)
             {
@@ -452,7 +452,7 @@ namespace Jalnolor.Party.Voyages
                 said = sent ? "Asking for the boat to sail..." : NoServer;
                 return sent;
             }
-            var live = colony.Live as Settlement;
+            var live = colony.Live;
             var ship = Records.Zdo(boat);
             if (live == null || ship == null)
             {
@@ -486,7 +486,7 @@ namespace Jalnolor.Party.Voyages
             }
             if (verb == MoorVerb)
             {
-                var live = colony.Live as Settlement;
+                var live = colony.Live;
                 if (live == null)
                 {
                     said = "Nothing is built at that base on this machine just now.";

@@ -80,7 +80,7 @@ namespace Jalnolor.Party.Voyages
 
         internal static bool On(ZDO boat)
         {
-            return QuickPhase(boat) != VoyagePhase.Nothing;
+            return QuickPhase(boat) != VoyagePhase.Idle;
         }
 
         // A reference is written as the persistent name of its object beside

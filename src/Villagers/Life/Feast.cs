@@ -98,7 +98,7 @@ namespace Jalnolor.Villagers.Life
                 bool was;
                 if (AlarmWas.TryGetValue(id, out was) && was && !alarmed)
                 {
-                    VillagerLife.RememberAll(id, MemoryKind.RaidFoughtOff);
+                    VillagerLife.RememberAll(id, MemoryKind.RaidFoughtOff, null);
                     LifeTalk.Line(AnyoneHome(colony), Topic.Raid);
                 }
                 AlarmWas[id] = alarmed;

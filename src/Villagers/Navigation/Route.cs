@@ -99,7 +99,7 @@ namespace Jalnolor.Villagers.Navigation
         internal bool OnStairLink(Vector3 here)
         {
             var l = LinkAhead(out _, out var traversing);
-            return l != null && l.Kind == NavLinks.Kind.Stair && (traversing || Utils.DistanceXZ(here, Corner) <= 1f);
+            return l != null && l.Kind == LinkKind.Stair && (traversing || Utils.DistanceXZ(here, Corner) <= 1f);
         }
 
         internal bool Crosses(Vector3 here, Bounds area)

@@ -1,0 +1,44 @@
+using System.Collections.Generic;
+using Jalnolor.Jobs.Build;
+using Jalnolor.Jobs.Cook;
+using Jalnolor.Jobs.Craft;
+using Jalnolor.Jobs.Hunt;
+using Jalnolor.Jobs.Lines;
+using Jalnolor.Jobs.Tend;
+
+namespace Jalnolor.Jobs
+{
+    /// <summary>
+    /// Which engine works each kind of job. The kinds with lines go through the line flow
+    /// (<see cref="LineJobs"/>); the rest tick their own engine. A kind with no engine here gets
+    /// null, and its callers say they do not know how.
+    /// </summary>
+    internal static class JobKinds
+    {
+        private static readonly Dictionary<JobKind, JobRuntime> ByKind = Index();
+
+        internal static JobRuntime Find(JobKind kind)
+            => ByKind.TryGetValue(kind, out JobRuntime runtime) ? runtime : null;
+
+        private static Dictionary<JobKind, JobRuntime> Index()
+        {
+            var map = new Dictionary<JobKind, JobRuntime>
+            {
+                { JobKind.Build, new JobRuntime(JobKind.Build, BuildJob.Tick, BuildJob.Abandon, typeof(BuildState)) },
+                { JobKind.Hunt, new JobRuntime(JobKind.Hunt, HuntJob.Tick, HuntJob.Abandon, null) },
+                { JobKind.Craft, new JobRuntime(JobKind.Craft, CraftJob.Tick, CraftJob.Abandon, typeof(CraftState)) },
+                { JobKind.Cook, new JobRuntime(JobKind.Cook, CookJob.Tick, CookJob.Abandon, typeof(TendState)) },
+            };
+            // Tend records its steps in TendJob's states; the other kinds with lines record none.
+            foreach (ILineWork work in LineJobs.All)
+            {
+                ILineWork lines = work;
+                map[work.Kind] = new JobRuntime(work.Kind,
+                    (JobContext context, out string activity) => LineRouter.Tick(context, lines, out activity),
+                    context => LineRouter.Abandon(context, lines),
+                    work.Kind == JobKind.Tend ? typeof(TendState) : null);
+            }
+            return map;
+        }
+    }
+}

@@ -1,0 +1,99 @@
+using System.Collections.Generic;
+using UnityEngine;
+using Jalnolor.Core;
+
+namespace Jalnolor.Resources
+{
+    /// <summary>What a worker can bring down with an axe: standing trees, the logs they leave, and the undergrowth -
+    /// stumps and bushes the pickaxe does not bite. Each with the axe tier it asks for and what it pays out, primed off
+    /// the ZNetScene like every other index here.</summary>
+    internal static class Choppable
+    {
+        private static readonly Dictionary<int, Entry> Known;
+        /// <summary>
+        /// One shared empty list is returned for every miss. It must stay empty, or every unindexed
+        /// prefab would appear to drop something.
+        /// </summary>
+        private static readonly List<string> Nothing;
+
+        static Choppable()
+        {
+            Known = new Dictionary<int, Entry>();
+            Nothing = new List<string>();
+            // A wipe or a reconnect must not carry the last world's trees.
+            WorldScoped.OnReset(Known.Clear);
+        }
+
+        /// <summary>
+        /// Readiness means non-empty. A world with nothing to chop rebuilds on each check.
+        /// </summary>
+        internal static bool IsReady => Known.Count > 0;
+
+        /// <summary>The kind of a prefab by its hash; None when it was never indexed.</summary>
+        internal static ChopKind Of(int prefabHash) => Known.TryGetValue(prefabHash, out Entry entry) ? entry.Kind : ChopKind.None;
+
+        /// <summary>The prefabs one tree can pay out, in table order, each once; empty when it was never indexed.</summary>
+        internal static List<string> Yields(int prefabHash) => Known.TryGetValue(prefabHash, out Entry entry) ? entry.Yields : Nothing;
+
+        /// <summary>The least axe tier that bites; 0 when the prefab was never indexed.</summary>
+        internal static int TierOf(int prefabHash) => Known.TryGetValue(prefabHash, out Entry entry) ? entry.Tier : 0;
+
+        internal static void Rebuild()
+        {
+            Known.Clear();
+            if (ZNetScene.instance == null) return;
+            foreach (GameObject prefab in ZNetScene.instance.m_prefabs)
+            {
+                if (prefab == null) continue;
+                ChopKind kind = Classify(prefab);
+                if (kind == ChopKind.None) continue;
+                List<string> yields = new List<string>();
+                DropNames.Add(yields, Table(prefab));
+                Known[prefab.name.GetStableHashCode()] = new Entry { Kind = kind, Tier = Tier(prefab), Yields = yields };
+            }
+            Log.Info($"[chop] {Known.Count} tree(s), log(s) and undergrowth indexed");
+        }
+
+        /// <summary>What the prefab is to the axe. A tree and a log are what they carry; undergrowth is a Destructible
+        /// the pickaxe does not bite, standing loose in the world - not built, not picked, not alive.</summary>
+        internal static ChopKind Classify(GameObject prefab)
+        {
+            if (prefab == null) return ChopKind.None;
+            // Creatures and dropped items are never the axe's, whatever else they carry.
+            if (prefab.GetComponent<Character>() != null || prefab.GetComponent<ItemDrop>() != null) return ChopKind.None;
+            if (prefab.GetComponent<TreeBase>() != null) return ChopKind.Tree;
+            if (prefab.GetComponent<TreeLog>() != null) return ChopKind.Log;
+            if (!prefab.TryGetComponent(out Destructible loose)) return ChopKind.None;
+            // Rock is the mine's: anything the pickaxe bites, and every deposit.
+            if (loose.m_damages.m_pickaxe != HitData.DamageModifier.Immune
+                && loose.m_damages.m_pickaxe != HitData.DamageModifier.Ignore) return ChopKind.None;
+            if (prefab.GetComponent<MineRock>() != null || prefab.GetComponent<MineRock5>() != null) return ChopKind.None;
+            if (prefab.GetComponent<Piece>() != null || prefab.GetComponent<Pickable>() != null) return ChopKind.None;
+            return ChopKind.Undergrowth;
+        }
+
+        /// <summary>
+        /// Components are tried in a fixed order and the first one present wins; null when none is there.
+        /// </summary>
+        private static DropTable Table(GameObject prefab)
+        {
+            if (prefab.TryGetComponent(out TreeLog log)) return log.m_dropWhenDestroyed;
+            if (prefab.TryGetComponent(out TreeBase tree)) return tree.m_dropWhenDestroyed;
+            return prefab.TryGetComponent(out DropOnDestroyed drop) ? drop.m_dropWhenDestroyed : null;
+        }
+
+        private static int Tier(GameObject prefab)
+        {
+            if (prefab.TryGetComponent(out TreeBase tree)) return tree.m_minToolTier;
+            if (prefab.TryGetComponent(out TreeLog log)) return log.m_minToolTier;
+            return prefab.TryGetComponent(out Destructible loose) ? loose.m_minToolTier : 0;
+        }
+
+        private sealed class Entry
+        {
+            internal ChopKind Kind;
+            internal int Tier;
+            internal List<string> Yields;
+        }
+    }
+}
