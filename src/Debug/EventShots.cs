@@ -46,7 +46,7 @@ namespace Jalnolor.Debug {
 
             // One count for all kinds; the third shot gives "event-03-<what>.png".
             string file = $"event-{_taken:00}-{what}.png";
-            ZNet.instance.StartCoroutine(BenchmarkUiScenario.Capture(file));
+            ZNet.instance.StartCoroutine(UiHarness.Capture(ModConfig.BenchmarkOutputPath.Value, file));
             Log.Info("[shot] " + file);
         }
     }

@@ -259,7 +259,7 @@ internal static class LoadMeter
         {
             // If removing the patches fails, the handle is still dropped below, so Running turns
             // false while patches may remain.
-            _harmony!.UnpatchSelf();
+            _harmony!.UnpatchAll(_harmony.Id);
         }
         catch (Exception ex)
         {

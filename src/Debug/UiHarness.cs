@@ -295,7 +295,7 @@ namespace Jalnolor.Debug
             _shot++;
             // Zero-padded numbers keep files sorted in walk order: 001, 002 and so on.
             string file = $"{_shot:000}-{Safe(name)}.png";
-            yield return Capture(file);
+            yield return Capture(_dir, file);
             // A shot passes only with no findings, no churn, and Tab reaching every enabled spot.
             bool ok = findings.Count == 0 && churn == 0 && reach == enabled;
             if (!ok) _failed++;
@@ -336,17 +336,17 @@ namespace Jalnolor.Debug
             return seen.Count;
         }
 
-        private IEnumerator Capture(string file)
+        internal static IEnumerator Capture(string dir, string file)
         {
             // Read back the screen as a texture and write it out as PNG.
             Texture2D shot = null;
             try
             {
                 shot = ScreenCapture.CaptureScreenshotAsTexture();
-                File.WriteAllBytes(Path.Combine(_dir, file), ImageConversion.EncodeToPNG(shot));
+                File.WriteAllBytes(Path.Combine(dir, file), ImageConversion.EncodeToPNG(shot));
             }
             catch (Exception ex) { Log.Error("[ui] screenshot failed: " + ex.Message); }
-            finally { if (shot != null) Destroy(shot); }
+            finally { if (shot != null) UnityEngine.Object.Destroy(shot); }
             yield break;
         }
 

@@ -47,7 +47,7 @@ namespace Jalnolor.Gui
         {
             if (record == null || Minimap.instance == null) return;
             Out.Add(new Shown { Record = record, Tint = tint,
-                                Line = record.Phase == ExpeditionPhase.Away ? record.Outward(record.Start) : record.Path });
+                                Line = record.Phase == ExpeditionPhase.Outbound ? record.Outward(record.Start) : record.Path });
             // Recorded for the next Begin, not this one, so Known still holds only the previous
             // refresh.
             Seen_.Add(record.Id);
@@ -55,7 +55,7 @@ namespace Jalnolor.Gui
             // Computed for every record, but only used here once the party is no longer away.
             Circle seen = Expeditions.ZoneOf(record, out _);
             // Once a party is no longer away, the fog over what it saw is cleared.
-            if (record.Phase != ExpeditionPhase.Away)
+            if (record.Phase != ExpeditionPhase.Outbound)
                 Fog.Clear(seen.Centre, Mathf.Max(seen.Radius, Minimap.instance.m_exploreRadius));
 
             // A find on a record already known — what a return adds to a departure —

@@ -259,7 +259,7 @@ namespace Jalnolor.Gui
         {
             string words;
             bool done = ExpeditionOrders.Recall(colony, record.Id, out words);
-            d.Say(words, done ? Tone.Good : Tone.Bad);
+            d.Say(words, done ? Tone.Good : Tone.Danger);
         }
 
         /// <summary>One expedition's own way of being shown where it is - the page it was opened to as much as its own card.</summary>
@@ -378,7 +378,7 @@ namespace Jalnolor.Gui
                     {
                         string words;
                         bool done = ExpeditionOrders.ChangeOrder(colony, id, goods, out words);
-                        d.Say(words, done ? Tone.Good : Tone.Bad);
+                        d.Say(words, done ? Tone.Good : Tone.Danger);
                     },
                     "Nothing - they come home.",
                     (p, i) => Brought(p, record, i));
@@ -388,7 +388,7 @@ namespace Jalnolor.Gui
                 {
                     pickup.Caption("Picks up", "Listed items: only what they were sent for is picked up off the ground. Everything: all that lies loose where they work - fish, bones, what a tree drops besides its log.");
                     pickup.Segmented(PickUpNames, record.PickUpAll ? 1 : 0,
-                        i => { string words; bool done = ExpeditionOrders.SetPickUp(colony, id, i == 1, out words); d.Say(words, done ? Tone.Good : Tone.Bad); },
+                        i => { string words; bool done = ExpeditionOrders.SetPickUp(colony, id, i == 1, out words); d.Say(words, done ? Tone.Good : Tone.Danger); },
                         W.Fill, true, null, "away:pickup:" + id);
                 }
             }
@@ -533,7 +533,7 @@ namespace Jalnolor.Gui
                     if (!finished) return;
                     string words;
                     bool done = ExpeditionOrders.Reroute(colony, id, points, out words);
-                    d.Say(words, done ? Tone.Good : Tone.Bad);
+                    d.Say(words, done ? Tone.Good : Tone.Danger);
                 },
             });
         }
@@ -655,7 +655,7 @@ namespace Jalnolor.Gui
 
                     if (bases.Count > 1)
                     {
-                        fromRow.Label(home.State.BaseLabel + " - " + parties, W.Fill, going == 0 ? Tone.Bad : Tone.Body);
+                        fromRow.Label(home.State.BaseLabel + " - " + parties, W.Fill, going == 0 ? Tone.Danger : Tone.Body);
                         fromRow.Button("Change ›", W.Of(Size.M), () => d.Open(new PickerView("Send from", "sendfrom:" + _band,
                         query => BaseOptions(bases, b => Picks.Match(query, b.State.BaseLabel),
                             b => Going(band, b) + " of the party live there, free"),
@@ -665,7 +665,7 @@ namespace Jalnolor.Gui
                         null, false, "Bases")),
                         Look.Secondary, true, null, "from");
                     }
-                    else fromRow.Label(home.State.BaseLabel + " - " + parties, W.Fill, going == 0 ? Tone.Bad : Tone.Body);
+                    else fromRow.Label(home.State.BaseLabel + " - " + parties, W.Fill, going == 0 ? Tone.Danger : Tone.Body);
                 }
 
                 Row goalRow;
@@ -809,7 +809,7 @@ namespace Jalnolor.Gui
 
                 bool done = ExpeditionOrders.Send(home, band, RouteIn(state), goal, radius, repeat,
                     out string words, default(ZDOID), gathering, days);
-                d.Say(words, done ? Tone.Good : Tone.Bad);
+                d.Say(words, done ? Tone.Good : Tone.Danger);
             }
         }
 
@@ -857,7 +857,7 @@ namespace Jalnolor.Gui
                     new Edit
                     {
                         Label = "End the route",
-                        Confirm = Rules.SafetyRules.For(Rules.Risky.EndRoute, false) == Rules.Guard.Dialog ? Ui.Confirm.Dialog : Ui.Confirm.Armed,
+                        Confirm = Rules.SafetyRules.For(Rules.Risky.EndRoute, false) == Rules.Guard.Dialog ? Ui.Confirm.Dialog : Ui.Confirm.TwoPress,
                         ArmedLabel = "End it?",
                         ConfirmTitle = "End this route?",
                         ConfirmText = "Its party comes home with what it carries and does not set out again. A route cannot be brought back - you would start another.",
@@ -1188,7 +1188,7 @@ namespace Jalnolor.Gui
 
                 bool done = ExpeditionOrders.Send(near, band, RouteIn(state, "through"), ExpeditionGoal.Supply,
                     ModConfig.ExpeditionRadius.Value, true, out string words, far.Id, goods, 0f);
-                d.Say(words, done ? Tone.Good : Tone.Bad);
+                d.Say(words, done ? Tone.Good : Tone.Danger);
                 // The party is remembered only on success, so the view closes once that party is
                 // out.
                 if (done) _started = band.Id;

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Jalnolor.Colonies;
 using Jalnolor.Core;
+using Jotunn.Managers;
 using Jalnolor.Net;
 using Jalnolor.Ui;
 using UnityEngine;
@@ -64,7 +65,7 @@ namespace Jalnolor.Gui
             if (_flag == null) return;
             ZDOID owner = _flag.Owner;
             row.Label(owner.IsNone() ? "claimed by nobody" : "works for " + WorkFlag.OwnerName(owner), Rule.W.Fr(0.45f),
-                owner.IsNone() ? Tone.Warn : Tone.Good, anchor: TextAnchor.MiddleRight);
+                owner.IsNone() ? Tone.Warn : Tone.Good, align: TextAnchor.MiddleRight);
         }
 
         public bool Valid(Draw d) => _flag != null;
@@ -220,7 +221,7 @@ namespace Jalnolor.Gui
                     bool here = owner == id;
                     row.Label(name, Rule.W.Fill, here ? Tone.Accent : Tone.Body);
                     row.Label(string.Format("{0:0} m away", away), Rule.W.Of(Rule.Size.M), Tone.Muted,
-                        anchor: TextAnchor.MiddleRight);
+                        align: TextAnchor.MiddleRight);
                     row.Button(here ? "Works here" : "Assign", Rule.W.Of(Rule.Size.M),
                         here ? (System.Action)null : () =>
                         {
@@ -228,7 +229,7 @@ namespace Jalnolor.Gui
                             // its checks run where the settlement lives.
                             RegisterOutcome outcome = ColonyOperations.AssignFlag(id, flag);
                             d.Say(ColonyOperations.Explain(outcome, StructureRegistry.DisplayName(flag.gameObject), name), Tone.Body);
-                        }, here ? Jalnolor.Ui.Look.Normal : Jalnolor.Ui.Look.Primary, true, null, "assign", here);
+                        }, here ? Jalnolor.Ui.Look.Secondary : Jalnolor.Ui.Look.Primary, true, null, "assign", here);
                 }
             }
 

@@ -144,9 +144,9 @@ namespace Jalnolor.Gui
                 Row head;
                 if (pane.TryRow(out head, "section:" + section, 1))
                 {
-                    head.Label(SectionName(section), Rules.W.Fill, Tone.Accent, null, UnityEngine.TextAnchor.MiddleLeft, 18);
-                    head.Label(Chronicle.Total(tallies, section).ToString("N0"), Rules.W.Of(Rules.Size.S),
-                               Tone.Muted, null, anchor: UnityEngine.TextAnchor.MiddleRight);
+                    head.Label(SectionName(section), Ui.Rules.W.Fill, Tone.Accent, null, UnityEngine.TextAnchor.MiddleLeft, 18);
+                    head.Label(Chronicle.Total(tallies, section).ToString("N0"), Ui.Rules.W.Of(Ui.Rules.Size.S),
+                               Tone.Muted, null, align: UnityEngine.TextAnchor.MiddleRight);
                     // The button's delegate captures this local. Opening it then always targets
                     // the section whose heading it sits on.
                     ChronicleSection chosen = section;
@@ -154,8 +154,8 @@ namespace Jalnolor.Gui
                     // spacer of the same width keeps the total column lined up with other
                     // headings.
                     if (top.Count > Shown)
-                        head.Button("All ›", Rules.W.Of(Rules.Size.S), delegate { d.Open(new SectionView(day, token, chosen)); }, Look.Secondary, true, null, "more");
-                    else head.Spacer(Rules.W.Of(Rules.Size.S));
+                        head.Button("All ›", Ui.Rules.W.Of(Ui.Rules.Size.S), delegate { d.Open(new SectionView(day, token, chosen)); }, Look.Secondary, true, null, "more");
+                    else head.Spacer(Ui.Rules.W.Of(Ui.Rules.Size.S));
                 }
 
                 // Entries are laid out two to a row, and at most Shown (6) are drawn, so at most
@@ -171,8 +171,8 @@ namespace Jalnolor.Gui
                     if (i + 1 < top.Count && i + 1 < Shown) Entry(row, top[i + 1]);
                     else
                     {
-                        row.Spacer(Rules.W.FillBy(1));
-                        row.Spacer(Rules.W.Of(Rules.Size.S));
+                        row.Spacer(Ui.Rules.W.FillBy(1));
+                        row.Spacer(Ui.Rules.W.Of(Ui.Rules.Size.S));
                     }
                 }
             }
@@ -189,7 +189,7 @@ namespace Jalnolor.Gui
             if (pane.Pinned(out row, "view"))
                 row.Segmented(Views, Math.Max(0, Array.IndexOf(Views, chosen)),
                     delegate(int i) { d.State.Set("view", Views[i]); d.State.Page = 0; },
-                    Rules.W.Fill, true, "By activity: what was done, heading by heading. By item: one line per item - everything done with it, and what the chests gained or lost.", "view");
+                    Ui.Rules.W.Fill, true, "By activity: what was done, heading by heading. By item: one line per item - everything done with it, and what the chests gained or lost.", "view");
         }
 
         /// <summary>
@@ -208,10 +208,10 @@ namespace Jalnolor.Gui
             Row head;
             if (pane.TryRow(out head, "ledgerhead"))
             {
-                head.Spacer(Rules.W.Px(ItemSlot));
-                head.Label("Item", Rules.W.FillBy(1), Tone.Muted, anchor: UnityEngine.TextAnchor.MiddleLeft);
-                head.Label("What was done with it", Rules.W.FillBy(2), Tone.Muted, anchor: UnityEngine.TextAnchor.MiddleLeft);
-                head.Label("Chests", Rules.W.Of(Rules.Size.S), Tone.Muted, "What the chests gained or lost of it that day: put away, less taken out.", UnityEngine.TextAnchor.MiddleRight);
+                head.Spacer(Ui.Rules.W.Px(ItemSlot));
+                head.Label("Item", Ui.Rules.W.FillBy(1), Tone.Muted, align: UnityEngine.TextAnchor.MiddleLeft);
+                head.Label("What was done with it", Ui.Rules.W.FillBy(2), Tone.Muted, align: UnityEngine.TextAnchor.MiddleLeft);
+                head.Label("Chests", Ui.Rules.W.Of(Ui.Rules.Size.S), Tone.Muted, "What the chests gained or lost of it that day: put away, less taken out.", UnityEngine.TextAnchor.MiddleRight);
             }
 
             foreach (ItemLedger line in lines)
@@ -222,14 +222,14 @@ namespace Jalnolor.Gui
                 // The catch-all "(other)" entry has no icon. A spacer of the same slot width keeps
                 // the names aligned with the rows above and below.
                 if (line.Item != OtherKey) row.Icon(ItemIcons.For(line.Item));
-                else row.Spacer(Rules.W.Px(ItemSlot));
-                row.Label(ItemName(line.Item), Rules.W.FillBy(1), Tone.Body, anchor: UnityEngine.TextAnchor.MiddleLeft);
-                row.Label(Doings(line), Rules.W.FillBy(2), Tone.Muted, anchor: UnityEngine.TextAnchor.MiddleLeft);
+                else row.Spacer(Ui.Rules.W.Px(ItemSlot));
+                row.Label(ItemName(line.Item), Ui.Rules.W.FillBy(1), Tone.Body, align: UnityEngine.TextAnchor.MiddleLeft);
+                row.Label(Doings(line), Ui.Rules.W.FillBy(2), Tone.Muted, align: UnityEngine.TextAnchor.MiddleLeft);
                 int net = line.Net;
                 // Positive nets get an explicit "+". Negatives keep the minus sign from
                 // formatting, and zero is shown plainly in the muted tone.
-                row.Label((net > 0 ? "+" : "") + net.ToString("N0"), Rules.W.Of(Rules.Size.S), net > 0 ? Tone.Accent : net < 0 ? Tone.Over : Tone.Muted,
-                    anchor: UnityEngine.TextAnchor.MiddleRight);
+                row.Label((net > 0 ? "+" : "") + net.ToString("N0"), Ui.Rules.W.Of(Ui.Rules.Size.S), net > 0 ? Tone.Accent : net < 0 ? Tone.Warn : Tone.Muted,
+                    align: UnityEngine.TextAnchor.MiddleRight);
             }
 
             // The count label is singular for exactly one item.
@@ -254,9 +254,9 @@ namespace Jalnolor.Gui
         {
             // Same rule as the ledger: "(other)" gets an empty slot in place of an icon.
             if (entry.Key != OtherKey) row.Icon(ItemIcons.For(entry.Key));
-            else row.Spacer(Rules.W.Px(ItemSlot));
-            row.Label(ItemName(entry.Key), Rules.W.FillBy(1), Tone.Body, anchor: UnityEngine.TextAnchor.MiddleLeft);
-            row.Label(entry.Value.ToString("N0"), Rules.W.Of(Rules.Size.S), Tone.Muted, anchor: UnityEngine.TextAnchor.MiddleRight);
+            else row.Spacer(Ui.Rules.W.Px(ItemSlot));
+            row.Label(ItemName(entry.Key), Ui.Rules.W.FillBy(1), Tone.Body, align: UnityEngine.TextAnchor.MiddleLeft);
+            row.Label(entry.Value.ToString("N0"), Ui.Rules.W.Of(Ui.Rules.Size.S), Tone.Muted, align: UnityEngine.TextAnchor.MiddleRight);
         }
 
         internal static View ForVillager(ZDOID villager)
@@ -299,12 +299,12 @@ namespace Jalnolor.Gui
                     Row row;
                     if (!pane.TryListRow(key, d.State.Selected == key, out row, delegate { d.Select(key); })) continue;
 
-                    row.Label(DayLabel(day.Day), Rules.W.Fill, i == days.Count - 1 ? Tone.Body : Tone.Normal,
-                              anchor: UnityEngine.TextAnchor.MiddleLeft);
+                    row.Label(DayLabel(day.Day), Ui.Rules.W.Fill, i == days.Count - 1 ? Tone.Body : Tone.Body,
+                              align: UnityEngine.TextAnchor.MiddleLeft);
                     int jobs = Chronicle.JobsDone(day);
                     // A day with no finished jobs is labelled quiet, rather than showing "0 jobs".
-                    row.Label(jobs == 0 ? "quiet" : jobs + " jobs", Rules.W.Of(Rules.Size.M), Tone.Muted,
-                              anchor: UnityEngine.TextAnchor.MiddleRight);
+                    row.Label(jobs == 0 ? "quiet" : jobs + " jobs", Ui.Rules.W.Of(Ui.Rules.Size.M), Tone.Muted,
+                              align: UnityEngine.TextAnchor.MiddleRight);
                 }
                 // The count is singular for exactly one day.
                 pane.CountLabel = days.Count == 1 ? "1 day" : days.Count + " days";
@@ -379,9 +379,9 @@ namespace Jalnolor.Gui
                     Row row;
                     if (!pane.TryRow(out row, "person:" + token)) continue;
 
-                    row.Label(name, Rules.W.Fr(0.24f), Tone.Body, anchor: UnityEngine.TextAnchor.MiddleLeft);
-                    row.Label(Jobs(pair.Value.Jobs), Rules.W.Fill, Tone.Muted, anchor: UnityEngine.TextAnchor.MiddleLeft);
-                    row.Button("›", Rules.W.Of(Rules.Size.XS), delegate { d.Open(new PersonDay(_day, token, name)); },
+                    row.Label(name, Ui.Rules.W.Fr(0.24f), Tone.Body, align: UnityEngine.TextAnchor.MiddleLeft);
+                    row.Label(Jobs(pair.Value.Jobs), Ui.Rules.W.Fill, Tone.Muted, align: UnityEngine.TextAnchor.MiddleLeft);
+                    row.Button("›", Ui.Rules.W.Of(Ui.Rules.Size.XS), delegate { d.Open(new PersonDay(_day, token, name)); },
                                Look.Secondary, true, "Their day", "open");
                 }
 
@@ -391,8 +391,8 @@ namespace Jalnolor.Gui
                 for (int i = day.Events.Count - 1; i >= 0; i--)
                 {
                     Row row;
-                    if (pane.TryRow(out row, "event:" + i)) row.Label(day.Events[i], Rules.W.Fill, Tone.Muted,
-                                                                      anchor: UnityEngine.TextAnchor.MiddleLeft);
+                    if (pane.TryRow(out row, "event:" + i)) row.Label(day.Events[i], Ui.Rules.W.Fill, Tone.Muted,
+                                                                      align: UnityEngine.TextAnchor.MiddleLeft);
                 }
             }
         }
@@ -436,8 +436,8 @@ namespace Jalnolor.Gui
                 {
                     Row row;
                     if (!pane.TryRow(out row, "job:" + pair.Key)) continue;
-                    row.Label(pair.Key, Rules.W.Fill, Tone.Body, anchor: UnityEngine.TextAnchor.MiddleLeft);
-                    row.Label("x" + pair.Value, Rules.W.Of(Rules.Size.S), Tone.Muted, anchor: UnityEngine.TextAnchor.MiddleRight);
+                    row.Label(pair.Key, Ui.Rules.W.Fill, Tone.Body, align: UnityEngine.TextAnchor.MiddleLeft);
+                    row.Label("x" + pair.Value, Ui.Rules.W.Of(Ui.Rules.Size.S), Tone.Muted, align: UnityEngine.TextAnchor.MiddleRight);
                 }
 
                 Sections(d, pane, _day, _token, person.Tallies);
@@ -485,8 +485,8 @@ namespace Jalnolor.Gui
 
                     // Here "(other)" simply has no icon, and its name starts at the left edge.
                     if (entry.Key != OtherKey) row.Icon(ItemIcons.For(entry.Key));
-                    row.Label(ItemName(entry.Key), Rules.W.Fill, Tone.Body, anchor: UnityEngine.TextAnchor.MiddleLeft);
-                    row.Label(entry.Value.ToString("N0"), Rules.W.Of(Rules.Size.M), Tone.Muted, anchor: UnityEngine.TextAnchor.MiddleRight);
+                    row.Label(ItemName(entry.Key), Ui.Rules.W.Fill, Tone.Body, align: UnityEngine.TextAnchor.MiddleLeft);
+                    row.Label(entry.Value.ToString("N0"), Ui.Rules.W.Of(Ui.Rules.Size.M), Tone.Muted, align: UnityEngine.TextAnchor.MiddleRight);
                 }
                 // The count is singular for exactly one thing.
                 pane.CountLabel = all.Count == 1 ? "1 thing" : all.Count + " things";
@@ -551,9 +551,9 @@ namespace Jalnolor.Gui
                     Row row;
                     if (!pane.TryRow(out row, DayPrefix + number)) continue;
 
-                    row.Label(DayLabel(number), Rules.W.Fr(0.30f), Tone.Body, anchor: UnityEngine.TextAnchor.MiddleLeft);
-                    row.Label(Jobs(person.Jobs), Rules.W.Fill, Tone.Muted, anchor: UnityEngine.TextAnchor.MiddleLeft);
-                    row.Button("›", Rules.W.Of(Rules.Size.XS), delegate { d.Open(new PersonDay(number, token, name)); },
+                    row.Label(DayLabel(number), Ui.Rules.W.Fr(0.30f), Tone.Body, align: UnityEngine.TextAnchor.MiddleLeft);
+                    row.Label(Jobs(person.Jobs), Ui.Rules.W.Fill, Tone.Muted, align: UnityEngine.TextAnchor.MiddleLeft);
+                    row.Button("›", Ui.Rules.W.Of(Ui.Rules.Size.XS), delegate { d.Open(new PersonDay(number, token, name)); },
                                Look.Secondary, true, "That day", "open");
                 }
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Configuration;
-using TMPro;
 using UnityEngine;
 using Jalnolor.Colonies;
 using Jalnolor.Core;
@@ -203,8 +202,8 @@ namespace Jalnolor.Gui
                         d.State.Set("tab", Tabs[i]);
                         // Paging is reset because each tab lists different rows.
                         d.State.Page = 0;
-                        d.Show();
-                    }, key: "tab");
+                        d.Refresh();
+                    }, UiRules.W.Fill, key: "tab");
                 }
 
                 if (tab == TabMembers) KolonyViews.PinnedMembers(d, pane);

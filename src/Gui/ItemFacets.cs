@@ -74,8 +74,8 @@ namespace Jalnolor.Gui
             row.Dropdown(
                 kinds, at,
                 i => { state.Set(KindKey, kinds[i]); state.Page = 0; },
-                width, here: true, tooltip: "Only items of one kind",
-                tutorialId: KindKey);
+                width, tip: "Only items of one kind",
+                key: KindKey);
         }
 
         /// <summary>

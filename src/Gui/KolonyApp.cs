@@ -221,7 +221,7 @@ internal static class KolonyApp
             return;
         }
         if (!Open(kolony, "villagers")) return;
-        _surface.Ui.Nav.Push(new VillagerViews.Card(villager, stranger: true));
+        _surface.Ui.Nav.Push(new VillagerViews.Card(villager, trading: true));
         VillagerViews.ShowTab(_surface, villager, VillagerViews.Tab.Bag);
     }
 

@@ -403,8 +403,8 @@ namespace Jalnolor.Gui
                     remove.Danger(self ? "Leave the Kolony" : "Remove", W.Of(self ? Size.XL : Size.L), new Edit
                     {
                         Label = self ? "Leave " + kolony : "Remove " + name,
-                        Confirm = SafetyRules.For(self ? Risky.Leave : Risky.RemoveMember) == Guard.Dialog
-                            ? Confirm.Dialog : Confirm.Press,
+                        Confirm = SafetyRules.For(self ? Risky.LeaveKolony : Risky.RemoveMember) == Guard.Dialog
+                            ? Confirm.Dialog : Confirm.TwoPress,
                         ConfirmTitle = self ? "Leave " + kolony + "?" : "Remove " + name + " from " + kolony + "?",
                         ConfirmText = self
                             ? "You lose its villagers, bases and everything in them. Its villagers following you go home. "

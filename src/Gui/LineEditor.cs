@@ -70,7 +70,7 @@ namespace Jalnolor.Gui
                                             picked => commit(picked.Count > most ? picked.GetRange(0, most) : picked),
                                             null, true, words.SearchName, "Nothing matches.",
                                             null, null, words.Facets)),
-                items.Count == 0 ? Look.Primary : Look.Default, true, null, "chooseorder", false);
+                items.Count == 0 ? Look.Primary : Look.Secondary, true, null, "chooseorder", false);
         }
 
         /// <summary>

@@ -580,17 +580,17 @@ internal static class OrderEditor
             empty, Gathering, under, most);
     }
 
-    internal static List<Kit.Option> Gatherable(string query)
+    internal static List<Ui.Kit.Option> Gatherable(string query)
     {
         var ids = new List<string>();
         Sources.Everything(ids);
 
-        var rows = new List<Kit.Option>();
+        var rows = new List<Ui.Kit.Option>();
         foreach (var id in ids)
         {
             var name = ItemCatalogue.Label(id);
             if (!Picks.Match(query, name, id)) continue;
-            rows.Add(ItemFacets.TagGathered(new Kit.Option(id, name, detail: id, subtitle: ItemFacets.HowWords(id))));
+            rows.Add(ItemFacets.TagGathered(new Ui.Kit.Option(id, name, icon: id, detail: ItemFacets.HowWords(id))));
         }
 
         return rows;

@@ -8,7 +8,7 @@ using Jalnolor.Party;
 using Jalnolor.Ui;
 using Jalnolor.Villagers;
 using UnityEngine;
-using static Jalnolor.Ui.Rules;
+using Jalnolor.Ui.Rules;
 
 namespace Jalnolor.Gui
 {
@@ -760,7 +760,7 @@ namespace Jalnolor.Gui
                     danger.Danger("Disband", W.Of(Size.L), new Edit
                     {
                         Label = "Disband " + band.Name,
-                        Confirm = at == Guard.Dialog ? Confirm.Asks : Confirm.ClickAgain,
+                        Confirm = at == Guard.Dialog ? Confirm.Dialog : Confirm.TwoPress,
                         ArmedLabel = "Disband?",
                         ConfirmTitle = "Disband " + band.Name + "?",
                         ConfirmText = "Some of them are out: they stop following and "
@@ -828,14 +828,14 @@ namespace Jalnolor.Gui
                             : $"{roster.Count} in it. A villager is in one party at a time.",
                         W.Fill, Tone.Muted);
                     choose.Button("Choose ›", W.Of(Size.M), () => d.Open(
-                        new Kit.PickerView(
+                        new Ui.Kit.PickerView(
                             "Who is in " + band.Name,
                             "members:" + _id,
                             query => Choices(colony, band, query),
-                            token => new Kit.Option(token, NameOf(token)),
+                            token => new Ui.Kit.Option(token, NameOf(token)),
                             band.Members,
-                            all: true,
-                            chosen: chosen => BandRoster.SetMembers(colony, _id, chosen))),
+                            multiple: true,
+                            commit: chosen => BandRoster.SetMembers(colony, _id, chosen))),
                         Look.Primary, true, null, "choose");
                 }
                 if (forgotten > 0)
@@ -886,9 +886,9 @@ namespace Jalnolor.Gui
 
             // Who can join: the open screen's own people first, then those
             // the mirrored kolony has reported.
-            private static List<Kit.Option> Choices(Settlement colony, BandRecord band, string query)
+            private static List<Ui.Kit.Option> Choices(Settlement colony, BandRecord band, string query)
             {
-                var list = new List<Kit.Option>();
+                var list = new List<Ui.Kit.Option>();
                 var present = new HashSet<string>();
                 // Live candidates come first and their tokens are recorded. This way a villager
                 // who is both present and reported appears once, with live condition.
@@ -902,8 +902,8 @@ namespace Jalnolor.Gui
                     if (!Picks.Match(query, name)) continue;
                     var villager = new VillagerState(z);
                     present.Add(token);
-                    list.Add(new Kit.Option(token, name,
-                        subtitle: Villager.EnergyText(villager) + ", "
+                    list.Add(new Ui.Kit.Option(token, name,
+                        detail: Villager.EnergyText(villager) + ", "
                                   + Villager.FoodText(villager) + Elsewhere(colony, band, token)));
                 }
                 // Reported people are added only when a mirrored kolony is in use and exists for
@@ -917,8 +917,8 @@ namespace Jalnolor.Gui
                     // duplicates within the report itself.
                     if (string.IsNullOrEmpty(person.Token) || !present.Add(person.Token)) continue;
                     if (!Picks.Match(query, person.Name)) continue;
-                    list.Add(new Kit.Option(person.Token, person.Name,
-                        subtitle: person.Energy + ", " + person.Food + Elsewhere(colony, band, person.Token)));
+                    list.Add(new Ui.Kit.Option(person.Token, person.Name,
+                        detail: person.Energy + ", " + person.Food + Elsewhere(colony, band, person.Token)));
                 }
                 return list;
             }

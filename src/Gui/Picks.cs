@@ -24,8 +24,8 @@ namespace Jalnolor.Gui
                        () => d.Open(new PickerView(title, key,
                            q => options.FindAll(o => Match(q, o.Label)),
                            id => options.Find(o => o.Id == id) ?? new Option(id, id),
-                           null, single: false,
-                           picked: chosen => { if (chosen.Count > 0) picked(chosen[0]); }, quick: "All")),
+                           null, multiple: false,
+                           commit: chosen => { if (chosen.Count > 0) picked(chosen[0]); }, searchName: "All")),
                        Look.Secondary, true, null, key);
         }
 
@@ -110,7 +110,7 @@ namespace Jalnolor.Gui
                 var name = label(id);
                 // Matches on the id as well as the label, so a raw prefab name finds its entry.
                 if (!Match(query, name, id)) continue;
-                found.Add(new Option(id, name, icons: icons ? id : null));
+                found.Add(new Option(id, name, icon: icons ? id : null));
             }
             return found;
         }
@@ -127,7 +127,7 @@ namespace Jalnolor.Gui
                 if (include != null && !include(id)) continue;
                 var name = VillagerRoster.Name(id);
                 if (!Match(query, name)) continue;
-                found.Add(new Option(id.ToString(), name, doing: VillagerViews.Doing(id)));
+                found.Add(new Option(id.ToString(), name, detail: VillagerViews.Doing(id)));
             }
             return found;
         }
@@ -218,16 +218,16 @@ namespace Jalnolor.Gui
                     r.Caption(Picks.SlotName(slot));
                     if (item) r.Icon(ItemIcons.For(pick.Item), null, true);
                     r.Label(item ? ItemCatalogue.Label(pick.Item) : "Automatic",
-                            W.Fill, item ? Tone.Body : Tone.Faint);
+                            W.Fill, item ? Tone.Body : Tone.Muted);
                     r.Button("Change ›", W.Of(Size.M), () =>
                     {
                         d.Open(new PickerView(Picks.SlotName(chosen), "gear:" + _key + ":" + chosen,
                             q => Options(chosen, pick.Item).FindAll(o => Picks.Match(q, o.Label, o.Id)),
                             id => string.IsNullOrEmpty(id)   ? new Option(id, "Automatic")
-                                : new Option(id, ItemCatalogue.Label(id), icons: id),
+                                : new Option(id, ItemCatalogue.Label(id), icon: id),
                             item ? new[] { pick.Item } : null,
-                            single: false,
-                            picked: picked =>
+                            multiple: false,
+                            commit: picked =>
                             {
                                 // An empty pick means Automatic, as does choosing the empty-id
                                 // entry.
@@ -236,10 +236,10 @@ namespace Jalnolor.Gui
                                 // drawn, so a change made since the row was drawn is not lost; the
                                 // copy leaves the stored set untouched until written.
                                 var next = (_read() ?? new GearPreset()).Copy();
-                                next.Set(chosen, string.IsNullOrEmpty(chosenId) ? GearPick.Automatic : GearPick.Item,
+                                next.Set(chosen, string.IsNullOrEmpty(chosenId) ? GearPick.Leave : GearPick.Item,
                                          chosenId);
                                 _write(next);
-                            }, quick: "Known"));
+                            }, searchName: "Known"));
                     }, Look.Secondary, true, null, "pick");
                 }
             }
@@ -249,7 +249,7 @@ namespace Jalnolor.Gui
             {
                 var options = new List<Option>
                 {
-                    new Option(string.Empty, "Automatic", doing: "the best they can find"),
+                    new Option(string.Empty, "Automatic", detail: "the best they can find"),
                 };
                 if (ObjectDB.instance == null) return options;
 
@@ -265,12 +265,12 @@ namespace Jalnolor.Gui
                     if (headed != null && !headed.IsMaterialKnown(shared.m_name)) continue;
                     // Several entries can share a prefab name; only the first is kept.
                     if (!seen.Add(go.name)) continue;
-                    options.Add(new Option(go.name, ItemCatalogue.Label(go.name), icons: go.name));
+                    options.Add(new Option(go.name, ItemCatalogue.Label(go.name), icon: go.name));
                 }
                 // The item in use is added even when it no longer fits or is not yet known, so the
                 // current choice can always be seen and kept.
                 if (!string.IsNullOrEmpty(current) && seen.Add(current))
-                    options.Add(new Option(current, ItemCatalogue.Label(current), icons: current));
+                    options.Add(new Option(current, ItemCatalogue.Label(current), icon: current));
                 // The empty id is Automatic and always sorts first; everything else sorts by
                 // label, ordinal, so case matters.
                 options.Sort((a, b) => a.Id.Length == 0 ? -1 : b.Id.Length == 0 ? 1

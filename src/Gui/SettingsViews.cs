@@ -151,7 +151,7 @@ namespace Jalnolor.Gui
                     () => d.Select(AboutKey)))
                 {
                     about.Label("About Jalnolor", W.Fill, Tone.Accent);
-                    about.Label("Free edition", W.Of(Size.L), Tone.Muted, anchor: TextAnchor.MiddleRight);
+                    about.Label("Free edition", W.Of(Size.L), Tone.Muted, align: TextAnchor.MiddleRight);
                 }
 
                 int shown = 0;
@@ -169,7 +169,7 @@ namespace Jalnolor.Gui
                     row.Label(SettingsRules.SectionLabel(section), W.Fill);
                     var locked = Locks.ForConfigSection(section);
                     if (FeatureGates.Locked(locked)) LockedViews.Tag(row, locked);
-                    row.Label(hits.ToString(), W.Of(Size.XS), Tone.Muted, anchor: TextAnchor.MiddleRight);
+                    row.Label(hits.ToString(), W.Of(Size.XS), Tone.Muted, align: TextAnchor.MiddleRight);
                 }
 
                 if (searching && shown == 0) pane.Empty("No setting matches.");
@@ -224,7 +224,7 @@ namespace Jalnolor.Gui
                     link.Caption("Patreon", null);
                     link.Label("https://patreon.com/ExampleCreator", W.Fill, Tone.Muted);
                     link.Button("Copy link", W.Of(Size.M), () => LockedViews.Copy(d), Look.Primary,
-                        enabled: true, tip: null, name: "about:copy");
+                        enabled: true, tip: null, key: "about:copy");
                 }
 
                 var wip = false;
@@ -238,7 +238,7 @@ namespace Jalnolor.Gui
                         row.Label(Locks.Title(feature), W.Of(Size.L), Tone.Accent);
                         row.Label(Locks.Blurb(feature), W.Fill, Tone.Muted, Locks.Blurb(feature));
                         row.Button("?", W.Of(Size.XS), () => LockedViews.Info(d, feature), Look.Flat,
-                            enabled: true, tip: null, name: "about:info:" + feature);
+                            enabled: true, tip: null, key: "about:info:" + feature);
                     }
                 }
                 if (!wip)
@@ -330,7 +330,7 @@ namespace Jalnolor.Gui
 
                 if (type == typeof(bool))
                 {
-                    row.Check((bool)value, on => Set(on), name: "check");
+                    row.Check((bool)value, on => Set(on), key: "check");
                     row.Spacer(W.Fill);   // a checkbox is not a slider - out on the left, not full width
                 }
                 else if (type == typeof(KeyCode))
@@ -350,8 +350,8 @@ namespace Jalnolor.Gui
                                 d.Say(NameOf(entry) + ": " + KeyGlyphs.Friendly(key.ToString()) + ".", Tone.Good);
                             };
                             d.Refresh();
-                        }, capturing ? Look.Primary : Look.Card, tip: "Click, then press the key to use",
-                        name: "capture", lit: capturing);
+                        }, capturing ? Look.Primary : Look.Secondary, tip: "Click, then press the key to use",
+                        key: "capture", selected: capturing);
                 }
                 else if (type.IsEnum)
                 {
@@ -361,7 +361,7 @@ namespace Jalnolor.Gui
                     // The choice index comes from the enum name, so a value without its own name
                     // gives -1.
                     row.Choice(words, Array.IndexOf(names, value.ToString()),
-                        i => Set(Enum.Parse(type, names[i])), W.Fill, name: "choice");
+                        i => Set(Enum.Parse(type, names[i])), W.Fill, key: "choice");
                 }
                 else if ((type == typeof(float) || type == typeof(int)) && Range(entry) is float[] range)
                 {
@@ -374,13 +374,13 @@ namespace Jalnolor.Gui
                         v => whole ? Mathf.RoundToInt(v).ToString(CultureInfo.InvariantCulture)
                                    : v.ToString("0.##", CultureInfo.InvariantCulture),
                         v => Set(whole ? Mathf.RoundToInt(v) : (object)v),
-                        W.Fill, name: "slider");
+                        W.Fill, key: "slider");
                 }
                 else
                 {
                     // strings, lists, anything that is not a tidy number
                     row.TextField(Convert.ToString(value, CultureInfo.InvariantCulture),
-                        text => Commit(d, entry, text, v => Set(v)), W.Fill, name: "text");
+                        text => Commit(d, entry, text, v => Set(v)), W.Fill, key: "text");
                 }
                 Reset(d, row, entry);
 
@@ -422,7 +422,7 @@ namespace Jalnolor.Gui
                         entry.BoxedValue = was;
                         return Result.Done(NameOf(entry) + " is " + Shown(entry, was) + " again.");
                     }
-                }), Look.Flat, tip: "Back to the default: " + Shown(entry, entry.DefaultValue), name: "reset");
+                }), Look.Flat, tip: "Back to the default: " + Shown(entry, entry.DefaultValue), key: "reset");
             }
 
             /// A typed line becomes the setting's own kind of value, or a warning.

@@ -163,7 +163,7 @@ namespace Jalnolor.Gui
                 pane.Paragraph(closed
                     ? (budget == 1 ? "This world keeps one Kolony, and it has been founded." : "This world keeps " + budget + " Kolonies, and they have all been founded.") + " Ask a member of one to invite you."
                     : "Place a Kolony Hearth (Hammer, Misc) where you want your first base. You found the Kolony and are its first member; every hearth you place after that is another base of it.",
-                    3, closed ? Tone.Caution : Tone.Body, "found");
+                    3, closed ? Tone.Warn : Tone.Body, "found");
                 // Shown only when the single allowed Kolony exists and the many-Kolony feature is
                 // still locked.
                 if (closed && budget == 1 && FeatureGates.Locked(Locked.ManyKolonies)) LockedViews.Row(pane, "Many Kolonies in one world", Locked.ManyKolonies, "found:wip");
@@ -188,7 +188,7 @@ namespace Jalnolor.Gui
                 if (ColonyCommands.MustAsk)
                     ColonyCommands.Send(Command.AnswerInvite, invite.Kolony, accept ? "1" : "0");
                 else MembershipActs.Answer(Access.Me, kolony, accept);
-                d.Say(accept ? "Joining " + invite.Name + "..." : "Declined.", accept ? Tone.Affirm : Tone.Muted);
+                d.Say(accept ? "Joining " + invite.Name + "..." : "Declined.", accept ? Tone.Good : Tone.Muted);
                 d.Refresh();
             }
         }

@@ -467,7 +467,7 @@ namespace Jalnolor.Gui
                 if (pane.TryRow(out var picked, "who", 1))
                 {
                     picked.Caption("Picked", null);
-                    picked.Label(FitRules.AsManyAsFit(names, 440f, TextMeasure.For(d.Theme.Bold), ", ", "+{0} more"), W.Fill);
+                    picked.Label(FitRules.AsManyAsFit(names, 440f, TextMeasure.For(d.Theme.Bold, 16), ", ", "+{0} more"), W.Fill);
                 }
 
                 if (pane.TryRow(out var pause, "use", 1))
@@ -719,7 +719,7 @@ namespace Jalnolor.Gui
             {
                 switch (role)
                 {
-                    case Role.Tending: return ProcessingOptions.IsCookingStation(record.Prefab) ? Locked.Cook : Locked.Tend;
+                    case Role.Tending: return ProcessingOptions.IsCookingStation(record.Prefab) ? Locked.Make : Locked.Tend;
                     case Role.Crafting: return Locked.Make;
                     case Role.Field: return Locked.Farm;
                     case Role.Flag: return Locked.WorkFlags;

@@ -1203,10 +1203,10 @@ namespace Jalnolor.Gui
                 }
 
                 string schedule = LifeSettings.Day(life.Traits);
-                if (schedule.Length > 0 && pane.TryRow(out Row day, "day"))
+                if (schedule.Length > 0 && pane.TryRow(out Row dayRow, "day"))
                 {
-                    day.Caption("Day", "Set by its nature: a night owl works the night, an early riser starts two hours early, the lazy take more free time.");
-                    day.Label(schedule, W.Fill);
+                    dayRow.Caption("Day", "Set by its nature: a night owl works the night, an early riser starts two hours early, the lazy take more free time.");
+                    dayRow.Label(schedule, W.Fill);
                 }
 
                 if (life.HireDay >= 0 && pane.TryRow(out Row since, "since"))
@@ -1250,7 +1250,7 @@ namespace Jalnolor.Gui
                     var ties = new List<KeyValuePair<string, float>>(life.Relations);
                     // Ties too weak to have a label are dropped; the rest are sorted strongest
                     // first, whether they are liked or disliked.
-                    ties.RemoveAll(t => RelationRules.Label(t.Value).Length == 0);
+                    ties.RemoveAll(t => Villagers.Life.RelationRules.Label(t.Value).Length == 0);
                     ties.Sort((a, b) => Math.Abs(b.Value).CompareTo(Math.Abs(a.Value)));
 
                     if (ties.Count > 0 || !string.IsNullOrEmpty(life.Partner)) pane.Section("Friends and rivals");
@@ -1267,7 +1267,7 @@ namespace Jalnolor.Gui
                         if (tie.Key == life.Partner || !pane.TryRow(out Row row, "tie:" + tie.Key)) { continue; }
                         string named = LifeTalk.NameOf(tie.Key);
                         row.Caption(named.Length > 0 ? named : "someone far off");
-                        row.Label(RelationRules.Label(tie.Value), W.Fill, tie.Value > 0f ? Tone.Good : Tone.Warn, $"{tie.Value:0} of 100");
+                        row.Label(Villagers.Life.RelationRules.Label(tie.Value), W.Fill, tie.Value > 0f ? Tone.Good : Tone.Warn, $"{tie.Value:0} of 100");
                     }
                 }
 
@@ -1520,7 +1520,7 @@ namespace Jalnolor.Gui
                     apply.Danger($"Replace {ids.Count}", W.Of(Size.L), _jobs.Count == 0 ? null : new Edit
                     {
                         Label = "Replace work lists",
-                        Confirm = far > 0 ? Confirm.Dialog : Confirm.Arm,
+                        Confirm = far > 0 ? Confirm.Dialog : Confirm.TwoPress,
                         ArmedLabel = "Replace all?",
                         ConfirmTitle = $"Replace {ids.Count} work lists?",
                         ConfirmText = $"{far} of them are too far away for this to be undone: their lists become exactly these jobs for good.",

@@ -196,8 +196,8 @@ namespace Jalnolor.Gui
                         if (string.IsNullOrEmpty(text) || text == mooring.Name) return;
                         string said;
                         bool ok = VoyageOrders.RenameMooring(colony, id, text, out said);
-                        d.Say(said, ok ? Ui.Tone.Ok : Ui.Tone.Warn);
-                    }, hint: "What the map and the tiller call it. Type to rename.", key: "rename");
+                        d.Say(said, ok ? Ui.Tone.Good : Ui.Tone.Warn);
+                    }, Ui.Rules.W.Fill, tip: "What the map and the tiller call it. Type to rename.", key: "rename");
                 }
                 Ui.Row place;
                 if (pane.TryRow(out place, "where"))
@@ -221,7 +221,7 @@ namespace Jalnolor.Gui
                     acts.Button("Show on map", Ui.Rules.W.Of(Ui.Rules.Size.L), () => ExpeditionViews.ShowOnMap(mooring.Point),
                         Ui.Look.Secondary, key: "map");
                     acts.Button("Edit in chart camera", Ui.Rules.W.Of(Ui.Rules.Size.L), () => ChartCamera.FlyTo(mooring.Point),
-                        Ui.Look.Secondary, hint: "Fly the chart camera over it: drag to move it, scroll to turn it, Delete to remove it.",
+                        Ui.Look.Secondary, tip: "Fly the chart camera over it: drag to move it, scroll to turn it, Delete to remove it.",
                         key: "edit");
                     acts.Spacer(Ui.Rules.W.Fill);
                     // Two presses are needed: the first only arms the button, and the second
@@ -237,7 +237,7 @@ namespace Jalnolor.Gui
                             return VoyageOrders.RemoveMooring(colony, id, out said)
                                 ? Ui.Result.Done(said) : Ui.Result.Refused(said);
                         }
-                    }, key: "remove", hint: "Forget this mooring. A boat whose home it was has none.");
+                    }, key: "remove", tip: "Forget this mooring. A boat whose home it was has none.");
                 }
             }
         }
@@ -285,8 +285,8 @@ namespace Jalnolor.Gui
                         if (string.IsNullOrEmpty(text) || text == lane.Name) return;
                         string said;
                         bool ok = VoyageOrders.RenameLane(colony, id, text, out said);
-                        d.Say(said, ok ? Ui.Tone.Ok : Ui.Tone.Warn);
-                    }, hint: "A lane's name. Type to rename.", key: "rename");
+                        d.Say(said, ok ? Ui.Tone.Good : Ui.Tone.Warn);
+                    }, Ui.Rules.W.Fill, tip: "A lane's name. Type to rename.", key: "rename");
                 }
                 Ui.Row size;
                 if (pane.TryRow(out size, "size"))
@@ -305,7 +305,7 @@ namespace Jalnolor.Gui
                     acts.Button("Show on map", Ui.Rules.W.Of(Ui.Rules.Size.L), () => ExpeditionViews.ShowOnMap(a),
                         Ui.Look.Secondary, key: "map");
                     acts.Button("Edit in chart camera", Ui.Rules.W.Of(Ui.Rules.Size.L), () => ChartCamera.FlyTo(a),
-                        Ui.Look.Secondary, hint: "Fly the chart camera over it: drag a mark to move it, Delete one to take it out, Ctrl+click on the line to add one.",
+                        Ui.Look.Secondary, tip: "Fly the chart camera over it: drag a mark to move it, Delete one to take it out, Ctrl+click on the line to add one.",
                         key: "edit");
                     acts.Spacer(Ui.Rules.W.Fill);
                     acts.Danger("Remove", Ui.Rules.W.Of(Ui.Rules.Size.M), new Ui.Edit
@@ -319,7 +319,7 @@ namespace Jalnolor.Gui
                             return VoyageOrders.RemoveLane(colony, id, out said)
                                 ? Ui.Result.Done(said) : Ui.Result.Refused(said);
                         }
-                    }, key: "remove", hint: "Forget this lane. Routes chart the water there from the map again.");
+                    }, key: "remove", tip: "Forget this lane. Routes chart the water there from the map again.");
                 }
                 Ui.Row extend;
                 if (pane.TryRow(out extend, "extend"))
@@ -341,7 +341,7 @@ namespace Jalnolor.Gui
             {
                 string said;
                 bool ok = VoyageOrders.ExtendLane(colony, id, fromStart, out said);
-                d.Say(said, ok ? Ui.Tone.Ok : Ui.Tone.Warn);
+                d.Say(said, ok ? Ui.Tone.Good : Ui.Tone.Warn);
                 // The camera flies there only when the order was taken, so a refusal leaves the
                 // view where it is.
                 if (ok) ChartCamera.FlyTo(at);

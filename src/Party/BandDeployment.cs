@@ -142,7 +142,7 @@ internal static class BandDeployment
     {
         PartyRole roles = Bands.Duties(band);
         if (band != null && band.Gather.Count > 0) roles |= PartyRole.Gleaner;
-        return roles | PartyRole.Portaging;
+        return roles | PartyRole.PackMule;
     }
 
     /// <summary>

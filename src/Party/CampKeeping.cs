@@ -258,7 +258,7 @@ namespace Jalnolor.Party
             }
 
             switch (walk.MoveTowards(where.transform.position, 5f,
-                                     avoidDanger: false, deltaTime))
+                                     run: false, deltaTime))
             {
                 case MoveResult.PathFailed:
                     doing = "couldn't reach " + called;

@@ -40,7 +40,7 @@ namespace Jalnolor.Party
             }
             // A chest that can't be walked to is refused the same way, and the walk stopped so the
             // villager doesn't keep pushing.
-            if (reached == Reached.Stuck || reached == Reached.Unreachable)
+            if (reached == Reached.Stuck || reached == Reached.NoPath)
             {
                 Unreachable.Refuse(villager, target.Id, 20f);
                 walk.Stop();

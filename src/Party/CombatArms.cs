@@ -28,7 +28,7 @@ namespace Jalnolor.Party
         /// <summary>
         /// Puts the best kit the bag holds into the hands, if it holds one.
         /// </summary>
-        internal static bool Ensure(Villager villager, bool preferRanged = false) => Ensure(villager, preferRanged ? WeaponKind.Bow : WeaponKind.Any);
+        internal static bool Ensure(Villager villager, bool preferRanged = false) => Ensure(villager, preferRanged ? WeaponKind.Ranged : WeaponKind.Any);
 
         internal static bool Ensure(Villager villager, WeaponKind want)
         {

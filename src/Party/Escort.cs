@@ -26,7 +26,7 @@ namespace Jalnolor.Party
         {
             spot = leader.Position;
             Formation formation = state.Formation;
-            if (formation == Formation.None || state.FormationCount <= 0)
+            if (formation == Formation.Loose || state.FormationCount <= 0)
             {
                 return false;
             }
@@ -290,7 +290,7 @@ namespace Jalnolor.Party
             bool leaderInside = leader.Position.y > 3000f;
             bool selfInside = villager.transform.position.y > 3000f;
             bool door = RejoinRules.AcrossDoor(leaderInside, selfInside);
-            bool travel = RejoinRules.Mode(distance, leaderInside, selfInside, ModConfig.PartyWalkMeters.Value) == Rejoin.Travel;
+            bool travel = RejoinRules.Mode(distance, leaderInside, selfInside, ModConfig.PartyWalkMeters.Value) == RejoinRules.Rejoin.Offer;
             // A trip cut short, by the leader coming near or the door state changing, clears the
             // timer so it is not reused.
             if (state.OnTheWay && !travel)

@@ -394,7 +394,7 @@ namespace Jalnolor.Party
             bool armed = CombatArms.Ensure(villager, answer);
             // Drawing from empty hands is not a swap. It neither starts the swap timer nor adds
             // the "draws the" prefix.
-            bool swapped = already != WeaponKind.None && answer != WeaponKind.None && answer != already;
+            bool swapped = already != WeaponKind.Any && answer != WeaponKind.Any && answer != already;
             if (swapped) mindState.SwappedAt = Time.time;
 
             // Set even when Ensure failed, so the stand-down above still runs once the fight is
@@ -415,7 +415,7 @@ namespace Jalnolor.Party
             // Handing over to the villager's own AI needs a leader for it to follow, no formation
             // line, the natural style, a weapon its AI can use, and not both weapon kinds in the
             // bag. Otherwise Drive keeps control.
-            if (!aboard && on && !line.On && Style() == CombatStyle.Natural
+            if (!aboard && on && !line.On && Style() == CombatStyle.Vanilla
                 && !(hasMelee && hasRanged) && WeaponFacts.AiReady(Weapon(villager)))
             {
                 Release(villager, leader, current);
@@ -705,7 +705,7 @@ namespace Jalnolor.Party
                     // Giving up for lack of a line is allowed only on a hunt where the target is
                     // not hitting back.
                     ShotPlan shot = PlanShot(villager, humanoid, weapon, words, target, range, distance, hunted);
-                    if (shot != ShotPlan.Loose)
+                    if (shot != ShotPlan.Shoot)
                     {
                         if (aboard)
                         {

@@ -197,7 +197,7 @@ namespace Jalnolor.Ui {
             return (canvas.rect.size - _fittedCanvas).sqrMagnitude > 1f || Math.Abs(playerScale - _fittedScale) > 0.001f;
         }
 
-        internal void Jump(string sectionId, string key, string filter) {
+        internal void Jump(string sectionId, string key, string filter = null) {
             SwitchTo(sectionId);
             SectionDef section = CurrentSection();
             if (section == null) return;

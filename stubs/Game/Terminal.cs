@@ -13,6 +13,7 @@ public partial class Terminal : MonoBehaviour
     public static bool m_cheat;
 
     public delegate void ConsoleEvent(ConsoleEventArgs args);
+    public delegate List<string> ConsoleOptionsFetcher();
 
     public partial class ConsoleEventArgs
     {
@@ -33,7 +34,8 @@ public partial class Terminal : MonoBehaviour
     public partial class ConsoleCommand
     {
         public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false,
-            bool isNetwork = false, bool onlyServer = false)
+            bool isNetwork = false, bool onlyServer = false, bool isSecret = false, bool allowInDevBuild = false,
+            ConsoleOptionsFetcher optionsFetcher = null)
         {
             Command = command;
             Description = description;
