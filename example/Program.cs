@@ -12,7 +12,7 @@ internal static class Program
     private static int Main()
     {
         LoadPlugins(typeof(Jalnolor.JalnolorPlugin).Assembly);
-        GameHost.Start();
+        var player = GameHost.Start("Player", Content.Add);
 
         string line;
         while ((line = System.Console.ReadLine()) != null)
@@ -56,6 +56,34 @@ internal static class Program
                     if (!GameHost.Click(line.Substring(line.IndexOf(' ') + 1))) System.Console.WriteLine("No such button.");
                     PlayerLoop.Frame();
                     break;
+                case "place":
+                    System.Console.WriteLine(GameHost.Place(player, words[1], F(words[2]), F(words[3])) ? "Placed " + words[1] + "." : "Not placed.");
+                    PlayerLoop.Frame();
+                    break;
+                case "give":
+                    if (!GameHost.Give(player, words[1], int.Parse(words[2]))) System.Console.WriteLine("No such item, or no room.");
+                    break;
+                case "goto":
+                    GameHost.Goto(player, F(words[1]), F(words[2]));
+                    break;
+                case "look":
+                    var seen = GameHost.Look(player, F(words[1]), F(words[2]));
+                    System.Console.WriteLine("Looking at " + (seen != null ? Utils.GetPrefabName(seen) : "nothing") + ".");
+                    break;
+                case "use":
+                    if (!GameHost.Use(player)) System.Console.WriteLine("Nothing to use.");
+                    PlayerLoop.Frame();
+                    break;
+                case "spawn":
+                    for (int i = words.Length > 4 ? int.Parse(words[4]) : 1; i > 0; i--)
+                        if (Content.Spawn(words[1], new Vector3(F(words[2]), 0f, F(words[3]))) == null) { System.Console.WriteLine("No such prefab."); break; }
+                    break;
+                case "objects":
+                    foreach (var thing in GameHost.Describe(words.Length > 1 ? words[1] : null)) System.Console.WriteLine(thing);
+                    break;
+                case "zdo":
+                    foreach (var value in GameHost.ZdoValues(F(words[1]), F(words[2]))) System.Console.WriteLine(value);
+                    break;
                 case "quit":
                     GameHost.Quit();
                     return 0;
@@ -67,6 +95,8 @@ internal static class Program
         GameHost.Quit();
         return 0;
     }
+
+    private static float F(string word) => float.Parse(word, CultureInfo.InvariantCulture);
 
     // As BepInEx does: every [BepInPlugin] class goes on its own GameObject, which wakes it.
     private static void LoadPlugins(Assembly assembly)

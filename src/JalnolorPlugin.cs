@@ -42,6 +42,11 @@ namespace Jalnolor
             Speech.Register();
             ShipCommands.Register();
 
+            // The pieces a player builds, the villager's body and the words behind their tokens.
+            KolonyPieces.Register();
+            VillagerPrefab.Register();
+            Translations.Register();
+
             // The NPC villages' hearth and location: the hearth comes first, the location needs it.
             NpcHearthPrefab.Register();
             NpcVillageLocation.Register();

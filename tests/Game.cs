@@ -9,21 +9,31 @@ using Xunit;
 namespace Jalnolor.Tests
 {
     // The world every test runs in: the plug-in loaded as BepInEx loads it, then the stand-in game
-    // started once.
+    // started once with the example's content; a world left is started again on the next Ensure.
     internal static class Game
     {
         private static Player _player;
+        private static bool _loaded;
 
         internal static Player Player => Ensure();
 
         internal static Player Ensure()
         {
             if (_player != null) return _player;
-            foreach (var type in typeof(JalnolorPlugin).Assembly.GetTypes()
-                .Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null))
-                new GameObject(type.Name).AddComponent(type);
-            _player = GameHost.Start();
+            if (!_loaded)
+                foreach (var type in typeof(JalnolorPlugin).Assembly.GetTypes()
+                    .Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null))
+                    new GameObject(type.Name).AddComponent(type);
+            _loaded = true;
+            _player = GameHost.Start("Player", Content.Add);
             return _player;
+        }
+
+        /// <summary>Leaves the world the way the game does.</summary>
+        internal static void Leave()
+        {
+            GameHost.Quit();
+            _player = null;
         }
     }
 }

@@ -74,6 +74,8 @@ namespace Jalnolor.Colonies
             return string.Empty;
         }
 
+        static ItemKinds() => WorldScoped.OnReset(Clear);
+
         /// <summary>Logoff cleanup: kind sets and memo - next join rebuilds.</summary>
         internal static void Clear()
         {

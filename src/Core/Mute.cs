@@ -25,6 +25,9 @@ namespace Jalnolor.Core
         /// <summary>Closes one level of silence - a stray extra Exit floors at zero.</summary>
         internal static void Exit() => _depth = _depth > 0 ? _depth - 1 : 0;
 
+        // A quiet stretch left open in one world does not silence the next.
+        static Mute() => WorldScoped.OnReset(Reset);
+
         /// <summary>Clears the counter - for a caller that cannot be trusted to balance its own entries.</summary>
         internal static void Reset() => _depth = 0;
     }

@@ -331,6 +331,9 @@ namespace Jalnolor.KeepAlive
             return Ground.Contains(prefabHash);
         }
 
+        // The sets are read from this world's prefabs and jobs.
+        static LoadAllowlist() => WorldScoped.OnReset(Clear);
+
         internal static void Clear()
         {
             // _builtFor is left as it was. With Allowed empty, Stale stays false until the next

@@ -39,6 +39,9 @@ namespace Jalnolor.Npc
         private void Awake() => Instance = this;
         internal static void Register(UnityEngine.GameObject host) => host.AddComponent<WorldDirector>();
 
+        // The cooldowns name colonies of this world.
+        static WorldDirector() => WorldScoped.OnReset(ClearAll);
+
         internal static void ClearAll()
         {
             NextCaravan.Clear();

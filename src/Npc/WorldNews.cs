@@ -12,6 +12,9 @@ namespace Jalnolor.Npc
         internal const int Keep = 24;
         private static readonly List<string> Lines = new List<string>();
 
+        // What the lords of this world did.
+        static WorldNews() => Jalnolor.Core.WorldScoped.OnReset(Clear);
+
         internal static IReadOnlyList<string> Recent => Lines;
 
         internal static void Add(string line)

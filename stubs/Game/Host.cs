@@ -44,7 +44,7 @@ public static partial class GameHost
     {
         ZNet.instance?.SaveWorld(true);
         Game.instance?.Shutdown();
-        if (Player.m_localPlayer != null) Object.Destroy(Player.m_localPlayer.gameObject);
+        if (Player.m_localPlayer != null) ZNetScene.instance.Destroy(Player.m_localPlayer.gameObject);
         if (Root != null) Object.Destroy(Root);
         PlayerLoop.Frame();
         Root = null;

@@ -64,9 +64,15 @@ public static partial class StringExtensionMethods
                 if (i == str.Length - 1 || str[i + 1] == '\0') break;
                 hash2 = ((hash2 << 5) + hash2) ^ str[i + 1];
             }
-            return hash1 + hash2 * 1566083941;
+            int hash = hash1 + hash2 * 1566083941;
+            Hashed.TryAdd(hash, str);
+            return hash;
         }
     }
+
+    /// <summary>Every string hashed so far, by its hash: the host names a ZDO's keys with it.</summary>
+    public static readonly System.Collections.Concurrent.ConcurrentDictionary<int, string> Hashed =
+        new System.Collections.Concurrent.ConcurrentDictionary<int, string>();
 }
 
 public static partial class ZDOExtraData

@@ -61,6 +61,7 @@ namespace Jotunn.Entities
             PieceConfig = pieceConfig;
             PiecePrefab = PrefabManager.Instance.CreateClonedPrefab(name, baseName);
             Piece = PiecePrefab != null ? PiecePrefab.GetComponent<Piece>() : null;
+            if (Piece != null) pieceConfig?.Apply(Piece);
         }
 
         public GameObject PiecePrefab { get; }

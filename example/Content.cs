@@ -1,0 +1,95 @@
+// The game's own content, as the host adds it before the plug-ins hear that the game's prefabs are
+// there: the base pieces the plug-in clones, a few items and a chest, a tree, a rock, a bush, the
+// cultivator's hoeing and the Player's body. Blank placeholders with only the parts the plug-in
+// reads, asleep under an inactive holder as Jotunn keeps its prefabs. The example and the tests share it.
+using System;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+public static class Content
+{
+    private static GameObject _holder;
+
+    public static void Add()
+    {
+        _holder = new GameObject("_GameContent");
+        _holder.SetActive(false);
+
+        var wood = Item("Wood", "$item_wood", 50);
+        var stone = Item("Stone", "$item_stone", 50);
+        Item("Coins", "$item_coins", 999);
+        var raspberry = Item("Raspberry", "$item_raspberries", 50);
+
+        // The bases the plug-in's pieces are cloned from: a ward with its ring, a banner, a pole.
+        var ward = Piece("guard_stone", "$piece_guardstone", (wood, 5), (stone, 5));
+        ward.AddComponent<PrivateArea>();
+        Add("AreaMarker", ward.transform).AddComponent<CircleProjector>();
+        Piece("piece_banner01", "$piece_banner01", (wood, 2));
+        Piece("wood_pole", "$piece_woodpole", (wood, 1));
+        var chest = Piece("piece_chest_wood", "$piece_chestwood", (wood, 10)).AddComponent<Container>();
+        chest.m_name = "$piece_chestwood";
+        chest.m_width = 5;
+        chest.m_height = 2;
+        // The cultivator's piece hoes the ground where it is placed, and goes: it has no ZDO.
+        var hoe = Add("cultivate_v2", _holder.transform, typeof(global::Piece), typeof(TerrainOp));
+        hoe.GetComponent<TerrainOp>().m_settings.m_paintCultivate = true;
+        ZNetScene.instance.AddPrefab(hoe);
+
+        Thing("Beech1", typeof(CapsuleCollider), typeof(TreeBase)).GetComponent<TreeBase>().m_dropWhenDestroyed = Drops(wood, 2, 3);
+        Thing("rock4_coast", typeof(BoxCollider), typeof(MineRock)).GetComponent<MineRock>().m_dropItems = Drops(stone, 2, 4);
+        Thing("RaspberryBush", typeof(BoxCollider), typeof(Pickable)).GetComponent<Pickable>().m_itemPrefab = raspberry;
+
+        // The Player's body: what a fallen player leaves, the villager's model for its own.
+        var ragdoll = Thing("Player_ragdoll", typeof(Ragdoll), typeof(VisEquipment));
+        ragdoll.GetComponent<Ragdoll>().m_ttl = 10f;
+        Thing("Player", typeof(Player)).GetComponent<Player>().m_deathEffects.m_effectPrefabs =
+            new[] { new EffectList.EffectData { m_prefab = ragdoll } };
+    }
+
+    /// <summary>A world object of the prefab standing on the ground at the point, as the game makes one.</summary>
+    public static GameObject Spawn(string prefab, Vector3 at)
+    {
+        var original = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(prefab) : null;
+        return original != null ? Object.Instantiate(original, GameHost.Ground(at.x, at.z), Quaternion.identity) : null;
+    }
+
+    // Put under its parent before its parts are added, so that none of them wakes.
+    private static GameObject Add(string name, Transform parent, params Type[] parts)
+    {
+        var made = new GameObject(name);
+        made.transform.SetParent(parent, false);
+        foreach (var part in parts) made.AddComponent(part);
+        return made;
+    }
+
+    // A prefab of the world: tied to its ZDO, known to the scene by name.
+    private static GameObject Thing(string name, params Type[] parts)
+    {
+        var thing = Add(name, _holder.transform, typeof(ZNetView));
+        foreach (var part in parts) thing.AddComponent(part);
+        ZNetScene.instance.AddPrefab(thing);
+        return thing;
+    }
+
+    private static GameObject Item(string name, string token, int stack)
+    {
+        var item = Thing(name, typeof(ItemDrop));
+        var shared = item.GetComponent<ItemDrop>().m_itemData.m_shared;
+        shared.m_name = token;
+        shared.m_maxStackSize = stack;
+        ObjectDB.instance.m_items.Add(item);
+        return item;
+    }
+
+    private static GameObject Piece(string name, string token, params (GameObject item, int amount)[] cost)
+    {
+        var piece = Thing(name, typeof(BoxCollider), typeof(global::Piece), typeof(WearNTear));
+        piece.GetComponent<global::Piece>().m_name = token;
+        piece.GetComponent<global::Piece>().m_resources = Array.ConvertAll(cost,
+            c => new global::Piece.Requirement { m_resItem = c.item.GetComponent<ItemDrop>(), m_amount = c.amount });
+        return piece;
+    }
+
+    private static DropTable Drops(GameObject item, int least, int most) =>
+        new DropTable { m_drops = { new DropTable.DropData { m_item = item, m_stackMin = least, m_stackMax = most } } };
+}
