@@ -28,6 +28,11 @@ namespace Jalnolor.Jobs
                 { JobKind.Hunt, new JobRuntime(JobKind.Hunt, HuntJob.Tick, HuntJob.Abandon, null) },
                 { JobKind.Craft, new JobRuntime(JobKind.Craft, CraftJob.Tick, CraftJob.Abandon, typeof(CraftState)) },
                 { JobKind.Cook, new JobRuntime(JobKind.Cook, CookJob.Tick, CookJob.Abandon, typeof(TendState)) },
+                { JobKind.Chop, new JobRuntime(JobKind.Chop, Chop.ChopJob.Tick, Chop.ChopJob.Abandon, typeof(Chop.ChopState)) },
+                { JobKind.Mine, new JobRuntime(JobKind.Mine, Mine.MineJob.Tick, Mine.MineJob.Abandon, typeof(Mine.MineState)) },
+                { JobKind.Forage, new JobRuntime(JobKind.Forage, Forage.ForageJob.Tick, Forage.ForageJob.Abandon, typeof(Forage.ForageState)) },
+                { JobKind.Haul, new JobRuntime(JobKind.Haul, Haul.HaulJob.Tick, Haul.HaulJob.Abandon, typeof(Haul.HaulState)) },
+                { JobKind.Repair, new JobRuntime(JobKind.Repair, Repair.RepairJob.Tick, Repair.RepairJob.Abandon, typeof(Repair.RepairState)) },
             };
             // Tend records its steps in TendJob's states; the other kinds with lines record none.
             foreach (ILineWork work in LineJobs.All)
