@@ -67,15 +67,34 @@ public static partial class GameHost
         foreach (Transform child in at) Collect(child, lines);
     }
 
-    /// <summary>Presses the visible button whose words are these; false when there is none.</summary>
+    /// <summary>
+    /// Presses the visible button whose words are these; words that stand on no button of their
+    /// own press what lies under them, as a pointer would. False when there is none.
+    /// </summary>
     public static bool Click(string words)
     {
         var root = Jotunn.Managers.GUIManager.CustomGUIFront;
-        var button = root == null ? null : root.GetComponentsInChildren<Button>()
-            .FirstOrDefault(b => b.interactable && b.GetComponentsInChildren<Text>().Any(t => t.enabled && t.text.Trim() == words.Trim()));
+        if (root == null) return false;
+        var buttons = root.GetComponentsInChildren<Button>().Where(b => b.interactable).ToList();
+        var button = buttons.FirstOrDefault(b => b.GetComponentsInChildren<Text>().Any(t => t.enabled && t.text.Trim() == words.Trim()));
+        if (button == null)
+        {
+            var text = root.GetComponentsInChildren<Text>().FirstOrDefault(t => t.enabled && t.text.Trim() == words.Trim());
+            var at = text != null ? text.rectTransform : null;
+            button = at == null ? null : buttons.LastOrDefault(b => b.transform.parent == at.parent && Covers((RectTransform)b.transform, at));
+        }
         if (button == null) return false;
         button.OnPointerClick(new PointerEventData(EventSystem.current));
         return true;
+    }
+
+    // Whether a box hung from its parent's top left covers the middle of another.
+    private static bool Covers(RectTransform box, RectTransform other)
+    {
+        var middle = other.anchoredPosition + new Vector2(other.sizeDelta.x / 2f, -other.sizeDelta.y / 2f);
+        var corner = box.anchoredPosition;
+        return middle.x >= corner.x && middle.x <= corner.x + box.sizeDelta.x
+            && middle.y <= corner.y && middle.y >= corner.y - box.sizeDelta.y;
     }
 
     /// <summary>Types into the focused input field; false when none has the keyboard.</summary>

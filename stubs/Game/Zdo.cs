@@ -242,9 +242,10 @@ public partial class ZDOMan
     public void DestroyZDO(ZDO zdo)
     {
         if (zdo == null || zdo.Destroyed) return;
+        // Those who listen still find it valid and listed.
+        m_onZDODestroyed?.Invoke(zdo);
         _objects.Remove(zdo.m_uid);
         zdo.Destroyed = true;
-        m_onZDODestroyed?.Invoke(zdo);
     }
 
     /// <summary>

@@ -87,7 +87,7 @@ namespace UnityEngine
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
-            Components.Add(new Transform { Owner = this });
+            Components.Add(new Transform { Holder = this });
             PlayerLoop.Objects.Add(this);
             foreach (var type in components) AddComponent(type);
         }
@@ -119,7 +119,7 @@ namespace UnityEngine
                     // A RectTransform takes the place of the plain transform, keeping its place.
                     var old = transform;
                     var rect = (Transform)Activator.CreateInstance(type, true);
-                    rect.Owner = this;
+                    rect.Holder = this;
                     rect.TakeOver(old);
                     Components[0] = rect;
                     old.Destroyed = true;
@@ -128,7 +128,7 @@ namespace UnityEngine
                 return transform;
             }
             var component = (Component)Activator.CreateInstance(type, true);
-            component.Owner = this;
+            component.Holder = this;
             Components.Add(component);
             PlayerLoop.Added(component);
             return component;
@@ -227,7 +227,7 @@ namespace UnityEngine
             {
                 if (c.Destroyed) continue;
                 var clone = c.Shallow();
-                clone.Owner = copy;
+                clone.Holder = copy;
                 clone.Destroyed = false;
                 copy.Components.Add(clone);
                 map[c] = clone;
@@ -256,34 +256,34 @@ namespace UnityEngine
 
     public partial class Component : Object
     {
-        internal GameObject Owner;
+        internal GameObject Holder;
 
-        public GameObject gameObject => Owner;
-        public Transform transform => Owner?.transform;
+        public GameObject gameObject => Holder;
+        public Transform transform => Holder?.transform;
 
         public override string name
         {
-            get => Owner?.name ?? string.Empty;
-            set { if (Owner != null) Owner.name = value; }
+            get => Holder?.name ?? string.Empty;
+            set { if (Holder != null) Holder.name = value; }
         }
 
         public string tag
         {
-            get => Owner.tag;
-            set => Owner.tag = value;
+            get => Holder.tag;
+            set => Holder.tag = value;
         }
 
-        public bool CompareTag(string other) => Owner.CompareTag(other);
-        public T GetComponent<T>() => Owner.GetComponent<T>();
-        public Component GetComponent(Type type) => Owner.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => Owner.TryGetComponent(out component);
-        public T[] GetComponents<T>() => Owner.GetComponents<T>();
-        public T GetComponentInChildren<T>() => Owner.GetComponentInChildren<T>();
-        public T GetComponentInChildren<T>(bool includeInactive) => Owner.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>() => Owner.GetComponentsInChildren<T>();
-        public T[] GetComponentsInChildren<T>(bool includeInactive) => Owner.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>() => Owner.GetComponentInParent<T>();
-        public T[] GetComponentsInParent<T>() => Owner.GetComponentsInParent<T>();
+        public bool CompareTag(string other) => Holder.CompareTag(other);
+        public T GetComponent<T>() => Holder.GetComponent<T>();
+        public Component GetComponent(Type type) => Holder.GetComponent(type);
+        public bool TryGetComponent<T>(out T component) => Holder.TryGetComponent(out component);
+        public T[] GetComponents<T>() => Holder.GetComponents<T>();
+        public T GetComponentInChildren<T>() => Holder.GetComponentInChildren<T>();
+        public T GetComponentInChildren<T>(bool includeInactive) => Holder.GetComponentInChildren<T>(includeInactive);
+        public T[] GetComponentsInChildren<T>() => Holder.GetComponentsInChildren<T>();
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => Holder.GetComponentsInChildren<T>(includeInactive);
+        public T GetComponentInParent<T>() => Holder.GetComponentInParent<T>();
+        public T[] GetComponentsInParent<T>() => Holder.GetComponentsInParent<T>();
 
         internal Component Shallow() => (Component)MemberwiseClone();
     }
