@@ -27,6 +27,8 @@ public static partial class GameHost
         new ZRoutedRpc(true);
         ZNet.World = new World { m_uid = SessionId, m_seed = 1 };
         new WorldGenerator(ZNet.World);
+        // A new world begins in the morning.
+        ZNet.instance.SetNetTime(EnvMan.instance.m_dayLengthSec * 0.3);
         content?.Invoke();
         Jotunn.Managers.PrefabManager.VanillaReady();
         Jotunn.Managers.ZoneManager.VanillaLocationsReady();
@@ -79,9 +81,9 @@ public static partial class GameHost
         var button = buttons.FirstOrDefault(b => b.GetComponentsInChildren<Text>().Any(t => t.enabled && t.text.Trim() == words.Trim()));
         if (button == null)
         {
-            var text = root.GetComponentsInChildren<Text>().FirstOrDefault(t => t.enabled && t.text.Trim() == words.Trim());
-            var at = text != null ? text.rectTransform : null;
-            button = at == null ? null : buttons.LastOrDefault(b => b.transform.parent == at.parent && Covers((RectTransform)b.transform, at));
+            button = root.GetComponentsInChildren<Text>().Where(t => t.enabled && t.text.Trim() == words.Trim())
+                .Select(t => buttons.LastOrDefault(b => b.transform.parent == t.transform.parent && Covers((RectTransform)b.transform, t.rectTransform)))
+                .FirstOrDefault(b => b != null);
         }
         if (button == null) return false;
         button.OnPointerClick(new PointerEventData(EventSystem.current));

@@ -277,6 +277,12 @@ public partial class ZoneSystem
         var root = new GameObject("Zone " + zoneID, typeof(Heightmap));
         root.transform.position = pos;
         root.GetComponent<Heightmap>().m_width = (int)c_ZoneSize;
+        // The ground is solid: the zone's terrain, a flat slab whose top is the surface.
+        var ground = new GameObject("Terrain", typeof(TerrainCollider));
+        ground.layer = LayerMask.NameToLayer("terrain");
+        ground.transform.SetParent(root.transform, false);
+        ground.transform.position = pos + new Vector3(-c_ZoneSize / 2f, -1f, -c_ZoneSize / 2f);
+        ground.GetComponent<TerrainCollider>().terrainData = new TerrainData { size = new Vector3(c_ZoneSize, 1f, c_ZoneSize) };
         m_zones[zoneID] = new ZoneData { m_root = root };
         if (m_locationInstances.TryGetValue(zoneID, out var location) && !location.m_placed) PlaceLocation(zoneID, location);
         return true;

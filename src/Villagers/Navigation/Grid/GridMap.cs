@@ -170,8 +170,10 @@ namespace Jalnolor.Villagers.Navigation.Grid
                 // Only faces turned up are floors; the underside of a roof is not.
                 if (hit.normal.y <= 0.5f) continue;
                 Vector3 at = hit.point;
-                // Room for a body: nothing solid from a step above the floor to a head above it.
-                if (Physics.Raycast(at + Vector3.up * 0.3f, Vector3.up, VillagerNav.Height - 0.3f, GroundMasks.Body, QueryTriggerInteraction.Ignore)) continue;
+                // Room for a body: nothing solid from a step above the floor to a head above it, a
+                // wall the ray would start inside among it.
+                if (Physics.Raycast(at + Vector3.up * 0.3f, Vector3.up, VillagerNav.Height - 0.3f, GroundMasks.Body, QueryTriggerInteraction.Ignore)
+                    || Physics.CheckSphere(at + Vector3.up * (VillagerNav.Height * 0.5f), 0.2f, GroundMasks.Body, QueryTriggerInteraction.Ignore)) continue;
                 byte flag = 0;
                 if (hit.collider != null && hit.collider.GetComponentInParent<Piece>() != null) flag |= Built;
                 if (Physics.CheckSphere(at + Vector3.up * 1f, GridRules.CellMeters, GroundMasks.Wall, QueryTriggerInteraction.Ignore)) flag |= NearWall;
