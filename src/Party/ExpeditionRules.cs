@@ -213,8 +213,8 @@ internal static class ExpeditionRules
     {
         if (moreToLoad) return RouteCall.Wait;
 
-        // An empty car on a repeating route turns back for more, while a one-off waits.
-        return carrying ? RouteCall.SetOut : (repeat ? RouteCall.Wait : RouteCall.Wait);
+        // An empty car on a repeating route waits for more, while a one-off stands down.
+        return carrying ? RouteCall.SetOut : (repeat ? RouteCall.Wait : RouteCall.StandDown);
     }
 
     /// <summary>What a party on its way does about making camp.</summary>
