@@ -36,11 +36,13 @@ public partial class Player : Humanoid
         if (m_localPlayer == this) m_localPlayer = null;
     }
 
-    /// <summary>The host names the player and gives the player's id.</summary>
+    /// <summary>The host names the player and gives the player's id, which the character's ZDO carries for the other machines.</summary>
     public void SetPlayerID(long id, string name)
     {
         _playerId = id;
         _playerName = name;
+        var view = GetComponent<ZNetView>();
+        if (view != null && view.GetZDO() != null) view.GetZDO().Set(ZDOVars.s_playerID, id);
     }
 
     public static List<Player> GetAllPlayers() => s_players;

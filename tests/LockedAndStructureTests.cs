@@ -1,0 +1,405 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Jalnolor.Colonies;
+using Jalnolor.Core;
+using Jalnolor.Gui;
+using Jalnolor.Net;
+using UnityEngine;
+using Xunit;
+
+namespace Jalnolor.Tests
+{
+    // The locked jobs, refused the way their code says, and the structures and members of a Kolony,
+    // as a player runs them: building, pressing keys, using the panel, typing commands. Each test
+    // works at its own x and takes down what it made.
+    public class LockedAndStructureTests
+    {
+        private static void Press(params KeyCode[] keys)
+        {
+            Input.Press(keys);
+            PlayerLoop.Frame();
+            PlayerLoop.Frame();
+        }
+
+        private static void Click(string words)
+        {
+            Assert.True(GameHost.Click(words), "no button " + words);
+            PlayerLoop.Frame();
+            PlayerLoop.Frame();
+        }
+
+        private static string Screen() => string.Join("\n", GameHost.Screen());
+
+        // The last line on the player's screen, and the last the plug-in reported (shown in an
+        // open panel rather than on the screen).
+        private static string Said => MessageHud.instance.Last;
+        private static string Reported => Report.Last;
+
+        // What the console printed for these lines, with the cheats on as these commands ask.
+        private static string Cheating(params string[] lines)
+        {
+            var was = System.Console.Out;
+            var said = new StringWriter();
+            System.Console.SetOut(said);
+            try
+            {
+                global::Console.instance.TryRunCommand("devcommands");
+                foreach (var line in lines) global::Console.instance.TryRunCommand(line);
+                global::Console.instance.TryRunCommand("devcommands");
+            }
+            finally { System.Console.SetOut(was); }
+            return said.ToString();
+        }
+
+        // The player goes there, builds a hearth and waits for the sorter to found the Kolony.
+        private static ZDO Found(float x)
+        {
+            GameHost.Goto(Game.Player, x, 0f);
+            PlayerLoop.Seconds(12f);
+            Assert.True(GameHost.Place(Game.Player, "Jalnolor_ColonyHearth", x, 0f));
+            var hearth = GameHost.Objects("Jalnolor_ColonyHearth")
+                .First(o => Utils.DistanceXZ(o.transform.position, new Vector3(x, 0f, 0f)) < 1f).GetComponent<ZNetView>().GetZDO();
+            for (int frame = 0; frame < 1500 && !Kolony.Sorted(hearth); frame++) PlayerLoop.Frame();
+            return hearth;
+        }
+
+        private static void TakeDown(float x, Vector3 was)
+        {
+            if (KolonyApp.IsOpen) KolonyApp.Close();
+            foreach (var thing in GameHost.Objects())
+                if (thing != Game.Player.gameObject && Utils.DistanceXZ(thing.transform.position, new Vector3(x, 0f, 0f)) < 50f)
+                    ZNetScene.instance.Destroy(thing);
+            Game.Player.transform.position = was;
+            PlayerLoop.Frame();
+        }
+
+        // A player on another machine: their end of the connection, their character, and the
+        // messages the server shows them.
+        private sealed class Visitor : System.IDisposable
+        {
+            private readonly ZNetPeer _peer;
+            private readonly ZRpc _end;
+            private readonly ZDO _body;
+            private int _sent;
+            internal readonly List<string> Told = new List<string>();
+
+            internal Visitor(long uid, long player)
+            {
+                LocalSocket.Pair("server", "visitor" + uid, out var serverEnd, out var clientEnd);
+                _peer = new ZNetPeer(serverEnd, uid, "Visitor " + uid);
+                _end = new ZRpc(clientEnd);
+                _end.Register<ZPackage>("RoutedRPC", (rpc, pkg) =>
+                {
+                    var data = new ZRoutedRpc.RoutedRPCData();
+                    data.Deserialize(pkg);
+                    if (data.m_methodHash != "ShowMessage".GetStableHashCode()) return;
+                    data.m_parameters.ReadInt();
+                    Told.Add(data.m_parameters.ReadString());
+                });
+                _body = ZDOMan.instance.CreateNewZDO(new Vector3(-9500f, 0f, 0f), "LockedTests_Body".GetStableHashCode());
+                _body.Set(ZDOVars.s_playerID, player);
+                _peer.m_characterID = _body.m_uid;
+                ZNet.instance.OnNewConnection(_peer);
+            }
+
+            internal string Name => "Visitor " + _peer.m_uid;
+
+            // A command as the client's ColonyCommands.Send puts it on the wire, to the server.
+            internal void Ask(Command what, params string[] args)
+            {
+                var command = new ZPackage();
+                command.Write(ColonyCommands.Format);
+                command.Write((int)what);
+                command.Write(args.Length);
+                foreach (var a in args) command.Write(a);
+                var data = new ZRoutedRpc.RoutedRPCData
+                {
+                    m_msgID = _peer.m_uid * 100 + ++_sent,
+                    m_senderPeerID = _peer.m_uid,
+                    m_targetPeerID = ZRoutedRpc.instance.GetServerPeerID(),
+                    m_methodHash = "jalnolor.command.v1".GetStableHashCode(),
+                };
+                data.m_parameters.Write(command);
+                var pkg = new ZPackage();
+                data.Serialize(pkg);
+                _end.Invoke("RoutedRPC", pkg);
+                PlayerLoop.Frame();
+                PlayerLoop.Frame();
+            }
+
+            public void Dispose()
+            {
+                ZNet.instance.Disconnect(_peer);
+                ZDOMan.instance.DestroyZDO(_body);
+            }
+        }
+
+        // ---- 15: the locked jobs ----
+
+        [Fact]
+        public void TheLockedJobKindsAreMarkedInTheNewJobPickerAndPickingOneOnlySaysWhy()
+        {
+            Game.Ensure();
+            const float x = -7000f;
+            var was = Game.Player.transform.position;
+            try
+            {
+                var hearth = Found(x);
+                var kolony = new ColonyState(hearth);
+                Press(ModConfig.ColonyScreenHotkey.Value);
+                Press(KeyCode.Alpha3);
+                Click("+ New job");
+                foreach (var locked in new[] { "Make  (WIP)", "Tend  (WIP)", "Herd  (WIP)", "Repair  (WIP)" })
+                    Assert.Contains(locked, Screen());
+                // Hunt needs combat, which is locked: it is not offered at all.
+                Assert.DoesNotContain("Hunt", Screen());
+
+                Click("Make  (WIP)");
+                Assert.Contains("Make - WIP", Screen());
+                Assert.Contains("Villagers craft at the benches and the cauldron, cook at grills", Screen());
+                Assert.Equal(3, kolony.GetJobs().Count);
+                Assert.DoesNotContain(kolony.GetJobs(), j => j.Kind == Jobs.JobKind.Make);
+            }
+            finally { TakeDown(x, was); }
+        }
+
+        // ---- 16: work areas ----
+
+        [Fact]
+        public void TheWorkFlagIsRefusedAsLockedAndStructuresOfferNoWorkArea()
+        {
+            Game.Ensure();
+            const float x = -7300f;
+            var was = Game.Player.transform.position;
+            try
+            {
+                Found(x);
+                Assert.True(GameHost.Give(Game.Player, "Wood", 20));
+                Assert.False(GameHost.Place(Game.Player, "Jalnolor_WorkFlag", x + 10f, 0f));
+                Assert.StartsWith("Work flags: Work in progress - Patreon supporters are testing it now.", Said);
+                Assert.Empty(GameHost.Objects("Jalnolor_WorkFlag"));
+
+                Press(ModConfig.ColonyScreenHotkey.Value);
+                Press(KeyCode.Alpha4);
+                Assert.Contains("+ Register", Screen());
+                Assert.DoesNotContain("+ Work area", Screen());
+                Assert.False(GameHost.Click("+ Work area"));
+            }
+            finally { TakeDown(x, was); }
+        }
+
+        // ---- 23: feasts and life traits ----
+
+        [Fact]
+        public void FeastsAreNotOfferedAndAMembersCallForOneIsRefusedAsWorkInProgress()
+        {
+            Game.Ensure();
+            const float x = -7600f;
+            var was = Game.Player.transform.position;
+            try
+            {
+                var hearth = Found(x);
+                Press(ModConfig.ColonyScreenHotkey.Value);
+                Press(KeyCode.Alpha1);
+                Assert.DoesNotContain("Hold a feast", Screen());
+                Press(KeyCode.Alpha9);
+                Click("About Jalnolor");
+                Assert.Contains("Settlers' lives", Screen());
+                Press(ModConfig.ColonyScreenHotkey.Value);
+
+                // A member on another machine calls a feast all the same: the server refuses it.
+                using (var visitor = new Visitor(7601, 7602))
+                {
+                    Assert.True(Membership.Add(new ColonyState(hearth), 7602, visitor.Name));
+                    visitor.Ask(Command.Feast, "not a Kolony");
+                    visitor.Ask(Command.Feast, hearth.m_uid.ToString());
+                    Assert.Equal("Work in progress - Patreon supporters are testing it now.", visitor.Told.Last());
+                }
+            }
+            finally { TakeDown(x, was); }
+        }
+
+        // ---- 29: parties, expeditions, routes, recall ----
+
+        [Fact]
+        public void PartiesAreLockedAndTheExpeditionCommandsFindNoPartyToSend()
+        {
+            Game.Ensure();
+            const float x = -7900f;
+            var was = Game.Player.transform.position;
+            try
+            {
+                Found(x);
+                Press(ModConfig.PartyScreenHotkey.Value);
+                Assert.StartsWith("Parties is work in progress", Reported);
+                Press(ModConfig.ColonyScreenHotkey.Value);
+                Press(KeyCode.Alpha6);
+                Assert.Contains("Work in progress - being tested on Patre", Screen());
+                Assert.Contains("Take villagers adventuring", Screen());
+                Press(ModConfig.ColonyScreenHotkey.Value);
+
+                var printed = Cheating("jalnolor_expedition", "jalnolor_expedition far", "jalnolor_route",
+                    "jalnolor_route Wood 10", "jalnolor_recall");
+                Assert.Contains("The Kolony has no party to send - make one on the Parties page.", printed);
+                Assert.Contains("How far, in metres?", printed);
+                Assert.Contains("Carry what? Give an item's prefab name", printed);
+                Assert.Contains("The Kolony has no other base to carry to - place a second hearth.", printed);
+                Assert.Contains("No party is out.", printed);
+            }
+            finally { TakeDown(x, was); }
+        }
+
+        // ---- 30: sea lanes, moorings, voyages, the helm ----
+
+        [Fact]
+        public void WatersAreLockedAndTheHelmIsNotHandedOver()
+        {
+            Game.Ensure();
+            const float x = -8200f;
+            var was = Game.Player.transform.position;
+            try
+            {
+                Found(x);
+                Press(ModConfig.ColonyScreenHotkey.Value);
+                Press(KeyCode.Alpha8);
+                Assert.Contains("Villagers sail with you, crew and steer your ships", Screen());
+                Click("What is this?");
+                Assert.Contains("Boats - WIP", Screen());
+                Click("Close");
+                Press(ModConfig.ColonyScreenHotkey.Value);
+
+                // A lane mark goes on the water only.
+                Press(ModConfig.LaneMarkHotkey.Value);
+                Assert.Equal("A mark goes on the water - aboard a boat, or swimming.", Said);
+
+                // A boat, its controls taken: the helm's offer is marked, and Alt + Use refuses.
+                var ship = new GameObject("LockedTests_Ship");
+                ship.transform.position = new Vector3(x + 20f, 0f, 0f);
+                ship.AddComponent<ZNetView>();
+                ship.AddComponent<Ship>();
+                var helm = new GameObject("helm");
+                helm.transform.SetParent(ship.transform, false);
+                var controls = helm.AddComponent<ShipControlls>();
+                Assert.True(controls.Interact(Game.Player, false, false));
+                PlayerLoop.Frame();
+                Assert.Contains("let a villager steer <color=#9fd3ff>(WIP)</color>", controls.GetHoverText());
+                controls.Interact(Game.Player, false, true);
+                Assert.StartsWith("Boats is work in progress", Reported);
+            }
+            finally { TakeDown(x, was); }
+        }
+
+        // ---- 7: structures ----
+
+        [Fact]
+        public void AStructureIsRegisteredByLookingAtItSeveralByPickingAndPickedOnesShareACard()
+        {
+            Game.Ensure();
+            const float x = -8500f;
+            var was = Game.Player.transform.position;
+            var key = ModConfig.StructureScreenHotkey.Value;
+            try
+            {
+                var kolony = new ColonyState(Found(x));
+                for (int i = 0; i < 3; i++) Content.Spawn("piece_chest_wood", new Vector3(x + 6f, 0f, 4f * i));
+
+                // Looked at and registered with Ctrl: the panel opens on its card.
+                GameHost.Look(Game.Player, x + 6f, 0f);
+                Press(key, KeyCode.LeftControl);
+                Assert.Single(kolony.GetStructures());
+                Assert.Contains("Structures · 1", Screen());
+                Assert.Contains("Holds", Screen());
+                Press(ModConfig.ColonyScreenHotkey.Value);
+
+                // The other two, from what is nearby, picked all at once.
+                Press(ModConfig.ColonyScreenHotkey.Value);
+                Press(KeyCode.Alpha4);
+                Click("+ Register");
+                Assert.Contains("2 nearby", Screen());
+                Press(KeyCode.A, KeyCode.LeftControl);
+                Click("Register 2 picked");
+                Assert.Contains("Registered 2 to " + kolony.Name + ".", Screen());
+                Assert.Equal(3, kolony.GetStructures().Count);
+                Press(ModConfig.ColonyScreenHotkey.Value);
+
+                // Picked out in the world: the two share one card. An unregistered thing is not picked.
+                Press(key, KeyCode.LeftControl, KeyCode.LeftShift);
+                GameHost.Look(Game.Player, x + 6f, 4f);
+                Press(key);
+                GameHost.Look(Game.Player, x + 6f, 8f);
+                Press(key);
+                Assert.Equal("Picked $piece_chestwood - 2 picked.", Reported);
+                Press(key, KeyCode.LeftControl, KeyCode.LeftShift);
+                PlayerLoop.Frame();
+                Assert.Contains("2 storage picked", Screen());
+                Assert.Contains("Whatever is set here is set on every one of them.", Screen());
+            }
+            finally { TakeDown(x, was); }
+        }
+
+        // ---- 5: membership ----
+
+        [Fact]
+        public void APlayerIsInvitedFromMembersAnswersAndIsRemovedAndAnInvitationIsAnsweredOnTheStartCard()
+        {
+            Game.Ensure();
+            const float x = -8800f;
+            var was = Game.Player.transform.position;
+            var panel = ModConfig.ColonyScreenHotkey.Value;
+            try
+            {
+                var hearth = Found(x);
+                var kolony = new ColonyState(hearth);
+                string id = hearth.m_uid.ToString();
+                long me = Game.Player.GetPlayerID();
+                using (var visitor = new Visitor(8801, 8802))
+                {
+                    // Invited from Home, Members; they accept on their machine.
+                    Press(panel);
+                    Press(KeyCode.Alpha1);
+                    Click("Members (1)");
+                    Click("+ Invite");
+                    Click(visitor.Name);
+                    Assert.Equal(visitor.Name + " has been asked to join " + kolony.Name + ".", Reported);
+                    visitor.Ask(Command.AnswerInvite, id, "1");
+                    Assert.True(Membership.IsMember(kolony, 8802));
+                    Assert.Contains(visitor.Name + " joined " + kolony.Name + ".", visitor.Told);
+                    // An invitation answers once.
+                    visitor.Ask(Command.AnswerInvite, id, "1");
+                    Assert.StartsWith("That invitation has lapsed.", visitor.Told.Last());
+                    Press(panel);
+
+                    // I leave; they invite me back, and I answer on the start card.
+                    Press(panel);
+                    Press(KeyCode.Alpha1);
+                    Click("Members (2)");
+                    Click(Game.Player.GetPlayerName());
+                    Click("Leave the Kolony");
+                    Click("Leave");
+                    Assert.False(Membership.IsMember(kolony, me));
+                    visitor.Ask(Command.InviteMember, id, Game.Player.GetZDOID().ToString());
+                    Assert.StartsWith(visitor.Name + " invites you to join " + kolony.Name, Reported);
+                    if (!StartApp.IsOpen) Press(panel);
+                    Assert.Contains("An invitation", Screen());
+                    Click("Join " + kolony.Name);
+                    Assert.True(Membership.IsMember(kolony, me));
+
+                    // And remove them.
+                    Press(panel);
+                    Press(panel);
+                    Press(KeyCode.Alpha1);
+                    Click("Members (2)");
+                    Click(visitor.Name);
+                    Click("Remove");
+                    // The dialog opens on Cancel; Tab goes to its own Remove, Enter presses it.
+                    Press(KeyCode.Tab);
+                    Press(KeyCode.Return);
+                    Assert.False(Membership.IsMember(kolony, 8802));
+                    Assert.Contains("You are no longer a member of " + kolony.Name + ".", visitor.Told);
+                }
+            }
+            finally { TakeDown(x, was); }
+        }
+    }
+}
