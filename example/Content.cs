@@ -44,6 +44,14 @@ public static class Content
         ragdoll.GetComponent<Ragdoll>().m_ttl = 10f;
         Thing("Player", typeof(Player)).GetComponent<Player>().m_deathEffects.m_effectPrefabs =
             new[] { new EffectList.EffectData { m_prefab = ragdoll } };
+
+        // The tools that gather: an axe chops, a pickaxe mines.
+        var axe = Item("AxeStone", "$item_axe_stone", 1).GetComponent<ItemDrop>().m_itemData.m_shared;
+        axe.m_skillType = Skills.SkillType.WoodCutting;
+        axe.m_damages.m_chop = 20f;
+        var pickaxe = Item("PickaxeAntler", "$item_pickaxe_antler", 1).GetComponent<ItemDrop>().m_itemData.m_shared;
+        pickaxe.m_skillType = Skills.SkillType.Pickaxes;
+        pickaxe.m_damages.m_pickaxe = 20f;
     }
 
     /// <summary>A world object of the prefab standing on the ground at the point, as the game makes one.</summary>

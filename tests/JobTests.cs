@@ -60,9 +60,11 @@ namespace Jalnolor.Tests
                 Press(key);
                 for (int i = 0; i < 3; i++) Content.Spawn("Wood", new Vector3(x + 10f, 0f, z + 4f));
 
-                PlayerLoop.Seconds(90f);
-                Assert.Null(Near("Wood", x + 10f, z + 4f));
+                // Within a day (a night owl sleeps until evening) the wood is in the chest.
                 var held = chest.GetComponent<Container>().GetInventory().GetAllItems();
+                for (int i = 0; i < 120 && held.Where(i2 => i2.m_shared.m_name == "$item_wood").Sum(i2 => i2.m_stack) < 3; i++)
+                    PlayerLoop.Seconds(10f);
+                Assert.Null(Near("Wood", x + 10f, z + 4f));
                 Assert.Equal(3, held.Where(i => i.m_shared.m_name == "$item_wood").Sum(i => i.m_stack));
             }
             finally
