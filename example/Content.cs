@@ -52,6 +52,10 @@ public static class Content
         var pickaxe = Item("PickaxeAntler", "$item_pickaxe_antler", 1).GetComponent<ItemDrop>().m_itemData.m_shared;
         pickaxe.m_skillType = Skills.SkillType.Pickaxes;
         pickaxe.m_damages.m_pickaxe = 20f;
+
+        // The map's pin icons, blank art.
+        foreach (Minimap.PinType pin in Enum.GetValues(typeof(Minimap.PinType)))
+            Minimap.instance.m_icons.Add(new Minimap.SpriteData { m_name = pin, m_icon = Sprite.Create(new Texture2D(1, 1, TextureFormat.RGBA32, false), new Rect(0f, 0f, 1f, 1f), Vector2.zero) });
     }
 
     /// <summary>A world object of the prefab standing on the ground at the point, as the game makes one.</summary>
