@@ -1,5 +1,5 @@
 // The game's own content, as the host adds it before the plug-ins hear that the game's prefabs are
-// there: the base pieces the plug-in clones, a few items and a chest, a tree, a rock, a bush, the
+// there: the base pieces the plug-in clones, a few items, a trophy and a chest, a tree, a rock, a bush, the
 // cultivator's hoeing and the Player's body. Blank placeholders with only the parts the plug-in
 // reads, asleep under an inactive holder as Jotunn keeps its prefabs. The example and the tests share it.
 using System;
@@ -56,6 +56,9 @@ public static class Content
         // The map's pin icons, blank art.
         foreach (Minimap.PinType pin in Enum.GetValues(typeof(Minimap.PinType)))
             Minimap.instance.m_icons.Add(new Minimap.SpriteData { m_name = pin, m_icon = Sprite.Create(new Texture2D(1, 1, TextureFormat.RGBA32, false), new Rect(0f, 0f, 1f, 1f), Vector2.zero) });
+
+        // A trophy, which a villager studies.
+        Item("TrophyBoar", "$item_trophy_boar", 20);
     }
 
     /// <summary>A world object of the prefab standing on the ground at the point, as the game makes one.</summary>
