@@ -74,6 +74,10 @@ internal static class Program
                     if (!GameHost.Use(player)) System.Console.WriteLine("Nothing to use.");
                     PlayerLoop.Frame();
                     break;
+                case "remove":
+                    if (!player.RemovePiece()) System.Console.WriteLine("Nothing to remove.");
+                    PlayerLoop.Frame();
+                    break;
                 case "spawn":
                     for (int i = words.Length > 4 ? int.Parse(words[4]) : 1; i > 0; i--)
                         if (Content.Spawn(words[1], new Vector3(F(words[2]), 0f, F(words[3]))) == null) { System.Console.WriteLine("No such prefab."); break; }
