@@ -177,6 +177,8 @@ namespace UnityEngine
                 }
                 if (!Ready(c.Waiting)) continue;
                 Step(c);
+                // As in Unity, routines resume in the order they last yielded.
+                if (Routines.Remove(c)) Routines.Add(c);
             }
         }
 
