@@ -86,7 +86,7 @@ namespace Jalnolor.Gui
         {
             // A loaded colony whose state went invalid is dropped rather than swapped for its far
             // glimpse.
-            if (current.Live != null) return current.Live.State.IsValid ? current : default;
+            if (current.Live != null) return current.Live.State.IsValid ? new Settlement(current.Live) : default;
             // Without the mirror, or without a place, there is nothing to read it again from.
             if (!ColonyMirror.InUse || current.Where == Vector3.zero) return default;
             return At(current.Where);
