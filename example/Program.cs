@@ -74,6 +74,14 @@ internal static class Program
                     if (!GameHost.Use(player)) System.Console.WriteLine("Nothing to use.");
                     PlayerLoop.Frame();
                     break;
+                case "hit":
+                    var struck = player.GetHoverObject() != null ? player.GetHoverObject().GetComponent<Character>() : null;
+                    if (struck == null) { System.Console.WriteLine("Nothing to hit."); break; }
+                    var blow = new HitData();
+                    blow.m_damage.m_blunt = F(words[1]);
+                    struck.Damage(blow);
+                    PlayerLoop.Frame();
+                    break;
                 case "remove":
                     if (!player.RemovePiece()) System.Console.WriteLine("Nothing to remove.");
                     PlayerLoop.Frame();

@@ -1,0 +1,96 @@
+using System.Linq;
+using Jalnolor.Colonies;
+using Jalnolor.Villagers;
+using UnityEngine;
+using Xunit;
+
+namespace Jalnolor.Tests
+{
+    // A villager's wounds, fall and revival as a player sees them: a wound mends, a fatal blow leaves
+    // a body, and after the revive time the villager is back on their feet at the hearth.
+    public class ReviveTests
+    {
+        private static void Press(params KeyCode[] keys)
+        {
+            Input.Press(keys);
+            PlayerLoop.Frame();
+            PlayerLoop.Frame();
+        }
+
+        private static GameObject Near(string prefab, float x, float z) =>
+            GameHost.Objects(prefab).FirstOrDefault(o => Utils.DistanceXZ(o.transform.position, new Vector3(x, 0f, z)) < 1f);
+
+        private static Villager[] People(ZDO hearth) =>
+            Villager.Instances.Where(v => v != null && ColonyMembership.GetColony(v.GetComponent<ZNetView>().GetZDO()) == hearth.m_uid).ToArray();
+
+        private static HitData Blow(float damage)
+        {
+            var hit = new HitData();
+            hit.m_damage.m_blunt = damage;
+            return hit;
+        }
+
+        [Fact]
+        public void AWoundMendsAFallenVillagerLiesAndIsBackOnTheirFeetAfterTheReviveTime()
+        {
+            Game.Ensure();
+            const float x = 29000f, z = 0f;
+            var was = Game.Player.transform.position;
+            var key = ModConfig.ColonyScreenHotkey.Value;
+            GameHost.Goto(Game.Player, x, z);
+            try
+            {
+                PlayerLoop.Seconds(12f);
+                Assert.True(GameHost.Place(Game.Player, "Jalnolor_ColonyHearth", x, z));
+                var hearth = Near("Jalnolor_ColonyHearth", x, z).GetComponent<ZNetView>().GetZDO();
+                for (int frame = 0; frame < 1500 && !Kolony.Sorted(hearth); frame++) PlayerLoop.Frame();
+
+                // Two villagers hired.
+                Assert.True(GameHost.Give(Game.Player, "Coins", 100));
+                Press(key);
+                Press(KeyCode.Alpha2);
+                Press(KeyCode.N, KeyCode.LeftControl);
+                Press(KeyCode.N, KeyCode.LeftControl);
+                Press(key);
+                var people = People(hearth);
+                Assert.Equal(2, people.Length);
+                var fallen = people[0].GetComponent<Character>();
+                string name = people[0].DisplayName();
+
+                // A blow that does not kill: the wound mends on its own.
+                float max = fallen.GetMaxHealth();
+                fallen.Damage(Blow(max / 2f));
+                Assert.False(fallen.IsDead());
+                Assert.True(fallen.GetHealth() < max);
+                PlayerLoop.Seconds(20f);
+                Assert.True(fallen.GetHealth() > max / 2f);
+
+                // A fatal blow: the villager falls, its body lies, and the ledger waits on it.
+                var at = fallen.transform.position;
+                fallen.Damage(Blow(max * 2f));
+                PlayerLoop.Frame();
+                Assert.Single(People(hearth));
+                Assert.Contains(GameHost.Objects(VillagerRagdoll.PrefabName), o => Utils.DistanceXZ(o.transform.position, at) < 1f);
+                var colony = DeathLedger.HomeOf(hearth.m_uid);
+                Assert.Contains(DeathLedger.Read(colony), r => r.Name == name && !r.Woken);
+                PlayerLoop.Seconds(ModConfig.ReviveSeconds.Value / 2f);
+                Assert.Single(People(hearth));
+
+                // After the revive time the villager is back, and the body is gone.
+                PlayerLoop.Seconds(ModConfig.ReviveSeconds.Value / 2f + 15f);
+                Assert.Equal(2, People(hearth).Length);
+                Assert.Contains(People(hearth), v => v.DisplayName() == name);
+                Assert.Contains(DeathLedger.Read(colony), r => r.Name == name && r.Woken);
+                Assert.DoesNotContain(GameHost.Objects(VillagerRagdoll.PrefabName), o => Utils.DistanceXZ(o.transform.position, at) < 1f);
+            }
+            finally
+            {
+                foreach (var thing in GameHost.Objects())
+                    if (thing != Game.Player.gameObject && Utils.DistanceXZ(thing.transform.position, new Vector3(x, 0f, z)) < 100f)
+                        ZNetScene.instance.Destroy(thing);
+                Game.Player.transform.position = was;
+                PlayerLoop.Frame();
+            }
+        }
+    }
+}
