@@ -421,6 +421,7 @@ namespace Jalnolor.Villagers
                 // Standing still on purpose is not standing still for want of a way.
                 float motionless = Time.time - _stillAt < StillOnPurposeSeconds ? 0f : _walk.MotionlessFor;
                 QueueRunner.Apply(state, queue, jobs, ref result, _walk.TripStalledFor, _context, out string abandoned, motionless);
+                if (result == JobResult.Completed) ChronicleLog.Job(this, job.Name);
                 if (result != JobResult.Skipped)
                 {
                     BusyWithWork = result == JobResult.Running;

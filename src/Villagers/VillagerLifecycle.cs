@@ -56,6 +56,7 @@ namespace Jalnolor.Villagers
             VillagerState state = new VillagerState(view.GetZDO());
             state.SetName(FreeName(colony));
             state.SetHome(where);
+            PersistentZdoReference.Ensure(view.GetZDO());
             Log.Info("[villager] " + state.Name + " joined " + colony.State.Name + $" at ({where.x:0}, {where.z:0})");
             return made.TryGetComponent(out Villager villager) ? villager : null;
         }

@@ -1,0 +1,120 @@
+using System.IO;
+using System.Linq;
+using Jalnolor.Colonies;
+using Jalnolor.Core;
+using Jalnolor.Villagers;
+using UnityEngine;
+using Xunit;
+
+namespace Jalnolor.Tests
+{
+    // The Kolony's history as a player reads it: a hauler's day in the History section, and the
+    // morning report in chat when the day turns.
+    public class HistoryTests
+    {
+        private static void Press(params KeyCode[] keys)
+        {
+            Input.Press(keys);
+            PlayerLoop.Frame();
+            PlayerLoop.Frame();
+        }
+
+        private static void Click(string words)
+        {
+            Assert.True(GameHost.Click(words), "no button " + words);
+            PlayerLoop.Frame();
+            PlayerLoop.Frame();
+        }
+
+        private static GameObject Near(string prefab, float x, float z) =>
+            GameHost.Objects(prefab).FirstOrDefault(o => Utils.DistanceXZ(o.transform.position, new Vector3(x, 0f, z)) < 1f);
+
+        private static int Held(Container chest, string token) =>
+            chest.GetInventory().GetAllItems().Where(i => i.m_shared.m_name == token).Sum(i => i.m_stack);
+
+        [Fact]
+        public void AHaulersDayIsInTheHistoryAndTheMorningReport()
+        {
+            Game.Ensure();
+            const float x = 17000f, z = 0f;
+            var was = Game.Player.transform.position;
+            var printed = System.Console.Out;
+            var key = ModConfig.ColonyScreenHotkey.Value;
+            GameHost.Goto(Game.Player, x, z);
+            try
+            {
+                PlayerLoop.Seconds(12f);
+                Assert.True(GameHost.Place(Game.Player, "Jalnolor_ColonyHearth", x, z));
+                var hearth = Near("Jalnolor_ColonyHearth", x, z).GetComponent<ZNetView>().GetZDO();
+                for (int frame = 0; frame < 1500 && !Kolony.Sorted(hearth); frame++) PlayerLoop.Frame();
+                string kolony = new ColonyState(hearth).Name;
+
+                // A registered chest.
+                var chest = Content.Spawn("piece_chest_wood", new Vector3(x + 6f, 0f, z)).GetComponent<Container>();
+                GameHost.Look(Game.Player, x + 6f, z);
+                Press(ModConfig.StructureScreenHotkey.Value, KeyCode.LeftControl);
+
+                // The mistake: hiring with no coins is refused; with coins a villager comes, given Haul.
+                Press(KeyCode.Alpha2);
+                Press(KeyCode.N, KeyCode.LeftControl);
+                Assert.StartsWith("A new villager costs 50 coins", Report.Last);
+                Assert.DoesNotContain(Villager.Instances, v => Utils.DistanceXZ(v.transform.position, new Vector3(x, 0f, z)) < 20f);
+                Assert.True(GameHost.Give(Game.Player, "Coins", 50));
+                Press(KeyCode.N, KeyCode.LeftControl);
+                var villager = Villager.Instances.Single(v => Utils.DistanceXZ(v.transform.position, new Vector3(x, 0f, z)) < 20f);
+                string name = villager.DisplayName();
+                Click(name);
+                Click("Work");
+                Click("+ Add job");
+                Click("Haul");
+                Press(key);
+
+                // Wood and stone lying about, carried in within a day.
+                for (int i = 0; i < 3; i++) Content.Spawn("Wood", new Vector3(x + 10f, 0f, z + 4f));
+                for (int i = 0; i < 2; i++) Content.Spawn("Stone", new Vector3(x + 10f, 0f, z - 4f));
+                for (int i = 0; i < 150 && (Held(chest, "$item_wood") < 3 || Held(chest, "$item_stone") < 2); i++)
+                    PlayerLoop.Seconds(10f);
+                Assert.Equal(3, Held(chest, "$item_wood"));
+                Assert.Equal(2, Held(chest, "$item_stone"));
+
+                // When the day turns, yesterday's work is told in chat.
+                int day = EnvMan.instance.GetDay();
+                var said = new StringWriter();
+                System.Console.SetOut(said);
+                for (int i = 0; i < 140 && !said.ToString().Contains("Good morning. Yesterday at " + kolony + ":"); i++)
+                    PlayerLoop.Seconds(10f);
+                System.Console.SetOut(printed);
+                Assert.Contains("[TopLeft] Good morning. Yesterday at " + kolony + ":", said.ToString());
+                var chat = string.Join("\n", said.ToString().Split('\n').Where(l => l.StartsWith("[TopLeft]")));
+                Assert.True(chat.Contains("jobs done"), day + "/" + EnvMan.instance.GetDay() + "\n" + chat);
+                Assert.Contains("[TopLeft] Hardest worker: " + name + " (", said.ToString());
+
+                // The History section lists that day with its jobs; the day shows what was put away and who worked.
+                Press(key);
+                Press(KeyCode.Alpha7);
+                var days = GameHost.Screen();
+                int at = days.IndexOf("Day " + day + " - yesterday");
+                Assert.True(at >= 0, string.Join("\n", days));
+                Assert.EndsWith(" jobs", days[at + 1]);
+                Click("Day " + day + " - yesterday");
+                var screen = GameHost.Screen();
+                Assert.Contains("Put away", screen);
+                Assert.Contains("$item_wood", screen);
+                Assert.Contains("$item_stone", screen);
+                Assert.Contains("Work done", screen);
+                Assert.Contains(name, screen);
+                Assert.Contains(screen, l => l.StartsWith("Haul x"));
+                Press(key);
+            }
+            finally
+            {
+                System.Console.SetOut(printed);
+                foreach (var thing in GameHost.Objects())
+                    if (thing != Game.Player.gameObject && Utils.DistanceXZ(thing.transform.position, new Vector3(x, 0f, z)) < 50f)
+                        ZNetScene.instance.Destroy(thing);
+                Game.Player.transform.position = was;
+                PlayerLoop.Frame();
+            }
+        }
+    }
+}
