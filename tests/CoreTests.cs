@@ -214,7 +214,7 @@ namespace Jalnolor.Tests
             Assert.Equal(string.Empty, seen[2]);
             Assert.Equal(3, memo.Get(null));
 
-            WorldScoped.ResetAll();
+            Game.Leave();
             Assert.Equal(4, memo.Get(stored));
         }
 
@@ -310,10 +310,10 @@ namespace Jalnolor.Tests
             WorldScoped.OnReset(second.Bump);
             Assert.Equal(before + 2, WorldScoped.Count);
 
-            WorldScoped.ResetAll();
+            Game.Leave();
             Assert.Equal(1, first.Runs);
             Assert.Equal(1, second.Runs);
-            WorldScoped.ResetAll();
+            Game.Leave();
             Assert.Equal(2, first.Runs);
         }
 
@@ -510,7 +510,7 @@ namespace Jalnolor.Tests
 
             Chatter.Say(other, "other");
             Assert.False(Chatter.Due(other));
-            WorldScoped.ResetAll();
+            Game.Leave();
             Assert.True(Chatter.Due(one));
             Assert.True(Chatter.Due(other));
         }
@@ -563,7 +563,7 @@ namespace Jalnolor.Tests
             Assert.Equal(zdo.m_uid, PersistentZdoReference.Resolve(name, unnamed.m_uid));
 
             // After the world is left and loaded again, the name is found in the records.
-            WorldScoped.ResetAll();
+            Game.Leave();
             Assert.Equal(zdo.m_uid, PersistentZdoReference.Resolve(name, unnamed.m_uid));
 
             // The name moves with a revival; the dead record is not given back.

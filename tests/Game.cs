@@ -29,9 +29,10 @@ namespace Jalnolor.Tests
             return _player;
         }
 
-        /// <summary>Leaves the world the way the game does.</summary>
+        /// <summary>Leaves the world the way the game does (a world is started first if none runs).</summary>
         internal static void Leave()
         {
+            Ensure();
             GameHost.Quit();
             _player = null;
         }

@@ -20,7 +20,7 @@ public static partial class GameHost
     /// </summary>
     public static Player Start(string playerName = "Player", System.Action content = null)
     {
-        if (ZDOMan.instance == null) new ZDOMan(SessionId);
+        new ZDOMan(SessionId, ZDOMan.instance);
         Root = new GameObject("_GameMain", typeof(ZNet), typeof(ZNetScene), typeof(ZoneSystem), typeof(MessageHud),
             typeof(Console), typeof(Chat), typeof(TextInput), typeof(ObjectDB), typeof(EnvMan), typeof(Minimap), typeof(Game),
             typeof(Pathfinding), typeof(EnemyHud), typeof(RandEventSystem), typeof(GameCamera));

@@ -219,9 +219,11 @@ public partial class ZDOMan
 
     public Action<ZDO> m_onZDODestroyed;
 
-    public ZDOMan(long sessionId)
+    /// <summary>A world's manager; a world loaded again holds the records the last one saved.</summary>
+    public ZDOMan(long sessionId, ZDOMan saved = null)
     {
         _sessionId = sessionId;
+        if (saved != null) { _objects = saved._objects; _nextId = saved._nextId; }
         instance = this;
     }
 
