@@ -1,5 +1,5 @@
 // The game's own content, as the host adds it before the plug-ins hear that the game's prefabs are
-// there: the base pieces the plug-in clones, a few items, a trophy and a chest, a tree, a rock, a bush, the
+// there: the base pieces the plug-in clones, a few items, a trophy and a chest, a tree, a rock, a bush, a carrot to sow, the
 // cultivator's hoeing and the Player's body. Blank placeholders with only the parts the plug-in
 // reads, asleep under an inactive holder as Jotunn keeps its prefabs. The example and the tests share it.
 using System;
@@ -56,6 +56,23 @@ public static class Content
         // The map's pin icons, blank art.
         foreach (Minimap.PinType pin in Enum.GetValues(typeof(Minimap.PinType)))
             Minimap.instance.m_icons.Add(new Minimap.SpriteData { m_name = pin, m_icon = Sprite.Create(new Texture2D(1, 1, TextureFormat.RGBA32, false), new Rect(0f, 0f, 1f, 1f), Vector2.zero) });
+
+        // A crop: its seed, the sapling sown in hoed earth (the seed is what its piece asks for) and the
+        // carrot it grows into, picked for the root.
+        var seeds = Item("CarrotSeeds", "$item_carrotseeds", 100);
+        var carrot = Item("Carrot", "$item_carrot", 50);
+        var grown = Thing("Pickable_Carrot", typeof(BoxCollider), typeof(Pickable));
+        grown.GetComponent<Pickable>().m_itemPrefab = carrot;
+        var sapling = Thing("sapling_carrot", typeof(BoxCollider), typeof(Plant), typeof(global::Piece));
+        sapling.GetComponent<global::Piece>().m_name = "$piece_sapling_carrot";
+        sapling.GetComponent<global::Piece>().m_resources = new[] { new global::Piece.Requirement { m_resItem = seeds.GetComponent<ItemDrop>(), m_amount = 1 } };
+        var plant = sapling.GetComponent<Plant>();
+        plant.m_needCultivatedGround = true;
+        plant.m_biome = Heightmap.Biome.Meadows;
+        plant.m_growRadius = 0.5f;
+        plant.m_growTime = 60f;
+        plant.m_growTimeMax = 120f;
+        plant.m_grownPrefabs = new[] { grown };
 
         // A trophy, which a villager studies.
         Item("TrophyBoar", "$item_trophy_boar", 20);

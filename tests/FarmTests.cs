@@ -1,0 +1,100 @@
+using System.Linq;
+using Jalnolor.Colonies;
+using Jalnolor.Villagers;
+using UnityEngine;
+using Xunit;
+
+namespace Jalnolor.Tests
+{
+    // Farm as a player runs it: a field staked in hoed earth, seed brought to the store, a farmer sows, the crop
+    // grows and is reaped, and the harvest ends in the chest.
+    public class FarmTests
+    {
+        private static void Press(params KeyCode[] keys)
+        {
+            Input.Press(keys);
+            PlayerLoop.Frame();
+            PlayerLoop.Frame();
+        }
+
+        private static void Click(string words)
+        {
+            Assert.True(GameHost.Click(words), "no button " + words);
+            PlayerLoop.Frame();
+            PlayerLoop.Frame();
+        }
+
+        private static GameObject Near(string prefab, float x, float z) =>
+            GameHost.Objects(prefab).FirstOrDefault(o => Utils.DistanceXZ(o.transform.position, new Vector3(x, 0f, z)) < 1f);
+
+        private static int Held(Container chest, string token) =>
+            chest.GetInventory().GetAllItems().Where(i => i.m_shared.m_name == token).Sum(i => i.m_stack);
+
+        [Fact]
+        public void AFarmerSowsTheFieldFromTheStoreAndReapsIntoTheChest()
+        {
+            Game.Ensure();
+            const float x = 23000f, z = 0f;
+            var was = Game.Player.transform.position;
+            var key = ModConfig.ColonyScreenHotkey.Value;
+            GameHost.Goto(Game.Player, x, z);
+            try
+            {
+                PlayerLoop.Seconds(12f);
+                Assert.True(GameHost.Place(Game.Player, "Jalnolor_ColonyHearth", x, z));
+                var hearth = Near("Jalnolor_ColonyHearth", x, z).GetComponent<ZNetView>().GetZDO();
+                for (int frame = 0; frame < 1500 && !Kolony.Sorted(hearth); frame++) PlayerLoop.Frame();
+
+                // A chest and a field staked in hoed earth, both registered.
+                var chest = Content.Spawn("piece_chest_wood", new Vector3(x - 6f, 0f, z)).GetComponent<Container>();
+                GameHost.Look(Game.Player, x - 6f, z);
+                Press(ModConfig.StructureScreenHotkey.Value, KeyCode.LeftControl);
+                Press(key);
+                Assert.True(GameHost.Place(Game.Player, "cultivate_v2", x + 8f, z));
+                Assert.True(GameHost.Place(Game.Player, "Jalnolor_Field", x + 8f, z));
+                GameHost.Look(Game.Player, x + 8f, z);
+                Press(ModConfig.StructureScreenHotkey.Value, KeyCode.LeftControl);
+
+                // Hired, given Farm (and Haul, which files what it carries), carrots chosen to grow.
+                Assert.True(GameHost.Give(Game.Player, "Coins", 50));
+                Press(KeyCode.Alpha2);
+                Press(KeyCode.N, KeyCode.LeftControl);
+                var villager = Villager.Instances.Single(v => Utils.DistanceXZ(v.transform.position, new Vector3(x, 0f, z)) < 20f);
+                Click(villager.DisplayName());
+                Click("Work");
+                Click("+ Add job");
+                Click("Farm");
+                Click("Haul");
+                Press(KeyCode.Alpha3);
+                Click("Farm");
+                Click("Choose items ›");
+                Click("$item_carrot");
+
+                // The mistake: no seed in store. Once at work (a night owl sleeps until evening) the card says
+                // what is missing, and nothing is sown.
+                Press(KeyCode.Alpha2);
+                Click(villager.DisplayName());
+                for (int i = 0; i < 240 && !GameHost.Screen().Any(l => l.Contains("needs $item_ca")); i++) PlayerLoop.Seconds(5f);
+                Assert.Contains(GameHost.Screen(), l => l.Contains("needs $item_ca"));
+                Assert.Empty(GameHost.Objects("sapling_carrot"));
+                Press(key);
+
+                // Seed by the chest: hauled in, drawn, sown; within a day the carrots are reaped into the chest.
+                Content.Spawn("CarrotSeeds", new Vector3(x - 4f, 0f, z + 3f));
+                Content.Spawn("CarrotSeeds", new Vector3(x - 4f, 0f, z + 3.5f));
+                Content.Spawn("CarrotSeeds", new Vector3(x - 3.5f, 0f, z + 3f));
+                for (int i = 0; i < 120 && Held(chest, "$item_carrot") < 3; i++) PlayerLoop.Seconds(10f);
+                Assert.InRange(Held(chest, "$item_carrot"), 3, 6);
+                Assert.Equal(0, Held(chest, "$item_carrotseeds"));
+            }
+            finally
+            {
+                foreach (var thing in GameHost.Objects())
+                    if (thing != Game.Player.gameObject && Utils.DistanceXZ(thing.transform.position, new Vector3(x, 0f, z)) < 50f)
+                        ZNetScene.instance.Destroy(thing);
+                Game.Player.transform.position = was;
+                PlayerLoop.Frame();
+            }
+        }
+    }
+}
