@@ -76,6 +76,10 @@ public static class Content
 
         // A trophy, which a villager studies.
         Item("TrophyBoar", "$item_trophy_boar", 20);
+
+        // Leather armour, which a villager wears.
+        Item("HelmetLeather", "$item_helmet_leather", 1).GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Helmet;
+        Item("ArmorLeatherChest", "$item_chest_leather", 1).GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Chest;
     }
 
     /// <summary>A world object of the prefab standing on the ground at the point, as the game makes one.</summary>

@@ -27,6 +27,8 @@ public partial class Player : Humanoid
     {
         base.Awake();
         s_players.Add(this);
+        // What passes through the player's hands becomes known, as the game learns it.
+        m_inventory.m_onChanged += () => { foreach (var item in m_inventory.GetAllItems()) m_knownMaterial.Add(item.m_shared.m_name); };
     }
 
     protected override void OnDestroy()
