@@ -40,6 +40,7 @@ namespace Jalnolor.Tests
         public void AFullGoesOutOnAJoinAtFirstAndEveryFiveMinutesAndOtherRoundsOnlyWhenChanged()
         {
             Assert.True(BroadcastRules.FullDue(10f, -1f, false));
+            Assert.False(BroadcastRules.FullDue(10f, 0f, false));
             Assert.True(BroadcastRules.FullDue(10f, 5f, true));
             Assert.False(BroadcastRules.FullDue(304.9f, 5f, false));
             Assert.True(BroadcastRules.FullDue(305f, 5f, false));
@@ -105,6 +106,9 @@ namespace Jalnolor.Tests
                 Assert.True(hamlet.Villagers <= beds, "seed " + seed + " houses more than it has beds");
                 Assert.Contains(pieces, p => p.Role == PieceRole.Chest && p.Loot == LootTheme.Food);
                 Assert.Single(pieces, p => p.Role == PieceRole.Fire);
+                Assert.InRange(pieces.Count(p => p.Role == PieceRole.Crafting), 0, 1);
+                for (int i = 0; i < pieces.Count; i += 2)
+                    if (pieces[i].Role == PieceRole.Chest) Assert.Equal(LootTheme.Food, pieces[i].Loot);
                 Assert.InRange(pieces.Count(p => p.Role == PieceRole.Door), 0, 4);
                 Assert.All(pieces, p => Assert.True(p.DistanceFromCentre <= HamletPlan.Radius + 0.01f, "seed " + seed + " reaches past its edge"));
                 Assert.Equal(hamlet.HasCooking, pieces.Any(p => p.Role == PieceRole.Cooking));
@@ -114,6 +118,16 @@ namespace Jalnolor.Tests
                 if (seed > 0 && pieces.Count != HamletPlan.Generate(seed - 1).Pieces.Count) anyDiffer = true;
             }
             Assert.True(anyDiffer);
+
+            // A world already rolled keeps its hamlets: the same seed draws the same layout in every build.
+            foreach (var (seed, count, folk, sumX, sumZ) in new[] { (1, 23, 2, 104.744f, -90.031f), (2, 52, 4, 114.620f, -50.776f), (2024, 66, 5, 86.807f, -104.521f) })
+            {
+                var hamlet = HamletPlan.Generate(seed);
+                Assert.Equal(count, hamlet.Pieces.Count);
+                Assert.Equal(folk, hamlet.Villagers);
+                Assert.Equal(sumX, hamlet.Pieces.Sum(p => p.X), 2);
+                Assert.Equal(sumZ, hamlet.Pieces.Sum(p => p.Z), 2);
+            }
         }
 
         [Fact]
@@ -226,7 +240,7 @@ namespace Jalnolor.Tests
             {
                 new CampRules.Shortage("Wood", 5), new CampRules.Shortage("Stone", 3), new CampRules.Shortage("Resin", 2),
             };
-            var held = new Dictionary<string, int> { { "Wood", 2 }, { "Stone", 9 } };
+            var held = new Dictionary<string, int> { { "Wood", 2 }, { "Stone", 3 } };
             var missing = CampRules.Shortfall(needs, held);
             Assert.Equal(new[] { "Wood", "Resin" }, missing.Select(s => s.Item));
             Assert.Equal(new[] { 3, 2 }, missing.Select(s => s.Missing));
@@ -309,6 +323,7 @@ namespace Jalnolor.Tests
             Assert.Equal(new[] { 0, 1 }, MuleRules.Shed(new float[] { 8, 5 }, all, 310f, 300f));
             // Heaviest first, ties in bag order, and it stops once under.
             Assert.Equal(new[] { 0, 3 }, MuleRules.Shed(new float[] { 8, 5, 2, 8 }, all, 310f, 300f));
+            Assert.Equal(new[] { 0 }, MuleRules.Shed(new float[] { 8, 5 }, all, 308f, 300f));
             // Equipped or hotbar stacks, stacks past the flags and weightless ones are never shed.
             Assert.Equal(new[] { 1 }, MuleRules.Shed(new float[] { 50, 8, 0, 40 }, new[] { false, true, true }, 310f, 300f));
 
@@ -390,26 +405,37 @@ namespace Jalnolor.Tests
             Assert.Equal(TargetCall.Ignore, Judge(hostile: false, attackedMe: true));
             Assert.Equal(TargetCall.Ignore, Judge(tamed: true, attackedMe: true));
 
-            // Inside the radius: defensive needs a reason, aggressive seeks unless it runs.
+            // Inside the radius (its rim included): defensive needs a reason, any one will do; aggressive seeks unless it runs.
             Assert.Equal(TargetCall.Ignore, Judge());
-            Assert.Equal(TargetCall.Engage, Judge(approaching: true));
+            Assert.Equal(TargetCall.Engage, Judge(near: 20f, approaching: true));
+            Assert.Equal(TargetCall.Engage, Judge(attackedMe: true));
+            Assert.Equal(TargetCall.Engage, Judge(attackedLeader: true));
+            Assert.Equal(TargetCall.Engage, Judge(leaderAttackedIt: true));
+            Assert.Equal(TargetCall.Engage, Judge(homeAttacked: true));
+            Assert.Equal(TargetCall.Engage, Judge(engaged: true));
+            Assert.Equal(TargetCall.Engage, Judge(hunting: true, party: true));
             Assert.Equal(TargetCall.Ignore, Judge(seeks: true));
             Assert.Equal(TargetCall.Engage, Judge(Stance.Aggressive, seeks: true));
             Assert.Equal(TargetCall.Ignore, Judge(Stance.Aggressive, seeks: true, runs: true));
             // A runner draws only by hits.
             Assert.Equal(TargetCall.Ignore, Judge(approaching: true, engaged: true, runs: true));
             Assert.Equal(TargetCall.Engage, Judge(homeAttacked: true, runs: true));
+            Assert.Equal(TargetCall.Engage, Judge(attackedMe: true, runs: true));
+            Assert.Equal(TargetCall.Engage, Judge(attackedLeader: true, runs: true));
+            Assert.Equal(TargetCall.Engage, Judge(leaderAttackedIt: true, runs: true));
             // The leader's distance counts as well as the villager's.
             Assert.Equal(TargetCall.Engage, Judge(near: 100f, leader: 10f, approaching: true));
 
             // Past the radius: a hurt, only within the reach a party lends.
             Assert.Equal(TargetCall.Ignore, Judge(near: 25f, attackedMe: true));
-            Assert.Equal(TargetCall.Engage, Judge(near: 25f, attackedMe: true, party: true));
+            Assert.Equal(TargetCall.Engage, Judge(near: 40f, attackedMe: true, party: true));
+            Assert.Equal(TargetCall.Engage, Judge(near: 25f, attackedLeader: true, party: true));
+            Assert.Equal(TargetCall.Engage, Judge(near: 25f, leaderAttackedIt: true, party: true));
             Assert.Equal(TargetCall.Ignore, Judge(near: 41f, attackedMe: true, party: true));
             Assert.Equal(TargetCall.Ignore, Judge(near: 25f, approaching: true, party: true));
             Assert.Equal(TargetCall.Engage, Judge(near: 25f, engaged: true, party: true));
             Assert.Equal(TargetCall.Ignore, Judge(near: 25f, engaged: true, party: true, runs: true));
-            Assert.Equal(TargetCall.Engage, Judge(near: 25f, hunting: true, party: true));
+            Assert.Equal(TargetCall.Engage, Judge(near: 30f, hunting: true, party: true));
             Assert.Equal(TargetCall.Ignore, Judge(near: 35f, hunting: true, party: true));
 
             Assert.Equal(40f, TargetRules.Reach(20f, true));
@@ -495,12 +521,20 @@ namespace Jalnolor.Tests
             Assert.Equal(0.6f, hx, 4);
             ExpeditionRules.PointAlong(null, 5f, out x, out z, out hx, out hz);
             Assert.Equal((0f, 0f, 0f, 1f), (x, z, hx, hz));
+            ExpeditionRules.PointAlong(road, 5f, out x, out z, out hx, out hz);
+            Assert.Equal(0.6f, hx, 4);
+            ExpeditionRules.PointAlong(new List<float> { 5, 6 }, 3f, out x, out z, out hx, out hz);
+            Assert.Equal((5f, 6f, 0f, 1f), (x, z, hx, hz));
+            // A repeated point is no leg: it neither turns the band nor breaks its heading.
             ExpeditionRules.PointAlong(new List<float> { 0, 0, 0, 0, 4, 0 }, 2f, out x, out z, out hx, out hz);
             Assert.Equal((2f, 0f, 1f, 0f), (x, z, hx, hz));
+            ExpeditionRules.PointAlong(new List<float> { 0, 0, 0, 0, 4, 0 }, 0f, out x, out z, out hx, out hz);
+            Assert.Equal((0f, 0f, 1f, 0f), (x, z, hx, hz));
 
             Assert.Equal(8f, ExpeditionRules.Step(5f, 11f, 1f, 3f, 10f, 20f));
             Assert.Equal(11f, ExpeditionRules.Step(5f, 11f, 2f, 3f, 10f, 20f));
             Assert.Equal(5f, ExpeditionRules.Step(5f, 11f, 1f, 3f, 25f, 20f));
+            Assert.Equal(8f, ExpeditionRules.Step(5f, 11f, 1f, 3f, 20f, 20f));
             Assert.Equal(8f, ExpeditionRules.Step(5f, 11f, 1f, 3f, 25f, 20f, overWater: true));
             Assert.Equal(11f, ExpeditionRules.Step(15f, 11f, 1f, 3f, 25f, 20f));
             Assert.Equal(5f, ExpeditionRules.Step(5f, 11f, -1f, 3f, 0f, 20f));
@@ -515,6 +549,9 @@ namespace Jalnolor.Tests
             Near(new float[] { 0, 0, 3, 4 }, ExpeditionRules.Walked(road, 5f));
             Near(new float[] { 3, 7, 3, 4, 0, 0 }, ExpeditionRules.WayBack(road, 8f));
             Assert.Empty(ExpeditionRules.Walked(null, 3f));
+            Near(new float[] { 3, 4, 0, 0 }, ExpeditionRules.WayBack(road, 5f));
+            Near(new float[] { 5, 6 }, ExpeditionRules.Walked(new List<float> { 5, 6 }, 3f));
+            Near(new float[] { 5, 6, 5, 6 }, ExpeditionRules.WayBack(new List<float> { 5, 6 }, 3f));
             Assert.Empty(ExpeditionRules.WayBack(new List<float> { 1 }, 3f));
         }
 
@@ -563,6 +600,7 @@ namespace Jalnolor.Tests
             Assert.Equal(9f, PursuitRules.Speed(100f, 5f, 20f), 3);
             Assert.Equal(6.5f, PursuitRules.Speed(30f, 5f, 20f), 3);
             Assert.Equal(20f, PursuitRules.Speed(130f, 5f, 20f));
+            Assert.Equal(9.8f, PursuitRules.Speed(120f, 5f, 20f), 3);
             Assert.Equal(8f, PursuitRules.Speed(100f, 5f, 8f));
             Assert.Equal(3f, PursuitRules.Speed(10f, 0f, 20f));
             Assert.Equal(3f, PursuitRules.Speed(10f, 5f, 2f));
@@ -573,6 +611,7 @@ namespace Jalnolor.Tests
             AtFlat(25f, 100f, PursuitRules.Aim(new Flat(30f, -40f), prey, north, 1f));
             AtFlat(25f, 100f, PursuitRules.Aim(new Flat(30f, -40f), prey, north, 0f));
             AtFlat(25f, 0f, PursuitRules.Aim(prey, prey, still, 10f));
+            AtFlat(25f, 2.5f, PursuitRules.Aim(new Flat(30f, -40f), prey, new Flat(0f, 0.5f), 10f));
             Assert.Equal(25f, (PursuitRules.Aim(new Flat(30f, 0f), prey, still, 10f) - prey).Length, 3);
 
             Flat going = new Flat(0f, 8f);
@@ -587,6 +626,13 @@ namespace Jalnolor.Tests
             Assert.Equal(3f, lying.Speed);
             Assert.Equal(25f, (lying.Aim - prey).Length, 3);
 
+            Station slow = PursuitRules.Hold(new Flat(30f, 0f), prey, new Flat(0f, 0.5f), 10f, 20f, true);
+            Assert.Equal(HuntPhase.Alongside, slow.Phase);
+            AtFlat(25f, 1.5f, slow.Aim);
+            Assert.Equal(HuntPhase.Alongside, PursuitRules.Hold(new Flat(12f, 0f), prey, going, 10f, 20f, true).Phase);
+            Assert.Equal(HuntPhase.Alongside, PursuitRules.Hold(new Flat(60f, 0f), prey, going, 10f, 20f, true).Phase);
+            // Dead ahead counts as starboard: it peels off to the right, never across her bow.
+            AtFlat(35f, 24f, PursuitRules.Hold(new Flat(0f, 5f), prey, going, 10f, 20f, true).Aim);
             Station tooClose = PursuitRules.Hold(new Flat(5f, 0f), prey, going, 10f, 6f, true);
             Assert.Equal(HuntPhase.TooClose, tooClose.Phase);
             AtFlat(35f, 24f, tooClose.Aim);
@@ -686,6 +732,7 @@ namespace Jalnolor.Tests
             Assert.True(FormationRules.Steer(0f, 1f, 1f, 0f, 0.25f, out x, out z));
             Assert.Equal(0.1961f, x, 3);
             Assert.Equal(0.9806f, z, 3);
+            Assert.True(FormationRules.Steer(0f, 1f, 0.25f, 0f, 0.25f, out x, out z));
             Assert.False(FormationRules.Steer(0f, 1f, 0.2f, 0f, 0.25f, out x, out z));
             Assert.Equal((0f, 1f), (x, z));
             Assert.False(FormationRules.Steer(0f, 1f, 1f, 0f, 0f, out x, out z));
@@ -776,6 +823,9 @@ namespace Jalnolor.Tests
             Assert.True(OrderRules.DryClears(0f, 10f, 60f, 60f));
 
             Assert.False(OrderRules.TripDone(false, false, false, false));
+            Assert.True(OrderRules.TripDone(true, false, false, false));
+            Assert.True(OrderRules.TripDone(false, true, false, false));
+            Assert.True(OrderRules.TripDone(false, false, true, false));
             Assert.True(OrderRules.TripDone(false, false, false, true));
             Assert.True(OrderRules.GoesAgain(true, false, false, false));
             Assert.False(OrderRules.GoesAgain(false, false, false, false));
@@ -831,6 +881,7 @@ namespace Jalnolor.Tests
             Assert.Null(RaiderRules.Why(crewman with { Age = 1200d }, false));
             Assert.Equal("too old", RaiderRules.Why(crewman with { Age = 1200.1d, NearestPlayer = 999f }, false));
             Assert.Equal("too old", RaiderRules.Why(crewman with { Age = -1d }, false));
+            Assert.Null(RaiderRules.Why(crewman with { Age = 0d }, false));
             Assert.Null(RaiderRules.Why(crewman with { NearestPlayer = 400f }, false));
             Assert.Equal("nobody near", RaiderRules.Why(crewman with { NearestPlayer = 400.1f }, false));
             Assert.Equal("her ship is gone", RaiderRules.Why(crewman with { ShipExists = false }, false));
@@ -878,6 +929,8 @@ namespace Jalnolor.Tests
             Assert.Null(RaidRules.TierOf("ArmorFooChest"));
             Assert.Equal(GearTier.Iron, RaidRules.TierOf("ArmorIronChest"));
             Assert.Equal(GearTier.Troll, RaidRules.TierOf("HelmetTrollLeather"));
+            Assert.Equal(GearTier.Troll, RaidRules.TierOf("BowFineWood"));
+            Assert.Equal(GearTier.Wolf, RaidRules.TierOf("HelmetDrake"));
             Assert.Equal(GearTier.Rags, RaidRules.Best(new string[0]));
             Assert.Equal(GearTier.Bronze, RaidRules.Best(new[] { "SwordFlametal", "ArmorBronzeChest", "HelmetLeather" }));
             // Whatever a raider wears reads back as its own tier.
@@ -906,6 +959,9 @@ namespace Jalnolor.Tests
             Seat(0, -0.7f, 2.25f);
             Seat(1, 0.5f, 2.25f);
             Seat(2, 0.7f, 1.25f);
+            // A hull too narrow for a rail stands everyone near the middle.
+            SailRules.SeatOffset(0, 0.5f, 5f, out float nx, out float nz);
+            Assert.Equal((0f, 0f), (nx, nz));
             for (int index = 9; index < 40; index++)
             {
                 SailRules.SeatOffset(index, 2f, 5f, out float ox, out float oz);
@@ -983,11 +1039,12 @@ namespace Jalnolor.Tests
             Assert.Equal(WeaponKind.Ranged, Choose(6f, WeaponKind.Any));
             Assert.Equal(WeaponKind.Ranged, Choose(8f, WeaponKind.Melee));
             Assert.Equal(WeaponKind.Melee, Choose(8f, WeaponKind.Melee, sinceSwap: 1f));
+            Assert.Equal(WeaponKind.Ranged, Choose(8f, WeaponKind.Melee, sinceSwap: 1.5f));
             Assert.Equal(WeaponKind.Melee, Choose(3f, WeaponKind.Any, sinceSwap: 0f));
 
             Assert.Equal(WeaponKind.Ranged, Choose(4f, WeaponKind.Ranged, backLine: true));
             Assert.Equal(WeaponKind.Melee, Choose(3f, WeaponKind.Ranged, backLine: true));
-            Assert.Equal(WeaponKind.Melee, Choose(4f, WeaponKind.Ranged, backLine: true, attacked: true));
+            Assert.Equal(WeaponKind.Melee, Choose(5f, WeaponKind.Ranged, backLine: true, attacked: true));
             Assert.Equal(WeaponKind.Ranged, Choose(6f, WeaponKind.Ranged, backLine: true, attacked: true));
 
             Assert.True(ShieldRules.Draw(true, true, true));
@@ -1054,6 +1111,8 @@ namespace Jalnolor.Tests
         {
             var straight = new List<(float x, float z)> { (0f, 0f), (0f, 100f) };
             Aimed(0f, 70f, false, HelmRules.Pursue(straight, 1, 5f, 50f, 20f));
+            Assert.True(HelmRules.Pursue(straight, 1, 10f, 100f, 20f).cross);
+            Assert.False(HelmRules.Pursue(straight, 1, 0f, 92f, 20f).cross);
             var bend = new List<(float x, float z)> { (0f, 0f), (0f, 10f), (20f, 10f) };
             Aimed(5f, 10f, true, HelmRules.Pursue(bend, 1, 0f, 5f, 10f));
             var shortLeg = new List<(float x, float z)> { (0f, 0f), (0f, 10f) };
@@ -1100,6 +1159,7 @@ namespace Jalnolor.Tests
             Assert.False(HelmRules.Kedges(true, true, true, false, true, true));
 
             Assert.Equal(1, HelmRules.ChooseHelmsman(new[] { ("b", false, true, 1f), ("a", true, false, 9f), ("c", true, false, 9f) }));
+            Assert.Equal(0, HelmRules.ChooseHelmsman(new[] { ("b", true, false, 9f), ("a", false, true, 1f) }));
             Assert.Equal(1, HelmRules.ChooseHelmsman(new[] { ("b", false, true, 5f), ("a", false, true, 2f), ("c", false, false, 0f) }));
             Assert.Equal(1, HelmRules.ChooseHelmsman(new[] { ("b", false, false, 1f), ("a", false, false, 1f) }));
             Assert.Equal(-1, HelmRules.ChooseHelmsman(new (string, bool, bool, float)[0]));
@@ -1173,6 +1233,11 @@ namespace Jalnolor.Tests
             Assert.Equal(0, TimetableRules.Advance(points, 0, ref x, ref z, 1f, _ => 4f, ref heading));
             Assert.Equal((0f, 4f, 0f), (x, z, heading));
 
+            // Time left over past the last point is simply not spent.
+            x = 0f; z = 0f;
+            Assert.Equal(2, TimetableRules.Advance(points, 0, ref x, ref z, 5f, _ => 5f, ref heading));
+            Near(new[] { 10f, 10f }, new[] { x, z });
+
             // A long stall spends five seconds at most; a standstill speed still creeps.
             var far = new List<(float x, float z)> { (0f, 100f) };
             x = 0f; z = 0f;
@@ -1191,6 +1256,7 @@ namespace Jalnolor.Tests
             Assert.Equal(1, TimetableRules.Advance(close, 0, ref x, ref z, 0f, null, ref heading));
             Assert.Equal(45f, heading);
             Assert.Equal(3, TimetableRules.Advance(new List<(float x, float z)>(), 3, ref x, ref z, 5f, null, ref heading));
+            Assert.Equal(2, TimetableRules.Advance(null, 2, ref x, ref z, 5f, null, ref heading));
 
             Assert.Equal(0f, TimetableRules.Heading(0f, 1f), 3);
             Assert.Equal(90f, TimetableRules.Heading(1f, 0f), 3);
@@ -1279,6 +1345,7 @@ namespace Jalnolor.Tests
 
             Assert.False(VoyageRules.GaveUpArrives(5, -1));
             Assert.True(VoyageRules.GaveUpArrives(5, 5));
+            Assert.True(VoyageRules.GaveUpArrives(0, 0));
             Assert.False(VoyageRules.GaveUpArrives(4, 5));
         }
 
@@ -1411,12 +1478,13 @@ namespace Jalnolor.Tests
             Assert.Equal(PickAnswer.NoKind, PickSetRules.Toggle(1, -1, false, 0));
             Assert.Equal(PickAnswer.OtherKind, PickSetRules.Toggle(1, 2, false, 3));
             Assert.Equal(PickAnswer.Added, PickSetRules.Toggle(1, 2, false, 0));
+            Assert.Equal(PickAnswer.Added, PickSetRules.Toggle(0, 0, false, 5));
             Assert.Equal(PickAnswer.Added, PickSetRules.Toggle(2, 2, false, 63));
             Assert.Equal(PickAnswer.Full, PickSetRules.Toggle(2, 2, false, 64));
         }
 
         [Fact]
-        public void WhatCannotBeUndoneIsGuardedByMoreThanUndoAndDisbandingAskesOnlyWhileMembersAreOut()
+        public void WhatCannotBeUndoneIsGuardedByMoreThanUndoAndDisbandingAsksOnlyWhileMembersAreOut()
         {
             Assert.Equal(Guard.Dialog, SafetyRules.For(Risky.DismissVillager));
             Assert.Equal(Guard.TwoPress, SafetyRules.For(Risky.Disband, membersOut: false));
@@ -1457,6 +1525,7 @@ namespace Jalnolor.Tests
 
             Assert.Equal("0", SectionRules.KeyLabel(Section.Dev));
             Assert.Equal("3", SectionRules.KeyLabel(Section.Jobs));
+            Assert.Equal("1", SectionRules.KeyLabel(Section.Home));
             Assert.Equal(string.Empty, SectionRules.KeyLabel((Section)0));
         }
 
@@ -1478,6 +1547,7 @@ namespace Jalnolor.Tests
 
             Assert.Equal("Keep full level", SettingsRules.Words("KeepFullLevel"));
             Assert.Equal("NPC hostile", SettingsRules.Words("NPCHostile"));
+            Assert.Equal("NPC", SettingsRules.Words("NPC"));
             Assert.Equal("Keep", SettingsRules.Words("keep"));
             Assert.Equal(string.Empty, SettingsRules.Words(""));
             Assert.Equal("Iron nails", GuiWords.Spaced("IronNails"));
