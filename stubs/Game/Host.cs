@@ -33,6 +33,8 @@ public static partial class GameHost
         Jotunn.Managers.PrefabManager.VanillaReady();
         Jotunn.Managers.ZoneManager.VanillaLocationsReady();
         Jotunn.Managers.GUIManager.GuiAvailable();
+        // The local player's client draws.
+        SystemInfo.graphicsDeviceType = UnityEngine.Rendering.GraphicsDeviceType.Direct3D11;
         var body = new GameObject("Player", typeof(ZNetView), typeof(Player));
         var player = body.GetComponent<Player>();
         player.SetPlayerID(SessionId, playerName);
