@@ -4,6 +4,7 @@ using Jalnolor.Gui;
 using Jalnolor.Villagers;
 using UnityEngine;
 using Xunit;
+using static Jalnolor.Tests.Hands;
 
 namespace Jalnolor.Tests
 {
@@ -11,20 +12,6 @@ namespace Jalnolor.Tests
     // joins as a base, and when the capital's hearth is taken down the other base keeps the Kolony.
     public class BasesTests
     {
-        private static void Press(params KeyCode[] keys)
-        {
-            Input.Press(keys);
-            PlayerLoop.Frame();
-            PlayerLoop.Frame();
-        }
-
-        private static void Click(string words)
-        {
-            Assert.True(GameHost.Click(words), "no button " + words);
-            PlayerLoop.Frame();
-            PlayerLoop.Frame();
-        }
-
         private static string Screen() => string.Join("\n", GameHost.Screen());
 
         private static ZDO Hearth(float x) =>

@@ -4,6 +4,7 @@ using Jalnolor.Party;
 using Jalnolor.Villagers;
 using UnityEngine;
 using Xunit;
+using static Jalnolor.Tests.Hands;
 
 namespace Jalnolor.Tests
 {
@@ -11,13 +12,6 @@ namespace Jalnolor.Tests
     // and a blow at one of the colony's pieces rings the colony's alarm.
     public class DefenceTests
     {
-        private static void Press(params KeyCode[] keys)
-        {
-            Input.Press(keys);
-            PlayerLoop.Frame();
-            PlayerLoop.Frame();
-        }
-
         private static GameObject Near(string prefab, float x, float z) =>
             GameHost.Objects(prefab).FirstOrDefault(o => Utils.DistanceXZ(o.transform.position, new Vector3(x, 0f, z)) < 1f);
 

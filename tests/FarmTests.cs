@@ -3,6 +3,7 @@ using Jalnolor.Colonies;
 using Jalnolor.Villagers;
 using UnityEngine;
 using Xunit;
+using static Jalnolor.Tests.Hands;
 
 namespace Jalnolor.Tests
 {
@@ -10,20 +11,6 @@ namespace Jalnolor.Tests
     // grows and is reaped, and the harvest ends in the chest.
     public class FarmTests
     {
-        private static void Press(params KeyCode[] keys)
-        {
-            Input.Press(keys);
-            PlayerLoop.Frame();
-            PlayerLoop.Frame();
-        }
-
-        private static void Click(string words)
-        {
-            Assert.True(GameHost.Click(words), "no button " + words);
-            PlayerLoop.Frame();
-            PlayerLoop.Frame();
-        }
-
         private static GameObject Near(string prefab, float x, float z) =>
             GameHost.Objects(prefab).FirstOrDefault(o => Utils.DistanceXZ(o.transform.position, new Vector3(x, 0f, z)) < 1f);
 

@@ -37,4 +37,22 @@ namespace Jalnolor.Tests
             _player = null;
         }
     }
+
+    // A player's hands on the keyboard and the panel: each press or click is given two frames to land.
+    internal static class Hands
+    {
+        internal static void Press(params KeyCode[] keys)
+        {
+            Input.Press(keys);
+            PlayerLoop.Frame();
+            PlayerLoop.Frame();
+        }
+
+        internal static void Click(string words)
+        {
+            Assert.True(GameHost.Click(words), "no button " + words);
+            PlayerLoop.Frame();
+            PlayerLoop.Frame();
+        }
+    }
 }

@@ -3,26 +3,13 @@ using Jalnolor.Colonies;
 using Jalnolor.Villagers;
 using UnityEngine;
 using Xunit;
+using static Jalnolor.Tests.Hands;
 
 namespace Jalnolor.Tests
 {
     // Gather as a player runs it: a hired villager chops, mines and forages, and the yield ends in a chest.
     public class GatherTests
     {
-        private static void Press(params KeyCode[] keys)
-        {
-            Input.Press(keys);
-            PlayerLoop.Frame();
-            PlayerLoop.Frame();
-        }
-
-        private static void Click(string words)
-        {
-            Assert.True(GameHost.Click(words), "no button " + words);
-            PlayerLoop.Frame();
-            PlayerLoop.Frame();
-        }
-
         private static GameObject Near(string prefab, float x, float z) =>
             GameHost.Objects(prefab).FirstOrDefault(o => Utils.DistanceXZ(o.transform.position, new Vector3(x, 0f, z)) < 1f);
 

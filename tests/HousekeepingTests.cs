@@ -5,6 +5,7 @@ using Jalnolor.Core;
 using Jalnolor.Gui;
 using UnityEngine;
 using Xunit;
+using static Jalnolor.Tests.Hands;
 
 namespace Jalnolor.Tests
 {
@@ -12,13 +13,6 @@ namespace Jalnolor.Tests
     // registry. Works at its own x and takes down what it made.
     public class HousekeepingTests
     {
-        private static void Press(params KeyCode[] keys)
-        {
-            Input.Press(keys);
-            PlayerLoop.Frame();
-            PlayerLoop.Frame();
-        }
-
         [Fact]
         public void ARegisteredChestTakenDownLeavesTheRegistryAndTheOtherStays()
         {

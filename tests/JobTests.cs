@@ -3,26 +3,13 @@ using Jalnolor.Colonies;
 using Jalnolor.Villagers;
 using UnityEngine;
 using Xunit;
+using static Jalnolor.Tests.Hands;
 
 namespace Jalnolor.Tests
 {
     // The jobs as a player runs them: building, pressing keys, using the panel.
     public class JobTests
     {
-        private static void Press(params KeyCode[] keys)
-        {
-            Input.Press(keys);
-            PlayerLoop.Frame();
-            PlayerLoop.Frame();
-        }
-
-        private static void Click(string words)
-        {
-            Assert.True(GameHost.Click(words), "no button " + words);
-            PlayerLoop.Frame();
-            PlayerLoop.Frame();
-        }
-
         private static GameObject Near(string prefab, float x, float z) =>
             GameHost.Objects(prefab).FirstOrDefault(o => Utils.DistanceXZ(o.transform.position, new Vector3(x, 0f, z)) < 1f);
 

@@ -7,6 +7,7 @@ using Jalnolor.Gui;
 using Jalnolor.Net;
 using UnityEngine;
 using Xunit;
+using static Jalnolor.Tests.Hands;
 
 namespace Jalnolor.Tests
 {
@@ -15,20 +16,6 @@ namespace Jalnolor.Tests
     // works at its own x and takes down what it made.
     public class LockedAndStructureTests
     {
-        private static void Press(params KeyCode[] keys)
-        {
-            Input.Press(keys);
-            PlayerLoop.Frame();
-            PlayerLoop.Frame();
-        }
-
-        private static void Click(string words)
-        {
-            Assert.True(GameHost.Click(words), "no button " + words);
-            PlayerLoop.Frame();
-            PlayerLoop.Frame();
-        }
-
         private static string Screen() => string.Join("\n", GameHost.Screen());
 
         // The last line on the player's screen, and the last the plug-in reported (shown in an

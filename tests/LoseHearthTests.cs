@@ -3,6 +3,7 @@ using Jalnolor.Colonies;
 using Jalnolor.Villagers;
 using UnityEngine;
 using Xunit;
+using static Jalnolor.Tests.Hands;
 
 namespace Jalnolor.Tests
 {
@@ -11,13 +12,6 @@ namespace Jalnolor.Tests
     // and leaves its villagers to the reaper.
     public class LoseHearthTests
     {
-        private static void Press(params KeyCode[] keys)
-        {
-            Input.Press(keys);
-            PlayerLoop.Frame();
-            PlayerLoop.Frame();
-        }
-
         private static ZDO Hearth(float x) =>
             GameHost.Objects("Jalnolor_ColonyHearth").First(o => Utils.DistanceXZ(o.transform.position, new Vector3(x, 0f, 0f)) < 1f)
                 .GetComponent<ZNetView>().GetZDO();

@@ -5,6 +5,7 @@ using Jalnolor.Gui;
 using Jalnolor.Villagers;
 using UnityEngine;
 using Xunit;
+using static Jalnolor.Tests.Hands;
 
 namespace Jalnolor.Tests
 {
@@ -12,13 +13,6 @@ namespace Jalnolor.Tests
     // them: Shift and the markers key.
     public class MarkersTests
     {
-        private static void Press(params KeyCode[] keys)
-        {
-            Input.Press(keys);
-            PlayerLoop.Frame();
-            PlayerLoop.Frame();
-        }
-
         private static int Marks(GameObject thing) =>
             thing.GetComponentsInChildren<Transform>().Count(t => t.name == RegisteredMarks.MarkName);
 

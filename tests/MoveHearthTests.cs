@@ -4,6 +4,7 @@ using Jalnolor.Gui;
 using Jalnolor.Villagers;
 using UnityEngine;
 using Xunit;
+using static Jalnolor.Tests.Hands;
 
 namespace Jalnolor.Tests
 {
@@ -12,20 +13,6 @@ namespace Jalnolor.Tests
     // hearth's reach is refused.
     public class MoveHearthTests
     {
-        private static void Press(params KeyCode[] keys)
-        {
-            Input.Press(keys);
-            PlayerLoop.Frame();
-            PlayerLoop.Frame();
-        }
-
-        private static void Click(string words)
-        {
-            Assert.True(GameHost.Click(words), "no button " + words);
-            PlayerLoop.Frame();
-            PlayerLoop.Frame();
-        }
-
         private static string Screen() => string.Join("\n", GameHost.Screen());
 
         private static ZDO Hearth(float x) =>

@@ -3,18 +3,12 @@ using System.Linq;
 using Jalnolor.Colonies;
 using UnityEngine;
 using Xunit;
+using static Jalnolor.Tests.Hands;
 
 namespace Jalnolor.Tests
 {
     public class PanelTests
     {
-        private static void Press(params KeyCode[] keys)
-        {
-            Input.Press(keys);
-            PlayerLoop.Frame();
-            PlayerLoop.Frame();
-        }
-
         private static string Screen() => string.Join("\n", GameHost.Screen());
 
         private static string Typed(string line)

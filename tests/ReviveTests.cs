@@ -3,6 +3,7 @@ using Jalnolor.Colonies;
 using Jalnolor.Villagers;
 using UnityEngine;
 using Xunit;
+using static Jalnolor.Tests.Hands;
 
 namespace Jalnolor.Tests
 {
@@ -10,13 +11,6 @@ namespace Jalnolor.Tests
     // a body, and after the revive time the villager is back on their feet at the hearth.
     public class ReviveTests
     {
-        private static void Press(params KeyCode[] keys)
-        {
-            Input.Press(keys);
-            PlayerLoop.Frame();
-            PlayerLoop.Frame();
-        }
-
         private static GameObject Near(string prefab, float x, float z) =>
             GameHost.Objects(prefab).FirstOrDefault(o => Utils.DistanceXZ(o.transform.position, new Vector3(x, 0f, z)) < 1f);
 

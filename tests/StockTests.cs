@@ -3,6 +3,7 @@ using Jalnolor.Colonies;
 using Jalnolor.Villagers;
 using UnityEngine;
 using Xunit;
+using static Jalnolor.Tests.Hands;
 
 namespace Jalnolor.Tests
 {
@@ -10,20 +11,6 @@ namespace Jalnolor.Tests
     // to hold only that category, and a hauler that files each thing into the chest that takes it.
     public class StockTests
     {
-        private static void Press(params KeyCode[] keys)
-        {
-            Input.Press(keys);
-            PlayerLoop.Frame();
-            PlayerLoop.Frame();
-        }
-
-        private static void Click(string words)
-        {
-            Assert.True(GameHost.Click(words), "no button " + words);
-            PlayerLoop.Frame();
-            PlayerLoop.Frame();
-        }
-
         private static void Type(string text)
         {
             Assert.True(GameHost.Type(text), "no field has the keyboard");

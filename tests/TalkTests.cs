@@ -2,19 +2,13 @@ using System.Linq;
 using Jalnolor.Villagers;
 using UnityEngine;
 using Xunit;
+using static Jalnolor.Tests.Hands;
 
 namespace Jalnolor.Tests
 {
     // Talking to a hired villager with the talk key: it answers aloud, above its head.
     public class TalkTests
     {
-        private static void Press(params KeyCode[] keys)
-        {
-            Input.Press(keys);
-            PlayerLoop.Frame();
-            PlayerLoop.Frame();
-        }
-
         [Fact]
         public void AHiredVillagerLookedAtAnswersTheTalkKeyAloud()
         {
