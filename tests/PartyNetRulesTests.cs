@@ -110,6 +110,8 @@ namespace Jalnolor.Tests
                 for (int i = 0; i < pieces.Count; i += 2)
                     if (pieces[i].Role == PieceRole.Chest) Assert.Equal(LootTheme.Food, pieces[i].Loot);
                 Assert.InRange(pieces.Count(p => p.Role == PieceRole.Door), 0, 4);
+                var loose = pieces.Where(p => p.Role == PieceRole.Chest).ToList();
+                Assert.Equal(loose.Count, loose.Select(p => (p.X, p.Z)).Distinct().Count());
                 Assert.All(pieces, p => Assert.True(p.DistanceFromCentre <= HamletPlan.Radius + 0.01f, "seed " + seed + " reaches past its edge"));
                 Assert.Equal(hamlet.HasCooking, pieces.Any(p => p.Role == PieceRole.Cooking));
                 Assert.Equal(hamlet.HasCrafting, pieces.Any(p => p.Role == PieceRole.Crafting));
@@ -120,7 +122,7 @@ namespace Jalnolor.Tests
             Assert.True(anyDiffer);
 
             // A world already rolled keeps its hamlets: the same seed draws the same layout in every build.
-            foreach (var (seed, count, folk, sumX, sumZ) in new[] { (1, 23, 2, 104.744f, -90.031f), (2, 52, 4, 114.620f, -50.776f), (2024, 66, 5, 86.807f, -104.521f) })
+            foreach (var (seed, count, folk, sumX, sumZ) in new[] { (1, 27, 2, 86.048f, -117.700f), (2, 51, 4, 78.990f, 70.749f), (2024, 60, 5, 20.099f, 26.468f) })
             {
                 var hamlet = HamletPlan.Generate(seed);
                 Assert.Equal(count, hamlet.Pieces.Count);

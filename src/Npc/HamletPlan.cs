@@ -244,7 +244,7 @@ namespace Jalnolor.Npc
         /// A small xorshift generator, so a seed draws the same hamlet on every
         /// machine and every run.
         /// </summary>
-        private struct Rng
+        private sealed class Rng
         {
             private uint _state;
 
