@@ -1,0 +1,89 @@
+using System.Linq;
+using Jalnolor.Colonies;
+using Jalnolor.Villagers;
+using UnityEngine;
+using Xunit;
+using static Jalnolor.Tests.Hands;
+
+namespace Jalnolor.Tests
+{
+    // The Kolony's overflow as a player meets it: a hauler with no chest to file into holds what it picks up in the overflow,
+    // the Items screen lists it, and once a chest is registered the automatic move files it there by itself.
+    public class OverflowTests
+    {
+        private static GameObject Near(string prefab, float x, float z) =>
+            GameHost.Objects(prefab).FirstOrDefault(o => Utils.DistanceXZ(o.transform.position, new Vector3(x, 0f, z)) < 1f);
+
+        private static int Held(Container chest, string token) =>
+            chest.GetInventory().GetAllItems().Where(i => i.m_shared.m_name == token).Sum(i => i.m_stack);
+
+        [Fact]
+        public void WhatNoChestTakesIsHeldInTheOverflowAndTheAutomaticMoveFilesItIntoANewChest()
+        {
+            Game.Ensure();
+            const float x = 43000f, z = 0f;
+            var was = Game.Player.transform.position;
+            var key = ModConfig.ColonyScreenHotkey.Value;
+            GameHost.Goto(Game.Player, x, z);
+            try
+            {
+                PlayerLoop.Seconds(12f);
+                Assert.True(GameHost.Place(Game.Player, "Jalnolor_ColonyHearth", x, z));
+                var hearth = Near("Jalnolor_ColonyHearth", x, z).GetComponent<ZNetView>().GetZDO();
+                for (int frame = 0; frame < 1500 && !Kolony.Sorted(hearth); frame++) PlayerLoop.Frame();
+                var colony = Colony.ById(hearth.m_uid);
+                Assert.NotNull(colony);
+
+                // A hauler, hired and given Haul; no chest registered yet.
+                Assert.True(GameHost.Give(Game.Player, "Coins", 50));
+                Press(key);
+                Press(KeyCode.Alpha2);
+                Press(KeyCode.N, KeyCode.LeftControl);
+                var villager = Villager.Instances.Single(v => Utils.DistanceXZ(v.transform.position, new Vector3(x, 0f, z)) < 20f);
+                Click(villager.DisplayName());
+                Click("Work");
+                Click("+ Add job");
+                Click("Haul");
+                Press(key);
+
+                // Wood and stone lying about: with no chest to take them, the hauler puts them in the Kolony's overflow.
+                for (int i = 0; i < 3; i++) Content.Spawn("Wood", new Vector3(x + 10f, 0f, z + 4f));
+                for (int i = 0; i < 2; i++) Content.Spawn("Stone", new Vector3(x + 10f, 0f, z - 4f));
+                for (int i = 0; i < 120 && OverflowStore.Of(colony.State, out _).Total < 5; i++) PlayerLoop.Seconds(10f);
+                var held = OverflowStore.Of(colony.State, out _);
+                Assert.Equal(3, held.CountOf("Wood"));
+                Assert.Equal(2, held.CountOf("Stone"));
+                Assert.Null(Near("Wood", x + 10f, z + 4f));
+
+                // The Items screen's Overflow lists them.
+                Press(key);
+                Click("Items");
+                Click("Overflow");
+                Assert.Contains("5 held", GameHost.Screen());
+                Press(key);
+
+                // The harmless case: a whole interval of the automatic move with no chest anywhere moves nothing and loses nothing.
+                PlayerLoop.Seconds(ModConfig.OverflowAutoMoveMinutes.Value * 60f + 10f);
+                Assert.Equal(5, OverflowStore.Of(colony.State, out _).Total);
+
+                // A chest registered: within one interval the automatic move files both kinds into it and the overflow is empty.
+                var chest = Content.Spawn("piece_chest_wood", new Vector3(x + 6f, 0f, z)).GetComponent<Container>();
+                GameHost.Look(Game.Player, x + 6f, z);
+                Press(ModConfig.StructureScreenHotkey.Value, KeyCode.LeftControl);
+                Press(key);
+                for (int i = 0; i < 70 && !OverflowStore.Of(colony.State, out _).Empty; i++) PlayerLoop.Seconds(10f);
+                Assert.True(OverflowStore.Of(colony.State, out _).Empty);
+                Assert.Equal(3, Held(chest, "$item_wood"));
+                Assert.Equal(2, Held(chest, "$item_stone"));
+            }
+            finally
+            {
+                foreach (var thing in GameHost.Objects())
+                    if (thing != Game.Player.gameObject && Utils.DistanceXZ(thing.transform.position, new Vector3(x, 0f, z)) < 50f)
+                        ZNetScene.instance.Destroy(thing);
+                Game.Player.transform.position = was;
+                PlayerLoop.Frame();
+            }
+        }
+    }
+}
