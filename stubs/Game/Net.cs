@@ -20,7 +20,7 @@ public partial class ZNet : MonoBehaviour
 {
     public static ZNet instance;
     private readonly List<ZNetPeer> _peers = new List<ZNetPeer>();
-    internal bool Server = true;
+    internal static bool Server = true;
     private double _start;
 
     private void Awake()
@@ -33,6 +33,9 @@ public partial class ZNet : MonoBehaviour
     {
         if (instance == this) instance = null;
     }
+
+    /// <summary>The main menu says whether the game hosts or joins a server (the game's own has more to say).</summary>
+    public static void SetServer(bool server) => Server = server;
 
     public bool IsServer() => Server;
     public bool IsDedicated() => false;
