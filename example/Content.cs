@@ -1,5 +1,5 @@
 // The game's own content, as the host adds it before the plug-ins hear that the game's prefabs are
-// there: the base pieces the plug-in clones, a few items, a trophy and a chest, a tree, a rock, a bush, a carrot to sow, the
+// there: the base pieces the plug-in clones, a few items, a trophy and a chest, a tree, a rock, a bush, a carrot to sow, a hammer, the
 // cultivator's hoeing and the Player's body. Blank placeholders with only the parts the plug-in
 // reads, asleep under an inactive holder as Jotunn keeps its prefabs. The example and the tests share it.
 using System;
@@ -52,6 +52,9 @@ public static class Content
         var pickaxe = Item("PickaxeAntler", "$item_pickaxe_antler", 1).GetComponent<ItemDrop>().m_itemData.m_shared;
         pickaxe.m_skillType = Skills.SkillType.Pickaxes;
         pickaxe.m_damages.m_pickaxe = 20f;
+        // The hammer builds: its table of pieces can take pieces down.
+        Item("Hammer", "$item_hammer", 1).GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces =
+            Add("_HammerPieceTable", _holder.transform, typeof(PieceTable)).GetComponent<PieceTable>();
 
         // The map's pin icons, blank art.
         foreach (Minimap.PinType pin in Enum.GetValues(typeof(Minimap.PinType)))

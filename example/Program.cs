@@ -12,6 +12,7 @@ internal static class Program
     private static int Main()
     {
         LoadPlugins(typeof(Jalnolor.JalnolorPlugin).Assembly);
+        LoadPlugins(typeof(PlanBuild.PlanBuildPlugin).Assembly);
         var player = GameHost.Start("Player", Content.Add);
 
         string line;
