@@ -8,7 +8,7 @@ using static Jalnolor.Tests.Hands;
 namespace Jalnolor.Tests
 {
     // The Kolony's overflow as a player meets it: a hauler with no chest to file into holds what it picks up in the overflow,
-    // the Items screen lists it, and once a chest is registered the automatic move files it there by itself.
+    // the Items screen lists it, and once a chest is registered Move files a line there and the automatic move the rest by itself.
     public class OverflowTests
     {
         private static GameObject Near(string prefab, float x, float z) =>
@@ -70,6 +70,14 @@ namespace Jalnolor.Tests
                 var chest = Content.Spawn("piece_chest_wood", new Vector3(x + 6f, 0f, z)).GetComponent<Container>();
                 GameHost.Look(Game.Player, x + 6f, z);
                 Press(ModConfig.StructureScreenHotkey.Value, KeyCode.LeftControl);
+
+                // Move on the wood's line files the wood at once; the stone waits for the automatic move.
+                Click("Items");
+                Click("Overflow");
+                Click("$item_wood");
+                Click("Move");
+                Assert.Equal(3, Held(chest, "$item_wood"));
+                Assert.Equal(2, OverflowStore.Of(colony.State, out _).Total);
                 Press(key);
                 for (int i = 0; i < 70 && !OverflowStore.Of(colony.State, out _).Empty; i++) PlayerLoop.Seconds(10f);
                 Assert.True(OverflowStore.Of(colony.State, out _).Empty);

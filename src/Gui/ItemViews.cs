@@ -1082,6 +1082,11 @@ namespace Jalnolor.Gui
                         bool ok = OverflowStore.AskTake(colony, _item, Mathf.RoundToInt(chosen), out string msg);
                         d.Say(msg, ok ? Tone.Good : Tone.Warn);
                     }, Look.Primary, true, "Into your bag; at your feet what does not fit", "takeout");
+                    acts.Button("Move", Ui.Rules.W.Of(Ui.Rules.Size.M), delegate
+                    {
+                        bool ok = OverflowStore.Ask(colony, _item, out string said);
+                        d.Say(said, ok ? Tone.Good : Tone.Warn);
+                    }, Look.Secondary, true, "Into the chests of any base that have room", "move");
                     // All only sets the slider to the capped maximum; the player still presses
                     // Take out or Delete.
                     acts.Button("All", Ui.Rules.W.Of(Ui.Rules.Size.S), delegate { d.State.Set("take", most.ToString(CultureInfo.InvariantCulture)); },
