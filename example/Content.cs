@@ -1,5 +1,5 @@
 // The game's own content, as the host adds it before the plug-ins hear that the game's prefabs are
-// there: the base pieces the plug-in clones, a few items, a trophy and a chest, a tree, a rock, a bush, a carrot to sow, a hammer, the
+// there: the base pieces the plug-in clones, a few items, a trophy and a chest, a tree, a rock, a bush, a carrot to sow, a hammer, a boat, the
 // cultivator's hoeing and the Player's body. Blank placeholders with only the parts the plug-in
 // reads, asleep under an inactive holder as Jotunn keeps its prefabs. The example and the tests share it.
 using System;
@@ -76,6 +76,9 @@ public static class Content
         plant.m_growTime = 60f;
         plant.m_growTimeMax = 120f;
         plant.m_grownPrefabs = new[] { grown };
+
+        // A boat, its helm on it: the player who uses it steers.
+        Thing("Karve", typeof(Ship), typeof(ShipControlls));
 
         // A trophy, which a villager studies.
         Item("TrophyBoar", "$item_trophy_boar", 20);

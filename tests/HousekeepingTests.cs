@@ -3,6 +3,7 @@ using System.Linq;
 using Jalnolor.Colonies;
 using Jalnolor.Core;
 using Jalnolor.Gui;
+using Jalnolor.Villagers;
 using UnityEngine;
 using Xunit;
 using static Jalnolor.Tests.Hands;
@@ -10,7 +11,8 @@ using static Jalnolor.Tests.Hands;
 namespace Jalnolor.Tests
 {
     // Housekeeping, as a player meets it: a registered structure taken down leaves its Kolony's
-    // registry. Works at its own x and takes down what it made.
+    // registry, and a stray copy of a villager is reaped. Each test works at its own x and takes
+    // down what it made.
     public class HousekeepingTests
     {
         [Fact]
@@ -53,6 +55,55 @@ namespace Jalnolor.Tests
                 PlayerLoop.Frame();
                 PlayerLoop.Frame();
                 Assert.Equal(second, kolony.GetStructures().Single().Id);
+            }
+            finally
+            {
+                if (KolonyApp.IsOpen) KolonyApp.Close();
+                foreach (var thing in GameHost.Objects())
+                    if (thing != Game.Player.gameObject && Utils.DistanceXZ(thing.transform.position, new Vector3(x, 0f, 0f)) < 50f)
+                        ZNetScene.instance.Destroy(thing);
+                Game.Player.transform.position = was;
+                PlayerLoop.Frame();
+            }
+        }
+
+        [Fact]
+        public void AStrayCopyOfAHiredVillagerIsReapedAndTheVillagerAndAnUnclaimedOneStay()
+        {
+            Game.Ensure();
+            const float x = 55000f;
+            var was = Game.Player.transform.position;
+            var key = ModConfig.ColonyScreenHotkey.Value;
+            try
+            {
+                GameHost.Goto(Game.Player, x, 0f);
+                PlayerLoop.Seconds(12f);
+                Assert.True(GameHost.Place(Game.Player, "Jalnolor_ColonyHearth", x, 0f));
+                var hearth = GameHost.Objects("Jalnolor_ColonyHearth")
+                    .First(o => Utils.DistanceXZ(o.transform.position, new Vector3(x, 0f, 0f)) < 1f).GetComponent<ZNetView>().GetZDO();
+                for (int frame = 0; frame < 1500 && !Kolony.Sorted(hearth); frame++) PlayerLoop.Frame();
+
+                // One villager hired at the hearth.
+                Assert.True(GameHost.Give(Game.Player, "Coins", 50));
+                Press(key);
+                Press(KeyCode.Alpha2);
+                Press(KeyCode.N, KeyCode.LeftControl);
+                Press(key);
+                var hired = Villager.Instances.Single(v => Utils.DistanceXZ(v.transform.position, new Vector3(x, 0f, 0f)) < 50f);
+
+                // A body claiming the Kolony whose roster does not know it, as a villager spawned
+                // twice leaves one, and a body that claims no Kolony at all.
+                var copy = Content.Spawn("Jalnolor_Villager", new Vector3(x + 4f, 0f, 4f));
+                ColonyMembership.SetColony(copy.GetComponent<ZNetView>().GetZDO(), hearth.m_uid);
+                var loose = Content.Spawn("Jalnolor_Villager", new Vector3(x - 4f, 0f, 4f));
+
+                // The reaper gives the copy its grace, then takes it; the others stay.
+                PlayerLoop.Seconds(20f);
+                Assert.True(copy != null);
+                for (int i = 0; i < 20 && copy != null; i++) PlayerLoop.Seconds(5f);
+                Assert.True(copy == null);
+                Assert.True(hired != null);
+                Assert.True(loose != null);
             }
             finally
             {

@@ -43,6 +43,13 @@ public static partial class GameHost
         return player;
     }
 
+    /// <summary>Whether this process serves the world; false stands for a client joined to another's server.</summary>
+    public static bool Serving
+    {
+        get => ZNet.instance.Server;
+        set => ZNet.instance.Server = value;
+    }
+
     /// <summary>Leaves the world the way the game does: the world saved, the game shut down, the player and the managers gone.</summary>
     public static void Quit()
     {
@@ -87,7 +94,14 @@ public static partial class GameHost
                 .Select(t => buttons.LastOrDefault(b => b.transform.parent == t.transform.parent && Covers((RectTransform)b.transform, t.rectTransform)))
                 .FirstOrDefault(b => b != null);
         }
-        if (button == null) return false;
+        if (button == null)
+        {
+            // A field showing these words takes the keyboard, as a pointer on it would.
+            var field = root.GetComponentsInChildren<InputField>()
+                .FirstOrDefault(f => f.interactable && f.textComponent != null && f.textComponent.text.Trim() == words.Trim());
+            field?.OnPointerClick(new PointerEventData(EventSystem.current));
+            return field != null;
+        }
         button.OnPointerClick(new PointerEventData(EventSystem.current));
         return true;
     }

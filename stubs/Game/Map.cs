@@ -89,7 +89,12 @@ public partial class Minimap : MonoBehaviour
     {
         var player = Player.m_localPlayer;
         if (player != null) Explore(player.transform.position, m_exploreRadius);
-        if (Input.GetKeyDown(KeyCode.M)) SetMapMode(m_mode == MapMode.Large ? MapMode.Small : MapMode.Large);
+        // The large map opens on where the player stands.
+        if (Input.GetKeyDown(KeyCode.M))
+        {
+            if (m_mode != MapMode.Large && player != null) ShowPointOnMap(player.transform.position);
+            else SetMapMode(m_mode == MapMode.Large ? MapMode.Small : MapMode.Large);
+        }
         if (m_mode != MapMode.Large || InTextInput()) return;
         if (Input.GetMouseButtonDown(0)) OnMapLeftClick();
         if (Input.GetMouseButtonDown(1)) RemovePinUnderPointer();

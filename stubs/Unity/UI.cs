@@ -159,7 +159,7 @@ namespace UnityEngine.UI
         }
     }
 
-    public partial class InputField : Selectable
+    public partial class InputField : Selectable, IPointerClickHandler
     {
         public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
         public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
@@ -198,6 +198,8 @@ namespace UnityEngine.UI
             EventSystem.current?.SetSelectedGameObject(gameObject);
             isFocused = true;
         }
+
+        public void OnPointerClick(PointerEventData eventData) => ActivateInputField();
 
         public void DeactivateInputField()
         {
