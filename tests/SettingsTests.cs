@@ -61,7 +61,7 @@ namespace Jalnolor.Tests
                 Assert.Contains("45", GameHost.Screen());
 
                 // Joined to another's server, the same row is only shown, set by the server.
-                GameHost.Serving = false;
+                ZNet.SetServer(false);
                 Press(key);
                 Press(key);
                 Press(KeyCode.Alpha9);
@@ -71,7 +71,7 @@ namespace Jalnolor.Tests
             }
             finally
             {
-                GameHost.Serving = true;
+                ZNet.SetServer(true);
                 cooldown.Value = (double)cooldown.DefaultValue;
                 if (KolonyApp.IsOpen) KolonyApp.Close();
                 foreach (var thing in GameHost.Objects())

@@ -43,13 +43,6 @@ public static partial class GameHost
         return player;
     }
 
-    /// <summary>Whether this process serves the world; false stands for a client joined to another's server.</summary>
-    public static bool Serving
-    {
-        get => ZNet.instance.Server;
-        set => ZNet.instance.Server = value;
-    }
-
     /// <summary>Leaves the world the way the game does: the world saved, the game shut down, the player and the managers gone.</summary>
     public static void Quit()
     {
