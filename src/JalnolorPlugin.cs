@@ -55,6 +55,7 @@ namespace Jalnolor
             KolonyApp.Register();
             StartApp.Register();
             FlagApp.Register();
+            SettlementPins.Register();
             LaneMarks.Register();
             MooringMarks.Register();
             WorkAreaMarks.Register();

@@ -8,9 +8,9 @@ using static Jalnolor.Tests.Hands;
 
 namespace Jalnolor.Tests
 {
-    // The marks the plug-in draws over the large map, as a player sees them: a lane marked from a
-    // ship's helm shows on the map while it is open, and nothing shows once it is closed. Works at
-    // its own x and takes down what it made.
+    // The marks the plug-in draws over the large map, as a player sees them: a Kolony's hearth ring,
+    // and a lane marked from a ship's helm, show on the map while it is open, and nothing shows once
+    // it is closed. Works at its own x and takes down what it made.
     public class MapTests
     {
         private static string Said => MessageHud.instance.Last;
@@ -24,7 +24,7 @@ namespace Jalnolor.Tests
         }
 
         [Fact]
-        public void ALaneMarkedFromTheHelmShowsOnTheLargeMapWhileItIsOpen()
+        public void TheHearthRingAndALaneMarkedFromTheHelmShowOnTheLargeMapWhileItIsOpen()
         {
             Game.Ensure();
             const float x = 56000f;
@@ -39,6 +39,12 @@ namespace Jalnolor.Tests
                     .First(o => Utils.DistanceXZ(o.transform.position, new Vector3(x, 0f, 0f)) < 1f).GetComponent<ZNetView>().GetZDO();
                 for (int frame = 0; frame < 1500 && !Kolony.Sorted(hearth); frame++) PlayerLoop.Frame();
                 var kolony = new ColonyState(hearth);
+
+                // The large map open shows the Kolony's hearth ring.
+                Press(KeyCode.M);
+                int ring = Shapes();
+                Assert.True(ring > 0);
+                Press(KeyCode.M);
 
                 // At a boat's helm. Ending a lane before one is begun ends nothing.
                 var ship = Content.Spawn("Karve", new Vector3(x + 20f, 0f, 0f));
@@ -55,12 +61,12 @@ namespace Jalnolor.Tests
                 Assert.Equal("Lane 1: mark 2, 60 m.", Said);
                 Assert.Equal(2, Lanes.Of(kolony).Single().Points.Count);
 
-                // The map closed shows nothing of it; opened, the lane's line and its two ends;
-                // closed again, nothing.
+                // The map closed shows nothing of it; opened, the ring and the lane's line and its
+                // two ends; closed again, nothing.
                 Assert.Equal(0, Shapes());
                 Press(KeyCode.M);
                 Assert.Equal(Minimap.MapMode.Large, Minimap.instance.m_mode);
-                Assert.Equal(3, Shapes());
+                Assert.Equal(ring + 3, Shapes());
                 Press(KeyCode.M);
                 Assert.Equal(0, Shapes());
             }

@@ -26,5 +26,23 @@ namespace Jalnolor.Colonies
         }
 
         internal static Color TintOf(ColonyState kolony) => Tint(kolony.IsValid ? kolony.Name : string.Empty);
+
+        /// <summary>Runs first among the map's drawers, so the marks drawn after it are this frame's.</summary>
+        internal static void Register() => Gui.MapOverlay.Add(Refresh);
+
+        /// <summary>While the large map is open: every loaded Kolony's hearth ring, work areas and expeditions, in its colour.</summary>
+        private static void Refresh(Gui.MapOverlay map)
+        {
+            Gui.WorkAreaMarks.Begin();
+            Gui.ExpeditionMarks.Begin();
+            foreach (var colony in Colony.Instances)
+            {
+                if (colony == null) continue;
+                var tint = TintOf(colony.State);
+                Gui.WorkAreaMarks.Hearth(colony.transform.position, colony.EffectiveRadius, tint);
+                foreach (var area in WorkAreas.Of(colony.State)) Gui.WorkAreaMarks.Area(area, tint);
+                foreach (var record in Party.Expeditions.Of(colony.State)) Gui.ExpeditionMarks.Seen(record, tint);
+            }
+        }
     }
 }
