@@ -1,0 +1,86 @@
+using System.Linq;
+using Jalnolor.Colonies;
+using Jalnolor.Villagers;
+using UnityEngine;
+using Xunit;
+using static Jalnolor.Tests.Hands;
+
+namespace Jalnolor.Tests
+{
+    // Keep-alive as a player meets it: a hired villager's ground stays loaded and its work goes on
+    // while the player is far away; with the setting off the ground unloads as the game's does.
+    // Works at its own x and takes down what it made.
+    public class KeepAliveTests
+    {
+        // The chest as it stands now: an object unloaded and built again is a new one.
+        private static int Wood(float x, float z) =>
+            GameHost.Objects("piece_chest_wood").Where(o => Utils.DistanceXZ(o.transform.position, new Vector3(x, 0f, z)) < 1f)
+                .SelectMany(o => o.GetComponent<Container>().GetInventory().GetAllItems())
+                .Where(i => i.m_shared.m_name == "$item_wood").Sum(i => i.m_stack);
+
+        [Fact]
+        public void AHaulerFarFromThePlayerKeepsItsZoneAndHaulsAndWithKeepAliveOffTheZoneUnloads()
+        {
+            Game.Ensure();
+            const float x = 53000f, z = 0f;
+            var was = Game.Player.transform.position;
+            var key = ModConfig.ColonyScreenHotkey.Value;
+            ZDO villager = null;
+            GameHost.Goto(Game.Player, x, z);
+            try
+            {
+                PlayerLoop.Seconds(12f);
+                Assert.True(GameHost.Place(Game.Player, "Jalnolor_ColonyHearth", x, z));
+                var hearth = GameHost.Objects("Jalnolor_ColonyHearth")
+                    .First(o => Utils.DistanceXZ(o.transform.position, new Vector3(x, 0f, z)) < 1f).GetComponent<ZNetView>().GetZDO();
+                for (int frame = 0; frame < 1500 && !Kolony.Sorted(hearth); frame++) PlayerLoop.Frame();
+
+                // A villager hired for coins and given Haul, and a registered chest.
+                Assert.True(GameHost.Give(Game.Player, "Coins", 50));
+                Press(key);
+                Press(KeyCode.Alpha2);
+                Press(KeyCode.N, KeyCode.LeftControl);
+                var hired = Villager.Instances.Single(v => Utils.DistanceXZ(v.transform.position, new Vector3(x, 0f, z)) < 20f);
+                villager = hired.GetComponent<ZNetView>().GetZDO();
+                Click(hired.DisplayName());
+                Click("Work");
+                Click("+ Add job");
+                Click("Haul");
+                Press(key);
+                Content.Spawn("piece_chest_wood", new Vector3(x + 6f, 0f, z));
+                GameHost.Look(Game.Player, x + 6f, z);
+                Press(ModConfig.StructureScreenHotkey.Value, KeyCode.LeftControl);
+                if (Jalnolor.Gui.KolonyApp.IsOpen) Press(key);
+
+                // The player walks a kilometre away: the villager's zone stays loaded, and the wood
+                // left there is hauled into the chest.
+                GameHost.Goto(Game.Player, x + 1000f, z);
+                PlayerLoop.Seconds(10f);
+                Assert.True(ZoneSystem.instance.IsZoneLoaded(villager.GetPosition()));
+                for (int i = 0; i < 3; i++) Content.Spawn("Wood", new Vector3(x + 10f, 0f, z + 4f));
+                for (int i = 0; i < 120 && Wood(x + 6f, z) < 3; i++) PlayerLoop.Seconds(10f);
+                Assert.Equal(3, Wood(x + 6f, z));
+                Assert.True(ZoneSystem.instance.IsZoneLoaded(villager.GetPosition()));
+                Assert.Contains(Villager.Instances, v => v.GetComponent<ZNetView>().GetZDO() == villager);
+
+                // Keep-alive off: the zone unloads, the villager with it.
+                ModConfig.KeepAliveEnabled.Value = false;
+                for (int i = 0; i < 30 && ZoneSystem.instance.IsZoneLoaded(villager.GetPosition()); i++) PlayerLoop.Seconds(1f);
+                Assert.False(ZoneSystem.instance.IsZoneLoaded(villager.GetPosition()));
+                Assert.DoesNotContain(Villager.Instances, v => v != null && v.GetComponent<ZNetView>().GetZDO() == villager);
+            }
+            finally
+            {
+                ModConfig.KeepAliveEnabled.Value = true;
+                if (Jalnolor.Gui.KolonyApp.IsOpen) Jalnolor.Gui.KolonyApp.Close();
+                GameHost.Goto(Game.Player, x, z);
+                PlayerLoop.Seconds(3f);
+                foreach (var thing in GameHost.Objects())
+                    if (thing != Game.Player.gameObject && Utils.DistanceXZ(thing.transform.position, new Vector3(x, 0f, z)) < 50f)
+                        ZNetScene.instance.Destroy(thing);
+                Game.Player.transform.position = was;
+                PlayerLoop.Frame();
+            }
+        }
+    }
+}
