@@ -1,6 +1,6 @@
 // The game's own content, as the host adds it before the plug-ins hear that the game's prefabs are
-// there: the base pieces the plug-in clones, a few items, a trophy and a chest, a tree, a rock, a bush, a carrot to sow, a hammer, a boat, the
-// cultivator's hoeing and the Player's body. Blank placeholders with only the parts the plug-in
+// there: the base pieces the plug-in clones, a wall and a door, a few items, a trophy and a chest, a tree, a rock, a bush, a carrot
+// to sow, a hammer, a boat, the cultivator's hoeing and the Player's body. Blank placeholders with only the parts the plug-in
 // reads, asleep under an inactive holder as Jotunn keeps its prefabs. The example and the tests share it.
 using System;
 using UnityEngine;
@@ -30,6 +30,18 @@ public static class Content
         chest.m_name = "$piece_chestwood";
         chest.m_width = 5;
         chest.m_height = 2;
+        // A wall and a door to build in it, each two metres wide, standing on their pivot; the door's
+        // leaf hangs from its hinge at the left edge and swings open with the door's animation.
+        var wall = Piece("woodwall", "$piece_woodwall", (wood, 2)).GetComponent<BoxCollider>();
+        wall.center = new Vector3(0f, 1f, 0f);
+        wall.size = new Vector3(2f, 2f, 0.2f);
+        var door = Thing("wood_door", typeof(global::Piece), typeof(WearNTear), typeof(Door));
+        door.GetComponent<global::Piece>().m_name = door.GetComponent<Door>().m_name = "$piece_wooddoor";
+        door.GetComponent<global::Piece>().m_resources = new[] { new global::Piece.Requirement { m_resItem = wood.GetComponent<ItemDrop>(), m_amount = 4 } };
+        var leaf = Add("leaf", door.transform, typeof(Animator), typeof(BoxCollider));
+        leaf.transform.localPosition = new Vector3(-1f, 0f, 0f);
+        leaf.GetComponent<BoxCollider>().center = new Vector3(1f, 1f, 0f);
+        leaf.GetComponent<BoxCollider>().size = new Vector3(2f, 2f, 0.2f);
         // The cultivator's piece hoes the ground where it is placed, and goes: it has no ZDO.
         var hoe = Add("cultivate_v2", _holder.transform, typeof(global::Piece), typeof(TerrainOp));
         hoe.GetComponent<TerrainOp>().m_settings.m_paintCultivate = true;

@@ -173,7 +173,10 @@ public partial class Door : MonoBehaviour, Hoverable, Interactable
     public void SetState(int state)
     {
         m_shown = state;
-        if (m_animator != null) m_animator.SetInteger("state", state);
+        if (m_animator == null) return;
+        m_animator.SetInteger("state", state);
+        // The animation swings the leaf a quarter turn on its hinge, one way or the other.
+        m_animator.transform.localRotation = Quaternion.Euler(0f, state * 90f, 0f);
     }
 
     private void RPC_UseDoor(long uid, bool forward)

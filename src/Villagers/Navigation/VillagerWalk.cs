@@ -106,6 +106,8 @@ namespace Jalnolor.Villagers.Navigation
             // Only raises the AI's turn-while-walking angle, never lowers it, so a larger value
             // set elsewhere is kept.
             if (ai != null) ai.m_moveMinAngle = Mathf.Max(ai.m_moveMinAngle, TurnWhileWalkingDegrees);
+            // The walk plans on the villagers' own agent, whose navmesh leaves doorways open.
+            if (ai != null) ai.m_pathAgentType = VillagerNav.Agent;
         }
 
         internal MovementRescue RescueForTest => _rescue;
