@@ -1,7 +1,8 @@
 // The game's own content, as the host adds it before the plug-ins hear that the game's prefabs are
-// there: the base pieces the plug-in clones, a wall and a door, a few items, a trophy and a chest, a tree, a rock, a bush, a carrot
-// to sow, a hammer, a boat, the cultivator's hoeing and the Player's body. Blank placeholders with only the parts the plug-in
-// reads, asleep under an inactive holder as Jotunn keeps its prefabs. The example and the tests share it.
+// there: the base pieces the plug-in clones, a wall and a door, a few items (raspberries and carrots to eat), a trophy, a chest,
+// a bed and a chair, a tree, a rock, a bush, a carrot to sow, a hammer, a boat, the cultivator's hoeing and the Player's body.
+// Blank placeholders with only the parts the plug-in reads, asleep under an inactive holder as Jotunn keeps its prefabs. The
+// example and the tests share it.
 using System;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -19,6 +20,7 @@ public static class Content
         var stone = Item("Stone", "$item_stone", 50);
         Item("Coins", "$item_coins", 999);
         var raspberry = Item("Raspberry", "$item_raspberries", 50);
+        Food(raspberry, 7f, 600f);
 
         // The bases the plug-in's pieces are cloned from: a ward with its ring, a banner, a pole.
         var ward = Piece("guard_stone", "$piece_guardstone", (wood, 5), (stone, 5));
@@ -42,6 +44,10 @@ public static class Content
         leaf.transform.localPosition = new Vector3(-1f, 0f, 0f);
         leaf.GetComponent<BoxCollider>().center = new Vector3(1f, 1f, 0f);
         leaf.GetComponent<BoxCollider>().size = new Vector3(2f, 2f, 0.2f);
+        // A bed and a chair, to sleep in and sit on.
+        Piece("bed", "$piece_bed", (wood, 8)).AddComponent<Bed>();
+        var seat = Piece("piece_chair", "$piece_chair", (wood, 4)).AddComponent<Chair>();
+        seat.m_attachPoint = Add("attach", seat.transform).transform;
         // The cultivator's piece hoes the ground where it is placed, and goes: it has no ZDO.
         var hoe = Add("cultivate_v2", _holder.transform, typeof(global::Piece), typeof(TerrainOp));
         hoe.GetComponent<TerrainOp>().m_settings.m_paintCultivate = true;
@@ -76,6 +82,7 @@ public static class Content
         // carrot it grows into, picked for the root.
         var seeds = Item("CarrotSeeds", "$item_carrotseeds", 100);
         var carrot = Item("Carrot", "$item_carrot", 50);
+        Food(carrot, 20f, 1500f);
         var grown = Thing("Pickable_Carrot", typeof(BoxCollider), typeof(Pickable));
         grown.GetComponent<Pickable>().m_itemPrefab = carrot;
         var sapling = Thing("sapling_carrot", typeof(BoxCollider), typeof(Plant), typeof(global::Piece));
@@ -133,6 +140,14 @@ public static class Content
         shared.m_maxStackSize = stack;
         ObjectDB.instance.m_items.Add(item);
         return item;
+    }
+
+    // What an item is worth eaten: health and how long it lasts.
+    private static void Food(GameObject item, float health, float seconds)
+    {
+        var shared = item.GetComponent<ItemDrop>().m_itemData.m_shared;
+        shared.m_food = health;
+        shared.m_foodBurnTime = seconds;
     }
 
     private static GameObject Piece(string name, string token, params (GameObject item, int amount)[] cost)

@@ -35,10 +35,10 @@ namespace Jalnolor.Villagers.Life
             {
                 VillagerMovement.Stop(ai);
                 activity = string.Empty;
+                villager.StandingStillOnPurpose();
             }
             string until = LifeSettings.Until(traits, now);
             doing = string.IsNullOrEmpty(activity) ? "free time until " + until : activity + " - free time until " + until;
-            villager.StandingStillOnPurpose();
             return true;
         }
 
