@@ -1,5 +1,6 @@
 using System.Linq;
 using Jalnolor.Villagers;
+using Jalnolor.Villagers.Life;
 using UnityEngine;
 using Xunit;
 using static Jalnolor.Tests.Hands;
@@ -16,6 +17,9 @@ namespace Jalnolor.Tests
             const float x = 33000f, z = 0f;
             var was = Game.Player.transform.position;
             var key = ModConfig.ColonyScreenHotkey.Value;
+            var chat = ModConfig.SmallTalk.Value;
+            // With chat off a villager at leisure says nothing of its own; the talk key is still answered.
+            ModConfig.SmallTalk.Value = LifeLevel.Off;
             GameHost.Goto(Game.Player, x, z);
             try
             {
@@ -51,6 +55,7 @@ namespace Jalnolor.Tests
                     if (thing != Game.Player.gameObject && Utils.DistanceXZ(thing.transform.position, new Vector3(x, 0f, z)) < 50f)
                         ZNetScene.instance.Destroy(thing);
                 Game.Player.transform.position = was;
+                ModConfig.SmallTalk.Value = chat;
                 PlayerLoop.Frame();
             }
         }

@@ -49,6 +49,12 @@ public partial class GameCamera : MonoBehaviour
 
     private void Awake() => instance = this;
 
+    // The camera goes with the local player, at their head, while it is enabled.
+    private void LateUpdate()
+    {
+        if (Player.m_localPlayer != null) transform.position = Player.m_localPlayer.transform.position + Vector3.up * 1.8f;
+    }
+
     private void OnDestroy()
     {
         if (instance == this) instance = null;

@@ -23,7 +23,9 @@ public static partial class GameHost
         new ZDOMan(SessionId, ZDOMan.instance);
         Root = new GameObject("_GameMain", typeof(ZNet), typeof(ZNetScene), typeof(ZoneSystem), typeof(MessageHud),
             typeof(Console), typeof(Chat), typeof(TextInput), typeof(ObjectDB), typeof(EnvMan), typeof(Minimap), typeof(Game),
-            typeof(Pathfinding), typeof(EnemyHud), typeof(RandEventSystem), typeof(GameCamera));
+            typeof(Pathfinding), typeof(EnemyHud), typeof(RandEventSystem));
+        // The game camera sits on the main camera, as the game's does.
+        new GameObject("Main Camera", typeof(Camera), typeof(GameCamera)) { tag = "MainCamera" }.transform.SetParent(Root.transform, false);
         new ZRoutedRpc(true);
         ZNet.World = new World { m_uid = SessionId, m_seed = 1 };
         new WorldGenerator(ZNet.World);

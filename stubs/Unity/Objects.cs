@@ -285,7 +285,17 @@ namespace UnityEngine
         public T GetComponentInParent<T>() => Holder.GetComponentInParent<T>();
         public T[] GetComponentsInParent<T>() => Holder.GetComponentsInParent<T>();
 
-        internal Component Shallow() => (Component)MemberwiseClone();
+        /// <summary>A copy of the fields. A readonly field is never serialized, so the copy gets
+        /// its own as a new component makes it, not the original's.</summary>
+        internal Component Shallow()
+        {
+            var copy = (Component)MemberwiseClone();
+            var fresh = Activator.CreateInstance(GetType(), true);
+            for (var type = GetType(); type != null; type = type.BaseType)
+                foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (field.IsInitOnly) field.SetValue(copy, field.GetValue(fresh));
+            return copy;
+        }
     }
 
     public partial class Transform : Component, IEnumerable
