@@ -10,12 +10,6 @@ namespace Jalnolor.Tests
     // A villager's bag and skills as a player works them on the card: items given and taken back, a trophy studied.
     public class BagTests
     {
-        private static GameObject Near(string prefab, float x, float z) =>
-            GameHost.Objects(prefab).FirstOrDefault(o => Utils.DistanceXZ(o.transform.position, new Vector3(x, 0f, z)) < 1f);
-
-        private static int Held(Inventory inventory, string token) =>
-            inventory.GetAllItems().Where(i => i.m_shared.m_name == token).Sum(i => i.m_stack);
-
         [Fact]
         public void ItemsGoIntoAVillagersBagAndBackAndATrophyTeachesThem()
         {
@@ -27,18 +21,11 @@ namespace Jalnolor.Tests
             GameHost.Goto(Game.Player, x, z);
             try
             {
-                PlayerLoop.Seconds(12f);
-                Assert.True(GameHost.Place(Game.Player, "Jalnolor_ColonyHearth", x, z));
-                var hearth = Near("Jalnolor_ColonyHearth", x, z).GetComponent<ZNetView>().GetZDO();
-                for (int frame = 0; frame < 1500 && !Kolony.Sorted(hearth); frame++) PlayerLoop.Frame();
+                Game.Found(x, z);
 
                 // Hired with the player's last coins; their card's bag is open.
                 pack.RemoveAll();
-                Assert.True(GameHost.Give(Game.Player, "Coins", 50));
-                Press(key);
-                Press(KeyCode.Alpha2);
-                Press(KeyCode.N, KeyCode.LeftControl);
-                var villager = Villager.Instances.Single(v => Utils.DistanceXZ(v.transform.position, new Vector3(x, 0f, z)) < 20f);
+                var villager = Game.Hire(x, z, open: true);
                 var zdo = villager.GetComponent<ZNetView>().GetZDO();
                 Click(villager.DisplayName());
                 Click("Bag");
@@ -57,24 +44,24 @@ namespace Jalnolor.Tests
                 Click("$item_wood");
                 Click("Give…");
                 Click("$item_stone");
-                Assert.Equal(20, Held(VillagerInventory.Stored(zdo), "$item_wood"));
-                Assert.Equal(10, Held(VillagerInventory.Stored(zdo), "$item_stone"));
-                Assert.Equal(0, Held(pack, "$item_wood"));
-                Assert.Equal(0, Held(pack, "$item_stone"));
+                Assert.Equal(20, Game.Held(VillagerInventory.Stored(zdo), "$item_wood"));
+                Assert.Equal(10, Game.Held(VillagerInventory.Stored(zdo), "$item_stone"));
+                Assert.Equal(0, Game.Held(pack, "$item_wood"));
+                Assert.Equal(0, Game.Held(pack, "$item_stone"));
                 Assert.Contains("2 of 24 slots", GameHost.Screen());
 
                 // The wood, the bag's first row, taken back.
                 Click("Take");
-                Assert.Equal(0, Held(VillagerInventory.Stored(zdo), "$item_wood"));
-                Assert.Equal(10, Held(VillagerInventory.Stored(zdo), "$item_stone"));
-                Assert.Equal(20, Held(pack, "$item_wood"));
+                Assert.Equal(0, Game.Held(VillagerInventory.Stored(zdo), "$item_wood"));
+                Assert.Equal(10, Game.Held(VillagerInventory.Stored(zdo), "$item_stone"));
+                Assert.Equal(20, Game.Held(pack, "$item_wood"));
                 Assert.Contains("1 of 24 slots", GameHost.Screen());
 
                 // Both boar trophies studied for Woodcutting, the first skill: tier one's ten each.
                 Click("Skills");
                 Click("Teach…");
                 Click("$item_trophy_boar");
-                Assert.Equal(0, Held(pack, "$item_trophy_boar"));
+                Assert.Equal(0, Game.Held(pack, "$item_trophy_boar"));
                 Assert.Equal(20d, VillagerSkills.Of(zdo)[Skill.Woodcutting]);
                 Assert.Equal(20d, SkillRules.Decode(zdo.GetString(VillagerSkills.SkillsKey, string.Empty))[Skill.Woodcutting]);
                 Assert.Contains(GameHost.Screen(), l => l.Contains("studied $item_trophy_boar and learned 20 Woodcutting"));
@@ -82,9 +69,7 @@ namespace Jalnolor.Tests
             }
             finally
             {
-                foreach (var thing in GameHost.Objects())
-                    if (thing != Game.Player.gameObject && Utils.DistanceXZ(thing.transform.position, new Vector3(x, 0f, z)) < 50f)
-                        ZNetScene.instance.Destroy(thing);
+                Game.Sweep(x, z, 50f);
                 pack.RemoveAll();
                 Game.Player.transform.position = was;
                 PlayerLoop.Frame();

@@ -14,10 +14,6 @@ namespace Jalnolor.Tests
     {
         private static string Screen() => string.Join("\n", GameHost.Screen());
 
-        private static ZDO Hearth(float x) =>
-            GameHost.Objects("Jalnolor_ColonyHearth").First(o => Utils.DistanceXZ(o.transform.position, new Vector3(x, 0f, 0f)) < 1f)
-                .GetComponent<ZNetView>().GetZDO();
-
         private static void Until(System.Func<bool> done)
         {
             for (int frame = 0; frame < 1500 && !done(); frame++) PlayerLoop.Frame();
@@ -34,26 +30,18 @@ namespace Jalnolor.Tests
             try
             {
                 GameHost.Goto(Game.Player, x, 0f);
-                PlayerLoop.Seconds(12f);
-                Assert.True(GameHost.Place(Game.Player, "Jalnolor_ColonyHearth", x, 0f));
-                var capital = Hearth(x);
-                Until(() => Kolony.Sorted(capital));
+                var capital = Game.Found(x, 0f);
+                Assert.True(Kolony.Sorted(capital));
                 string name = new ColonyState(capital).Name;
                 Assert.Equal("You founded " + name + ".", MessageHud.instance.Last);
 
                 // A villager hired at the capital lives there.
-                Assert.True(GameHost.Give(Game.Player, "Coins", 50));
-                Press(key);
-                Press(KeyCode.Alpha2);
-                Press(KeyCode.N, KeyCode.LeftControl);
-                Press(key);
-                var villager = Villager.Instances.Single(v => Utils.DistanceXZ(v.transform.position, new Vector3(x, 0f, 0f)) < 20f)
-                    .GetComponent<ZNetView>().GetZDO();
+                var villager = Game.Hire(x, 0f, open: true, close: true).GetComponent<ZNetView>().GetZDO();
                 Assert.Equal(capital.m_uid, ColonyMembership.GetColony(villager));
 
                 // The same player's second hearth joins the Kolony as a base with a name of its own.
                 Assert.True(GameHost.Place(Game.Player, "Jalnolor_ColonyHearth", x + 60f, 0f));
-                var based = Hearth(x + 60f);
+                var based = Game.Near("Jalnolor_ColonyHearth", x + 60f, 0f).GetComponent<ZNetView>().GetZDO();
                 Until(() => Kolony.Sorted(based));
                 string label = new ColonyState(based).BaseLabel;
                 Assert.NotEqual(name, label);
@@ -86,12 +74,7 @@ namespace Jalnolor.Tests
             }
             finally
             {
-                if (KolonyApp.IsOpen) KolonyApp.Close();
-                foreach (var thing in GameHost.Objects())
-                    if (thing != Game.Player.gameObject && Utils.DistanceXZ(thing.transform.position, new Vector3(x + 30f, 0f, 0f)) < 80f)
-                        ZNetScene.instance.Destroy(thing);
-                Game.Player.transform.position = was;
-                PlayerLoop.Frame();
+                Game.Clear(x + 30f, 0f, 80f, was, close: true);
             }
         }
     }

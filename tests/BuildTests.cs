@@ -1,8 +1,6 @@
 using System.Linq;
 using BepInEx.Bootstrap;
-using Jalnolor.Colonies;
 using Jalnolor.Jobs.Build;
-using Jalnolor.Villagers;
 using UnityEngine;
 using Xunit;
 using static Jalnolor.Tests.Hands;
@@ -12,9 +10,6 @@ namespace Jalnolor.Tests
     // Build as a player runs it: a piece planned with PlanBuild is filled by a builder from the store and stands.
     public class BuildTests
     {
-        private static GameObject Near(string prefab, float x, float z) =>
-            GameHost.Objects(prefab).FirstOrDefault(o => Utils.DistanceXZ(o.transform.position, new Vector3(x, 0f, z)) < 1f);
-
         [Fact]
         public void ABuilderFillsAPlannedWardFromTheStoreAndRaisesIt()
         {
@@ -26,10 +21,7 @@ namespace Jalnolor.Tests
             GameHost.Goto(Game.Player, x, z);
             try
             {
-                PlayerLoop.Seconds(12f);
-                Assert.True(GameHost.Place(Game.Player, "Jalnolor_ColonyHearth", x, z));
-                var hearth = Near("Jalnolor_ColonyHearth", x, z).GetComponent<ZNetView>().GetZDO();
-                for (int frame = 0; frame < 1500 && !Kolony.Sorted(hearth); frame++) PlayerLoop.Frame();
+                Game.Found(x, z);
 
                 // A registered chest.
                 var chest = Content.Spawn("piece_chest_wood", new Vector3(x + 6f, 0f, z)).GetComponent<Container>();
@@ -53,15 +45,8 @@ namespace Jalnolor.Tests
                 Press(KeyCode.Alpha3);
                 Click("+ New job");
                 Click("Build");
-                Assert.True(GameHost.Give(Game.Player, "Coins", 50));
-                Press(KeyCode.Alpha2);
-                Press(KeyCode.N, KeyCode.LeftControl);
-                var villager = Villager.Instances.Single(v => Utils.DistanceXZ(v.transform.position, new Vector3(x, 0f, z)) < 20f);
-                Click(villager.DisplayName());
-                Click("Work");
-                Click("+ Add job");
-                Click("Build");
-                Click("Haul");
+                var villager = Game.Hire(x, z);
+                Assign(villager.DisplayName(), "Build", "Haul");
                 Press(key);
 
                 // Wood, stone and a hammer by the chest, and a ward planned (5 wood, 5 stone).
@@ -74,9 +59,9 @@ namespace Jalnolor.Tests
                 Assert.True(GameHost.Place(Game.Player, "guard_stone_planned", x + 4f, z + 8f));
 
                 // Within a day (a night owl sleeps until evening) the ward stands where it was planned, of the store's materials.
-                for (int i = 0; i < 120 && Near("guard_stone", x + 4f, z + 8f) == null; i++) PlayerLoop.Seconds(10f);
-                Assert.NotNull(Near("guard_stone", x + 4f, z + 8f));
-                Assert.Null(Near("guard_stone_planned", x + 4f, z + 8f));
+                for (int i = 0; i < 120 && Game.Near("guard_stone", x + 4f, z + 8f) == null; i++) PlayerLoop.Seconds(10f);
+                Assert.NotNull(Game.Near("guard_stone", x + 4f, z + 8f));
+                Assert.Null(Game.Near("guard_stone_planned", x + 4f, z + 8f));
                 var bag = villager.Bag.GetInventory();
                 Assert.Equal(1, chest.GetInventory().CountItems("$item_wood") + bag.CountItems("$item_wood"));
                 Assert.Equal(1, chest.GetInventory().CountItems("$item_stone") + bag.CountItems("$item_stone"));
@@ -87,11 +72,7 @@ namespace Jalnolor.Tests
                 if (planBuild != null) Object.Destroy(planBuild);
                 PlanBuildBridge.Forget();
                 Jalnolor.Colonies.Stations.PlanTotemBridge.Forget();
-                foreach (var thing in GameHost.Objects())
-                    if (thing != Game.Player.gameObject && Utils.DistanceXZ(thing.transform.position, new Vector3(x, 0f, z)) < 50f)
-                        ZNetScene.instance.Destroy(thing);
-                Game.Player.transform.position = was;
-                PlayerLoop.Frame();
+                Game.Clear(x, z, 50f, was);
             }
         }
     }

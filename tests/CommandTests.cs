@@ -41,9 +41,7 @@ namespace Jalnolor.Tests
         {
             foreach (var place in places.Where(p => p != default))
             {
-                foreach (var thing in GameHost.Objects())
-                    if (thing != Game.Player.gameObject && Utils.DistanceXZ(thing.transform.position, place) < 60f)
-                        ZNetScene.instance.Destroy(thing);
+                Game.Sweep(place.x, place.z, 60f);
                 ZoneSystem.instance.m_locationInstances.Remove(ZoneSystem.GetZone(place));
             }
             Game.Player.transform.position = was;

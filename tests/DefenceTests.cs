@@ -12,9 +12,6 @@ namespace Jalnolor.Tests
     // and a blow at one of the colony's pieces rings the colony's alarm.
     public class DefenceTests
     {
-        private static GameObject Near(string prefab, float x, float z) =>
-            GameHost.Objects(prefab).FirstOrDefault(o => Utils.DistanceXZ(o.transform.position, new Vector3(x, 0f, z)) < 1f);
-
         private static Villager[] People(ZDO hearth) =>
             Villager.Instances.Where(v => v != null && ColonyMembership.GetColony(v.GetComponent<ZNetView>().GetZDO()) == hearth.m_uid).ToArray();
 
@@ -36,10 +33,7 @@ namespace Jalnolor.Tests
             GameHost.Goto(Game.Player, x, z);
             try
             {
-                PlayerLoop.Seconds(12f);
-                Assert.True(GameHost.Place(Game.Player, "Jalnolor_ColonyHearth", x, z));
-                var hearth = Near("Jalnolor_ColonyHearth", x, z).GetComponent<ZNetView>().GetZDO();
-                for (int frame = 0; frame < 1500 && !Kolony.Sorted(hearth); frame++) PlayerLoop.Frame();
+                var hearth = Game.Found(x, z);
                 var colony = Colony.Instances.Single(c => c != null && Utils.DistanceXZ(c.transform.position, new Vector3(x, 0f, z)) < 1f);
                 Assert.NotNull(colony);
 
@@ -72,7 +66,7 @@ namespace Jalnolor.Tests
 
                 // A blow at the colony's chest with no one behind it rings nothing; the player's does.
                 Assert.True(GameHost.Place(Game.Player, "piece_chest_wood", x + 4f, z));
-                var chest = Near("piece_chest_wood", x + 4f, z).GetComponent<WearNTear>();
+                var chest = Game.Near("piece_chest_wood", x + 4f, z).GetComponent<WearNTear>();
                 chest.Damage(Blow(5f, null));
                 Assert.False(ColonyAlarm.Rang(colony.Id, 10f));
                 chest.Damage(Blow(5f, Game.Player));
@@ -81,11 +75,7 @@ namespace Jalnolor.Tests
             }
             finally
             {
-                foreach (var thing in GameHost.Objects())
-                    if (thing != Game.Player.gameObject && Utils.DistanceXZ(thing.transform.position, new Vector3(x, 0f, z)) < 100f)
-                        ZNetScene.instance.Destroy(thing);
-                Game.Player.transform.position = was;
-                PlayerLoop.Frame();
+                Game.Clear(x, z, 100f, was);
             }
         }
     }

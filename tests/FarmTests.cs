@@ -1,6 +1,4 @@
 using System.Linq;
-using Jalnolor.Colonies;
-using Jalnolor.Villagers;
 using UnityEngine;
 using Xunit;
 using static Jalnolor.Tests.Hands;
@@ -11,12 +9,6 @@ namespace Jalnolor.Tests
     // grows and is reaped, and the harvest ends in the chest.
     public class FarmTests
     {
-        private static GameObject Near(string prefab, float x, float z) =>
-            GameHost.Objects(prefab).FirstOrDefault(o => Utils.DistanceXZ(o.transform.position, new Vector3(x, 0f, z)) < 1f);
-
-        private static int Held(Container chest, string token) =>
-            chest.GetInventory().GetAllItems().Where(i => i.m_shared.m_name == token).Sum(i => i.m_stack);
-
         [Fact]
         public void AFarmerSowsTheFieldFromTheStoreAndReapsIntoTheChest()
         {
@@ -27,10 +19,7 @@ namespace Jalnolor.Tests
             GameHost.Goto(Game.Player, x, z);
             try
             {
-                PlayerLoop.Seconds(12f);
-                Assert.True(GameHost.Place(Game.Player, "Jalnolor_ColonyHearth", x, z));
-                var hearth = Near("Jalnolor_ColonyHearth", x, z).GetComponent<ZNetView>().GetZDO();
-                for (int frame = 0; frame < 1500 && !Kolony.Sorted(hearth); frame++) PlayerLoop.Frame();
+                Game.Found(x, z);
 
                 // A chest and a field staked in hoed earth, both registered.
                 var chest = Content.Spawn("piece_chest_wood", new Vector3(x - 6f, 0f, z)).GetComponent<Container>();
@@ -43,15 +32,8 @@ namespace Jalnolor.Tests
                 Press(ModConfig.StructureScreenHotkey.Value, KeyCode.LeftControl);
 
                 // Hired, given Farm (and Haul, which files what it carries), carrots chosen to grow.
-                Assert.True(GameHost.Give(Game.Player, "Coins", 50));
-                Press(KeyCode.Alpha2);
-                Press(KeyCode.N, KeyCode.LeftControl);
-                var villager = Villager.Instances.Single(v => Utils.DistanceXZ(v.transform.position, new Vector3(x, 0f, z)) < 20f);
-                Click(villager.DisplayName());
-                Click("Work");
-                Click("+ Add job");
-                Click("Farm");
-                Click("Haul");
+                var villager = Game.Hire(x, z);
+                Assign(villager.DisplayName(), "Farm", "Haul");
                 Press(KeyCode.Alpha3);
                 Click("Farm");
                 Click("Choose items ›");
@@ -70,17 +52,13 @@ namespace Jalnolor.Tests
                 Content.Spawn("CarrotSeeds", new Vector3(x - 4f, 0f, z + 3f));
                 Content.Spawn("CarrotSeeds", new Vector3(x - 4f, 0f, z + 3.5f));
                 Content.Spawn("CarrotSeeds", new Vector3(x - 3.5f, 0f, z + 3f));
-                for (int i = 0; i < 120 && Held(chest, "$item_carrot") < 3; i++) PlayerLoop.Seconds(10f);
-                Assert.InRange(Held(chest, "$item_carrot"), 3, 6);
-                Assert.Equal(0, Held(chest, "$item_carrotseeds"));
+                for (int i = 0; i < 120 && Game.Held(chest, "$item_carrot") < 3; i++) PlayerLoop.Seconds(10f);
+                Assert.InRange(Game.Held(chest, "$item_carrot"), 3, 6);
+                Assert.Equal(0, Game.Held(chest, "$item_carrotseeds"));
             }
             finally
             {
-                foreach (var thing in GameHost.Objects())
-                    if (thing != Game.Player.gameObject && Utils.DistanceXZ(thing.transform.position, new Vector3(x, 0f, z)) < 50f)
-                        ZNetScene.instance.Destroy(thing);
-                Game.Player.transform.position = was;
-                PlayerLoop.Frame();
+                Game.Clear(x, z, 50f, was);
             }
         }
     }

@@ -1,6 +1,4 @@
 using System.Linq;
-using Jalnolor.Colonies;
-using Jalnolor.Villagers;
 using UnityEngine;
 using Xunit;
 using static Jalnolor.Tests.Hands;
@@ -10,12 +8,6 @@ namespace Jalnolor.Tests
     // Gather as a player runs it: a hired villager chops, mines and forages, and the yield ends in a chest.
     public class GatherTests
     {
-        private static GameObject Near(string prefab, float x, float z) =>
-            GameHost.Objects(prefab).FirstOrDefault(o => Utils.DistanceXZ(o.transform.position, new Vector3(x, 0f, z)) < 1f);
-
-        private static int Held(Container chest, string token) =>
-            chest.GetInventory().GetAllItems().Where(i => i.m_shared.m_name == token).Sum(i => i.m_stack);
-
         [Fact]
         public void AGathererChopsMinesAndForagesIntoTheRegisteredChest()
         {
@@ -26,10 +18,7 @@ namespace Jalnolor.Tests
             GameHost.Goto(Game.Player, x, z);
             try
             {
-                PlayerLoop.Seconds(12f);
-                Assert.True(GameHost.Place(Game.Player, "Jalnolor_ColonyHearth", x, z));
-                var hearth = Near("Jalnolor_ColonyHearth", x, z).GetComponent<ZNetView>().GetZDO();
-                for (int frame = 0; frame < 1500 && !Kolony.Sorted(hearth); frame++) PlayerLoop.Frame();
+                Game.Found(x, z);
 
                 // A registered chest, a tree, a rock and a bush.
                 var chest = Content.Spawn("piece_chest_wood", new Vector3(x + 6f, 0f, z)).GetComponent<Container>();
@@ -40,15 +29,8 @@ namespace Jalnolor.Tests
                 Press(ModConfig.StructureScreenHotkey.Value, KeyCode.LeftControl);
 
                 // Hired, given Gather (and Haul, which files what it carries), raspberries added to the lines.
-                Assert.True(GameHost.Give(Game.Player, "Coins", 50));
-                Press(KeyCode.Alpha2);
-                Press(KeyCode.N, KeyCode.LeftControl);
-                var villager = Villager.Instances.Single(v => Utils.DistanceXZ(v.transform.position, new Vector3(x, 0f, z)) < 20f);
-                Click(villager.DisplayName());
-                Click("Work");
-                Click("+ Add job");
-                Click("Gather");
-                Click("Haul");
+                var villager = Game.Hire(x, z);
+                Assign(villager.DisplayName(), "Gather", "Haul");
                 Press(KeyCode.Alpha3);
                 Click("Gather");
                 Click("Change items ›");
@@ -60,8 +42,8 @@ namespace Jalnolor.Tests
                 Click(villager.DisplayName());
                 for (int i = 0; i < 240 && !GameHost.Screen().Any(l => l.Contains("$item_wood needs an axe")); i++) PlayerLoop.Seconds(5f);
                 Assert.Contains(GameHost.Screen(), l => l.Contains("$item_wood needs an axe"));
-                Assert.NotNull(Near("Beech1", x + 12f, z + 6f));
-                Assert.NotNull(Near("rock4_coast", x + 12f, z - 6f));
+                Assert.NotNull(Game.Near("Beech1", x + 12f, z + 6f));
+                Assert.NotNull(Game.Near("rock4_coast", x + 12f, z - 6f));
 
                 // The tools, handed over on the villager's card.
                 Assert.True(GameHost.Give(Game.Player, "AxeStone", 1));
@@ -74,21 +56,17 @@ namespace Jalnolor.Tests
                 Press(key);
 
                 // Within a day the yield is in the chest.
-                for (int i = 0; i < 120 && (Held(chest, "$item_wood") == 0 || Held(chest, "$item_stone") == 0
-                    || Held(chest, "$item_raspberries") == 0); i++) PlayerLoop.Seconds(10f);
-                Assert.Null(Near("Beech1", x + 12f, z + 6f));
-                Assert.Null(Near("rock4_coast", x + 12f, z - 6f));
-                Assert.InRange(Held(chest, "$item_wood"), 2, 3);
-                Assert.InRange(Held(chest, "$item_stone"), 2, 4);
-                Assert.True(Held(chest, "$item_raspberries") >= 1);
+                for (int i = 0; i < 120 && (Game.Held(chest, "$item_wood") == 0 || Game.Held(chest, "$item_stone") == 0
+                    || Game.Held(chest, "$item_raspberries") == 0); i++) PlayerLoop.Seconds(10f);
+                Assert.Null(Game.Near("Beech1", x + 12f, z + 6f));
+                Assert.Null(Game.Near("rock4_coast", x + 12f, z - 6f));
+                Assert.InRange(Game.Held(chest, "$item_wood"), 2, 3);
+                Assert.InRange(Game.Held(chest, "$item_stone"), 2, 4);
+                Assert.True(Game.Held(chest, "$item_raspberries") >= 1);
             }
             finally
             {
-                foreach (var thing in GameHost.Objects())
-                    if (thing != Game.Player.gameObject && Utils.DistanceXZ(thing.transform.position, new Vector3(x, 0f, z)) < 50f)
-                        ZNetScene.instance.Destroy(thing);
-                Game.Player.transform.position = was;
-                PlayerLoop.Frame();
+                Game.Clear(x, z, 50f, was);
             }
         }
     }

@@ -13,12 +13,6 @@ namespace Jalnolor.Tests
     // morning report in chat when the day turns.
     public class HistoryTests
     {
-        private static GameObject Near(string prefab, float x, float z) =>
-            GameHost.Objects(prefab).FirstOrDefault(o => Utils.DistanceXZ(o.transform.position, new Vector3(x, 0f, z)) < 1f);
-
-        private static int Held(Container chest, string token) =>
-            chest.GetInventory().GetAllItems().Where(i => i.m_shared.m_name == token).Sum(i => i.m_stack);
-
         [Fact]
         public void AHaulersDayIsInTheHistoryAndTheMorningReport()
         {
@@ -30,10 +24,7 @@ namespace Jalnolor.Tests
             GameHost.Goto(Game.Player, x, z);
             try
             {
-                PlayerLoop.Seconds(12f);
-                Assert.True(GameHost.Place(Game.Player, "Jalnolor_ColonyHearth", x, z));
-                var hearth = Near("Jalnolor_ColonyHearth", x, z).GetComponent<ZNetView>().GetZDO();
-                for (int frame = 0; frame < 1500 && !Kolony.Sorted(hearth); frame++) PlayerLoop.Frame();
+                var hearth = Game.Found(x, z);
                 string kolony = new ColonyState(hearth).Name;
 
                 // A registered chest.
@@ -50,19 +41,16 @@ namespace Jalnolor.Tests
                 Press(KeyCode.N, KeyCode.LeftControl);
                 var villager = Villager.Instances.Single(v => Utils.DistanceXZ(v.transform.position, new Vector3(x, 0f, z)) < 20f);
                 string name = villager.DisplayName();
-                Click(name);
-                Click("Work");
-                Click("+ Add job");
-                Click("Haul");
+                Assign(name, "Haul");
                 Press(key);
 
                 // Wood and stone lying about, carried in within a day.
                 for (int i = 0; i < 3; i++) Content.Spawn("Wood", new Vector3(x + 10f, 0f, z + 4f));
                 for (int i = 0; i < 2; i++) Content.Spawn("Stone", new Vector3(x + 10f, 0f, z - 4f));
-                for (int i = 0; i < 150 && (Held(chest, "$item_wood") < 3 || Held(chest, "$item_stone") < 2); i++)
+                for (int i = 0; i < 150 && (Game.Held(chest, "$item_wood") < 3 || Game.Held(chest, "$item_stone") < 2); i++)
                     PlayerLoop.Seconds(10f);
-                Assert.Equal(3, Held(chest, "$item_wood"));
-                Assert.Equal(2, Held(chest, "$item_stone"));
+                Assert.Equal(3, Game.Held(chest, "$item_wood"));
+                Assert.Equal(2, Game.Held(chest, "$item_stone"));
 
                 // When the day turns, yesterday's work is told in chat.
                 int day = EnvMan.instance.GetDay();
@@ -96,11 +84,7 @@ namespace Jalnolor.Tests
             finally
             {
                 System.Console.SetOut(printed);
-                foreach (var thing in GameHost.Objects())
-                    if (thing != Game.Player.gameObject && Utils.DistanceXZ(thing.transform.position, new Vector3(x, 0f, z)) < 50f)
-                        ZNetScene.instance.Destroy(thing);
-                Game.Player.transform.position = was;
-                PlayerLoop.Frame();
+                Game.Clear(x, z, 50f, was);
             }
         }
     }

@@ -1,5 +1,4 @@
 using System.Linq;
-using Jalnolor.Colonies;
 using Jalnolor.Villagers;
 using UnityEngine;
 using Xunit;
@@ -29,23 +28,12 @@ namespace Jalnolor.Tests
             GameHost.Goto(Game.Player, x, z);
             try
             {
-                PlayerLoop.Seconds(12f);
-                Assert.True(GameHost.Place(Game.Player, "Jalnolor_ColonyHearth", x, z));
-                var hearth = GameHost.Objects("Jalnolor_ColonyHearth")
-                    .First(o => Utils.DistanceXZ(o.transform.position, new Vector3(x, 0f, z)) < 1f).GetComponent<ZNetView>().GetZDO();
-                for (int frame = 0; frame < 1500 && !Kolony.Sorted(hearth); frame++) PlayerLoop.Frame();
+                Game.Found(x, z);
 
                 // A villager hired for coins and given Haul, and a registered chest.
-                Assert.True(GameHost.Give(Game.Player, "Coins", 50));
-                Press(key);
-                Press(KeyCode.Alpha2);
-                Press(KeyCode.N, KeyCode.LeftControl);
-                var hired = Villager.Instances.Single(v => Utils.DistanceXZ(v.transform.position, new Vector3(x, 0f, z)) < 20f);
+                var hired = Game.Hire(x, z, open: true);
                 villager = hired.GetComponent<ZNetView>().GetZDO();
-                Click(hired.DisplayName());
-                Click("Work");
-                Click("+ Add job");
-                Click("Haul");
+                Assign(hired.DisplayName(), "Haul");
                 Press(key);
                 Content.Spawn("piece_chest_wood", new Vector3(x + 6f, 0f, z));
                 GameHost.Look(Game.Player, x + 6f, z);
@@ -75,11 +63,7 @@ namespace Jalnolor.Tests
                 if (Jalnolor.Gui.KolonyApp.IsOpen) Jalnolor.Gui.KolonyApp.Close();
                 GameHost.Goto(Game.Player, x, z);
                 PlayerLoop.Seconds(3f);
-                foreach (var thing in GameHost.Objects())
-                    if (thing != Game.Player.gameObject && Utils.DistanceXZ(thing.transform.position, new Vector3(x, 0f, z)) < 50f)
-                        ZNetScene.instance.Destroy(thing);
-                Game.Player.transform.position = was;
-                PlayerLoop.Frame();
+                Game.Clear(x, z, 50f, was);
             }
         }
     }

@@ -43,22 +43,7 @@ namespace Jalnolor.Tests
         private static ZDO Found(float x)
         {
             GameHost.Goto(Game.Player, x, 0f);
-            PlayerLoop.Seconds(12f);
-            Assert.True(GameHost.Place(Game.Player, "Jalnolor_ColonyHearth", x, 0f));
-            var hearth = GameHost.Objects("Jalnolor_ColonyHearth")
-                .First(o => Utils.DistanceXZ(o.transform.position, new Vector3(x, 0f, 0f)) < 1f).GetComponent<ZNetView>().GetZDO();
-            for (int frame = 0; frame < 1500 && !Kolony.Sorted(hearth); frame++) PlayerLoop.Frame();
-            return hearth;
-        }
-
-        private static void TakeDown(float x, Vector3 was)
-        {
-            if (KolonyApp.IsOpen) KolonyApp.Close();
-            foreach (var thing in GameHost.Objects())
-                if (thing != Game.Player.gameObject && Utils.DistanceXZ(thing.transform.position, new Vector3(x, 0f, 0f)) < 50f)
-                    ZNetScene.instance.Destroy(thing);
-            Game.Player.transform.position = was;
-            PlayerLoop.Frame();
+            return Game.Found(x, 0f);
         }
 
         // A player on another machine: their end of the connection, their character, and the
@@ -148,7 +133,7 @@ namespace Jalnolor.Tests
                 Assert.Equal(3, kolony.GetJobs().Count);
                 Assert.DoesNotContain(kolony.GetJobs(), j => j.Kind == Jobs.JobKind.Make);
             }
-            finally { TakeDown(x, was); }
+            finally { Game.Clear(x, 0f, 50f, was, close: true); }
         }
 
         // ---- 16: work areas ----
@@ -173,7 +158,7 @@ namespace Jalnolor.Tests
                 Assert.DoesNotContain("+ Work area", Screen());
                 Assert.False(GameHost.Click("+ Work area"));
             }
-            finally { TakeDown(x, was); }
+            finally { Game.Clear(x, 0f, 50f, was, close: true); }
         }
 
         // ---- 23: feasts and life traits ----
@@ -204,7 +189,7 @@ namespace Jalnolor.Tests
                     Assert.Equal("Work in progress - Patreon supporters are testing it now.", visitor.Told.Last());
                 }
             }
-            finally { TakeDown(x, was); }
+            finally { Game.Clear(x, 0f, 50f, was, close: true); }
         }
 
         // ---- 29: parties, expeditions, routes, recall ----
@@ -234,7 +219,7 @@ namespace Jalnolor.Tests
                 Assert.Contains("The Kolony has no other base to carry to - place a second hearth.", printed);
                 Assert.Contains("No party is out.", printed);
             }
-            finally { TakeDown(x, was); }
+            finally { Game.Clear(x, 0f, 50f, was, close: true); }
         }
 
         // ---- 30: sea lanes, moorings, voyages, the helm ----
@@ -274,7 +259,7 @@ namespace Jalnolor.Tests
                 controls.Interact(Game.Player, false, true);
                 Assert.StartsWith("Boats is work in progress", Reported);
             }
-            finally { TakeDown(x, was); }
+            finally { Game.Clear(x, 0f, 50f, was, close: true); }
         }
 
         // ---- 7: structures ----
@@ -322,7 +307,7 @@ namespace Jalnolor.Tests
                 Assert.Contains("2 storage picked", Screen());
                 Assert.Contains("Whatever is set here is set on every one of them.", Screen());
             }
-            finally { TakeDown(x, was); }
+            finally { Game.Clear(x, 0f, 50f, was, close: true); }
         }
 
         // ---- 5: membership ----
@@ -386,7 +371,7 @@ namespace Jalnolor.Tests
                     Assert.Contains("You are no longer a member of " + kolony.Name + ".", visitor.Told);
                 }
             }
-            finally { TakeDown(x, was); }
+            finally { Game.Clear(x, 0f, 50f, was, close: true); }
         }
     }
 }

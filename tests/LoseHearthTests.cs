@@ -12,10 +12,6 @@ namespace Jalnolor.Tests
     // and leaves its villagers to the reaper.
     public class LoseHearthTests
     {
-        private static ZDO Hearth(float x) =>
-            GameHost.Objects("Jalnolor_ColonyHearth").First(o => Utils.DistanceXZ(o.transform.position, new Vector3(x, 0f, 0f)) < 1f)
-                .GetComponent<ZNetView>().GetZDO();
-
         private static Villager[] Near(float x) =>
             Villager.Instances.Where(v => v != null && Utils.DistanceXZ(v.transform.position, new Vector3(x, 0f, 0f)) < 50f).ToArray();
 
@@ -34,28 +30,19 @@ namespace Jalnolor.Tests
             Game.Ensure();
             const float x = 11000f;
             var was = Game.Player.transform.position;
-            var key = ModConfig.ColonyScreenHotkey.Value;
             try
             {
                 // A capital, then a second hearth that joins it as a base.
                 GameHost.Goto(Game.Player, x, 0f);
-                PlayerLoop.Seconds(12f);
-                Assert.True(GameHost.Place(Game.Player, "Jalnolor_ColonyHearth", x, 0f));
-                var capital = Hearth(x);
-                for (int frame = 0; frame < 1500 && !Kolony.Sorted(capital); frame++) PlayerLoop.Frame();
+                var capital = Game.Found(x, 0f);
                 Assert.True(GameHost.Place(Game.Player, "Jalnolor_ColonyHearth", x + 30f, 0f));
-                var outpost = Hearth(x + 30f);
+                var outpost = Game.Near("Jalnolor_ColonyHearth", x + 30f, 0f).GetComponent<ZNetView>().GetZDO();
                 for (int frame = 0; frame < 1500 && !Kolony.Sorted(outpost); frame++) PlayerLoop.Frame();
                 Assert.Contains("is a new base of", MessageHud.instance.Last);
 
                 // Two villagers hired at the base.
                 GameHost.Goto(Game.Player, x + 30f, 0f);
-                Assert.True(GameHost.Give(Game.Player, "Coins", 100));
-                Press(key);
-                Press(KeyCode.Alpha2);
-                Press(KeyCode.N, KeyCode.LeftControl);
-                Press(KeyCode.N, KeyCode.LeftControl);
-                Press(key);
+                Game.Hire(2, open: true, close: true);
                 var people = Near(x);
                 Assert.Equal(2, people.Length);
                 Assert.All(people, v => Assert.Equal(outpost.m_uid, ColonyMembership.GetColony(v.GetComponent<ZNetView>().GetZDO())));
@@ -81,11 +68,7 @@ namespace Jalnolor.Tests
             finally
             {
                 ColonyCooldown.ClearForTest();
-                foreach (var thing in GameHost.Objects())
-                    if (thing != Game.Player.gameObject && Utils.DistanceXZ(thing.transform.position, new Vector3(x, 0f, 0f)) < 50f)
-                        ZNetScene.instance.Destroy(thing);
-                Game.Player.transform.position = was;
-                PlayerLoop.Frame();
+                Game.Clear(x, 0f, 50f, was);
             }
         }
     }

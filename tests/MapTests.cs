@@ -33,11 +33,7 @@ namespace Jalnolor.Tests
             try
             {
                 GameHost.Goto(Game.Player, x, 0f);
-                PlayerLoop.Seconds(12f);
-                Assert.True(GameHost.Place(Game.Player, "Jalnolor_ColonyHearth", x, 0f));
-                var hearth = GameHost.Objects("Jalnolor_ColonyHearth")
-                    .First(o => Utils.DistanceXZ(o.transform.position, new Vector3(x, 0f, 0f)) < 1f).GetComponent<ZNetView>().GetZDO();
-                for (int frame = 0; frame < 1500 && !Kolony.Sorted(hearth); frame++) PlayerLoop.Frame();
+                var hearth = Game.Found(x, 0f);
                 var kolony = new ColonyState(hearth);
 
                 // The large map open shows the Kolony's hearth ring.
@@ -74,11 +70,7 @@ namespace Jalnolor.Tests
             {
                 if (Minimap.instance.m_mode == Minimap.MapMode.Large) Minimap.instance.SetMapMode(Minimap.MapMode.Small);
                 Game.Player.StopDoodadControl();
-                foreach (var thing in GameHost.Objects())
-                    if (thing != Game.Player.gameObject && Utils.DistanceXZ(thing.transform.position, new Vector3(x, 0f, 0f)) < 100f)
-                        ZNetScene.instance.Destroy(thing);
-                Game.Player.transform.position = was;
-                PlayerLoop.Frame();
+                Game.Clear(x, 0f, 100f, was);
             }
         }
     }

@@ -30,19 +30,10 @@ namespace Jalnolor.Tests
             try
             {
                 GameHost.Goto(Game.Player, x, 0f);
-                PlayerLoop.Seconds(12f);
-                Assert.True(GameHost.Place(Game.Player, "Jalnolor_ColonyHearth", x, 0f));
-                var hearth = GameHost.Objects("Jalnolor_ColonyHearth")
-                    .First(o => Utils.DistanceXZ(o.transform.position, new Vector3(x, 0f, 0f)) < 1f).GetComponent<ZNetView>().GetZDO();
-                for (int frame = 0; frame < 1500 && !Kolony.Sorted(hearth); frame++) PlayerLoop.Frame();
+                var hearth = Game.Found(x, 0f);
 
                 // Two villagers hired, two chests registered, a third chest left unregistered.
-                Assert.True(GameHost.Give(Game.Player, "Coins", 100));
-                Press(panel);
-                Press(KeyCode.Alpha2);
-                Press(KeyCode.N, KeyCode.LeftControl);
-                Press(KeyCode.N, KeyCode.LeftControl);
-                Press(panel);
+                Game.Hire(2, open: true, close: true);
                 var villagers = Villager.Instances.Where(v => Utils.DistanceXZ(v.transform.position, new Vector3(x, 0f, 0f)) < 20f).ToList();
                 Assert.Equal(2, villagers.Count);
                 var chests = Enumerable.Range(0, 3).Select(i => Content.Spawn("piece_chest_wood", new Vector3(x + 6f, 0f, 4f * i))).ToList();
@@ -79,12 +70,7 @@ namespace Jalnolor.Tests
             finally
             {
                 if (RegisteredMarks.Showing) RegisteredMarks.Toggle();
-                if (KolonyApp.IsOpen) KolonyApp.Close();
-                foreach (var thing in GameHost.Objects())
-                    if (thing != Game.Player.gameObject && Utils.DistanceXZ(thing.transform.position, new Vector3(x, 0f, 0f)) < 50f)
-                        ZNetScene.instance.Destroy(thing);
-                Game.Player.transform.position = was;
-                PlayerLoop.Frame();
+                Game.Clear(x, 0f, 50f, was, close: true);
             }
         }
     }

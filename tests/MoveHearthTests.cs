@@ -15,10 +15,6 @@ namespace Jalnolor.Tests
     {
         private static string Screen() => string.Join("\n", GameHost.Screen());
 
-        private static ZDO Hearth(float x) =>
-            GameHost.Objects("Jalnolor_ColonyHearth").First(o => Utils.DistanceXZ(o.transform.position, new Vector3(x, 0f, 0f)) < 1f)
-                .GetComponent<ZNetView>().GetZDO();
-
         private static void Until(System.Func<bool> done)
         {
             for (int frame = 0; frame < 1500 && !done(); frame++) PlayerLoop.Frame();
@@ -45,21 +41,15 @@ namespace Jalnolor.Tests
             try
             {
                 GameHost.Goto(Game.Player, x, 0f);
-                PlayerLoop.Seconds(12f);
-                Assert.True(GameHost.Place(Game.Player, "Jalnolor_ColonyHearth", x, 0f));
-                var hearth = Hearth(x);
-                Until(() => Kolony.Sorted(hearth));
+                var hearth = Game.Found(x, 0f);
+                Assert.True(Kolony.Sorted(hearth));
                 string name = new ColonyState(hearth).Name;
                 Assert.True(GameHost.Place(Game.Player, "Jalnolor_ColonyHearth", x + 60f, 0f));
-                var based = Hearth(x + 60f);
+                var based = Game.Near("Jalnolor_ColonyHearth", x + 60f, 0f).GetComponent<ZNetView>().GetZDO();
                 Until(() => Kolony.Sorted(based));
 
                 // Two villagers hired at the hearth have their homes by it.
-                Assert.True(GameHost.Give(Game.Player, "Coins", 100));
-                Press(key);
-                Press(KeyCode.Alpha2);
-                Press(KeyCode.N, KeyCode.LeftControl);
-                Press(KeyCode.N, KeyCode.LeftControl);
+                Game.Hire(2, open: true);
                 var homes = Villager.Instances.Where(v => v != null && Utils.DistanceXZ(v.transform.position, new Vector3(x, 0f, 0f)) < 20f)
                     .Select(v => v.GetComponent<ZNetView>().GetZDO()).ToArray();
                 Assert.Equal(2, homes.Length);
@@ -93,12 +83,7 @@ namespace Jalnolor.Tests
             }
             finally
             {
-                if (KolonyApp.IsOpen) KolonyApp.Close();
-                foreach (var thing in GameHost.Objects())
-                    if (thing != Game.Player.gameObject && Utils.DistanceXZ(thing.transform.position, new Vector3(x + 20f, 0f, 0f)) < 90f)
-                        ZNetScene.instance.Destroy(thing);
-                Game.Player.transform.position = was;
-                PlayerLoop.Frame();
+                Game.Clear(x + 20f, 0f, 90f, was, close: true);
             }
         }
     }

@@ -130,11 +130,8 @@ namespace Jalnolor.Tests
             try
             {
                 GameHost.Goto(Game.Player, x, 0f);
-                PlayerLoop.Seconds(12f);
-                Assert.True(GameHost.Place(Game.Player, "Jalnolor_ColonyHearth", x, 0f));
-                var hearth = GameHost.Objects("Jalnolor_ColonyHearth")
-                    .First(o => Utils.DistanceXZ(o.transform.position, new Vector3(x, 0f, 0f)) < 1f).GetComponent<ZNetView>().GetZDO();
-                Until(() => Kolony.Sorted(hearth));
+                var hearth = Game.Found(x, 0f);
+                Assert.True(Kolony.Sorted(hearth));
                 var kolony = new ColonyState(hearth);
                 string id = hearth.m_uid.ToString();
 
@@ -188,11 +185,7 @@ namespace Jalnolor.Tests
                 guest?.Dispose();
                 forger?.Dispose();
                 other?.Dispose();
-                foreach (var thing in GameHost.Objects())
-                    if (thing != Game.Player.gameObject && Utils.DistanceXZ(thing.transform.position, new Vector3(x, 0f, 0f)) < 50f)
-                        ZNetScene.instance.Destroy(thing);
-                Game.Player.transform.position = was;
-                PlayerLoop.Frame();
+                Game.Clear(x, 0f, 50f, was);
             }
         }
 

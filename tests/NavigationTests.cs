@@ -1,6 +1,5 @@
 using System.Linq;
 using Jalnolor.Colonies;
-using Jalnolor.Villagers;
 using UnityEngine;
 using Xunit;
 using static Jalnolor.Tests.Hands;
@@ -52,16 +51,9 @@ namespace Jalnolor.Tests
                 for (int frame = 0; frame < 1500 && !Kolony.Sorted(hearth); frame++) PlayerLoop.Frame();
 
                 // A hauler, a registered chest behind the door, and wood beyond the shorter wall.
-                Assert.True(GameHost.Give(Game.Player, "Coins", 50));
-                Press(key);
-                Press(KeyCode.Alpha2);
-                Press(KeyCode.N, KeyCode.LeftControl);
-                var hired = Villager.Instances.Single(v => Utils.DistanceXZ(v.transform.position, new Vector3(x, 0f, z)) < 20f);
+                var hired = Game.Hire(x, z, open: true);
                 var villager = hired.GetComponent<ZNetView>().GetZDO();
-                Click(hired.DisplayName());
-                Click("Work");
-                Click("+ Add job");
-                Click("Haul");
+                Assign(hired.DisplayName(), "Haul");
                 Press(key);
                 Content.Spawn("piece_chest_wood", new Vector3(x + 1f, 0f, z + 10f));
                 GameHost.Look(Game.Player, x + 1f, z + 10f);
@@ -90,12 +82,7 @@ namespace Jalnolor.Tests
             }
             finally
             {
-                if (Jalnolor.Gui.KolonyApp.IsOpen) Jalnolor.Gui.KolonyApp.Close();
-                foreach (var thing in GameHost.Objects())
-                    if (thing != Game.Player.gameObject && Utils.DistanceXZ(thing.transform.position, new Vector3(x, 0f, z)) < 50f)
-                        ZNetScene.instance.Destroy(thing);
-                Game.Player.transform.position = was;
-                PlayerLoop.Frame();
+                Game.Clear(x, z, 50f, was, close: true);
             }
         }
     }

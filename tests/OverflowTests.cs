@@ -1,6 +1,5 @@
 using System.Linq;
 using Jalnolor.Colonies;
-using Jalnolor.Villagers;
 using UnityEngine;
 using Xunit;
 using static Jalnolor.Tests.Hands;
@@ -11,12 +10,6 @@ namespace Jalnolor.Tests
     // the Items screen lists it, and once a chest is registered Move files a line there and the automatic move the rest by itself.
     public class OverflowTests
     {
-        private static GameObject Near(string prefab, float x, float z) =>
-            GameHost.Objects(prefab).FirstOrDefault(o => Utils.DistanceXZ(o.transform.position, new Vector3(x, 0f, z)) < 1f);
-
-        private static int Held(Container chest, string token) =>
-            chest.GetInventory().GetAllItems().Where(i => i.m_shared.m_name == token).Sum(i => i.m_stack);
-
         [Fact]
         public void WhatNoChestTakesIsHeldInTheOverflowAndTheAutomaticMoveFilesItIntoANewChest()
         {
@@ -27,23 +20,13 @@ namespace Jalnolor.Tests
             GameHost.Goto(Game.Player, x, z);
             try
             {
-                PlayerLoop.Seconds(12f);
-                Assert.True(GameHost.Place(Game.Player, "Jalnolor_ColonyHearth", x, z));
-                var hearth = Near("Jalnolor_ColonyHearth", x, z).GetComponent<ZNetView>().GetZDO();
-                for (int frame = 0; frame < 1500 && !Kolony.Sorted(hearth); frame++) PlayerLoop.Frame();
+                var hearth = Game.Found(x, z);
                 var colony = Colony.ById(hearth.m_uid);
                 Assert.NotNull(colony);
 
                 // A hauler, hired and given Haul; no chest registered yet.
-                Assert.True(GameHost.Give(Game.Player, "Coins", 50));
-                Press(key);
-                Press(KeyCode.Alpha2);
-                Press(KeyCode.N, KeyCode.LeftControl);
-                var villager = Villager.Instances.Single(v => Utils.DistanceXZ(v.transform.position, new Vector3(x, 0f, z)) < 20f);
-                Click(villager.DisplayName());
-                Click("Work");
-                Click("+ Add job");
-                Click("Haul");
+                var villager = Game.Hire(x, z, open: true);
+                Assign(villager.DisplayName(), "Haul");
                 Press(key);
 
                 // Wood and stone lying about: with no chest to take them, the hauler puts them in the Kolony's overflow.
@@ -53,7 +36,7 @@ namespace Jalnolor.Tests
                 var held = OverflowStore.Of(colony.State, out _);
                 Assert.Equal(3, held.CountOf("Wood"));
                 Assert.Equal(2, held.CountOf("Stone"));
-                Assert.Null(Near("Wood", x + 10f, z + 4f));
+                Assert.Null(Game.Near("Wood", x + 10f, z + 4f));
 
                 // The Items screen's Overflow lists them.
                 Press(key);
@@ -76,21 +59,17 @@ namespace Jalnolor.Tests
                 Click("Overflow");
                 Click("$item_wood");
                 Click("Move");
-                Assert.Equal(3, Held(chest, "$item_wood"));
+                Assert.Equal(3, Game.Held(chest, "$item_wood"));
                 Assert.Equal(2, OverflowStore.Of(colony.State, out _).Total);
                 Press(key);
                 for (int i = 0; i < 70 && !OverflowStore.Of(colony.State, out _).Empty; i++) PlayerLoop.Seconds(10f);
                 Assert.True(OverflowStore.Of(colony.State, out _).Empty);
-                Assert.Equal(3, Held(chest, "$item_wood"));
-                Assert.Equal(2, Held(chest, "$item_stone"));
+                Assert.Equal(3, Game.Held(chest, "$item_wood"));
+                Assert.Equal(2, Game.Held(chest, "$item_stone"));
             }
             finally
             {
-                foreach (var thing in GameHost.Objects())
-                    if (thing != Game.Player.gameObject && Utils.DistanceXZ(thing.transform.position, new Vector3(x, 0f, z)) < 50f)
-                        ZNetScene.instance.Destroy(thing);
-                Game.Player.transform.position = was;
-                PlayerLoop.Frame();
+                Game.Clear(x, z, 50f, was);
             }
         }
     }

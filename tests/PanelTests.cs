@@ -66,11 +66,7 @@ namespace Jalnolor.Tests
             }
             finally
             {
-                foreach (var thing in GameHost.Objects())
-                    if (thing != Game.Player.gameObject && Utils.DistanceXZ(thing.transform.position, new Vector3(4000f, 0f, 0f)) < 50f)
-                        ZNetScene.instance.Destroy(thing);
-                Game.Player.transform.position = was;
-                PlayerLoop.Frame();
+                Game.Clear(4000f, 0f, 50f, was);
             }
         }
     }

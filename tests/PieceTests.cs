@@ -22,16 +22,9 @@ namespace Jalnolor.Tests
             try { act(); }
             finally
             {
-                foreach (var thing in GameHost.Objects())
-                    if (thing != Game.Player.gameObject && Utils.DistanceXZ(thing.transform.position, new Vector3(x, 0f, z)) < 50f)
-                        ZNetScene.instance.Destroy(thing);
-                Game.Player.transform.position = was;
-                PlayerLoop.Frame();
+                Game.Clear(x, z, 50f, was);
             }
         }
-
-        private static GameObject At(string prefab, float x, float z) =>
-            GameHost.Objects(prefab).FirstOrDefault(o => Utils.DistanceXZ(o.transform.position, new Vector3(x, 0f, z)) < 1f);
 
         private static ZDO Zdo(GameObject thing) => thing.GetComponent<ZNetView>().GetZDO();
 
@@ -40,7 +33,7 @@ namespace Jalnolor.Tests
         private static GameObject Found(float x, float z)
         {
             Assert.True(GameHost.Place(Game.Player, "Jalnolor_ColonyHearth", x, z));
-            var hearth = At("Jalnolor_ColonyHearth", x, z);
+            var hearth = Game.Near("Jalnolor_ColonyHearth", x, z);
             for (int frame = 0; frame < 1500 && !Kolony.Sorted(Zdo(hearth)); frame++) PlayerLoop.Frame();
             Assert.True(Kolony.Sorted(Zdo(hearth)));
             return hearth;
@@ -122,13 +115,13 @@ namespace Jalnolor.Tests
                 Assert.True(GameHost.Place(Game.Player, "cultivate_v2", 3400f, 0f));
                 PlayerLoop.Frame();
                 Assert.True(GameHost.Place(Game.Player, "Jalnolor_Field", 3400f, 0f));
-                Assert.Equal(Game.Player.GetPlayerID(), At("Jalnolor_Field", 3400f, 0f).GetComponent<Piece>().GetCreator());
+                Assert.Equal(Game.Player.GetPlayerID(), Game.Near("Jalnolor_Field", 3400f, 0f).GetComponent<Piece>().GetCreator());
 
                 Assert.False(GameHost.Place(Game.Player, "Jalnolor_Field", 3420f, 0f));
                 Assert.Equal("A field is staked in cultivated ground - hoe it first.", MessageHud.instance.Last);
-                Assert.Null(At("Jalnolor_Field", 3420f, 0f));
+                Assert.Null(Game.Near("Jalnolor_Field", 3420f, 0f));
                 PlayerLoop.Seconds(1f);
-                Assert.NotNull(At("Jalnolor_Field", 3400f, 0f));
+                Assert.NotNull(Game.Near("Jalnolor_Field", 3400f, 0f));
             });
         }
 

@@ -11,9 +11,6 @@ namespace Jalnolor.Tests
     // a body, and after the revive time the villager is back on their feet at the hearth.
     public class ReviveTests
     {
-        private static GameObject Near(string prefab, float x, float z) =>
-            GameHost.Objects(prefab).FirstOrDefault(o => Utils.DistanceXZ(o.transform.position, new Vector3(x, 0f, z)) < 1f);
-
         private static Villager[] People(ZDO hearth) =>
             Villager.Instances.Where(v => v != null && ColonyMembership.GetColony(v.GetComponent<ZNetView>().GetZDO()) == hearth.m_uid).ToArray();
 
@@ -30,22 +27,13 @@ namespace Jalnolor.Tests
             Game.Ensure();
             const float x = 29000f, z = 0f;
             var was = Game.Player.transform.position;
-            var key = ModConfig.ColonyScreenHotkey.Value;
             GameHost.Goto(Game.Player, x, z);
             try
             {
-                PlayerLoop.Seconds(12f);
-                Assert.True(GameHost.Place(Game.Player, "Jalnolor_ColonyHearth", x, z));
-                var hearth = Near("Jalnolor_ColonyHearth", x, z).GetComponent<ZNetView>().GetZDO();
-                for (int frame = 0; frame < 1500 && !Kolony.Sorted(hearth); frame++) PlayerLoop.Frame();
+                var hearth = Game.Found(x, z);
 
                 // Two villagers hired.
-                Assert.True(GameHost.Give(Game.Player, "Coins", 100));
-                Press(key);
-                Press(KeyCode.Alpha2);
-                Press(KeyCode.N, KeyCode.LeftControl);
-                Press(KeyCode.N, KeyCode.LeftControl);
-                Press(key);
+                Game.Hire(2, open: true, close: true);
                 var people = People(hearth);
                 Assert.Equal(2, people.Length);
                 var fallen = people[0].GetComponent<Character>();
@@ -79,11 +67,7 @@ namespace Jalnolor.Tests
             }
             finally
             {
-                foreach (var thing in GameHost.Objects())
-                    if (thing != Game.Player.gameObject && Utils.DistanceXZ(thing.transform.position, new Vector3(x, 0f, z)) < 100f)
-                        ZNetScene.instance.Destroy(thing);
-                Game.Player.transform.position = was;
-                PlayerLoop.Frame();
+                Game.Clear(x, z, 100f, was);
             }
         }
     }

@@ -32,11 +32,7 @@ namespace Jalnolor.Tests
             try
             {
                 GameHost.Goto(Game.Player, x, 0f);
-                PlayerLoop.Seconds(12f);
-                Assert.True(GameHost.Place(Game.Player, "Jalnolor_ColonyHearth", x, 0f));
-                var hearth = GameHost.Objects("Jalnolor_ColonyHearth")
-                    .First(o => Utils.DistanceXZ(o.transform.position, new Vector3(x, 0f, 0f)) < 1f).GetComponent<ZNetView>().GetZDO();
-                for (int frame = 0; frame < 1500 && !Kolony.Sorted(hearth); frame++) PlayerLoop.Frame();
+                Game.Found(x, 0f);
 
                 // Settings → Kolony: the cooldown's field. Words that are no number are refused.
                 Press(key);
@@ -73,12 +69,7 @@ namespace Jalnolor.Tests
             {
                 ZNet.SetServer(true);
                 cooldown.Value = (double)cooldown.DefaultValue;
-                if (KolonyApp.IsOpen) KolonyApp.Close();
-                foreach (var thing in GameHost.Objects())
-                    if (thing != Game.Player.gameObject && Utils.DistanceXZ(thing.transform.position, new Vector3(x, 0f, 0f)) < 50f)
-                        ZNetScene.instance.Destroy(thing);
-                Game.Player.transform.position = was;
-                PlayerLoop.Frame();
+                Game.Clear(x, 0f, 50f, was, close: true);
             }
         }
     }

@@ -1,6 +1,5 @@
 using System.Linq;
 using Jalnolor.Colonies;
-using Jalnolor.Villagers;
 using UnityEngine;
 using Xunit;
 using static Jalnolor.Tests.Hands;
@@ -17,12 +16,6 @@ namespace Jalnolor.Tests
             PlayerLoop.Frame();
         }
 
-        private static GameObject Near(string prefab, float x, float z) =>
-            GameHost.Objects(prefab).FirstOrDefault(o => Utils.DistanceXZ(o.transform.position, new Vector3(x, 0f, z)) < 1f);
-
-        private static int Held(Container chest, string token) =>
-            chest.GetInventory().GetAllItems().Where(i => i.m_shared.m_name == token).Sum(i => i.m_stack);
-
         [Fact]
         public void AHaulerFilesACategorysItemsIntoTheChestThatHoldsOnlyIt()
         {
@@ -33,21 +26,11 @@ namespace Jalnolor.Tests
             GameHost.Goto(Game.Player, x, z);
             try
             {
-                PlayerLoop.Seconds(12f);
-                Assert.True(GameHost.Place(Game.Player, "Jalnolor_ColonyHearth", x, z));
-                var hearth = Near("Jalnolor_ColonyHearth", x, z).GetComponent<ZNetView>().GetZDO();
-                for (int frame = 0; frame < 1500 && !Kolony.Sorted(hearth); frame++) PlayerLoop.Frame();
+                Game.Found(x, z);
 
                 // A hauler, hired and given Haul.
-                Assert.True(GameHost.Give(Game.Player, "Coins", 50));
-                Press(key);
-                Press(KeyCode.Alpha2);
-                Press(KeyCode.N, KeyCode.LeftControl);
-                var villager = Villager.Instances.Single(v => Utils.DistanceXZ(v.transform.position, new Vector3(x, 0f, z)) < 20f);
-                Click(villager.DisplayName());
-                Click("Work");
-                Click("+ Add job");
-                Click("Haul");
+                var villager = Game.Hire(x, z, open: true);
+                Assign(villager.DisplayName(), "Haul");
 
                 // Items → Categories → + New: the category Yield. The mistake: the same name again, which makes nothing.
                 Click("Items");
@@ -91,22 +74,18 @@ namespace Jalnolor.Tests
                 Content.Spawn("Wood", new Vector3(x + 10f, 0f, z + 4f));
                 Content.Spawn("Stone", new Vector3(x + 10f, 0f, z - 4f));
                 Content.Spawn("Raspberry", new Vector3(x + 12f, 0f, z));
-                for (int i = 0; i < 120 && (Held(anything, "$item_wood") == 0 || Held(only, "$item_stone") == 0
-                    || Held(only, "$item_raspberries") == 0); i++) PlayerLoop.Seconds(10f);
-                Assert.Equal(1, Held(anything, "$item_wood"));
-                Assert.Equal(1, Held(only, "$item_stone"));
-                Assert.Equal(1, Held(only, "$item_raspberries"));
-                Assert.Equal(0, Held(only, "$item_wood"));
-                Assert.Equal(0, Held(anything, "$item_stone") + Held(anything, "$item_raspberries"));
+                for (int i = 0; i < 120 && (Game.Held(anything, "$item_wood") == 0 || Game.Held(only, "$item_stone") == 0
+                    || Game.Held(only, "$item_raspberries") == 0); i++) PlayerLoop.Seconds(10f);
+                Assert.Equal(1, Game.Held(anything, "$item_wood"));
+                Assert.Equal(1, Game.Held(only, "$item_stone"));
+                Assert.Equal(1, Game.Held(only, "$item_raspberries"));
+                Assert.Equal(0, Game.Held(only, "$item_wood"));
+                Assert.Equal(0, Game.Held(anything, "$item_stone") + Game.Held(anything, "$item_raspberries"));
             }
             finally
             {
                 foreach (var category in ItemCategories.All().Where(c => c.Name == "Yield").ToList()) ItemCategories.Delete(category.Id);
-                foreach (var thing in GameHost.Objects())
-                    if (thing != Game.Player.gameObject && Utils.DistanceXZ(thing.transform.position, new Vector3(x, 0f, z)) < 50f)
-                        ZNetScene.instance.Destroy(thing);
-                Game.Player.transform.position = was;
-                PlayerLoop.Frame();
+                Game.Clear(x, z, 50f, was);
             }
         }
     }

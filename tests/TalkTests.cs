@@ -1,5 +1,4 @@
 using System.Linq;
-using Jalnolor.Villagers;
 using Jalnolor.Villagers.Life;
 using UnityEngine;
 using Xunit;
@@ -16,25 +15,15 @@ namespace Jalnolor.Tests
             Game.Ensure();
             const float x = 33000f, z = 0f;
             var was = Game.Player.transform.position;
-            var key = ModConfig.ColonyScreenHotkey.Value;
             var chat = ModConfig.SmallTalk.Value;
             // With chat off a villager at leisure says nothing of its own; the talk key is still answered.
             ModConfig.SmallTalk.Value = LifeLevel.Off;
             GameHost.Goto(Game.Player, x, z);
             try
             {
-                PlayerLoop.Seconds(12f);
-                Assert.True(GameHost.Place(Game.Player, "Jalnolor_ColonyHearth", x, z));
-                var hearth = GameHost.Objects("Jalnolor_ColonyHearth")
-                    .First(o => Utils.DistanceXZ(o.transform.position, new Vector3(x, 0f, z)) < 1f).GetComponent<ZNetView>().GetZDO();
-                for (int frame = 0; frame < 1500 && !Colonies.Kolony.Sorted(hearth); frame++) PlayerLoop.Frame();
+                Game.Found(x, z);
 
-                Assert.True(GameHost.Give(Game.Player, "Coins", 50));
-                Press(key);
-                Press(KeyCode.Alpha2);
-                Press(KeyCode.N, KeyCode.LeftControl);
-                Press(key);
-                var villager = Villager.Instances.Single(v => Utils.DistanceXZ(v.transform.position, new Vector3(x, 0f, z)) < 20f);
+                var villager = Game.Hire(x, z, open: true, close: true);
                 var said = Chat.instance.m_npcTexts;
 
                 // The talk key with nobody in view: nobody answers.
@@ -51,12 +40,8 @@ namespace Jalnolor.Tests
             }
             finally
             {
-                foreach (var thing in GameHost.Objects())
-                    if (thing != Game.Player.gameObject && Utils.DistanceXZ(thing.transform.position, new Vector3(x, 0f, z)) < 50f)
-                        ZNetScene.instance.Destroy(thing);
-                Game.Player.transform.position = was;
                 ModConfig.SmallTalk.Value = chat;
-                PlayerLoop.Frame();
+                Game.Clear(x, z, 50f, was);
             }
         }
     }

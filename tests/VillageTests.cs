@@ -89,9 +89,7 @@ namespace Jalnolor.Tests
             {
                 if (village != default)
                 {
-                    foreach (var thing in GameHost.Objects())
-                        if (thing != Game.Player.gameObject && Utils.DistanceXZ(thing.transform.position, village) < 60f)
-                            ZNetScene.instance.Destroy(thing);
+                    Game.Sweep(village.x, village.z, 60f);
                     ZoneSystem.instance.m_locationInstances.Remove(ZoneSystem.GetZone(village));
                 }
                 Game.Player.transform.position = was;

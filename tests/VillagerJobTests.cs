@@ -39,11 +39,7 @@ namespace Jalnolor.Tests
             try { act(); }
             finally
             {
-                foreach (var thing in GameHost.Objects())
-                    if (thing != Game.Player.gameObject && Utils.DistanceXZ(thing.transform.position, new Vector3(x, 0f, z)) < 80f)
-                        ZNetScene.instance.Destroy(thing);
-                Game.Player.transform.position = was;
-                PlayerLoop.Frame();
+                Game.Clear(x, z, 80f, was);
             }
         }
 
@@ -77,9 +73,6 @@ namespace Jalnolor.Tests
             PlayerLoop.Frame();
         }
 
-        private static GameObject At(string prefab, float x, float z) =>
-            GameHost.Objects(prefab).FirstOrDefault(o => Utils.DistanceXZ(o.transform.position, new Vector3(x, 0f, z)) < 1f);
-
         private static ZDO Zdo(GameObject thing) => thing.GetComponent<ZNetView>().GetZDO();
 
         private static ItemDrop Item(string prefab) => ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>();
@@ -88,7 +81,7 @@ namespace Jalnolor.Tests
         private static GameObject Found(float x, float z)
         {
             Assert.True(GameHost.Place(Game.Player, "Jalnolor_ColonyHearth", x, z));
-            var hearth = At("Jalnolor_ColonyHearth", x, z);
+            var hearth = Game.Near("Jalnolor_ColonyHearth", x, z);
             for (int frame = 0; frame < 1500 && !Kolony.Sorted(Zdo(hearth)); frame++) PlayerLoop.Frame();
             Assert.True(Kolony.Sorted(Zdo(hearth)));
             return hearth;
