@@ -1,5 +1,4 @@
 using System.Linq;
-using Jalnolor.Colonies;
 using Jalnolor.Villagers;
 using UnityEngine;
 using Xunit;
@@ -11,12 +10,6 @@ namespace Jalnolor.Tests
     // from the registered chest and wears them.
     public class DressTests
     {
-        private static GameObject Near(string prefab, float x, float z) =>
-            GameHost.Objects(prefab).FirstOrDefault(o => Utils.DistanceXZ(o.transform.position, new Vector3(x, 0f, z)) < 1f);
-
-        private static int Held(Inventory inventory, string token) =>
-            inventory.GetAllItems().Where(i => i.m_shared.m_name == token).Sum(i => i.m_stack);
-
         [Fact]
         public void AVillagerFetchesTheArmourItsJobNamesFromTheChestAndWearsIt()
         {
@@ -28,10 +21,7 @@ namespace Jalnolor.Tests
             GameHost.Goto(Game.Player, x, z);
             try
             {
-                PlayerLoop.Seconds(12f);
-                Assert.True(GameHost.Place(Game.Player, "Jalnolor_ColonyHearth", x, z));
-                var hearth = Near("Jalnolor_ColonyHearth", x, z).GetComponent<ZNetView>().GetZDO();
-                for (int frame = 0; frame < 1500 && !Kolony.Sorted(hearth); frame++) PlayerLoop.Frame();
+                Game.Found(x, z);
 
                 // A registered chest, empty for now.
                 var chest = Content.Spawn("piece_chest_wood", new Vector3(x + 6f, 0f, z)).GetComponent<Container>();
@@ -59,15 +49,9 @@ namespace Jalnolor.Tests
 
                 // Hired and given Haul, a villager dresses at the hearth before work; wood dropped by the chest keeps
                 // the hauler at the hearth, where gear is fetched.
-                Assert.True(GameHost.Give(Game.Player, "Coins", 50));
-                Press(KeyCode.Alpha2);
-                Press(KeyCode.N, KeyCode.LeftControl);
-                var villager = Villager.Instances.Single(v => Utils.DistanceXZ(v.transform.position, new Vector3(x, 0f, z)) < 20f);
+                var villager = Game.Hire(x, z);
                 var zdo = villager.GetComponent<ZNetView>().GetZDO();
-                Click(villager.DisplayName());
-                Click("Work");
-                Click("+ Add job");
-                Click("Haul");
+                Assign(villager.DisplayName(), "Haul");
                 for (int i = 0; i < 3; i++) Content.Spawn("Wood", new Vector3(x + 10f, 0f, z + 4f));
 
                 // The mistake: no chest holds them yet, and the villager says so.
@@ -88,22 +72,18 @@ namespace Jalnolor.Tests
                     Content.Spawn("Wood", new Vector3(x + 10f, 0f, z - 4f));
                     PlayerLoop.Seconds(5f);
                 }
-                Assert.Equal(0, Held(chest.GetInventory(), "$item_helmet_leather") + Held(chest.GetInventory(), "$item_chest_leather"));
-                Assert.Equal(1, Held(GearStore.Stored(zdo), "$item_helmet_leather"));
-                Assert.Equal(1, Held(GearStore.Stored(zdo), "$item_chest_leather"));
+                Assert.Equal(0, Game.Held(chest, "$item_helmet_leather") + Game.Held(chest, "$item_chest_leather"));
+                Assert.Equal(1, Game.Held(GearStore.Stored(zdo), "$item_helmet_leather"));
+                Assert.Equal(1, Game.Held(GearStore.Stored(zdo), "$item_chest_leather"));
                 Assert.Equal("HelmetLeather".GetStableHashCode(), VillagerWardrobe.Worn(zdo, WearSlot.Helmet));
                 Assert.Equal("ArmorLeatherChest".GetStableHashCode(), VillagerWardrobe.Worn(zdo, WearSlot.Chest));
                 Press(key);
             }
             finally
             {
-                foreach (var thing in GameHost.Objects())
-                    if (thing != Game.Player.gameObject && Utils.DistanceXZ(thing.transform.position, new Vector3(x, 0f, z)) < 50f)
-                        ZNetScene.instance.Destroy(thing);
                 pack.RemoveAll();
                 Game.Player.m_knownMaterial.ExceptWith(new[] { "$item_helmet_leather", "$item_chest_leather" });
-                Game.Player.transform.position = was;
-                PlayerLoop.Frame();
+                Game.Clear(x, z, 50f, was);
             }
         }
     }
