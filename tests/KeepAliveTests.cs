@@ -53,7 +53,8 @@ namespace Jalnolor.Tests
 
                 // Keep-alive off: the zone unloads, the villager with it.
                 ModConfig.KeepAliveEnabled.Value = false;
-                for (int i = 0; i < 30 && ZoneSystem.instance.IsZoneLoaded(villager.GetPosition()); i++) PlayerLoop.Seconds(1f);
+                for (int i = 0; i < 30 && (ZoneSystem.instance.IsZoneLoaded(villager.GetPosition())
+                    || Villager.Instances.Any(v => v != null && v.GetComponent<ZNetView>().GetZDO() == villager)); i++) PlayerLoop.Seconds(1f);
                 Assert.False(ZoneSystem.instance.IsZoneLoaded(villager.GetPosition()));
                 Assert.DoesNotContain(Villager.Instances, v => v != null && v.GetComponent<ZNetView>().GetZDO() == villager);
             }
