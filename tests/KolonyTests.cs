@@ -1,9 +1,7 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using Jalnolor.Colonies;
 using Jalnolor.Core;
 using Jalnolor.Jobs;
@@ -125,78 +123,6 @@ namespace Jalnolor.Tests
             if (!was) Typed("devcommands");
             try { return Typed(lines); }
             finally { if (!was) Typed("devcommands"); }
-        }
-
-        // A player on another machine: their end of the connection, their character, and what
-        // the server sends them.
-        private sealed class Visitor : IDisposable
-        {
-            private readonly ZNetPeer _peer;
-            private readonly ZRpc _end;
-            private readonly ZDO _body;
-            internal readonly List<string> Told = new List<string>();
-            internal readonly List<ZPackage> Summaries = new List<ZPackage>();
-
-            internal Visitor(long uid, long player)
-            {
-                LocalSocket.Pair("server", "visitor" + uid, out var serverEnd, out var clientEnd);
-                _peer = new ZNetPeer(serverEnd, uid, "Visitor " + uid);
-                _end = new ZRpc(clientEnd);
-                _end.Register<ZPackage>("RoutedRPC", (rpc, pkg) => Heard(pkg));
-                _body = Record(-9000f, "KolonyTests_Body");
-                _body.Set(ZDOVars.s_playerID, player);
-                _peer.m_characterID = _body.m_uid;
-                ZNet.instance.OnNewConnection(_peer);
-            }
-
-            private void Heard(ZPackage pkg)
-            {
-                var data = new ZRoutedRpc.RoutedRPCData();
-                data.Deserialize(pkg);
-                if (data.m_methodHash == "ShowMessage".GetStableHashCode())
-                {
-                    data.m_parameters.ReadInt();
-                    Told.Add(data.m_parameters.ReadString());
-                }
-                else if (data.m_methodHash == "jalnolor.colonies.v1".GetStableHashCode())
-                    Summaries.Add(data.m_parameters.ReadPackage());
-            }
-
-            // A command as the client's ColonyCommands.Send puts it on the wire, to the server.
-            internal void Ask(Command what, params string[] args)
-            {
-                var command = new ZPackage();
-                command.Write(ColonyCommands.Format);
-                command.Write((int)what);
-                command.Write(args.Length);
-                foreach (var a in args) command.Write(a);
-                var data = new ZRoutedRpc.RoutedRPCData
-                {
-                    m_msgID = _peer.m_uid + Told.Count,
-                    m_senderPeerID = _peer.m_uid,
-                    m_targetPeerID = ZRoutedRpc.instance.GetServerPeerID(),
-                    m_methodHash = "jalnolor.command.v1".GetStableHashCode(),
-                };
-                data.m_parameters.Write(command);
-                var pkg = new ZPackage();
-                data.Serialize(pkg);
-                _end.Invoke("RoutedRPC", pkg);
-            }
-
-            public void Dispose()
-            {
-                ZNet.instance.Disconnect(_peer);
-                ZDOMan.instance.DestroyZDO(_body);
-            }
-        }
-
-        // The client's half of the summary: what reached the visitor, read by the plug-in's own
-        // receiver into its mirror (this process is the server, so the wire does not call it).
-        private static void Mirror(ZPackage summary)
-        {
-            var receive = typeof(ColonyBroadcast).GetMethod("Receive", BindingFlags.NonPublic | BindingFlags.Static);
-            var reading = (IEnumerator)receive.Invoke(null, new object[] { ZRoutedRpc.instance.GetServerPeerID(), summary });
-            while (reading.MoveNext()) { }
         }
 
         // ---- the Kolony (issue 6) ----
@@ -507,13 +433,13 @@ namespace Jalnolor.Tests
             var was = StandAt(x);
             GameObject hearth = null, chest = null;
             var villager = Record(x + 4f, Villager);
-            var member = new Visitor(4601, owner);
+            var member = new Visitor(4601, owner, "Visitor 4601", "free", new Vector3(-9000f, 0f, 0f));
             Visitor stranger = null;
             try
             {
                 hearth = Hearth(new Vector3(x, 0f, 0f), owner);
                 Until(() => Kolony.Sorted(Zdo(hearth)));
-                stranger = new Visitor(4602, 7003);
+                stranger = new Visitor(4602, 7003, "Visitor 4602", "free", new Vector3(-9000f, 0f, 0f));
                 var colony = hearth.GetComponent<Colony>();
                 string id = colony.Id.ToString();
                 colony.State.SetJobs(TwoJobs());
@@ -537,19 +463,19 @@ namespace Jalnolor.Tests
                 // The summary reaches the member's client whole, then with what changed.
                 int heard = member.Summaries.Count;
                 Until(() => member.Summaries.Count > heard);
-                Mirror(member.Summaries[heard]);
+                Client.Mirror(member.Summaries[heard]);
                 var seen = ColonyMirror.Colony(id);
                 Assert.Equal(("Brightwater", 1, 2), (seen.Name, seen.Structures, seen.Jobs));
                 Assert.Contains(ColonyMirror.World, k => k.Id == colony.Id && k.Has(owner));
                 member.Ask(Command.RenameColony, id, "Brightwater Ford");
                 heard = member.Summaries.Count;
                 Until(() => member.Summaries.Count > heard);
-                Mirror(member.Summaries[heard]);
+                Client.Mirror(member.Summaries[heard]);
                 seen = ColonyMirror.Colony(id);
                 Assert.Equal(("Brightwater Ford", 1), (seen.Name, seen.Structures));
 
                 // Somebody of no Kolony is told of the Kolonies, never what is inside one.
-                Mirror(stranger.Summaries[0]);
+                Client.Mirror(stranger.Summaries[0]);
                 Assert.Null(ColonyMirror.Colony(id));
                 Assert.Contains(ColonyMirror.World, k => k.Id == colony.Id && !k.Has(7003));
             }

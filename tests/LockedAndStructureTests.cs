@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Jalnolor.Colonies;
@@ -44,67 +43,6 @@ namespace Jalnolor.Tests
         {
             GameHost.Goto(Game.Player, x, 0f);
             return Game.Found(x, 0f);
-        }
-
-        // A player on another machine: their end of the connection, their character, and the
-        // messages the server shows them.
-        private sealed class Visitor : System.IDisposable
-        {
-            private readonly ZNetPeer _peer;
-            private readonly ZRpc _end;
-            private readonly ZDO _body;
-            private int _sent;
-            internal readonly List<string> Told = new List<string>();
-
-            internal Visitor(long uid, long player)
-            {
-                LocalSocket.Pair("server", "visitor" + uid, out var serverEnd, out var clientEnd);
-                _peer = new ZNetPeer(serverEnd, uid, "Visitor " + uid);
-                _end = new ZRpc(clientEnd);
-                _end.Register<ZPackage>("RoutedRPC", (rpc, pkg) =>
-                {
-                    var data = new ZRoutedRpc.RoutedRPCData();
-                    data.Deserialize(pkg);
-                    if (data.m_methodHash != "ShowMessage".GetStableHashCode()) return;
-                    data.m_parameters.ReadInt();
-                    Told.Add(data.m_parameters.ReadString());
-                });
-                _body = ZDOMan.instance.CreateNewZDO(new Vector3(-9500f, 0f, 0f), "LockedTests_Body".GetStableHashCode());
-                _body.Set(ZDOVars.s_playerID, player);
-                _peer.m_characterID = _body.m_uid;
-                ZNet.instance.OnNewConnection(_peer);
-            }
-
-            internal string Name => "Visitor " + _peer.m_uid;
-
-            // A command as the client's ColonyCommands.Send puts it on the wire, to the server.
-            internal void Ask(Command what, params string[] args)
-            {
-                var command = new ZPackage();
-                command.Write(ColonyCommands.Format);
-                command.Write((int)what);
-                command.Write(args.Length);
-                foreach (var a in args) command.Write(a);
-                var data = new ZRoutedRpc.RoutedRPCData
-                {
-                    m_msgID = _peer.m_uid * 100 + ++_sent,
-                    m_senderPeerID = _peer.m_uid,
-                    m_targetPeerID = ZRoutedRpc.instance.GetServerPeerID(),
-                    m_methodHash = "jalnolor.command.v1".GetStableHashCode(),
-                };
-                data.m_parameters.Write(command);
-                var pkg = new ZPackage();
-                data.Serialize(pkg);
-                _end.Invoke("RoutedRPC", pkg);
-                PlayerLoop.Frame();
-                PlayerLoop.Frame();
-            }
-
-            public void Dispose()
-            {
-                ZNet.instance.Disconnect(_peer);
-                ZDOMan.instance.DestroyZDO(_body);
-            }
         }
 
         // ---- 15: the locked jobs ----
@@ -181,7 +119,7 @@ namespace Jalnolor.Tests
                 Press(ModConfig.ColonyScreenHotkey.Value);
 
                 // A member on another machine calls a feast all the same: the server refuses it.
-                using (var visitor = new Visitor(7601, 7602))
+                using (var visitor = new Visitor(7601, 7602, "Visitor 7601", "free", new Vector3(-9500f, 0f, 0f)))
                 {
                     Assert.True(Membership.Add(new ColonyState(hearth), 7602, visitor.Name));
                     visitor.Ask(Command.Feast, "not a Kolony");
@@ -325,7 +263,7 @@ namespace Jalnolor.Tests
                 var kolony = new ColonyState(hearth);
                 string id = hearth.m_uid.ToString();
                 long me = Game.Player.GetPlayerID();
-                using (var visitor = new Visitor(8801, 8802))
+                using (var visitor = new Visitor(8801, 8802, "Visitor 8801", "free", new Vector3(-9500f, 0f, 0f)))
                 {
                     // Invited from Home, Members; they accept on their machine.
                     Press(panel);

@@ -1,6 +1,4 @@
 using System.Linq;
-using Jalnolor.Colonies;
-using Jalnolor.Villagers;
 using UnityEngine;
 using Xunit;
 using static Jalnolor.Tests.Hands;
@@ -10,12 +8,6 @@ namespace Jalnolor.Tests
     // Daily needs as a player sees them: a hired villager eats from the registered chest, sleeps in its bed, sits on a bench.
     public class NeedsTests
     {
-        private static GameObject Near(string prefab, float x, float z) =>
-            GameHost.Objects(prefab).FirstOrDefault(o => Utils.DistanceXZ(o.transform.position, new Vector3(x, 0f, z)) < 1f);
-
-        private static int Held(Container chest, string token) =>
-            chest.GetInventory().GetAllItems().Where(i => i.m_shared.m_name == token).Sum(i => i.m_stack);
-
         [Fact]
         public void AHiredVillagerEatsFromTheChestSleepsInItsBedAndSitsOnABench()
         {
@@ -28,10 +20,7 @@ namespace Jalnolor.Tests
             GameHost.Goto(Game.Player, x, z);
             try
             {
-                PlayerLoop.Seconds(12f);
-                Assert.True(GameHost.Place(Game.Player, "Jalnolor_ColonyHearth", x, z));
-                var hearth = Near("Jalnolor_ColonyHearth", x, z).GetComponent<ZNetView>().GetZDO();
-                for (int frame = 0; frame < 1500 && !Kolony.Sorted(hearth); frame++) PlayerLoop.Frame();
+                Game.Found(x, z);
 
                 // A chest stocked with raspberries, carrots and wood, and a bed, both registered.
                 var chest = Content.Spawn("piece_chest_wood", new Vector3(x + 6f, 0f, z)).GetComponent<Container>();
@@ -45,10 +34,7 @@ namespace Jalnolor.Tests
                 Press(ModConfig.StructureScreenHotkey.Value, KeyCode.LeftControl);
 
                 // Hired; on its card it is given the bed.
-                Assert.True(GameHost.Give(Game.Player, "Coins", 50));
-                Press(KeyCode.Alpha2);
-                Press(KeyCode.N, KeyCode.LeftControl);
-                var villager = Villager.Instances.Single(v => Utils.DistanceXZ(v.transform.position, new Vector3(x, 0f, z)) < 20f);
+                var villager = Game.Hire(x, z);
                 Click(villager.DisplayName());
                 Click("Change ›");
                 Click("$piece_bed");
@@ -74,27 +60,23 @@ namespace Jalnolor.Tests
 
                 // At night it sleeps in its bed, as its card says.
                 bool slept = false;
-                for (int i = 0; i < 400 && !(slept && Held(chest, "$item_raspberries") < 20); i++)
+                for (int i = 0; i < 400 && !(slept && Game.Held(chest, "$item_raspberries") < 20); i++)
                 {
                     PlayerLoop.Seconds(5f);
                     slept |= Says("asleep until") && GameHost.Screen().Any(l => l.EndsWith(", resting"))
                         && Utils.DistanceXZ(villager.transform.position, bed.transform.position) < 1f;
                 }
                 Assert.True(slept, "never slept in the bed");
-                Assert.Equal(0, Held(chest, "$item_carrot"));
-                Assert.True(Held(chest, "$item_raspberries") < 20);
-                Assert.Equal(10, Held(chest, "$item_wood"));
+                Assert.Equal(0, Game.Held(chest, "$item_carrot"));
+                Assert.True(Game.Held(chest, "$item_raspberries") < 20);
+                Assert.Equal(10, Game.Held(chest, "$item_wood"));
                 Press(key);
             }
             finally
             {
                 ModConfig.HungryBelowSeconds.Value = hungry;
                 ModConfig.RecreationTime.Value = free;
-                foreach (var thing in GameHost.Objects())
-                    if (thing != Game.Player.gameObject && Utils.DistanceXZ(thing.transform.position, new Vector3(x, 0f, z)) < 50f)
-                        ZNetScene.instance.Destroy(thing);
-                Game.Player.transform.position = was;
-                PlayerLoop.Frame();
+                Game.Clear(x, z, 50f, was);
             }
         }
     }

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Jalnolor.Colonies;
-using Jalnolor.Villagers;
 using UnityEngine;
 using Xunit;
 using static Jalnolor.Tests.Hands;
@@ -11,9 +9,6 @@ namespace Jalnolor.Tests
     // Skills as a player sees them grow: a hired villager who chops gains Woodcutting, shown on its card.
     public class SkillsTests
     {
-        private static GameObject Near(string prefab, float x, float z) =>
-            GameHost.Objects(prefab).FirstOrDefault(o => Utils.DistanceXZ(o.transform.position, new Vector3(x, 0f, z)) < 1f);
-
         // The XP the card's Skills view shows for Woodcutting, as "into / needed xp".
         private static string Woodcutting()
         {
@@ -33,10 +28,7 @@ namespace Jalnolor.Tests
             GameHost.Goto(Game.Player, x, z);
             try
             {
-                PlayerLoop.Seconds(12f);
-                Assert.True(GameHost.Place(Game.Player, "Jalnolor_ColonyHearth", x, z));
-                var hearth = Near("Jalnolor_ColonyHearth", x, z).GetComponent<ZNetView>().GetZDO();
-                for (int frame = 0; frame < 1500 && !Kolony.Sorted(hearth); frame++) PlayerLoop.Frame();
+                Game.Found(x, z);
 
                 // A registered chest and two trees.
                 Content.Spawn("piece_chest_wood", new Vector3(x + 6f, 0f, z));
@@ -46,14 +38,8 @@ namespace Jalnolor.Tests
                 Press(ModConfig.StructureScreenHotkey.Value, KeyCode.LeftControl);
 
                 // Hired and given Gather; the mistake: no axe yet, so the card says so and nothing is learned.
-                Assert.True(GameHost.Give(Game.Player, "Coins", 50));
-                Press(KeyCode.Alpha2);
-                Press(KeyCode.N, KeyCode.LeftControl);
-                var villager = Villager.Instances.Single(v => Utils.DistanceXZ(v.transform.position, new Vector3(x, 0f, z)) < 20f);
-                Click(villager.DisplayName());
-                Click("Work");
-                Click("+ Add job");
-                Click("Gather");
+                var villager = Game.Hire(x, z);
+                Assign(villager.DisplayName(), "Gather");
                 Press(KeyCode.Alpha2);
                 Click(villager.DisplayName());
                 for (int i = 0; i < 240 && !GameHost.Screen().Any(l => l.Contains("$item_wood needs an axe")); i++) PlayerLoop.Seconds(5f);
@@ -67,21 +53,17 @@ namespace Jalnolor.Tests
                 Click("Give…");
                 Click("$item_axe_stone");
                 Click("Skills");
-                for (int i = 0; i < 120 && (Near("Beech1", x + 12f, z + 6f) != null || Near("Beech1", x + 12f, z - 6f) != null); i++)
+                for (int i = 0; i < 120 && (Game.Near("Beech1", x + 12f, z + 6f) != null || Game.Near("Beech1", x + 12f, z - 6f) != null); i++)
                     PlayerLoop.Seconds(10f);
-                Assert.Null(Near("Beech1", x + 12f, z + 6f));
-                Assert.Null(Near("Beech1", x + 12f, z - 6f));
+                Assert.Null(Game.Near("Beech1", x + 12f, z + 6f));
+                Assert.Null(Game.Near("Beech1", x + 12f, z - 6f));
                 Assert.NotEqual("0 / 10 xp", Woodcutting());
                 Assert.EndsWith(" / 10 xp", Woodcutting());
                 Press(key);
             }
             finally
             {
-                foreach (var thing in GameHost.Objects())
-                    if (thing != Game.Player.gameObject && Utils.DistanceXZ(thing.transform.position, new Vector3(x, 0f, z)) < 50f)
-                        ZNetScene.instance.Destroy(thing);
-                Game.Player.transform.position = was;
-                PlayerLoop.Frame();
+                Game.Clear(x, z, 50f, was);
             }
         }
     }
