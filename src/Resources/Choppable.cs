@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using Jalnolor.Core;
 
 namespace Jalnolor.Resources
 {
@@ -9,50 +8,19 @@ namespace Jalnolor.Resources
     /// the ZNetScene like every other index here.</summary>
     internal static class Choppable
     {
-        private static readonly Dictionary<int, Entry> Known;
-        /// <summary>
-        /// One shared empty list is returned for every miss. It must stay empty, or every unindexed
-        /// prefab would appear to drop something.
-        /// </summary>
-        private static readonly List<string> Nothing;
+        private static readonly PrefabIndex<ChopKind> Index =
+            new PrefabIndex<ChopKind>(Classify, Table, Tier, "[chop] {0} tree(s), log(s) and undergrowth indexed");
 
-        static Choppable()
-        {
-            Known = new Dictionary<int, Entry>();
-            Nothing = new List<string>();
-            // A wipe or a reconnect must not carry the last world's trees.
-            WorldScoped.OnReset(Known.Clear);
-        }
-
-        /// <summary>
-        /// Readiness means non-empty. A world with nothing to chop rebuilds on each check.
-        /// </summary>
-        internal static bool IsReady => Known.Count > 0;
+        internal static bool IsReady => Index.IsReady;
 
         /// <summary>The kind of a prefab by its hash; None when it was never indexed.</summary>
-        internal static ChopKind Of(int prefabHash) => Known.TryGetValue(prefabHash, out Entry entry) ? entry.Kind : ChopKind.None;
+        internal static ChopKind Of(int prefabHash) => Index.Of(prefabHash);
 
-        /// <summary>The prefabs one tree can pay out, in table order, each once; empty when it was never indexed.</summary>
-        internal static List<string> Yields(int prefabHash) => Known.TryGetValue(prefabHash, out Entry entry) ? entry.Yields : Nothing;
+        internal static List<string> Yields(int prefabHash) => Index.Yields(prefabHash);
 
-        /// <summary>The least axe tier that bites; 0 when the prefab was never indexed.</summary>
-        internal static int TierOf(int prefabHash) => Known.TryGetValue(prefabHash, out Entry entry) ? entry.Tier : 0;
+        internal static int TierOf(int prefabHash) => Index.TierOf(prefabHash);
 
-        internal static void Rebuild()
-        {
-            Known.Clear();
-            if (ZNetScene.instance == null) return;
-            foreach (GameObject prefab in ZNetScene.instance.m_prefabs)
-            {
-                if (prefab == null) continue;
-                ChopKind kind = Classify(prefab);
-                if (kind == ChopKind.None) continue;
-                List<string> yields = new List<string>();
-                DropNames.Add(yields, Table(prefab));
-                Known[prefab.name.GetStableHashCode()] = new Entry { Kind = kind, Tier = Tier(prefab), Yields = yields };
-            }
-            Log.Info($"[chop] {Known.Count} tree(s), log(s) and undergrowth indexed");
-        }
+        internal static void Rebuild() => Index.Rebuild();
 
         /// <summary>What the prefab is to the axe. A tree and a log are what they carry; undergrowth is a Destructible
         /// the pickaxe does not bite, standing loose in the world - not built, not picked, not alive.</summary>
@@ -87,13 +55,6 @@ namespace Jalnolor.Resources
             if (prefab.TryGetComponent(out TreeBase tree)) return tree.m_minToolTier;
             if (prefab.TryGetComponent(out TreeLog log)) return log.m_minToolTier;
             return prefab.TryGetComponent(out Destructible loose) ? loose.m_minToolTier : 0;
-        }
-
-        private sealed class Entry
-        {
-            internal ChopKind Kind;
-            internal int Tier;
-            internal List<string> Yields;
         }
     }
 }

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using Jalnolor.Core;
 
 namespace Jalnolor.Resources
 {
@@ -10,50 +9,19 @@ namespace Jalnolor.Resources
     /// here.</summary>
     internal static class Mineable
     {
-        private static readonly Dictionary<int, Entry> Known;
-        /// <summary>
-        /// One shared empty list is returned for every miss. It must stay empty, or every unindexed
-        /// prefab would appear to drop something.
-        /// </summary>
-        private static readonly List<string> Nothing;
+        private static readonly PrefabIndex<MineKind> Index =
+            new PrefabIndex<MineKind>(Classify, Table, Tier, "[mine] {0} deposit(s) and loose rock(s) indexed");
 
-        static Mineable()
-        {
-            Known = new Dictionary<int, Entry>();
-            Nothing = new List<string>();
-            // A wipe or a reconnect must not carry the last world's deposits.
-            WorldScoped.OnReset(Known.Clear);
-        }
-
-        /// <summary>
-        /// Readiness means non-empty. A world with nothing to mine rebuilds on each check.
-        /// </summary>
-        internal static bool IsReady => Known.Count > 0;
+        internal static bool IsReady => Index.IsReady;
 
         /// <summary>The kind of a prefab by its hash; None when it was never indexed.</summary>
-        internal static MineKind Of(int prefabHash) => Known.TryGetValue(prefabHash, out Entry entry) ? entry.Kind : MineKind.None;
+        internal static MineKind Of(int prefabHash) => Index.Of(prefabHash);
 
-        /// <summary>The prefabs one deposit can pay out, in table order, each once; empty when it was never indexed.</summary>
-        internal static List<string> Yields(int prefabHash) => Known.TryGetValue(prefabHash, out Entry entry) ? entry.Yields : Nothing;
+        internal static List<string> Yields(int prefabHash) => Index.Yields(prefabHash);
 
-        /// <summary>The least pickaxe tier that bites; 0 when the prefab was never indexed.</summary>
-        internal static int TierOf(int prefabHash) => Known.TryGetValue(prefabHash, out Entry entry) ? entry.Tier : 0;
+        internal static int TierOf(int prefabHash) => Index.TierOf(prefabHash);
 
-        internal static void Rebuild()
-        {
-            Known.Clear();
-            if (ZNetScene.instance == null) return;
-            foreach (GameObject prefab in ZNetScene.instance.m_prefabs)
-            {
-                if (prefab == null) continue;
-                MineKind kind = Classify(prefab);
-                if (kind == MineKind.None) continue;
-                List<string> yields = new List<string>();
-                DropNames.Add(yields, Table(prefab));
-                Known[prefab.name.GetStableHashCode()] = new Entry { Kind = kind, Tier = Tier(prefab), Yields = yields };
-            }
-            Log.Info($"[mine] {Known.Count} deposit(s) and loose rock(s) indexed");
-        }
+        internal static void Rebuild() => Index.Rebuild();
 
         /// <summary>What the prefab is to the mine, asked of MineRules with the prefab's own flags. Whether one
         /// standing in the world was built or picked is a question about that one, not its prefab, so both are
@@ -114,13 +82,6 @@ namespace Jalnolor.Resources
                 if (item?.m_itemData?.m_shared != null && test(item.m_itemData.m_shared)) return true;
             }
             return false;
-        }
-
-        private sealed class Entry
-        {
-            internal MineKind Kind;
-            internal int Tier;
-            internal List<string> Yields;
         }
     }
 }
