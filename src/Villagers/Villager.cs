@@ -308,7 +308,7 @@ namespace Jalnolor.Villagers
         {
             VillagerState state = State;
             Colony colony = Colony.FindFor(state.Record);
-            if (_dressDue) Dress();
+            if (_dressDue) EnsureDressed();
 
             // Needs come before any calling, and never take the tick.
             Eat(state);
@@ -365,7 +365,7 @@ namespace Jalnolor.Villagers
             if (Routine.Tick(this, colony, state, _walk, _animation, _ai, deltaTime, out doing)) return "routine";
             _context.Fill(this, colony, _bag, _walk, _animation, _equipment, null, state, deltaTime);
             if (OwnUpgrade.Tick(_context, out doing)) return "upgrade";
-            if (Work(colony, state, deltaTime, out doing)) return "queue";
+            if (TryWork(colony, state, deltaTime, out doing)) return "queue";
 
             // Nothing to do: a stroll, a seat, or standing where they are.
             if (IdleStroll.Tick(this, colony, _walk, _animation, _ai, deltaTime, out string strolling))
@@ -384,7 +384,7 @@ namespace Jalnolor.Villagers
         /// think; a whole lap of that is a dry lap, said in one line. False when there is no work
         /// to be at.
         /// </summary>
-        private bool Work(Colony colony, VillagerState state, float deltaTime, out string doing)
+        private bool TryWork(Colony colony, VillagerState state, float deltaTime, out string doing)
         {
             BusyWithWork = false;
             List<string> queue = state.ReadActiveQueue();
@@ -504,7 +504,7 @@ namespace Jalnolor.Villagers
         /// Wears the best of the locker on every worn slot: the piece the preset names where it
         /// names one, the strongest of its kind otherwise; an empty slot where there is nothing.
         /// </summary>
-        private void Dress()
+        private void EnsureDressed()
         {
             _dressDue = false;
             if (_equipment == null || _gear == null) return;
