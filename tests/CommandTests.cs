@@ -110,7 +110,7 @@ namespace Jalnolor.Tests
 
                 // The timing meter patches the busy methods, runs and reports the top of them.
                 var said = Cheating(3f, "jalnolor_cpu 2");
-                Assert.Contains("timing 29 method(s) for 2 s", said);
+                Assert.Contains("timing 31 method(s) for 2 s", said);
                 Assert.Contains("ms/s", said);
                 Assert.Contains("ColonyBroadcast.Update", said);
 

@@ -93,6 +93,63 @@ namespace Jalnolor.Tests
         }
 
         [Fact]
+        public void AVisitingAdminClaimsAKolonyWhoseLastMemberLeftAndTheConsoleSendsTheHearthStoodAt()
+        {
+            Game.Ensure();
+            const float x = 52000f;
+            var was = Game.Player.transform.position;
+            Visitor guest = null, admin = null;
+            var printed = new StringWriter();
+            var console = System.Console.Out;
+            try
+            {
+                GameHost.Goto(Game.Player, x, 0f);
+                var hearth = Game.Found(x, 0f);
+                var kolony = new ColonyState(hearth);
+                string id = hearth.m_uid.ToString();
+
+                // Its only member leaves it on the panel's Members tab.
+                Press(ModConfig.ColonyScreenHotkey.Value);
+                Press(KeyCode.Alpha1);
+                Click("Members (1)");
+                Click("Player");
+                Click("Leave the Kolony");
+                Click("Leave");
+                Assert.False(Membership.IsMember(kolony, Game.Player.GetPlayerID()));
+
+                // At the hearth the console's claim reaches the server, which asks for an admin; the
+                // host is no visiting peer. Far from any hearth it says so.
+                System.Console.SetOut(printed);
+                global::Console.instance.TryRunCommand("jalnolor_claim");
+                PlayerLoop.Frame();
+                Assert.Contains("Only an admin of this server can claim a Kolony.", printed.ToString());
+                GameHost.Goto(Game.Player, x + 500f, 0f);
+                global::Console.instance.TryRunCommand("jalnolor_claim");
+                Assert.Contains("No Kolony here - stand at its hearth or look at it.", printed.ToString());
+                GameHost.Goto(Game.Player, x, 0f);
+
+                guest = new Visitor(52001, 52011, "Asa", "free", new Vector3(x, 0f, 4f));
+                guest.Ask(Command.ClaimKolony, id);
+                Assert.Equal("Only an admin of this server can claim a Kolony.", guest.Told.Last());
+                Assert.False(Membership.IsMember(kolony, 52011));
+
+                ZNet.instance.m_adminList.Add("Bo");
+                admin = new Visitor(52002, 52012, "Bo", "free", new Vector3(x, 0f, 4f));
+                admin.Ask(Command.ClaimKolony, id);
+                Assert.True(Membership.IsMember(kolony, 52012));
+                Assert.Equal("You are a member of " + kolony.Name + " now.", admin.Told.Last());
+            }
+            finally
+            {
+                System.Console.SetOut(console);
+                ZNet.instance.m_adminList.Remove("Bo");
+                guest?.Dispose();
+                admin?.Dispose();
+                Game.Clear(x, 0f, 50f, was, close: true);
+            }
+        }
+
+        [Fact]
         public void JoiningAServerOfTheOtherEditionIsRefusedAndTheMenuSaysWhyOnce()
         {
             Game.Ensure();

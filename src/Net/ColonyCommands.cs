@@ -41,6 +41,23 @@ namespace Jalnolor.Net
         internal static void Register()
         {
             _rpc = NetworkManager.Instance.AddRPC(RpcName, Receive, Receive);
+            new Terminal.ConsoleCommand("jalnolor_claim",
+                "makes you a member of the Kolony you stand at or look at (admins only; the server decides)",
+                args => ClaimHere(args.Context));
+        }
+
+        /// <summary>The console's claim: the hearth looked at, or whose reach the player stands in, goes to the server.</summary>
+        private static void ClaimHere(Terminal console)
+        {
+            var player = Player.m_localPlayer;
+            if (player == null) return;
+            var target = PlayerLook.Target(player);
+            var kolony = target != null ? target.GetComponent<Colony>() : null;
+            if (kolony == null && target != null) kolony = Colony.FindFor(Records.ZdoOf(target));
+            foreach (var colony in Colony.Live())
+                if (kolony == null && colony.AtHearth(player.transform.position)) kolony = colony;
+            if (kolony == null) console.AddString("No Kolony here - stand at its hearth or look at it.");
+            else Send(Command.ClaimKolony, kolony.Id.ToString());
         }
 
         /// <summary>Asking only applies on a game that does not decide anything itself.</summary>
