@@ -1,6 +1,7 @@
 // The game's own content, as the host adds it before the plug-ins hear that the game's prefabs are
-// there: the base pieces the plug-in clones, a wall and a door, a few items (raspberries and carrots to eat), a trophy, a chest,
-// a bed and a chair, a tree, a rock, a bush, a carrot to sow, a hammer, a boat, the cultivator's hoeing and the Player's body.
+// there: the base pieces the plug-in clones, a wall and a door, a village's floor, fire pit, stations and outfits, a few items
+// (raspberries and carrots to eat), a trophy, a chest, a bed and a chair, a tree, a rock, a bush, a carrot to sow, a hammer, a
+// boat, the cultivator's hoeing and the Player's body.
 // Blank placeholders with only the parts the plug-in reads, asleep under an inactive holder as Jotunn keeps its prefabs. The
 // example and the tests share it.
 using System;
@@ -34,7 +35,7 @@ public static class Content
         chest.m_height = 2;
         // A wall and a door to build in it, each two metres wide, standing on their pivot; the door's
         // leaf hangs from its hinge at the left edge and swings open with the door's animation.
-        var wall = Piece("woodwall", "$piece_woodwall", (wood, 2)).GetComponent<BoxCollider>();
+        var wall = Piece("wood_wall", "$piece_woodwall", (wood, 2)).GetComponent<BoxCollider>();
         wall.center = new Vector3(0f, 1f, 0f);
         wall.size = new Vector3(2f, 2f, 0.2f);
         var door = Thing("wood_door", typeof(global::Piece), typeof(WearNTear), typeof(Door));
@@ -44,6 +45,17 @@ public static class Content
         leaf.transform.localPosition = new Vector3(-1f, 0f, 0f);
         leaf.GetComponent<BoxCollider>().center = new Vector3(1f, 1f, 0f);
         leaf.GetComponent<BoxCollider>().size = new Vector3(2f, 2f, 0.2f);
+        // The rest of a village: a floor, too low to walk round; a fire pit, lit as it is built with a
+        // log that burns for days; a cooking station, a workbench and a forge.
+        Piece("wood_floor", "$piece_woodfloor", (wood, 2)).GetComponent<BoxCollider>().size = new Vector3(2f, 0.2f, 2f);
+        var fire = Piece("fire_pit", "$piece_firepit", (stone, 5), (wood, 2)).AddComponent<Fireplace>();
+        fire.m_name = "$piece_firepit";
+        fire.m_fuelItem = wood.GetComponent<ItemDrop>();
+        fire.m_startFuel = 1f;
+        fire.m_secPerFuel = 5000f;
+        Piece("piece_cookingstation", "$piece_cookingstation", (wood, 2)).AddComponent<CookingStation>().m_name = "$piece_cookingstation";
+        Piece("piece_workbench", "$piece_workbench", (wood, 10)).AddComponent<CraftingStation>().m_name = "$piece_workbench";
+        Piece("forge", "$piece_forge", (stone, 4), (wood, 10)).AddComponent<CraftingStation>().m_name = "$piece_forge";
         // A bed and a chair, to sleep in and sit on.
         Piece("bed", "$piece_bed", (wood, 8)).AddComponent<Bed>();
         var seat = Piece("piece_chair", "$piece_chair", (wood, 4)).AddComponent<Chair>();
@@ -105,6 +117,19 @@ public static class Content
         // Leather armour, which a villager wears.
         Item("HelmetLeather", "$item_helmet_leather", 1).GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Helmet;
         Item("ArmorLeatherChest", "$item_chest_leather", 1).GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Chest;
+
+        // What a village of the meadows wears and works with besides: rags and leather leggings to wear,
+        // a club, a spear and a knife to wield, a flint axe and a bronze pickaxe (tools by what they
+        // strike) and a cultivator.
+        Item("ArmorRagsChest", "$item_chest_rags", 1).GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Chest;
+        Item("ArmorRagsLegs", "$item_legs_rags", 1).GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Legs;
+        Item("ArmorLeatherLegs", "$item_legs_leather", 1).GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Legs;
+        Item("Club", "$item_club", 1).GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
+        Item("SpearFlint", "$item_spear_flint", 1).GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
+        Item("KnifeFlint", "$item_knife_flint", 1).GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
+        Item("AxeFlint", "$item_axe_flint", 1).GetComponent<ItemDrop>().m_itemData.m_shared.m_damages.m_chop = 30f;
+        Item("PickaxeBronze", "$item_pickaxe_bronze", 1).GetComponent<ItemDrop>().m_itemData.m_shared.m_damages.m_pickaxe = 30f;
+        Item("Cultivator", "$item_cultivator", 1);
     }
 
     /// <summary>A world object of the prefab standing on the ground at the point, as the game makes one.</summary>

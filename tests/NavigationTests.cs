@@ -38,10 +38,10 @@ namespace Jalnolor.Tests
                 // Built first: a wall at z + 6 from x - 10 to x + 10 with a door at x .. x + 2, and a
                 // shorter wall at z - 2 from x - 3 to x + 5.
                 foreach (float at in new[] { -9f, -7f, -5f, -3f, -1f, 3f, 5f, 7f, 9f })
-                    Assert.True(GameHost.Place(Game.Player, "woodwall", x + at, z + 6f));
+                    Assert.True(GameHost.Place(Game.Player, "wood_wall", x + at, z + 6f));
                 Assert.True(GameHost.Place(Game.Player, "wood_door", x + 1f, z + 6f));
                 foreach (float at in new[] { -2f, 0f, 2f, 4f })
-                    Assert.True(GameHost.Place(Game.Player, "woodwall", x + at, z - 2f));
+                    Assert.True(GameHost.Place(Game.Player, "wood_wall", x + at, z - 2f));
                 var door = GameHost.Objects("wood_door").Single(o => Utils.DistanceXZ(o.transform.position, new Vector3(x + 1f, 0f, z + 6f)) < 1f)
                     .GetComponent<ZNetView>().GetZDO();
 
