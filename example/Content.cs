@@ -86,9 +86,10 @@ public static class Content
         Item("Hammer", "$item_hammer", 1).GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces =
             Add("_HammerPieceTable", _holder.transform, typeof(PieceTable)).GetComponent<PieceTable>();
 
-        // The map's pin icons, blank art.
+        // The map's pin icons, blank art, on the map before it wakes.
+        var map = GameHost.Root.GetComponentInChildren<Minimap>(true);
         foreach (Minimap.PinType pin in Enum.GetValues(typeof(Minimap.PinType)))
-            Minimap.instance.m_icons.Add(new Minimap.SpriteData { m_name = pin, m_icon = Sprite.Create(new Texture2D(1, 1, TextureFormat.RGBA32, false), new Rect(0f, 0f, 1f, 1f), Vector2.zero) });
+            map.m_icons.Add(new Minimap.SpriteData { m_name = pin, m_icon = Sprite.Create(new Texture2D(1, 1, TextureFormat.RGBA32, false), new Rect(0f, 0f, 1f, 1f), Vector2.zero) });
 
         // A crop: its seed, the sapling sown in hoed earth (the seed is what its piece asks for) and the
         // carrot it grows into, picked for the root.

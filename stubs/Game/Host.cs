@@ -22,16 +22,22 @@ public static partial class GameHost
     {
         new ZDOMan(SessionId, ZDOMan.instance);
         Root = new GameObject("_GameMain", typeof(ZNet), typeof(ZNetScene), typeof(ZoneSystem), typeof(MessageHud),
-            typeof(Console), typeof(Chat), typeof(TextInput), typeof(ObjectDB), typeof(EnvMan), typeof(Minimap), typeof(Game),
+            typeof(Console), typeof(Chat), typeof(TextInput), typeof(ObjectDB), typeof(EnvMan), typeof(Game),
             typeof(Pathfinding), typeof(EnemyHud), typeof(RandEventSystem));
         // The game camera sits on the main camera, as the game's does.
         new GameObject("Main Camera", typeof(Camera), typeof(GameCamera)) { tag = "MainCamera" }.transform.SetParent(Root.transform, false);
+        // The map wakes once the host's content has given it its icons, as the game's map prefab has them.
+        var map = new GameObject("_Minimap");
+        map.SetActive(false);
+        map.transform.SetParent(Root.transform, false);
+        map.AddComponent<Minimap>();
         new ZRoutedRpc(true);
         ZNet.World = new World { m_uid = SessionId, m_seed = 1 };
         new WorldGenerator(ZNet.World);
         // A new world begins in the morning.
         ZNet.instance.SetNetTime(EnvMan.instance.m_dayLengthSec * 0.3);
         content?.Invoke();
+        map.SetActive(true);
         Jotunn.Managers.PrefabManager.VanillaReady();
         Jotunn.Managers.ZoneManager.VanillaLocationsReady();
         Jotunn.Managers.GUIManager.GuiAvailable();
