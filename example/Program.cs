@@ -70,6 +70,9 @@ internal static class Program
                 case "look":
                     var seen = GameHost.Look(player, F(words[1]), F(words[2]));
                     System.Console.WriteLine("Looking at " + (seen != null ? Utils.GetPrefabName(seen) : "nothing") + ".");
+                    // and what the HUD shows for it: the text of its hoverable.
+                    var hoverable = seen != null ? seen.GetComponentInParent<Hoverable>() : null;
+                    if (hoverable != null) System.Console.WriteLine(System.Text.RegularExpressions.Regex.Replace(hoverable.GetHoverText(), "<.*?>", string.Empty));
                     break;
                 case "use":
                     if (!GameHost.Use(player)) System.Console.WriteLine("Nothing to use.");
@@ -80,6 +83,7 @@ internal static class Program
                     if (struck == null) { System.Console.WriteLine("Nothing to hit."); break; }
                     var blow = new HitData();
                     blow.m_damage.m_blunt = F(words[1]);
+                    if (words.Length > 2 && words[2] == "player") blow.SetAttacker(player);
                     struck.Damage(blow);
                     PlayerLoop.Frame();
                     break;
