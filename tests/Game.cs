@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using BepInEx;
@@ -38,6 +39,22 @@ namespace Jalnolor.Tests
             Ensure();
             GameHost.Quit();
             _player = null;
+        }
+
+        /// <summary>What the console printed for these lines, with the cheats on as these commands ask.</summary>
+        internal static string Cheating(params string[] lines)
+        {
+            var was = System.Console.Out;
+            var said = new StringWriter();
+            System.Console.SetOut(said);
+            try
+            {
+                global::Console.instance.TryRunCommand("devcommands");
+                foreach (var line in lines) global::Console.instance.TryRunCommand(line);
+                global::Console.instance.TryRunCommand("devcommands");
+            }
+            finally { System.Console.SetOut(was); }
+            return said.ToString();
         }
 
         // ---- What a job test does at its own x: found a Kolony, hire, look about, take down ----

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using Jalnolor.Colonies;
 using Jalnolor.Core;
@@ -21,22 +20,6 @@ namespace Jalnolor.Tests
         // open panel rather than on the screen).
         private static string Said => MessageHud.instance.Last;
         private static string Reported => Report.Last;
-
-        // What the console printed for these lines, with the cheats on as these commands ask.
-        private static string Cheating(params string[] lines)
-        {
-            var was = System.Console.Out;
-            var said = new StringWriter();
-            System.Console.SetOut(said);
-            try
-            {
-                global::Console.instance.TryRunCommand("devcommands");
-                foreach (var line in lines) global::Console.instance.TryRunCommand(line);
-                global::Console.instance.TryRunCommand("devcommands");
-            }
-            finally { System.Console.SetOut(was); }
-            return said.ToString();
-        }
 
         // The player goes there, builds a hearth and waits for the sorter to found the Kolony.
         private static ZDO Found(float x)
@@ -149,7 +132,7 @@ namespace Jalnolor.Tests
                 Assert.Contains("Take villagers adventuring", Screen());
                 Press(ModConfig.ColonyScreenHotkey.Value);
 
-                var printed = Cheating("jalnolor_expedition", "jalnolor_expedition far", "jalnolor_route",
+                var printed = Game.Cheating("jalnolor_expedition", "jalnolor_expedition far", "jalnolor_route",
                     "jalnolor_route Wood 10", "jalnolor_recall");
                 Assert.Contains("The Kolony has no party to send - make one on the Parties page.", printed);
                 Assert.Contains("How far, in metres?", printed);

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using Jalnolor.Colonies;
 using Jalnolor.Npc;
@@ -15,22 +14,6 @@ namespace Jalnolor.Tests
     {
         private const float X = 49000f;
 
-        // What the console printed for these lines, with the cheats on as these commands ask.
-        private static string Cheating(params string[] lines)
-        {
-            var was = System.Console.Out;
-            var said = new StringWriter();
-            System.Console.SetOut(said);
-            try
-            {
-                global::Console.instance.TryRunCommand("devcommands");
-                foreach (var line in lines) global::Console.instance.TryRunCommand(line);
-                global::Console.instance.TryRunCommand("devcommands");
-            }
-            finally { System.Console.SetOut(was); }
-            return said.ToString();
-        }
-
         [Fact]
         public void AVillageReservedFromTheConsoleIsBuiltAndPeopledWhenThePlayerGoesThere()
         {
@@ -44,7 +27,7 @@ namespace Jalnolor.Tests
 
                 // A bad count previews nothing; a village is reserved 200 m ahead, and once more
                 // into the same zone is refused.
-                var said = Cheating("jalnolor_npcseed abc", "jalnolor_village 200", "jalnolor_village 200");
+                var said = Game.Cheating("jalnolor_npcseed abc", "jalnolor_village 200", "jalnolor_village 200");
                 Assert.True(ZoneSystem.instance.FindClosestLocation(NpcVillageLocation.LocationName, Game.Player.transform.position, out var reserved));
                 village = reserved.m_position;
                 Assert.Contains("0 spot(s) would take a village", said);
@@ -55,7 +38,7 @@ namespace Jalnolor.Tests
 
                 // The player goes there: the zone loads, the hearth stands, and the bootstrap lays
                 // the hamlet around it and peoples it.
-                said = Cheating("jalnolor_gotovillage");
+                said = Game.Cheating("jalnolor_gotovillage");
                 Assert.Contains($"off to a village at ({village.x:F0}, {village.z:F0}) - it will build as you arrive", said);
                 Assert.Equal(20f, Utils.DistanceXZ(Game.Player.transform.position, village), 1);
                 Colony colony = null;
