@@ -46,8 +46,11 @@ namespace Jalnolor.Tests
                 ModConfig.RecreationTime.Value = Villagers.Life.RecreationLength.FourHours;
                 bool Says(string start) => GameHost.Screen().Any(l => l.StartsWith(start));
 
-                // Once its free time comes, a chair is built by the hearth, away from it: it walks there and sits.
-                for (int i = 0; i < 400 && !GameHost.Screen().Any(l => l.Contains("free time until")); i++) PlayerLoop.Seconds(5f);
+                // Once its free time begins, a chair is built by the hearth, away from it: it walks there and sits.
+                // A free time already under way may end before the next draw, so it is waited out first.
+                bool Free() => GameHost.Screen().Any(l => l.Contains("free time until"));
+                for (int i = 0; i < 400 && Free(); i++) PlayerLoop.Seconds(5f);
+                for (int i = 0; i < 400 && !Free(); i++) PlayerLoop.Seconds(5f);
                 var spot = new Vector3(x, 0f, Utils.DistanceXZ(villager.transform.position, new Vector3(x, 0f, z + 5f)) > 3f ? z + 5f : z - 5f);
                 Content.Spawn("piece_chair", spot);
                 bool sat = false;
