@@ -87,5 +87,19 @@ namespace Jalnolor.Tests
                 Game.Clear(x, z, 50f, was);
             }
         }
+
+        // Two books of one day merged: a person one item short of the cap meets the other copy's
+        // "(other)", and every count still adds up.
+        [Fact]
+        public void MergingTwoBooksKeepsEveryCount()
+        {
+            var ours = new System.Collections.Generic.List<ChronicleDay> { new ChronicleDay { Day = 3 } };
+            var theirs = new System.Collections.Generic.List<ChronicleDay> { new ChronicleDay { Day = 3 } };
+            for (int i = 0; i < 7; i++) Chronicle.Add(ours[0], ChronicleSection.Stored, "bera", "Bera", "item" + i, 1);
+            for (int i = 0; i < 10; i++) Chronicle.Add(theirs[0], ChronicleSection.Stored, "bera", "Bera", "item" + i, 1);
+            Chronicle.Merge(ours, theirs);
+            Assert.Equal(17, ours[0].People["bera"].Tallies[ChronicleSection.Stored].Values.Sum());
+            Assert.Equal(17, ours[0].Tallies[ChronicleSection.Stored].Values.Sum());
+        }
     }
 }

@@ -346,7 +346,8 @@ namespace Jalnolor.Colonies
                 counts.Remove(smallest);
                 counts[Other] = catchAll + low;
             }
-            counts[key] = amount;
+            counts.TryGetValue(key, out have);
+            counts[key] = have + amount;
         }
 
         // ---- Storing -----------------------------------------------
