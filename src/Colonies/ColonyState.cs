@@ -1359,7 +1359,13 @@ namespace Jalnolor.Colonies
                 return false;
             }
 
-            ToWrite(VillagersKey)?.Set(VillagersKey, ColonyMembers.Encode(members));
+            ZDO record = ToWrite(VillagersKey);
+            if (record == null)
+            {
+                return false;
+            }
+
+            record.Set(VillagersKey, ColonyMembers.Encode(members));
             return true;
         }
     }
