@@ -133,7 +133,7 @@ namespace Jalnolor.Colonies
             foreach (HeldPiece p in hold.Pieces)
             {
                 sb.Append(Line).Append('p').Append(Field).Append(Esc(p.Prefab)).Append(Field)
-                  .Append(p.Stack.ToString(System.Globalization.CultureInfo.InvariantCulture)).Append(Field)
+                  .Append((p.Stack < 1 ? 1 : p.Stack).ToString(System.Globalization.CultureInfo.InvariantCulture)).Append(Field)
                   .Append(p.Durability.ToString("R", System.Globalization.CultureInfo.InvariantCulture)).Append(Field)
                   .Append(p.Quality.ToString(System.Globalization.CultureInfo.InvariantCulture)).Append(Field)
                   .Append(p.Variant.ToString(System.Globalization.CultureInfo.InvariantCulture)).Append(Field)
