@@ -269,7 +269,7 @@ internal static class OverflowStore
         var revision = kolony.OverflowRevision;
         // The returned inventory is shared and cached; adding to it would change what later
         // callers see.
-        if (Shelves.TryGetValue(id, out var built) && built.Revision == revision) return built.Contents;
+        if (!id.IsNone() && Shelves.TryGetValue(id, out var built) && built.Revision == revision) return built.Contents;
 
         var hold = Of(kolony, out var readable);
         if (!readable) return null;
@@ -290,7 +290,7 @@ internal static class OverflowStore
             if (item is not null) shelf.GetAllItems().Add(item);
         }
         if (Shelves.Count > 16) Shelves.Clear();
-        Shelves[id] = (revision, shelf);
+        if (!id.IsNone()) Shelves[id] = (revision, shelf);
         return shelf;
     }
 
