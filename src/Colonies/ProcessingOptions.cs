@@ -216,8 +216,8 @@ namespace Jalnolor.Colonies {
             Dishes.Clear();
             _dishesOf = ZNetScene.instance;
             foreach (GameObject prefab in ZNetScene.instance.m_prefabs) {
-                CookingStation station;
-                if (prefab == null || !prefab.TryGetComponent(out station) || station.m_conversion == null) {
+                CookingStation station = prefab == null ? null : prefab.GetComponentInChildren<CookingStation>(true);
+                if (station == null || station.m_conversion == null) {
                     continue;
                 }
                 foreach (CookingStation.ItemConversion row in station.m_conversion) {
