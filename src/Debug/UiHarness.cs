@@ -306,7 +306,7 @@ namespace Jalnolor.Debug
             // The name goes through Safe, so it holds no quote or backslash that would break the
             // JSON string.
             _json.Add($"{{\"n\":{_shot},\"name\":\"{Safe(name)}\",\"file\":\"{file}\",\"ok\":{(ok ? "true" : "false")},"
-                    + $"\"ms\":{ms:0.0},\"churn\":{churn},\"reach\":{reach},\"enabled\":{enabled},"
+                    + $"\"ms\":{ms.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture)},\"churn\":{churn},\"reach\":{reach},\"enabled\":{enabled},"
                     + $"\"findings\":{findings.Count}}}");
         }
 
