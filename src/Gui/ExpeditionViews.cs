@@ -1177,6 +1177,7 @@ namespace Jalnolor.Gui
                 List<Settlement> bases = KolonyViews.Bases();
                 Settlement near = Chosen(state, "from", bases, colony);
                 Settlement far = Chosen(state, "to", bases, bases.Find(b => b.Id != near.Id));
+                if (far.Id == near.Id) far = bases.Find(b => b.Id != near.Id);
                 BandRecord band = BandRoster.Find(colony, state.Get("band", null));
                 // Start rechecks the choices, since they may have changed between drawing and the
                 // click; it does nothing without a party or two different bases.
