@@ -743,7 +743,7 @@ namespace Jalnolor.Gui
                         Write(colony, theirs);
                         // The revision is taken right after the write, so it marks the list
                         // exactly as copied. Any later write moves it on and blocks Undo.
-                        copied = Colony.State.StockRevision;
+                        copied = colony.State.StockRevision;
                         return Result.Done(here + " now has " + source + "'s stock list.");
                     },
                     Undo = delegate
@@ -751,7 +751,7 @@ namespace Jalnolor.Gui
                         // Undo is refused once anything else has changed the stock list since the
                         // copy. Putting the old list back would otherwise silently overwrite those
                         // later edits.
-                        if (Colony.State.StockRevision != copied)
+                        if (colony.State.StockRevision != copied)
                         {
                             return Result.Refused("The stock list has been changed since it was copied - not undone.");
                         }
@@ -1358,7 +1358,7 @@ namespace Jalnolor.Gui
                         StructureSettings s = chest.Settings;
                         // Both the accept and except lists count, since either names the category
                         // outright.
-                        if (s.AcceptsKinds.Contains(_id) || s.ExcludesKinds.Contains(_id)) { naming.Add(chest.Name); }
+                        if (s != null && (s.AcceptsKinds.Contains(_id) || s.ExcludesKinds.Contains(_id))) { naming.Add(chest.Name); }
                     }
                     foreach (JobDefinition job in JobsIndex.Current(colony))
                     {
