@@ -262,7 +262,7 @@ namespace Jalnolor.Gui
                     string line;
                     if (Picked.Count == 0)
                         line = row == 0 ? "Look at one and press " + Key() + "." : string.Empty;
-                    else if (row < 9 || Picked.Count == Shown)
+                    else if (row < 9 || Picked.Count <= Shown)
                         line = row < Picked.Count ? "· " + Picked[row].Name : string.Empty;
                     else
                         line = row == 9 ? "and " + (Picked.Count - 9) + " more" : string.Empty;
