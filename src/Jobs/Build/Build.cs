@@ -279,14 +279,13 @@ internal static class BuildJob
             ready = true;
             // The raise waits in two cases. One is when a raise within SettleMeters happened less
             // than SettleSeconds ago, or the last feed was less than FedSeconds ago. The other is
-            // when this same piece was raised by this villager less than RaiseLandsSeconds ago and
+            // when this same piece was raised by this villager and
             // has not come up yet. For example, a neighbour raised 2 s ago means 2 < 3, so the
             // villager waits. FedAt starts at -100, so a plan never fed here counts as long
             // settled.
             waitingOut = !BuildRules.MayRaise(
                            SinceRaisedNear(targetGo.transform.position), UnityEngine.Time.time - Mem(context).FedAt)
-                        || (Mem(context).Raised == state.Target
-                            && UnityEngine.Time.time - Mem(context).RaisedAt < RaiseLandsSeconds);
+                        || Mem(context).Raised == state.Target;
         }
 
         BuildFacts facts = new BuildFacts(targetGo != null, Needs.Count > 0, carrying, fetchable,
@@ -333,6 +332,7 @@ internal static class BuildJob
                     // Plan may be null here for an unloaded target; Named is then given null.
                     Log.Info("[build] " + state.Name + ": the raise of " + Named(plan)
                         + " never landed; leaving it a while");
+                    Mem(context).Raised = ZDOID.None;
                     Unreachable.Refuse(context.Villager, state.Target, Unreachable.Cause.GaveUp);
                     Release(context);
 
