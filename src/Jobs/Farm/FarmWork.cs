@@ -332,6 +332,7 @@ namespace Jalnolor.Jobs.Farm
                 if (!Square(context, plant, line.Item, pitch, mem, out why))
                 {
                     doing = why == LineWhy.FieldsFull ? "the fields are full" : "no field takes it";
+                    Forget(mem);
                     return JobResult.Skipped;
                 }
             }
