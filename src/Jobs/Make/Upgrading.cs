@@ -203,7 +203,7 @@ namespace Jalnolor.Jobs.Make
 
             context.Walk.Forget();
             station.PokeInUse();
-            context.Animation.Crafting(station.UseAnimation);
+            context.Animation?.Crafting(station.UseAnimation);
             context.Villager.FaceTowards(station.Position, context.DeltaTime);
 
             // The bench is kept in use and the villager is animated every tick, but quality rises
