@@ -48,7 +48,7 @@ internal static class IntoBag
     internal static bool Fits(Inventory bag, List<Taken> yields)
     {
         if (bag == null) return false;
-        // Each kind the bag does not hold yet needs an empty slot of its own.
+        // Each kind the bag does not hold yet needs an empty slot for each stack it fills.
         int newKinds = 0;
         bool everyKindFits = true;
         // Each kind is counted once, however many entries name it.
@@ -58,11 +58,19 @@ internal static class IntoBag
             string name = PrefabNames.Of(yield.Prefab);
             if (!seen.Add(name)) continue;
             // A kind the bag already holds can join its existing stacks and needs no new slot.
-            if (Spending.Held(bag, name) == 0) newKinds += 1;
+            if (Spending.Held(bag, name) == 0) newKinds += SlotsFor(yield.Prefab, yield.Count);
             everyKindFits &= bag.CanAddItem(yield.Prefab, yield.Count);
         }
         // Two empty slots and three new kinds do not fit, even when each kind fits on its own.
         return YieldRules.Fits(bag.GetEmptySlots(), newKinds, everyKindFits);
+    }
+
+    /// <summary>How many slots a count of a prefab takes when added in stacks no larger than the item's own.</summary>
+    private static int SlotsFor(GameObject prefab, int count)
+    {
+        int stack = prefab.TryGetComponent(out ItemDrop drop) && drop.m_itemData?.m_shared != null
+            ? Mathf.Max(1, drop.m_itemData.m_shared.m_maxStackSize) : 1;
+        return (Mathf.Max(0, count) + stack - 1) / stack;
     }
 
     /// <summary>
