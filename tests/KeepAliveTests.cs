@@ -45,6 +45,8 @@ namespace Jalnolor.Tests
                 GameHost.Goto(Game.Player, x + 1000f, z);
                 PlayerLoop.Seconds(10f);
                 Assert.True(ZoneSystem.instance.IsZoneLoaded(villager.GetPosition()));
+                // A tree counts as solid ground for the kept zone once its allowlist is built.
+                Assert.True(Jalnolor.KeepAlive.LoadAllowlist.IsSolid("Beech1".GetStableHashCode()));
                 for (int i = 0; i < 3; i++) Content.Spawn("Wood", new Vector3(x + 10f, 0f, z + 4f));
                 for (int i = 0; i < 120 && Wood(x + 6f, z) < 3; i++) PlayerLoop.Seconds(10f);
                 Assert.Equal(3, Wood(x + 6f, z));

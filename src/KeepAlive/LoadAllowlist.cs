@@ -43,7 +43,7 @@ namespace Jalnolor.KeepAlive
         // all, this is what counts as a creature.
         private static readonly HashSet<int> Living = new HashSet<int>();
         /// <summary>
-        /// Solid and Ground are filled only by BuildLiving, never by Rebuild.
+        /// Solid and Ground are filled only by BuildLiving.
         /// </summary>
         private static readonly HashSet<int> Solid = new HashSet<int>();
         private static readonly HashSet<int> Ground = new HashSet<int>();
@@ -83,6 +83,9 @@ namespace Jalnolor.KeepAlive
             }
 
             Living.Clear();
+            Solid.Clear();
+            Ground.Clear();
+            BuildLiving();
 
             Wants wants = Asked();
             // Recorded before the scan, for the exact wants the set is built from. Stale compares
@@ -104,8 +107,9 @@ namespace Jalnolor.KeepAlive
                 // A being is anything with a Character on it.
                 if (prefab.GetComponent<Character>() != null)
                 {
-                    // Rebuild fills Living with beings only. Once Living holds anything,
-                    // IsCreature, IsSolid and ShapesGround no longer call BuildLiving.
+                    // Rebuild has already run BuildLiving above, so Solid and Ground are filled
+                    // too. Once Living holds anything, IsCreature, IsSolid and ShapesGround no
+                    // longer call BuildLiving.
                     Living.Add(prefab.name.GetStableHashCode());
                 }
             }
