@@ -266,10 +266,12 @@ namespace Jalnolor.Npc
 
         private static float Since(Villager villager)
         {
-            float since = villager.Memory.Of<MissionMemory>().PhaseSince;
-            // The memory default of -1 means "not started"; it reads as now, so the elapsed time
-            // is 0.
-            return since < 0f ? Time.time : since;
+            var memory = villager.Memory.Of<MissionMemory>();
+            float since = memory.PhaseSince;
+            // The memory default of -1 means "not started"; now is stored as the start, so the
+            // elapsed time counts from here.
+            if (since < 0f) memory.PhaseSince = since = Time.time;
+            return since;
         }
 
         private static void Advance(Villager villager, VillagerState state, string kind,
