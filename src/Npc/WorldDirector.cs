@@ -342,7 +342,7 @@ namespace Jalnolor.Npc
                 if (Colony.FindFor(villager.TryGetComponent(out view) && view.IsValid()
                     ? view.GetZDO() : null) != colony) continue;
                 if (!string.IsNullOrEmpty(villager.State.Mission)) continue;
-                // Party members are excluded here, but not in Residents.
+                // Party members are excluded here, as in Residents.
                 if (villager.State.InAParty) continue;
                 return villager;
             }
@@ -363,6 +363,7 @@ namespace Jalnolor.Npc
                 if (Colony.FindFor(villager.TryGetComponent(out view) && view.IsValid()
                     ? view.GetZDO() : null) != colony) continue;
                 if (!string.IsNullOrEmpty(villager.State.Mission)) continue;   // already out
+                if (villager.State.InAParty) continue;
                 found.Add(villager);
             }
             return found;
