@@ -84,9 +84,9 @@ internal static class FarSail
         if (!Ownership.Edit(boat)) return true;
 
         Vector3 from = boat.GetPosition();
-        // Offsets are taken only on her first far step, at her position before this step moves
-        // her.
-        if (arrived) TakeCrew(far, boat, voyage, from);
+        // Offsets are taken only on her first far step that moves her, at her position before
+        // this step moves her.
+        if (!far.Taken) { far.Taken = true; TakeCrew(far, boat, voyage, from); }
 
         var course = new List<(float x, float z)>(order.Points.Count);
         foreach (Vector3 mark in order.Points) course.Add((mark.x, mark.z));
@@ -228,6 +228,7 @@ internal static class FarSail
     {
         internal double Last;
         internal float Y, Heading;
+        internal bool Taken;
         internal readonly Dictionary<ZDOID, Vector3> Crew = new();
     }
 }
