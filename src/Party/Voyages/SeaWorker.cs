@@ -105,7 +105,7 @@ namespace Jalnolor.Party.Voyages
         private static readonly AutoResetEvent Wake = new AutoResetEvent(false);
         private static readonly List<SeaPlan> Issued = new List<SeaPlan>();
 
-        private static Thread _thread;
+        private static volatile Thread _thread;
         private static volatile bool _stopping;
         private static volatile SeaPlan _current;
 
@@ -147,7 +147,7 @@ namespace Jalnolor.Party.Voyages
                 // cancelled.
                 if (plan.State != ChartState.Running) { Issued.RemoveAt(i); continue; }
                 // A null wanted set keeps every pending plan.
-                if (wanted != null && wanted.Contains(plan)) continue;
+                if (wanted == null || wanted.Contains(plan)) continue;
                 plan.Cancel();                          // no longer wanted
                 Issued.RemoveAt(i);
             }
@@ -191,7 +191,7 @@ namespace Jalnolor.Party.Voyages
         private static void Loop()
         {
             _onWorker = true;
-            while (!_stopping)
+            while (!_stopping && _thread == Thread.CurrentThread)
             {
                 Action job = null;
                 lock (Gate) if (Waiting.Count > 0) job = Waiting.Dequeue();
