@@ -445,6 +445,7 @@ namespace Jalnolor.Party.Voyages
             }
 
             Plans.Remove(boat.m_uid);
+            Going.Remove(boat.m_uid);
             GiveOrders(boat, null);
             // A voyage stopped before casting off is ended and her crew stood down. One already
             // under way is moored instead, so it keeps its crew and can be sent home.
@@ -1021,6 +1022,7 @@ namespace Jalnolor.Party.Voyages
                     return;
                 }
                 // Under way already: she stops where she is.
+                Going.Remove(boat.m_uid);
                 voyage.Phase = VoyagePhase.Moored;
                 voyage.Problem = "no way on from here - " + job.Plan.Problem;
                 voyage.Since = WorldClock.Now;
