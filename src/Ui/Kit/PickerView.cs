@@ -360,6 +360,10 @@ internal sealed class PickerView : View
                 options2[i + 1] = values[i].Key + " (" + values[i].Value + ")";
                 if (values[i].Key == chosen) selected = i + 1;
             }
+            // A stored value this list no longer offers would hide everything while the dropdown
+            // shows Every, so it is cleared to match.
+            if (selected == 0 && chosen.Length > 0)
+                d.State.Set("facet:" + facet.Name, string.Empty);
             facets.Dropdown(options2, selected,
                 i =>
                 {
