@@ -152,7 +152,7 @@ namespace Jalnolor.Ui
                 Label(label, W.Fill, enabled ? Tone.Body : Tone.Muted, tip);
                 // Tick on the row: the word next to the box is wired with it, so selecting the row
                 // ticks the box the same way a click on it does.
-                if (cell.Enabled) _cells[_cells.Count - 1].Click = cell.Click;
+                if (cell.Enabled && !cell.Frozen) _cells[_cells.Count - 1].Click = cell.Click;
             }
             return this;
         }
