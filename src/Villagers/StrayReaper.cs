@@ -129,6 +129,7 @@ internal sealed class StrayReaper : MonoBehaviour
         DissolveDoubles();
 
         var strays = new System.Collections.Generic.List<Villager>();
+        var seen = new System.Collections.Generic.HashSet<ZDOID>();
         Rosters.Clear();
 
         foreach (Villager villager in Villager.Instances)
@@ -137,6 +138,7 @@ internal sealed class StrayReaper : MonoBehaviour
             if (!villager.TryGetComponent<ZNetView>(out ZNetView view) || !view.IsValid()) continue;
 
             ZDO zdo = view.GetZDO();
+            seen.Add(zdo.m_uid);
             ZDOID colonyId = ColonyMembership.GetColony(zdo);
             if (colonyId.IsNone())
             {
@@ -202,6 +204,12 @@ internal sealed class StrayReaper : MonoBehaviour
 
             Suspects.Remove(zdo.m_uid);
             strays.Add(villager);
+        }
+
+        // A suspect that was not present this sweep starts its grace period afresh when it returns.
+        foreach (ZDOID id in new System.Collections.Generic.List<ZDOID>(Suspects.Keys))
+        {
+            if (!seen.Contains(id)) Suspects.Remove(id);
         }
 
         // Destruction waits until the scan is done, so the instance list is not changed while it
