@@ -88,7 +88,7 @@ namespace Jalnolor.Jobs.Cook
                 foreach (StructureRecord kitchen in kitchens)
                 {
                     GameObject go = Records.Resolve(kitchen.Id, out _);
-                    if (go != null && go.TryGetComponent(out CookingStation station)
+                    if (go != null && go.GetComponentInChildren<CookingStation>(true) is CookingStation station
                         && CookingStationProtocol.Holds(station, raws))
                     {
                         facts.Raw = true;
