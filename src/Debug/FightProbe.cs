@@ -27,14 +27,11 @@ namespace Jalnolor.Debug;
 /// <para>
 ///  Run it a second time to take it back: the villager is tamed again, the
 ///  probe weapon comes out of its hand and off its body, and the
-///  target/alert state the run left behind is reported once - that is the
-///  handback this branch adopts, judged by what it reports and whether the
-///  next task of the series passes
-///  (<c>validation-plan.md</c>, "the deal-back").
+///  target/alert state the run left behind is reported once.
 /// </para>
 ///
 /// <para>
-///  This is a probe (mechanism names per plan guardrail 8), not a feature:
+///  This is a probe, not a feature:
 ///  it grants a villager's own inventory nothing, arms nothing the player
 ///  wasn't given, and survives a respawned villager by refusing to act unless
 ///  the probed object is still alive - the same rule

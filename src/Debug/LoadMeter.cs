@@ -14,8 +14,7 @@ using Jalnolor.Villagers.Navigation;
 namespace Jalnolor.Debug;
 
 /// <summary>
-///  <c>jalnolor_cpu [seconds]</c> - the measurement the first load series left
-///  open (real-cost.md part 3): how much of a busy frame the mod's own Update
+///  <c>jalnolor_cpu [seconds]</c> - how much of a busy frame the mod's own Update
 ///  methods take, and which of them. Wall-clock time is not CPU time - a
 ///  backgrounded client runs Update at 15 fps with the clock untouched - so a
 ///  foregrounded run is the only place this number exists.
@@ -130,8 +129,7 @@ internal static class LoadMeter
     ///  The optional periodic run, off by default
     ///  (<see cref="ModConfig.CpuProfileEveryMinutes"/>): at the configured
     ///  cadence it runs one 15 s timing exactly as the console command does,
-    ///  one Info line, then goes quiet again. Cost and payoff sit in
-    ///  scripts/real-cost.md "Profiler report".
+    ///  one Info line, then goes quiet again.
     /// </summary>
     internal static void Tick()
     {

@@ -11,11 +11,11 @@ using UnityEngine;
 
 namespace Jalnolor.Party
 {
-    /// <summary>Sending an expedition out (docs/PARTIES.md 11). Only a whole band may be sent, by its captain.</summary>
+    /// <summary>Sending an expedition out. Only a whole band may be sent, by its captain.</summary>
     internal static class ExpeditionRun
     {
         /// <summary>Send <paramref name="band"/> along <paramref name="route"/>. False with <paramref name="said"/> when it cannot go.
-        /// <paramref name="to"/> is the base a route trades to (docs/PARTIES.TRADEROUTES.md 1). <paramref name="route"/> may be empty when
+        /// <paramref name="to"/> is the base a route trades to. <paramref name="route"/> may be empty when
         /// the goal works where it is asked to - a gather route whose stock is where the Kolony stands, 11. <paramref name="goods"/> is what a
         /// trade route carries, or what a gather route picks up.</summary>
         internal static bool Send(Colony home, BandRecord band, List<Vector3> route, ExpeditionGoal goal, float radius, bool repeat, out string said, ZDO to = null, List<RouteGood> goods = null, float mostDays = 0f)
@@ -165,7 +165,7 @@ namespace Jalnolor.Party
         }
 
         /// <summary>What the panel shows while a route is being built: the reason it cannot be sent yet, or null - including while it is still
-        /// too short to judge (PARTIES.md 15). Full is not part of it: that answer is for a route that is whole.</summary>
+        /// too short to judge. Full is not part of it: that answer is for a route that is whole.</summary>
         internal static string Problem(Vector3 from, List<Vector3> route)
         {
             if (route == null) return "Plot somewhere for them to go.";
@@ -184,7 +184,7 @@ namespace Jalnolor.Party
             return said == null;
         }
 
-        /// <summary>Give a party out a new route (PARTIES.md 12). From waiting at the starting point it takes the new route as it is;
+        /// <summary>Give a party out a new route. From waiting at the starting point it takes the new route as it is;
         /// from walking, the ground walked stands and the new route follows on from there.</summary>
         internal static bool Reroute(ColonyState kolony, string id, List<Vector3> route, out string said)
         {
@@ -253,7 +253,7 @@ namespace Jalnolor.Party
             return kept;
         }
 
-        /// <summary>Pick all up or what was sent for (PARTIES.md 11).</summary>
+        /// <summary>Pick all up or what was sent for.</summary>
         internal static bool SetPickUp(ColonyState kolony, string id, bool all, out string said)
         {
             var away = Expeditions.Of(kolony, out bool read);
@@ -268,7 +268,7 @@ namespace Jalnolor.Party
             return true;
         }
 
-        /// <summary>Gather something else instead (PARTIES.md 11). What was already brought home stays - carried against its own amount where the
+        /// <summary>Gather something else instead. What was already brought home stays - carried against its own amount where the
         /// item is still wanted - and what has already gone to the Kolony's chests is not taken back.</summary>
         internal static bool ChangeOrder(ColonyState kolony, string id, List<RouteGood> goods, out string said)
         {
@@ -306,7 +306,7 @@ namespace Jalnolor.Party
             return true;
         }
 
-        /// <summary>Call a party home (PARTIES.md 12). One walking out or at work turns home at once.</summary>
+        /// <summary>Call a party home. One walking out or at work turns home at once.</summary>
         internal static bool Recall(ColonyState kolony, string id, out string said)
         {
             List<ExpeditionRecord> away = Expeditions.Of(kolony);
@@ -325,7 +325,7 @@ namespace Jalnolor.Party
             return true;
         }
 
-        /// <summary>Gather what a party carries and send the way back (PARTIES.md 12). It turns where it stands; the
+        /// <summary>Gather what a party carries and send the way back. It turns where it stands; the
         /// skipped part of the route is not walked.</summary>
         internal static void TurnHome(ColonyState kolony, ExpeditionRecord record)
         {
@@ -375,7 +375,7 @@ namespace Jalnolor.Party
             Log.Info("[expedition] " + record.Name + "'s base is gone - it comes home to " + new ColonyState(other).BaseLabel);
         }
 
-        /// <summary>Wind a party up from wherever its route has reached - on arriving home, at end of day, on death (PARTIES.md 12).</summary>
+        /// <summary>Wind a party up from wherever its route has reached - on arriving home, at end of day, on death.</summary>
         internal static int StandDown(ColonyState kolony, ExpeditionRecord record)
         {
             var who = new List<ZDO>();
@@ -407,7 +407,7 @@ namespace Jalnolor.Party
             else if (Ownership.Edit(post)) ZDOMan.instance.DestroyZDO(post);
         }
 
-        /// <summary>Put one villager down at his base again (PARTIES.md 12). False if that is not what he was.</summary>
+        /// <summary>Put one villager down at his base again. False if that is not what he was.</summary>
         internal static bool StandDown(ZDO villager)
         {
             if (villager == null || !Ownership.Edit(villager)) return false;
@@ -416,7 +416,7 @@ namespace Jalnolor.Party
         }
     }
 
-    /// <summary>The string encoding of what an expedition is given to do (docs/PARTIES.md section 11).</summary>
+    /// <summary>The string encoding of what an expedition is given to do.</summary>
     internal static class ExpeditionWire
     {
         internal const string Send = "send";                   // colony, the band, route, radius, goal, repeat, what [, to  max days]
@@ -471,7 +471,7 @@ namespace Jalnolor.Party
         /// </summary>
         private static bool Number(string text, out float value) => float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value) && !float.IsNaN(value) && !float.IsInfinity(value);
 
-        /// <summary>What a gather route is given - item, amount, keep at no more than (PARTIES.md 11). A packet this mod did not write
+        /// <summary>What a gather route is given - item, amount, keep at no more than. A packet this mod did not write
         /// carries none of it, and the route is unchanged.</summary>
         internal const int MostAmount = 99999;
 
@@ -512,13 +512,13 @@ namespace Jalnolor.Party
         private static bool Nameable(string item) => !string.IsNullOrEmpty(item) && item.IndexOf(Between) < 0 && item.IndexOf(Within) < 0;
     }
 
-    /// <summary>What the Kolony says of its expeditions - on the colony panel, the chronicle and the report (PARTIES.md 12/14).
+    /// <summary>What the Kolony says of its expeditions - on the colony panel, the chronicle and the report.
     /// Pure words: no Unity type in it.</summary>
     internal static class ExpeditionWords
     {
         /// <summary>What the band is doing now. Not the goal: a scout on the walk out is heading out, on the walk
         /// back it comes home. <paramref name="camping"/> is
-        /// the band waiting or resting at its turn-back point, which is not any walk (PARTIES.md 8).</summary>
+        /// the band waiting or resting at its turn-back point, which is not any walk.</summary>
         internal static string Doing(ExpeditionGoal goal, ExpeditionPhase phase, bool camping, bool recalled)
         {
             // Camping comes before phase: a camping party reads as resting, whatever its phase.
@@ -562,12 +562,12 @@ namespace Jalnolor.Party
         }
     }
 
-    /// <summary>The words the finds table shows for what it points at (docs/PARTIES.FINDS.md 1, 12). Labels end in a noun that
+    /// <summary>The words the finds table shows for what it points at. Labels end in a noun that
     /// names the kind - the panel draws the same kind of point another colared, so its own colour, icon and size (13) - and
     /// goal sentences are built from them ("gather the ore of the barrow").</summary>
     internal static class FindTable
     {
-        /// <summary>The label prefix of an ore point (PARTIES.8.md 10) - the Kolony naming the stone out loud, because a
+        /// <summary>The label prefix of an ore point - the Kolony naming the stone out loud, because a
         /// point that has to be chased is worth more than one walked to.</summary>
         private const string OreMark = "ore:";
 

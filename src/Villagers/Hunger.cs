@@ -1,6 +1,6 @@
 namespace Jalnolor.Villagers
 {
-    // What Hunger.md decides, with nothing in it that needs the engine.
+    // What hunger decides, with nothing in it that needs the engine.
     internal static class Hunger
     {
         // The most of a tick's elapsed time charged at once.

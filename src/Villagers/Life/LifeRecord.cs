@@ -15,8 +15,6 @@ namespace Jalnolor.Villagers.Life
     /// value cannot deny a living villager the rest of their life. Unknown
     /// trait ids are dropped, a mood outside 0-100 reads as the starting mood,
     /// and a record written in a later format reads as a fresh one.
-    ///
-    /// VILLAGERS.md Level 5 ('Living Kolony life 2').
     /// </summary>
     internal sealed class LifeRecord
     {

@@ -8,7 +8,6 @@ namespace Jalnolor.Villagers.Life
     /// One tuning struct from the admin's knobs. LifePreset seeds it; the
     /// individual switches and durations only override where LifeSwitch or
     /// the duration range was set explicitly (0 means preset chooses).
-    /// VILLAGERS.md Level 5 'Live life on the server'.
     /// </summary>
     internal static class LifeSettings
     {

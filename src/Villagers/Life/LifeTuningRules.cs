@@ -1,10 +1,9 @@
 namespace Jalnolor.Villagers.Life
 {
     /// <summary>
-    /// SEQ-PR-LEVEL5 server-configurable life. The PRESET supplies the base;
+    /// Server-configurable life. The PRESET supplies the base;
     /// individual knobs override when the admin picks a specific value rather
-    /// than Preset. Every value bounded (VILLAGERS.md Level 5 'Defaults /
-    /// Active life 3').
+    /// than Preset. Every value bounded.
     /// </summary>
     internal static class LifeTuningRules
     {

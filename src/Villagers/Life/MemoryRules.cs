@@ -8,7 +8,6 @@ namespace Jalnolor.Villagers.Life
     /// then just a memory of a feast. Kept separate from LifeTalk so tests can
     /// age a memory past its half-life and prove the weight moves, and so
     /// /kolony wear can say how strongly a villager still feels something.
-    /// VILLAGERS.md Level 5 ('Living Kolony life 2').
     /// </summary>
     internal static class MemoryRules
     {
@@ -84,7 +83,7 @@ namespace Jalnolor.Villagers.Life
         }
 
         /// Keep the eight that still matter: faded ones go, and never more
-        /// than eight are carried (VILLAGERS.md Level 5 'Memories-affect-mood').
+        /// than eight are carried.
         /// When there are too many, the most-felt are kept.
         internal static void Add(List<Memory> memories, Memory memory, double now, float dayLength)
         {

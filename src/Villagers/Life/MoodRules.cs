@@ -30,7 +30,6 @@ namespace Jalnolor.Villagers.Life
     /// either. Kept out of LifeTalk, the pure-logic shape the earlier levels
     /// follow, so tests can prove the grammar, and so /kolony wear can say why
     /// somebody feels the way they feel.
-    /// VILLAGERS.md Level 5 ('Make moods matter').
     /// </summary>
     internal static class MoodRules
     {
@@ -38,11 +37,11 @@ namespace Jalnolor.Villagers.Life
 
         /// Most a mood moves in an hour, toward whatever the facts say: a long
         /// nap lifts it over a few hours, a missing bed does not crash it in
-        /// one cold night (VILLAGERS.md Level 5 'Mood').
+        /// one cold night.
         internal const float PerHour = 12f;
 
         /// What memories may pull mood up or down at most at once -- the facts
-        /// of daily life still count for more (VILLAGERS.md).
+        /// of daily life still count for more.
         internal const int MostFromMemories = 30;
 
         /// 0-100 -> the band the rest of the game reads.
@@ -74,7 +73,7 @@ namespace Jalnolor.Villagers.Life
         /// whether they get on, what happened lately -- so the same world
         /// always makes the same villager feel the same. reasons is filled
         /// strongest-first so /kolony and the card show the thing that matters
-        /// most (VILLAGERS.md Level 5 'Grammar').
+        /// most.
         internal static float Target(MoodFacts f, IList<Trait> traits, int fromMemories,
             List<MoodReason> reasons)
         {

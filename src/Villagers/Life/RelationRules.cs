@@ -6,7 +6,7 @@ namespace Jalnolor.Villagers.Life
     /// <summary>
     /// Relationships are FLOATS, clamped -100..100, decaying toward zero when
     /// the people are kept apart ("this prevents permanent resentment or
-    /// permanent obsession" -- VILLAGERS.md Level 5). Kept out of LifeTalk for
+    /// permanent obsession"). Kept out of LifeTalk for
     /// the same reason MoodRules is: so the grammar is provable, and so
     /// /kolony can say how things stand.
     /// </summary>
@@ -21,8 +21,7 @@ namespace Jalnolor.Villagers.Life
         internal const float FadePerDay = 2f;   // per day apart, toward 0
 
         /// How much a pairing likes the other at all, from the traits they
-        /// share and the ones that clash (VILLAGERS.md Level 5 'Relationship
-        /// formation'), clamped to -2..3.
+        /// share and the ones that clash, clamped to -2..3.
         internal static float Affinity(IList<Trait> a, IList<Trait> b)
         {
             float shared = 1f;
@@ -36,7 +35,7 @@ namespace Jalnolor.Villagers.Life
             if (a.Contains(Trait.Social) && b.Contains(Trait.Social)) n += 0.5f;
             if (a.Contains(Trait.Grumpy) || b.Contains(Trait.Grumpy)) n -= 0.5f;
             if (a.Contains(Trait.Cheerful) || b.Contains(Trait.Cheerful)) n += 0.3f;
-            // Warmth is affinity (VILLAGERS.md Level 5 'Trait effects'):
+            // Warmth is affinity:
             // the warm reach out, the reserved reach less.
             n += TraitRules.Warmth(a) + TraitRules.Warmth(b);
             // Clamped to -2..3 so gain per minute together lies between -1 and 1.5 points.
@@ -53,7 +52,7 @@ namespace Jalnolor.Villagers.Life
 
         /// ...and what a pairing keeps after some time APART. SAME-BAND drift
         /// -- never negative-to-positive, so no pair is both rivals and friends
-        /// from one tick of jealousy (VILLAGERS.md Level 5 'Social' bullets).
+        /// from one tick of jealousy.
         internal static float Fade(float score, float daysApart)
         {
             float decay = FadePerDay * Math.Max(0f, daysApart);
