@@ -28,15 +28,15 @@ namespace Jalnolor.Jobs
         {
             // An explicit pass overrides the stored settings even when it has no inputs, so the
             // check follows the run that was actually guided.
-            StructureSettings read2 = read ?? record?.Settings;
+            StructureSettings settings = read ?? record?.Settings;
             // No inputs, no settlement or no limits at all means "not done": a station with
             // nothing to bring in is never reported as finished.
-            if (!colony.IsValid || read2?.Input == null || read2.Input.Count == 0
+            if (!colony.IsValid || settings?.Input == null || settings.Input.Count == 0
                 || !KolonyStock.Any(colony))
                 return false;
             // All() on a non-empty list: one input whose product is still wanted keeps the station
             // running.
-            return read2.Input.All(item
+            return settings.Input.All(item
                 => !StationWants(colony, ProcessingOptions.ProductOf(record.Prefab, item)));
         }
 

@@ -351,20 +351,20 @@ internal sealed class PickerView : View
             var values = shown[n].Value;
             // Index 0 is the facet's every-value entry, so values sit one place on. With Wood 3
             // and Stone 2: [Every, "Wood (3)", "Stone (2)"], and picking 2 stores "Stone".
-            var options2 = new string[values.Count + 1];
-            options2[0] = facet.Every;
+            var labels = new string[values.Count + 1];
+            labels[0] = facet.Every;
             string chosen = ChosenFor(d, facet);
             int selected = 0;
             for (int i = 0; i < values.Count; i++)
             {
-                options2[i + 1] = values[i].Key + " (" + values[i].Value + ")";
+                labels[i + 1] = values[i].Key + " (" + values[i].Value + ")";
                 if (values[i].Key == chosen) selected = i + 1;
             }
             // A stored value this list no longer offers would hide everything while the dropdown
             // shows Every, so it is cleared to match.
             if (selected == 0 && chosen.Length > 0)
                 d.State.Set("facet:" + facet.Name, string.Empty);
-            facets.Dropdown(options2, selected,
+            facets.Dropdown(labels, selected,
                 i =>
                 {
                     d.State.Set("facet:" + facet.Name,
