@@ -68,10 +68,14 @@ internal static class IntoBag
     /// <summary>How many slots a count of a prefab takes when added in stacks no larger than the item's own.</summary>
     private static int SlotsFor(GameObject prefab, int count)
     {
-        int stack = prefab.TryGetComponent(out ItemDrop drop) && drop.m_itemData?.m_shared != null
-            ? Mathf.Max(1, drop.m_itemData.m_shared.m_maxStackSize) : 1;
+        int stack = StackOf(prefab);
         return (Mathf.Max(0, count) + stack - 1) / stack;
     }
+
+    /// <summary>The item's own stack size; a prefab without an ItemDrop stacks one at a time.</summary>
+    private static int StackOf(GameObject prefab) =>
+        prefab.TryGetComponent(out ItemDrop drop) && drop.m_itemData?.m_shared != null
+            ? Mathf.Max(1, drop.m_itemData.m_shared.m_maxStackSize) : 1;
 
     /// <summary>
     /// Puts a yield into the bag one kind at a time. Each kind is marked as cargo and noted in the chronicle under the given
@@ -85,8 +89,7 @@ internal static class IntoBag
             string name = PrefabNames.Of(yield.Prefab);
             // A prefab without an ItemDrop is added one at a time. A count of 120 with a stack of
             // 50 goes in as 50, 50 and 20.
-            int stack = yield.Prefab.TryGetComponent(out ItemDrop drop) && drop.m_itemData?.m_shared != null
-                ? Mathf.Max(1, drop.m_itemData.m_shared.m_maxStackSize) : 1;
+            int stack = StackOf(yield.Prefab);
             int left = yield.Count;
             while (left > 0)
             {
