@@ -82,9 +82,9 @@ namespace Jalnolor.KeepAlive
                 return;
             }
 
-            Living.Clear();
-            Solid.Clear();
-            Ground.Clear();
+            // BuildLiving fills Living, Solid and Ground afresh, so IsCreature, IsSolid and
+            // ShapesGround need not build them again.
+            Clear();
             BuildLiving();
 
             Wants wants = Asked();
@@ -102,15 +102,6 @@ namespace Jalnolor.KeepAlive
                 if (Matters(prefab, wants))
                 {
                     Allowed.Add(prefab.name.GetStableHashCode());
-                }
-
-                // A being is anything with a Character on it.
-                if (prefab.GetComponent<Character>() != null)
-                {
-                    // Rebuild has already run BuildLiving above, so Solid and Ground are filled
-                    // too. Once Living holds anything, IsCreature, IsSolid and ShapesGround no
-                    // longer call BuildLiving.
-                    Living.Add(prefab.name.GetStableHashCode());
                 }
             }
 
