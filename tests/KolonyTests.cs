@@ -372,6 +372,39 @@ namespace Jalnolor.Tests
         }
 
         [Fact]
+        public void AVillagerAKolonyWillNotTakeOnStaysWithHerRosterHerWorkAndHerBed()
+        {
+            Game.Ensure();
+            const float x = -9100f;
+            var was = Game.Player.transform.position;
+            GameHost.Goto(Game.Player, x, 0f);
+            // A hearth with no record of its own, which can register nobody.
+            var nowhere = new GameObject(PlayerHearth).AddComponent<Colony>();
+            GameObject bed = null;
+            try
+            {
+                var hearth = Game.Found(x, 0f);
+                var home = Colony.Instances.Single(c => c.Id == hearth.m_uid);
+                var villager = Game.Hire(x, 0f, open: true, close: true);
+                bed = Built<Bed>("bed", new Vector3(x - 5f, 0f, 0f));
+                Assert.Equal(RegisterOutcome.Registered, ColonyOperations.Register(home, bed));
+                ColonyOperations.EditSettings(home, Zdo(bed).m_uid, s => s.Sleeper = villager.Id);
+                new VillagerState(villager.GetComponent<ZNetView>().GetZDO()).SetQueue(new List<string> { "j1" });
+
+                Assert.False(VillagerTransfer.Move(home, nowhere, villager.Id, out string said));
+                Assert.EndsWith(" could not be taken on there.", said);
+                Assert.Contains(villager.Id, home.State.GetMembers(ColonyMemberKind.Villager));
+                Assert.Equal(new[] { "j1" }, new VillagerState(villager.GetComponent<ZNetView>().GetZDO()).GetQueue());
+                Assert.Equal(Zdo(bed).m_uid, SettlementIndex.BedOf(home, villager.Id)?.Id);
+            }
+            finally
+            {
+                TakeDown(nowhere.gameObject, bed);
+                Game.Clear(x, 0f, 100f, was, close: true);
+            }
+        }
+
+        [Fact]
         public void AStampFindsItsHearthByItsLastingNameAndOnlyTheHearthItNamesTakesItAway()
         {
             Game.Ensure();

@@ -52,7 +52,7 @@ namespace Jalnolor.Colonies
             Settlement oldHome = DeathLedger.HomeOf(ColonyMembership.GetColony(zdo));
             // Her bed is sought in the Kolony her own record names, which need not be from. From
             // is searched only when that home is not valid.
-            string bed = FreeTheBed(oldHome.IsValid ? oldHome : from, villager);
+            Settlement bedHome = oldHome.IsValid ? oldHome : from;
             Ownership.Edit(zdo);
             VillagerState state = new VillagerState(zdo);
 
@@ -75,9 +75,10 @@ namespace Jalnolor.Colonies
                 said = cited + " could not be taken on there.";
                 return false;
             }
-            // Party places are dropped only after the new Kolony has taken her, so a refused move
-            // keeps them.
+            // Party places and her bed are given up only after the new Kolony has taken her, so a
+            // refused move keeps them.
             LeaveOldParties(from, zdo);
+            string bed = FreeTheBed(bedHome, villager);
 
             string slept = bed.Length > 0 ? " They no longer sleep in " + bed + "." : string.Empty;
             string carried = hadJobs ? " Their work list was for the old Kolony and is empty now." : string.Empty;
@@ -97,12 +98,12 @@ namespace Jalnolor.Colonies
             if (ColonyMembership.GetColony(zdo) == to.Id) { said = "They already live there."; return false; }
 
             Settlement oldHome = DeathLedger.HomeOf(ColonyMembership.GetColony(zdo));
-            string bed = oldHome.IsValid ? FreeTheBed(oldHome, villager) : string.Empty;
             if (!KolonySorter.SetHomeBase(zdo, into))
             {
                 said = cited + " could not be moved.";
                 return false;
             }
+            string bed = oldHome.IsValid ? FreeTheBed(oldHome, villager) : string.Empty;
             string slept = bed.Length > 0 ? " They no longer sleep in " + bed + "." : string.Empty;
             said = cited + " lives at " + to.State.BaseLabel + " now." + slept;
             return true;
