@@ -680,6 +680,9 @@ namespace Jalnolor.Tests
             Assert.Equal(3f, FormationRules.Gap(Closeness.Normal));
             Assert.Equal(5f, FormationRules.Gap(Closeness.Spread));
             Assert.Equal(3f, FormationRules.Gap(Closeness.Custom));
+            // Normal keeps its own distances; Custom takes the Settings'.
+            Assert.True(Bands.HasSpacing(Closeness.Normal));
+            Assert.False(Bands.HasSpacing(Closeness.Custom));
 
             void Is(Formation shape, int slot, int count, float right, float back)
             {

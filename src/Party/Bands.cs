@@ -115,8 +115,8 @@ namespace Jalnolor.Party
             }
         }
 
-        /// <summary>Does this order differ from the usual working distance?</summary>
-        internal static bool HasSpacing(Closeness closeness) => closeness != Closeness.Normal;
+        /// <summary>Does this order have distances of its own, rather than the Settings'?</summary>
+        internal static bool HasSpacing(Closeness closeness) => closeness != Closeness.Custom;
 
         /// <summary>The phrase a player reads for each order, for a log line and a file.</summary>
         internal static string Label(Closeness closeness)
