@@ -798,6 +798,9 @@ namespace Jalnolor.Tests
             Assert.Equal(2f, gather, 4);
             Assert.Equal(2f, stroll, 4);
             Assert.Equal(1f, seat, 4);
+
+            // A free bench is one share of the draw, not the whole of it.
+            Assert.Equal(Pastime.Stroll, LeisureRules.Choose(new LeisureFacts { Seat = true }, 0.9f));
         }
 
         // ---- AgentRules / ApproachRules ----

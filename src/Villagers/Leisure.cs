@@ -698,9 +698,6 @@ internal static class LeisureRules
         float seatLean,
         float strollLean)
     {
-        // A free bench, where the colony has one, has the first claim.
-        if (facts.Seat) return Pastime.Seat;
-
         // A weighted draw: a gathering already started is the likeliest, then a fire (more so in the
         // evening), then company that is not yet a gathering; sitting on the grass and strolling are
         // always open. The villager's traits scale each weight.
