@@ -1,5 +1,6 @@
 using System.Linq;
 using Jalnolor.Colonies;
+using Jalnolor.Party;
 using Jalnolor.Villagers;
 using UnityEngine;
 using Xunit;
@@ -47,7 +48,9 @@ namespace Jalnolor.Tests
                 PlayerLoop.Seconds(20f);
                 Assert.True(fallen.GetHealth() > max / 2f);
 
-                // A fatal blow: the villager falls, its body lies, and the ledger waits on it.
+                // A fatal blow: the villager falls, its body lies, and the ledger waits on it. The
+                // band closeness chosen for them is kept there too.
+                new VillagerState(people[0].GetComponent<ZNetView>().GetZDO()).SetCloseness(Closeness.Spread);
                 var at = fallen.transform.position;
                 fallen.Damage(Blow(max * 2f));
                 PlayerLoop.Frame();
@@ -62,6 +65,8 @@ namespace Jalnolor.Tests
                 PlayerLoop.Seconds(ModConfig.ReviveSeconds.Value / 2f + 15f);
                 Assert.Equal(2, People(hearth).Length);
                 Assert.Contains(People(hearth), v => v.DisplayName() == name);
+                var back = People(hearth).Single(v => v.DisplayName() == name);
+                Assert.Equal(Closeness.Spread, new VillagerState(back.GetComponent<ZNetView>().GetZDO()).Closeness);
                 Assert.Contains(DeathLedger.Read(colony), r => r.Name == name && r.Woken);
                 Assert.DoesNotContain(GameHost.Objects(VillagerRagdoll.PrefabName), o => Utils.DistanceXZ(o.transform.position, at) < 1f);
             }

@@ -36,6 +36,7 @@ namespace Jalnolor.Colonies
         /// <summary>A persistent reference to the colony the dead belonged to.</summary>
         internal string HomeBase = string.Empty;
         internal string Life = string.Empty;
+        internal int Closeness;
     }
 
     /// <summary>The ledger of one colony's dead, held with the settlement as a count
@@ -46,7 +47,7 @@ namespace Jalnolor.Colonies
         /// Written at the head of every package. Raising it needs a matching `format &gt;=` branch
         /// in ReadOne, with the new field written last in WriteOne.
         /// </summary>
-        private const int Format = 6;
+        private const int Format = 7;
         /// <summary>
         /// Trimmed keeps the ledger to this many. Read separately refuses counts above 40, so a
         /// ledger of 21 to 40 still reads.
@@ -325,6 +326,11 @@ namespace Jalnolor.Colonies
                 record.Life = package.ReadString();
             }
 
+            if (format >= 7)
+            {
+                record.Closeness = package.ReadInt();
+            }
+
             return record;
         }
 
@@ -363,6 +369,7 @@ namespace Jalnolor.Colonies
             package.Write(record.Skills ?? string.Empty);
             package.Write(record.HomeBase ?? string.Empty);
             package.Write(record.Life ?? string.Empty);
+            package.Write(record.Closeness);
         }
 
         private static ZDO ZdoOf(Colony colony) =>

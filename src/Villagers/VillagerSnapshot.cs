@@ -125,6 +125,7 @@ namespace Jalnolor.Villagers
                 Home = record.Home,
                 Stance = record.Stance,
                 Roles = record.Roles,
+                Closeness = record.Closeness,
                 Queue = record.Queue,
                 PartyQueue = record.PartyQueue,
                 AppearanceRolled = record.AppearanceRolled,
@@ -156,6 +157,7 @@ namespace Jalnolor.Villagers
             record.Home = who.Home;
             record.Stance = who.Stance;
             record.Roles = who.Roles;
+            record.Closeness = who.Closeness;
             record.Queue = who.Queue;
             record.PartyQueue = who.PartyQueue;
             record.AppearanceRolled = who.AppearanceRolled;
