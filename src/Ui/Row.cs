@@ -440,7 +440,7 @@ namespace Jalnolor.Ui
             // A read-only pane disables every frozen input before anything reads its enabled,
             // focusable or click.
             foreach (Cell cell in _cells)
-                if (cell.Frozen && cell.Look != Look.Danger && Frozen(cell.Kind)) cell.Enabled = false;
+                if (cell.Frozen && Frozen(cell.Kind)) cell.Enabled = false;
             // Each ungrouped cell takes one slot; the cells of a group share one slot.
             List<Cell> framed = new List<Cell>();
             List<W> widths = new List<W>();
