@@ -50,7 +50,7 @@ namespace Jalnolor.Villagers.Life
             LifeLevel emotes, LifeSwitch moodSpeed)
         {
             LifeTuning t = Of(preset);
-            // Each knob only applies when not Preset, so a preset's choice survives an untouched
+            // Each knob only applies when not Auto, so a preset's choice survives an untouched
             // setting.
             if (schedule != LifeSwitch.Auto) t.Schedule = schedule == LifeSwitch.On;
             if (recreation != RecreationLength.Auto)
