@@ -386,15 +386,16 @@ namespace Jalnolor.Tests
                 var hearth = Game.Found(x, 0f);
                 var home = Colony.Instances.Single(c => c.Id == hearth.m_uid);
                 var villager = Game.Hire(x, 0f, open: true, close: true);
+                var record = villager.GetComponent<ZNetView>().GetZDO();
                 bed = Built<Bed>("bed", new Vector3(x - 5f, 0f, 0f));
                 Assert.Equal(RegisterOutcome.Registered, ColonyOperations.Register(home, bed));
                 ColonyOperations.EditSettings(home, Zdo(bed).m_uid, s => s.Sleeper = villager.Id);
-                new VillagerState(villager.GetComponent<ZNetView>().GetZDO()).SetQueue(new List<string> { "j1" });
+                new VillagerState(record).SetQueue(new List<string> { "j1" });
 
                 Assert.False(VillagerTransfer.Move(home, nowhere, villager.Id, out string said));
                 Assert.EndsWith(" could not be taken on there.", said);
                 Assert.Contains(villager.Id, home.State.GetMembers(ColonyMemberKind.Villager));
-                Assert.Equal(new[] { "j1" }, new VillagerState(villager.GetComponent<ZNetView>().GetZDO()).GetQueue());
+                Assert.Equal(new[] { "j1" }, new VillagerState(record).GetQueue());
                 Assert.Equal(Zdo(bed).m_uid, SettlementIndex.BedOf(home, villager.Id)?.Id);
             }
             finally
