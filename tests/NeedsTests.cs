@@ -47,17 +47,22 @@ namespace Jalnolor.Tests
                 bool Says(string start) => GameHost.Screen().Any(l => l.StartsWith(start));
 
                 // Once its free time begins, a chair is built by the hearth, away from it: it walks there and sits.
-                // A free time already under way may end before the next draw, so it is waited out first.
+                // A free time already under way may end before the next draw, so it is waited out first. The
+                // bench is one share of each draw, so one free time after another is waited through.
                 bool Free() => GameHost.Screen().Any(l => l.Contains("free time until"));
                 for (int i = 0; i < 400 && Free(); i++) PlayerLoop.Seconds(5f);
                 for (int i = 0; i < 400 && !Free(); i++) PlayerLoop.Seconds(5f);
                 var spot = new Vector3(x, 0f, Utils.DistanceXZ(villager.transform.position, new Vector3(x, 0f, z + 5f)) > 3f ? z + 5f : z - 5f);
                 Content.Spawn("piece_chair", spot);
                 bool sat = false;
-                for (int i = 0; i < 90 && !sat; i++)
+                for (int day = 0; day < 8 && !sat; day++)
                 {
-                    PlayerLoop.Seconds(2f);
-                    sat = Says("sitting on a bench - free time until") && Utils.DistanceXZ(villager.transform.position, spot) < 1f;
+                    for (int i = 0; i < 400 && !Free(); i++) PlayerLoop.Seconds(5f);
+                    for (int i = 0; i < 150 && !sat && Free(); i++)
+                    {
+                        PlayerLoop.Seconds(2f);
+                        sat = Says("sitting on a bench - free time until") && Utils.DistanceXZ(villager.transform.position, spot) < 1f;
+                    }
                 }
                 Assert.True(sat, "never sat on the chair in free time");
 
